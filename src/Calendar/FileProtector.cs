@@ -1,0 +1,582 @@
+using Core;
+using Ionic.Zlib;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace Calendar
+{
+    public class FileProtector
+    {
+        private const uint VERSION = 0x100;
+        private const uint PROTECTOR_ID = 705;
+        private int _keyLength = 0;
+        private bool _isDataCompressed;
+        private bool _decompressWithoutKey;
+        private bool _useFileId;
+        private bool _passiveFileId;
+        private bool _isValidKeyFile;
+
+        private byte[] _cryptKey = new byte[] { };
+        private byte[] _fileID = new byte[] { };
+
+        public FileProtector() { }
+
+        public void SetCryptKey(string s)
+        {
+            _cryptKey = HexCodec.EncodeText(s, Encoding.GetEncoding("iso-8859-1"));
+        }
+
+        public void SetCryptKey(byte[] s)
+        {
+            _cryptKey = new byte[s.Length];
+            Array.Copy(s, _cryptKey, s.Length);
+        }
+
+        public void SetFileId(string s)
+        {
+            _fileID = HexCodec.GetUtf8Bytes(s);
+        }
+
+        public string GetFileId()
+        {
+            return HexCodec.BytesToString(_fileID);
+        }
+
+        public void SetUseFileId(bool b)
+        {
+            _useFileId = b;
+        }
+
+        public void SetDataCompressed(bool b)
+        {
+            _isDataCompressed = b;
+        }                   
+
+        public void SetDecompressWithoutKey(bool b)
+        {
+            _decompressWithoutKey = b;
+        }
+
+        public void SetPassiveFileId(bool b)
+        {
+            _passiveFileId = b;
+        }
+
+        public bool IsValidKeyFile()
+        {
+            return _isValidKeyFile;
+        }
+
+        public void ProtectStream(MemoryStream ms, string outFileName, bool ck)
+        {
+            StreamReader sr = new StreamReader(ms, Encoding.UTF8);
+            ms.Position = 0;
+            string data = sr.ReadToEnd();
+            this.WriteProtectedFile(HexCodec.GetUtf8Bytes(data), outFileName, ck);
+        }
+
+        public void ProtectFile(string inFileName, string outFileName)
+        {
+            this.ProtectFile(inFileName, outFileName, false);
+        }
+
+        public void ProtectFile(string inFileName, string outFileName, bool ck)
+        {
+            byte[] data = null;
+            try
+            {
+                data = FileHelper.ReadAllBytes(inFileName);
+            }
+            catch(Exception e)
+            {
+                throw new IOException(e.Message);
+            }
+            this.WriteProtectedFile(data, outFileName, ck);
+        }
+
+        public void WriteProtectedFile(byte[] inData, string outFileName, bool ck)
+        {
+            List<byte> so = new List<byte>();
+
+            if(_useFileId)
+            {
+                foreach (byte bi in this._fileID)
+                    so.Add(bi);
+                so.Add(0x0D);
+                so.Add(0x0A);
+
+                foreach (byte bi in inData)
+                    so.Add(bi);
+
+                if (this._isDataCompressed)
+                    inData = X.A(so.ToArray());
+                else
+                    inData = so.ToArray();
+            }
+            else if(this._isDataCompressed)
+            { 
+                inData = X.A(inData);
+            }
+
+            ProtectionHeader when = new ProtectionHeader(PROTECTOR_ID, VERSION, Convert.ToUInt32(inData.Length), this._isDataCompressed, Convert.ToUInt32(this._fileID.Length));
+            byte[] hdrBa = when.ToBytes();
+
+            so.Clear();
+            foreach (byte bi in hdrBa)
+                so.Add(bi);
+
+            Random rn = new Random();
+            int locKeyLength = 0;
+            SingleKeyStorage crPR = null;
+            if (ck)
+            {
+                crPR = new SingleKeyStorage();
+                crPR.Load(this._cryptKey);
+                locKeyLength = crPR.GetLength();
+            }
+            else
+            {
+                locKeyLength = this._cryptKey.Length;
+            }
+            int kP = 0;
+            for (int i = 0; i < inData.Length; i++)
+            {
+                if (kP == locKeyLength)
+                    kP = 0;
+
+                byte xor3 = 0xFF;
+                if (ck)
+                    xor3 = crPR.GetByte(kP);
+                else
+                    xor3 = this._cryptKey[kP];
+                kP++;
+
+                byte enc = (byte)(inData[i] ^ xor3);
+                byte xor2 = (byte)rn.Next(256);
+                enc ^= xor2;
+                so.Add(xor2);
+                so.Add(enc);
+            }
+            ushort crc = s.a(so.ToArray());
+            byte[] cccr = new byte[2];
+            cccr = BitConverter.GetBytes(crc);
+            so.Add(cccr[1]);
+            so.Add(cccr[0]);
+
+            FileStream sf = null;
+            BinaryWriter wr = null;
+            try
+            {
+                sf = new FileStream(outFileName, FileMode.Create);
+                wr = new BinaryWriter(sf);
+                foreach (byte bi in so)
+                    wr.Write(bi);
+            }
+            catch (Exception e)
+            {
+                throw new IOException(e.Message);
+            }
+            finally
+            {
+                if (wr != null)
+                    wr.Close();
+                if (sf != null)
+                    sf.Close();
+            }
+        }
+
+        public byte[] Unprotect(string inFileName, bool ck)
+        {
+            byte[] cw = null;
+            try
+            {
+                cw = FileHelper.ReadAllBytes(inFileName, true);
+            }
+            catch (Exception e)
+            {
+                throw new IOException(e.Message);
+            }
+
+            return this.Unprotect(cw, ck);
+        }
+
+        public byte[] Unprotect(byte[] inData, bool ck)
+        {
+            return this.Unprotect(inData, ck, false);
+        }
+
+        public byte[] Unprotect(byte[] inData, bool ck, bool iF)
+        {
+            if (inData.Length < 50)
+                throw new ProtectionException("Invalid file size!");
+            byte[] hdrBa = new byte[48];
+            ProtectionHeader hdr = new ProtectionHeader();
+            Array.Copy(inData, hdrBa, hdrBa.Length);
+            hdr.FromBytes(hdrBa);
+            if (((hdr.dataSize * 2) + hdrBa.Length  + 2) != inData.Length)
+                throw new ProtectionException("Invalid file size!");
+            if (!s.B(inData))
+                throw new ProtectionException("Invalid CRC!");
+
+            int cr = 0;
+            int h = 0;
+            SingleKeyStorage cQ = null;
+            if (ck)
+            {
+                cQ = new SingleKeyStorage();
+                cQ.Load(this._cryptKey);
+                this._keyLength = cQ.GetLength();
+            }
+            else
+            {
+                this._keyLength = this._cryptKey.Length;
+            }
+            h = 0;
+            cr = hdrBa.Length;
+            int cP = 0;
+            byte[] dec = new byte[hdr.dataSize];
+            byte tmp;
+            byte xor;
+            byte xor3;
+            while(h < hdr.dataSize)
+            {
+                tmp = inData[cr];
+                xor = inData[cr + 1];
+                xor = (byte)(tmp ^ xor);
+
+                if (cP == this._keyLength)
+                    cP = 0;
+
+                xor3 = 0xFF;
+                if (ck)
+                    xor3 = cQ.GetByte(cP);
+                else
+                    xor3 = this._cryptKey[cP];
+                cP++;
+
+                dec[h] = (byte)(xor ^ xor3);
+                h++;
+                cr += 2;
+            }
+            if(hdr.dataCompressed == 1)
+            {
+                try
+                {
+                    dec = X.a(dec);
+                }
+                catch(Exception)
+                {
+                    throw new ProtectionException("Error in decompression!");
+                }
+            }
+            if(_useFileId)
+            {
+                byte[] current_key_file_id = new byte[hdr.fileIdSize];
+                Array.Copy(dec, 0, current_key_file_id, 0, hdr.fileIdSize);
+                string scurID = HexCodec.BytesToString(current_key_file_id);
+
+                if (_passiveFileId)
+                {
+                    this._fileID = new byte[current_key_file_id.Length];
+                    h = 0;
+                    foreach (byte bi in current_key_file_id)
+                    {
+                        this._fileID[h] = bi;
+                        h++;
+                    }
+
+                    _isValidKeyFile = true;
+                }
+                else
+                {
+                    if (String.Compare(scurID, HexCodec.BytesToString(this._fileID)) == 0)
+                        _isValidKeyFile = true;
+                    else
+                        _isValidKeyFile = false;
+                }
+                h = (int)(hdr.fileIdSize + 2);
+            }
+            else
+            {
+                _isValidKeyFile = true;
+                h = 0;
+            }
+
+            byte[] result = new byte[(dec.Length) - h];
+            Array.Copy(dec, h, result, 0, dec.Length - h);
+            if (this._decompressWithoutKey)
+            {
+                try
+                {
+                    result = X.a(result);
+                }
+                catch (Exception)
+                {
+                    throw new ProtectionException("Error in decompression!");
+                }
+            }
+            return result;
+        }
+
+        public void UnprotectToFile(string inFileName, string outFileName, bool ck)
+        {
+            byte[] cw = this.Unprotect(inFileName, ck);
+
+            FileStream sf = null;
+            BinaryWriter wr = null;
+            try
+            {
+                sf = new FileStream(outFileName, FileMode.Create);
+                wr = new BinaryWriter(sf);
+                foreach (byte bi in cw)
+                    wr.Write(bi);
+            }
+            catch (Exception e)
+            {
+                throw new IOException(e.Message);
+            }
+            finally
+            {
+                if (wr != null)
+                    wr.Close();
+                if (sf != null)
+                    sf.Close();
+            }
+        }
+
+        public void UnprotectToStream(string inFileName, ref MemoryStream outms, bool ck)
+        {
+            FileStream fs = new FileStream(inFileName, FileMode.Open);
+            try
+            {
+                this.UnprotectToStream(fs, ref outms, ck);
+            }
+            finally
+            {
+                fs.Close();
+            }
+        }
+
+        public void UnprotectToStream(Stream fs, ref MemoryStream outms, bool ck)
+        {
+            MemoryStream ms = new MemoryStream();
+            if (fs.Length < 50)
+                throw new ProtectionException("Invalid file size!");
+
+            // CRC CONTROL
+            ushort crc = s.A(fs, 0u, fs.Length - 2);
+            fs.Position = fs.Length - 2;
+            byte[] cc = new byte[2];
+            fs.Read(cc, 1, 1);
+            fs.Read(cc, 0, 1);
+            if (BitConverter.ToUInt16(cc, 0) != crc)
+                throw new ProtectionException("Invalid CRC!");            
+            // CRC CONTROL
+
+            fs.Position = 0;
+            byte[] hdrBa = new byte[48];
+            ProtectionHeader hdr = new ProtectionHeader();
+            fs.Read(hdrBa, 0, hdrBa.Length);
+            hdr = ReadHeader(hdrBa);
+            if (((hdr.dataSize * 2) + hdrBa.Length + 2) != fs.Length)
+                throw new ProtectionException("Invalid file size!");
+
+            int cr = 0;
+            int h = 0;
+            SingleKeyStorage cQ = null;
+            if (ck)
+            {
+                cQ = new SingleKeyStorage();
+                cQ.Load(this._cryptKey);
+                this._keyLength = cQ.GetLength();
+            }
+            else
+            {
+                this._keyLength = this._cryptKey.Length;
+            }
+            byte[] cxxr = new byte[1];
+            byte[] cpcr = new byte[1];
+            h = 0;
+            cr = hdrBa.Length;
+            int cP = 0;
+            byte xor3;
+            MemoryStream mss = new MemoryStream();
+            while (h < hdr.dataSize)
+            {
+                fs.Read(cxxr, 0, 1);
+                fs.Read(cpcr, 0, 1);
+
+                cpcr[0] = (byte)(cpcr[0] ^ cxxr[0]);
+
+                if (cP == this._keyLength)
+                    cP = 0;
+
+                xor3 = 0xFF;
+                if (ck)
+                    xor3 = cQ.GetByte(cP);
+                else
+                    xor3 = this._cryptKey[cP];
+
+                cP++;
+
+                mss.WriteByte((byte)(cpcr[0] ^ xor3));
+
+                h++;
+                cr += 2;
+            }
+
+            mss.Position = 0;
+            if (hdr.dataCompressed == 1 && this._isDataCompressed)
+            {
+                try
+                {
+                    ms = X.A(mss, CompressionLevel.BestCompression);
+                }
+                catch (Exception)
+                {
+                    mss.Close();
+                    ms.Close();
+                    throw new ProtectionException("Error in decompression!");
+                }
+            }
+            else
+            {
+                ms = mss;
+            }            
+
+            ms.Position = 0;
+            if (_useFileId)
+            {
+                byte[] current_key_file_id = new byte[hdr.fileIdSize];
+                ms.Read(current_key_file_id, 0, (int) hdr.fileIdSize);
+                ms.ReadByte();
+                ms.ReadByte();
+                string scurID = HexCodec.BytesToString(current_key_file_id);
+
+                if (_passiveFileId)
+                {
+                    this._fileID = new byte[current_key_file_id.Length];
+                    h = 0;
+                    foreach (byte bi in current_key_file_id)
+                    {
+                        this._fileID[h] = bi;
+                        h++;
+                    }
+
+                    _isValidKeyFile = true;
+                }
+                else
+                {
+                    if (String.Compare(scurID, HexCodec.BytesToString(this._fileID)) == 0)
+                        _isValidKeyFile = true;
+                    else
+                        _isValidKeyFile = false;
+                }
+            }
+            else
+            {
+                _isValidKeyFile = true;
+            }
+            byte[] dt = new byte[255];
+            int cm;
+            while ((cm = ms.Read(dt, 0, dt.Length)) != 0)
+            {
+                outms.Write(dt, 0, cm);
+            }
+
+            ms.Close();
+            mss.Close();
+        }
+
+        // Hdr
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        private struct ProtectionHeader
+        {
+            public uint ProtectorId;
+            public uint version;
+            public uint dataSize;
+            public uint dataCompressed;
+            public uint fileIdSize;
+            public uint reserv3;
+            public uint reserv4;
+            public uint reserv5;
+            public uint reserv6;
+            public uint reserv7;
+            public uint reserv8;
+            public uint reserv9;
+
+            public ProtectionHeader(uint PId, uint ver, uint dS, bool dc, uint fIdSz)
+            {
+                this.ProtectorId = PId;
+                this.version = ver;
+                this.dataSize = dS;
+                if (dc)
+                    this.dataCompressed = 1;
+                else
+                    this.dataCompressed = 0;                
+
+                this.fileIdSize = fIdSz;
+                this.reserv3 = 0;
+                this.reserv4 = 0;
+                this.reserv5 = 0;
+                this.reserv6 = 0;
+                this.reserv7 = 0;
+                this.reserv8 = 0;
+                this.reserv9 = 0;
+            }
+
+            public byte[] ToBytes()
+            {
+                byte[] so = new byte[48];
+                Array.Copy(BitConverter.GetBytes(this.ProtectorId), 0, so, 0, BitConverter.GetBytes(this.ProtectorId).Length);
+                Array.Copy(BitConverter.GetBytes(this.version), 0, so, 4, BitConverter.GetBytes(this.version).Length);
+                Array.Copy(BitConverter.GetBytes(this.dataSize), 0, so, 8, BitConverter.GetBytes(this.dataSize).Length);
+                Array.Copy(BitConverter.GetBytes(this.dataCompressed), 0, so, 12, BitConverter.GetBytes(this.dataCompressed).Length);                
+                Array.Copy(BitConverter.GetBytes(this.fileIdSize), 0, so, 16, BitConverter.GetBytes(this.fileIdSize).Length);
+                return so;
+            }
+
+            public void FromBytes(byte[] so)
+            {
+                byte[] crb = new byte[4];
+                Array.Copy(so, 0, crb, 0, 4);
+                this.ProtectorId = BitConverter.ToUInt32(crb, 0);
+                Array.Copy(so, 4, crb, 0, 4);
+                this.version = BitConverter.ToUInt32(crb, 0);
+                Array.Copy(so, 8, crb, 0, 4);
+                this.dataSize = BitConverter.ToUInt32(crb, 0);
+                Array.Copy(so, 12, crb, 0, 4);
+                this.dataCompressed = BitConverter.ToUInt32(crb, 0);
+                Array.Copy(so, 16, crb, 0, 4);
+                this.fileIdSize = BitConverter.ToUInt32(crb, 0);
+                this.reserv3 = 0;
+                this.reserv4 = 0;
+                this.reserv5 = 0;
+                this.reserv6 = 0;
+                this.reserv7 = 0;
+                this.reserv8 = 0;
+                this.reserv9 = 0;
+            }            
+        }
+
+        private static FileProtector.ProtectionHeader ReadHeader(byte[] meto)
+        {
+            ProtectionHeader laCBZ = new ProtectionHeader();
+            int so = Marshal.SizeOf(laCBZ);
+            IntPtr cr = Marshal.AllocHGlobal(so);
+            Marshal.Copy(meto, 0, cr, so);
+            laCBZ = (ProtectionHeader)Marshal.PtrToStructure(cr, laCBZ.GetType());
+            Marshal.FreeHGlobal(cr);
+            return laCBZ;
+        }
+
+        public class ProtectionException : ApplicationException
+        {
+            public ProtectionException(string so) : base(so) { }
+        }
+    }
+}

@@ -1,0 +1,499 @@
+namespace Calendar
+{
+    // STRUCTURE : U16  NMSid;
+    //
+    public class NmsId
+    {
+        public ushort AccessLevel
+        {
+            get
+            {
+                return System.Convert.ToUInt16(this._id >> 12);
+            }
+            set
+            {
+                this._id = System.Convert.ToUInt16((int)((value & 0xFu) << 12) | (int)this._id & 0xFFF);
+            }
+        }
+
+        public bool IsAssigned()
+        {
+            return !(this._id == ushort.MaxValue);
+        }
+
+        public ushort ValueNumber
+        {
+            get
+            {
+                return System.Convert.ToUInt16((int)this._id & 0xFFF);
+            }
+            set
+            {
+                this._id = System.Convert.ToUInt16((int)value & 0xFFF | (int)this._id & 0xF000);
+            }
+        }
+
+        public NmsId(ushort id)
+        {
+            this._id = id;
+        }
+
+        public NmsId(ushort level, ushort number)
+        {
+            this._id = System.Convert.ToUInt16((int)((level & 0xFu) << 12) | (number & 0xFFF));
+        }
+
+        public NmsId(string text)
+        {
+            NmsId parsed = text;
+            this._id = parsed._id;
+        }
+
+        public string FormatDotted()
+        {
+            return this.AccessLevel.ToString() + "." + this.ValueNumber.ToString();
+        }
+
+        public static implicit operator NmsId(ushort id)
+        {
+            return new NmsId(id);
+        }
+
+        public static implicit operator NmsId(string text)
+        {
+            ushort value = 0;
+            ushort level = 0;
+            ushort number = 0;
+            bool success = false;
+            System.Text.RegularExpressions.Match match = idMatch.Match(text);
+            success = match.Success;
+            if (success)
+            {
+                level = System.Convert.ToUInt16(match.Groups["high"].Value);
+                number = System.Convert.ToUInt16(match.Groups["low"].Value);
+            }
+            else
+            {
+                if (text.StartsWith("i"))
+                {
+                    value = (ushort)(HexCodec.ParseIntOrZero(text.Substring(1)));
+                    success = true;
+                }
+                else if (text.StartsWith("d"))
+                {
+                    value = (ushort)(HexCodec.ParseIntOrZero(text.Substring(1)));
+                    success = true;
+                }
+                else if (text.StartsWith("x"))
+                {
+                    value = (ushort)(HexCodec.ParseIntOrZero(text));
+                    success = true;
+                }
+                if (success)
+                {
+                    level = (ushort)((int)(value & -4096) >> 12);
+                    number = (ushort)(value & 0xFFF);
+                }
+            }
+            if (success)
+            {
+                if (level > 15)
+                {
+                    throw new System.ArgumentException("Invalid access level: greater than 15.");
+                }
+                if (number > 4095)
+                {
+                    throw new System.ArgumentException("Invalid access value id: greater than 4095.");
+                }
+                value = (ushort)((int)level << 12 | number);
+                return new NmsId(value);
+            }
+            throw new System.ArgumentException("Invalid NMS value ID '" + text + "'");
+        }
+
+        public static bool operator ==(NmsId left, NmsId right)
+        {
+            if ((object)left == (object)right)
+            {
+                return true;
+            }
+            if ((object)left == null || (object)right == null)
+            {
+                return false;
+            }
+            return left._id == right._id;
+        }
+
+        public static bool operator !=(NmsId left, NmsId right)
+        {
+            return !(left == right);
+        }
+
+        public override int GetHashCode()
+        {
+            return (int)this._id;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+            {
+                return false;
+            }
+            return (this._id == ((NmsId)obj)._id);
+        }
+
+        public static implicit operator ushort(NmsId id)
+        {
+            return id._id;
+        }
+
+        public static void SplitParts(string text, out ushort level, out ushort number)
+        {
+            NmsId id = text;
+            level = id.AccessLevel;
+            number = id.ValueNumber;
+        }
+
+        private static System.Text.RegularExpressions.Regex idMatch = new System.Text.RegularExpressions.Regex("^(?<high>[0-9]?[0-9]).(?<low>[0-9][0-9]?[0-9]?[0-9]?)$");
+
+        private ushort _id = ushort.MaxValue;
+    }
+
+    public class NmsError
+    {
+        public string Description
+        {
+            get
+            {
+                return this._errorDescription;
+            }
+        }
+
+        public int Code
+        {
+            get
+            {
+                return this._errorCode;
+            }
+        }
+
+        public NmsError(int code, string description)
+        {
+            this._errorDescription = description;
+            this._errorCode = code;
+        }
+
+        private string _errorDescription;
+
+        private int _errorCode;
+    }
+
+    public class NmsDescriptor
+    {
+        public Choices Choices
+        {
+            get
+            {
+                return this._choises;
+            }
+        }
+
+        public ValueKind2 ValueKind
+        {
+            get
+            {
+                return this._valueType;
+            }
+        }
+
+        public ParameterValue.DataKind NmsType
+        {
+            get
+            {
+                return this._type;
+            }
+        }
+
+        public bool Readable
+        {
+            get
+            {
+                return this._readable;
+            }
+        }
+
+        public bool Writable
+        {
+            get
+            {
+                return this._writable;
+            }
+        }
+
+        public string IdText
+        {
+            get
+            {
+                return this._nmsId.FormatDotted();
+            }
+        }
+
+        public string Description
+        {
+            get
+            {
+                return this._description;
+            }
+        }
+
+        public NmsDescriptor(NmsId id, ParameterValue.DataKind nmsType, ValueKind2 valueKind, string description, bool readable, bool writable, Choices choices)
+        {
+            this._nmsId = id;
+            this._readable = readable;
+            this._writable = writable;
+            this._type = nmsType;
+            this._description = description;
+            this._valueType = valueKind;
+            this._choises = choices;
+        }
+
+        private Choices _choises;
+
+        private ValueKind2 _valueType;
+
+        private ParameterValue.DataKind _type;
+
+        private bool _readable;
+
+        private bool _writable;
+
+        private NmsId _nmsId;
+
+        private string _description;
+
+        public enum ValueKind2
+        {
+            DYNAMIC,
+            STATIC
+        }
+    }
+
+    public class Choices
+    {
+        public int Count
+        {
+            get
+            {
+                return this._choiseContainer.Count;
+            }
+        }
+
+        public System.Collections.Generic.Dictionary<string, string>.KeyCollection Keys
+        {
+            get
+            {
+                return this._choiseContainer.Keys;
+            }
+        }
+
+        public string[] Values
+        {
+            get
+            {
+                System.Collections.Generic.List<string> values = new System.Collections.Generic.List<string>();
+                values.AddRange(this._choiseContainer.Values);
+                return values.ToArray();
+            }
+        }
+
+        public System.Collections.Generic.List<string> KeyList()
+        {
+            return new System.Collections.Generic.List<string>(this._choiseContainer.Keys);
+        }
+
+        public string FindKey(string description)
+        {
+            foreach (string key in this._choiseContainer.Keys)
+            {
+                if (this._choiseContainer[key] == description)
+                {
+                    return key;
+                }
+            }
+            foreach (string key in this._choiseContainer.Keys)
+            {
+                if (this._choiseContainer[key].ToLower() == description.ToLower())
+                {
+                    return key;
+                }
+            }
+            throw new System.IndexOutOfRangeException("description does not exists on choises");
+        }
+
+        public void Add(ValueBuffer value, string description)
+        {
+            this._choiseContainer.Add(value.HexText, description);
+        }
+
+        public string Lookup(ValueBuffer value)
+        {
+            return this._choiseContainer[value.HexText];
+        }
+
+        public string LookupKey(string key)
+        {
+            return this._choiseContainer[key];
+        }
+
+        public bool Contains(ValueBuffer value)
+        {
+            return this._choiseContainer.ContainsKey(value.HexText);
+        }
+
+        private System.Collections.Generic.Dictionary<string, string> _choiseContainer = new System.Collections.Generic.Dictionary<string, string>();
+    }
+
+    // <FILE_INFO>
+    //   <CREATION_DATE>04.12.2008</CREATION_DATE> 
+    //   <MODIFICATION_DATE>27.01.2014</MODIFICATION_DATE> 
+    //   <VERSION>1.0.0.26491</VERSION> 
+    // </FILE_INFO>
+    public class NmsFileInfo
+    {
+        public string Version
+        {
+            get
+            {
+                return this._version;
+            }
+        }
+
+        public System.DateTime CreationDate
+        {
+            get
+            {
+                return this._creation;
+            }
+        }
+
+        public System.DateTime ModificationDate
+        {
+            get
+            {
+                return this._modification;
+            }
+        }
+
+        private System.DateTime ParseDate(string text)
+        {
+            System.Text.RegularExpressions.Match match = dateMatch.Match(text);
+            if (match.Success)
+            {
+                return new System.DateTime(int.Parse(match.Groups["year"].Value), int.Parse(match.Groups["month"].Value), int.Parse(match.Groups["day"].Value));
+            }
+            throw new System.Exception("Given date was not in correct format. Input was : " + text);
+        }
+
+        private System.Text.RegularExpressions.Regex dateMatch = new System.Text.RegularExpressions.Regex("^(?<day>[0-9]?[0-9]).(?<month>[0-9]?[0-9]).(?<year>[0-9][0-9][0-9][0-9])$");
+
+        public NmsFileInfo(string creationDate, string modificationDate, string version)
+        {
+            this._creation = this.ParseDate(creationDate);
+            this._modification = this.ParseDate(modificationDate);
+            this._version = version;
+        }
+
+        private string _version;
+
+        private System.DateTime _creation;
+
+        private System.DateTime _modification;
+    }
+
+    public class NmsRegistry
+    {
+        public NmsDescriptor UnknownDescriptor
+        {
+            get
+            {
+                return this._unknownDesc;
+            }
+        }
+
+        public NmsFileInfo FileInfo
+        {
+            get
+            {
+                return this._fileInfo;
+            }
+            set
+            {
+                this._fileInfo = value;
+            }
+        }
+
+        public System.Collections.ObjectModel.ReadOnlyCollection<NmsError> Errors
+        {
+            get
+            {
+                return new System.Collections.ObjectModel.ReadOnlyCollection<NmsError>(this._errors);
+            }
+        }
+
+        public void AddError(int code, string description)
+        {
+            this._errors.Add(new NmsError(code, description));
+        }
+
+        public System.Collections.Generic.Dictionary<NmsId, NmsDescriptor>.ValueCollection Values
+        {
+            get
+            {
+                return this._idList.Values;
+            }
+        }
+
+        public void Add(NmsDescriptor descriptor)
+        {
+            this._idList.Add((NmsId)descriptor.IdText, descriptor);
+        }
+
+        public void Add(NmsId id, ParameterValue.DataKind nmsType, NmsDescriptor.ValueKind2 valueKind, string description, bool readable, bool writable, Choices choices)
+        {
+            this._idList.Add(id, new NmsDescriptor(id, nmsType, valueKind, description, readable, writable, choices));
+        }
+
+        public NmsDescriptor FindById(NmsId id)
+        {
+            if (!this._idList.ContainsKey(id))
+            {
+                return null;
+            }
+            return this._idList[id];
+        }
+
+        public NmsDescriptor FindByText(string text)
+        {
+            NmsId id = new NmsId(text);
+            if (!this._idList.ContainsKey(id))
+            {
+                return null;
+            }
+            return this._idList[id];
+        }
+
+        public NmsDescriptor GetById(NmsId id)
+        {
+            return this._idList[id];
+        }
+
+        private NmsFileInfo _fileInfo;
+
+        private NmsDescriptor _unknownDesc = new NmsDescriptor(new NmsId(0), ParameterValue.DataKind.NONE, NmsDescriptor.ValueKind2.DYNAMIC, "Unknown value type.", false, false, null);
+
+        private System.Collections.Generic.List<NmsError> _errors = new System.Collections.Generic.List<NmsError>();
+
+        private System.Collections.Generic.Dictionary<NmsId, NmsDescriptor> _idList = new System.Collections.Generic.Dictionary<NmsId, NmsDescriptor>();
+    }
+}

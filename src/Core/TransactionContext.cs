@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Calendar;
+using CommandLine;
+using Commands;
+using Messages;
+
+namespace Core
+{
+  /// <summary>
+  /// Tracks one request/response exchange. The ACK is expected on the request id, and VALUE or
+  /// ERROR on the id after it. The timer bounds the wait, and CompleteRequest ends the exchange and
+  /// removes it from the registry through the dispose handler.
+  /// </summary>
+  public class TransactionContext
+  {
+    public delegate void ContextDisposeHandler(TransactionContext context, ushort requestId);
+    protected NmsProtocol _proto;
+    public Commands.TransactionItem _req;
+    private TextTransaction _origTti;
+    private int _jobQueueId;
+    public bool _waitingResp;
+    public ushort _nmsReqId;
+    public ushort expectedAckReqId;
+    public ushort expectedResponseReqId;
+    public TransactionResponse resp;
+    public int expected_count;
+    public int got_values;
+    protected ContextDisposeHandler _dlgContextDispose;
+    private List<Packet> _replies = new List<Packet>();
+    public TransactionHandlers.TransactionHandler _requestHandler = new TransactionHandlers.TransactionHandler(TransactionHandlers.HandleDefaultReply);
+    public IntervalTimer _aTimer = new IntervalTimer();
+
+    public TransactionContext(ContextDisposeHandler disposeHandler, NmsProtocol protocol, Commands.TransactionItem request, ushort requestId)
+    {
+      _dlgContextDispose = disposeHandler;
+      _proto = protocol;
+      _aTimer.AddElapsedHandler(OnTimeout);
+      _req = request;
+      _origTti = ((TransactionItem)request).GetRelatedTextItem();
+      _waitingResp = true;
+      _nmsReqId = requestId;
+      expectedAckReqId = _nmsReqId;
+      // The response id is whatever RequestIdGenerator.IncrementValue gives for the ACK id.
+      expectedResponseReqId = RequestIdGenerator.IncrementValue(expectedAckReqId);
+    }
+
+    public List<Packet> GetReplies()
+    {
+      return _replies;
+    }
+
+    public TransactionResponse SendRequest(bool waitForResponse, N request)
+    {
+      string text = "";
+      _proto.LockReceive();
+      _jobQueueId = request.iJobId;
+      if (_proto.GetBufResetOpts() == 1)
+      {
+        Log.H("ProtNms.HREQ v " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " : Clearing received data buffer 2022-11-16");
+        ((G)_proto).d();
+      }
+
+      int count = _proto.IncrementReqCount();
+      Log.H(" ");
+      _replies.Clear();
+      // A zero or negative timeout falls back to the protocol default.
+      if (_req.TimeoutMs <= 0)
+        _req.TimeoutMs = _proto.ReadTrnTimeoutMs();
+      _proto.UnlockReceive();
+      string str1 = "";
+      if (_req.IsProtocolInternal)
+        str1 = "(Internal)";
+      DataItem t = null;
+      if (((TransactionItem)_req).GetDataContent().a() == 1)
+      {
+        t = ((TransactionItem)_req).GetDataContent().A(0);
+        if (t.GetArrayIndex() >= 0)
+        {
+          int arrayIndex = t.GetArrayIndex();
+        }
+      }
+      string str2 = "";
+      if (t != null)
+        str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
+      Log.h("ProtNms.HREQ v " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.A(" "));
+      // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
+      // only. It is accepted only in the range 1 to 599999 ms.
+      int tmoMs = _req.TimeoutMs;
+      if (t != null && t.TrnTimeoutMs > 0 && t.TrnTimeoutMs < 600000)
+        _req.TimeoutMs = t.TrnTimeoutMs;
+      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetSingleItemArrayIndex().A(), ref text);
+      // Delegate equality compares target and method, so a freshly built delegate matches the one
+      // SelectItemHandler returned.
+      if (_requestHandler != new TransactionHandlers.TransactionHandler(TransactionHandlers.RejectUnsupported))
+      {
+        _proto.SendFrame(_req, _req.GetSendDelegate(), _req.GetSingleItemArrayIndex());
+        if (waitForResponse)
+          WaitForResponse(_req.TimeoutMs);
+      }
+      else
+      {
+        // No frame is sent on this path. The request fails with the handler's text, or a default
+        // text if that is empty.
+        if (text.Length < 1)
+          text = "rejected - no handler";
+        CompleteRequest(false, text);
+      }
+
+      _req.TimeoutMs = tmoMs;
+      TransactionResponse resp = (TransactionResponse)_req.GetResponse();
+      this.resp = resp;
+      // With no response, one is rebuilt from an empty buffer and marked failed, so the caller
+      // gets a failed response instead of null.
+      if (resp == null)
+      {
+        _req.SetInDataBuffer((List<Packet>) null);
+        _req.AddrFromAsString = _req.GetDataItemCount().ToString();
+        _req.AddrToAsString = _req.GetSingleDataItem().ToString();
+        resp = (TransactionResponse)_req.GetResponse();
+        this.resp = resp;
+        _req.DoneOK = false;
+        resp.DoneOK = false;
+        ((Response)resp).Signal(false);
+      }
+
+      resp.SetWorkQueueId(_req.GetWorkQueueId());
+      return resp;
+    }
+
+    /// <summary>
+    /// For the get-all handler, a timeout after at least one reply is the normal end and counts as
+    /// success. Any other timeout is counted and fails the request.
+    /// </summary>
+    protected void OnTimeout(object sender, ElapsedEventArgs args)
+    {
+      Log.e("SNmsCtx( ).OnTmo - timeout tmoMs=" + _req.TimeoutMs.ToString());
+      if (_requestHandler == new TransactionHandlers.TransactionHandler(TransactionHandlers.HandleGetAllEnd) && _replies.Count > 0)
+      {
+        Log.e("ProtNms.OnTmo( ) - ArrayGetAllHndlr ending via tmo");
+        CompleteRequest(true, "");
+      }
+      else
+      {
+        _proto.IncrementTimeoutCount();
+        CompleteRequest(false, "timeout");
+      }
+
+      _aTimer.SetEnabled2(false);
+    }
+
+    public void AddReply(Packet packet)
+    {
+      Log.H("SNmsCtx( ) AddR ^  NewCount=" + (_replies.Count + 1).ToString());
+      _replies.Add(packet);
+    }
+
+    /// <summary>
+    /// Polls every 5 ms until CompleteRequest clears _waitingResp, from the timer or from a
+    /// response. The protocol's c() is also called about once a second.
+    /// </summary>
+    protected void WaitForResponse(int timeoutMs)
+    {
+      expected_count = 0;
+      got_values = 0;
+      _aTimer.SetInterval2(timeoutMs);
+      _waitingResp = true;
+      _aTimer.SetEnabled2(true);
+      DateTime now1 = DateTime.Now;
+      DateTime now2 = now1;
+      while (_waitingResp)
+      {
+        Thread.Sleep(5);
+        now2 = DateTime.Now;
+        if ((int) now2.Subtract(now1).TotalMilliseconds > 999)
+        {
+          now1 = now2;
+          ((G)_proto).c();
+        }
+      }
+    }
+
+    public void HandleResponse(Packet packet)
+    {
+      _proto.FixAddressMismatch(this, packet);
+      Log.h("ProtNms.HRF  ^ " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
+      if (packet.Command().B() == o.ResponseCode.ERROR)
+      {
+        _proto.IncrementErrorCount();
+      }
+      else if (packet.Command().B() == o.ResponseCode.VALUE)
+      {
+        _proto.IncrementValueCount();
+      }
+      else if (packet.Command().B() == o.ResponseCode.ACK && _req.AckDurationMs == 0)
+      {
+        try
+        {
+          _req.AckDurationMs = (int) DateTime.Now.Subtract(_req.dtTrnStart).TotalMilliseconds;
+        }
+        catch (Exception ex)
+        {
+          Log.E("ProtNms.handleRES: Exception: ackdur calc failed");
+        }
+      }
+
+      _proto.LogDiagCounters(packet);
+      _proto.OnResponseReceived(this, packet);
+      // The handler runs before the packet is stored as the response item.
+      _requestHandler(_proto, this, packet);
+      _req.SetResponseItem(packet);
+      // ACKs return here, so only VALUE and ERROR packets reset the timer.
+      if (packet.Command().B() == o.ResponseCode.ACK)
+        return;
+      _aTimer.ResetTiming2();
+    }
+
+    protected void OnFinished()
+    {
+    }
+
+    public void CompleteRequest(bool success, string error)
+    {
+      bool isProtocolInternal = _req.IsProtocolInternal;
+      string str1 = "++OK++ ";
+      bool flag = success;
+      if (!success)
+        str1 = "--FAIL-- Err=\"" + error + "\" ";
+      string text = "ProtNms.FnCr * " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
+      if (!success)
+        Log.e(text);
+      else
+        Log.H(text);
+
+      DataItem t = null;
+      if (((TransactionItem)_req).GetDataContent().a() == 1)
+      {
+        t = ((TransactionItem)_req).GetDataContent().A(0);
+        // An item op containing "nrok" turns a timeout into success. Only the response flags
+        // change: the log above and CompleteTransactionItems still get the original failure.
+        if (t.GetItemOp() != null && t.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
+        {
+          OnFinished();
+          Log.e("ProtNms.FnCr *  " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
+          flag = true;
+        }
+      }
+      _req.SetInDataBuffer(_replies);
+      _req.AddrFromAsString = _req.GetDataItemCount().C();
+      _req.AddrToAsString = _req.GetSingleDataItem().C();
+      Response nr = _req.GetResponse();
+      _req.DoneOK = flag;
+      nr.DoneOK = flag;
+      nr.Signal(flag);
+      nr.OptErrorText = error;
+      // Protocol-internal requests skip the retry cut-off, item completion and the
+      // RECEIVE_TRN_ITEM callback.
+      if (!isProtocolInternal)
+      {
+        // A non-empty error that IsValidResponse rejects sets TriesLeft to zero, so the request is
+        // not retried.
+        if (!string.IsNullOrEmpty(error) && !success && !ProtocolHelper.IsValidResponse(error))
+        {
+          Log.e("ProtNms.FnCr * " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
+          _req.TriesLeft = 0;
+          nr.TriesLeft = _req.TriesLeft;
+        }
+
+        _proto.CompleteTransactionItems(this, true, ((TransactionResponse)nr).GetRelatedTextCount(), nr, success, error);
+        Log.H("ProtNms.FnCr * " + ((G)_proto).C() + " (SNmsCtx) MakeCb RECEIVE_TRN_ITEM w/ resp #" + nr.GetWorkQueueId().ToString());
+        _proto.A(G.ah.RECEIVE_TRN_ITEM, nr);
+      }
+
+      // Clearing _waitingResp releases WaitForResponse. The dispose callback runs last, so the
+      // context leaves the registry only after its response is signalled.
+      _waitingResp = false;
+      _aTimer.SetEnabled2(false);
+      ((G)_proto).c();
+      _dlgContextDispose?.Invoke(this, _nmsReqId);
+    }
+  }
+}

@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using CommandLine;
+using Messages;
+using Calendar;
+
+namespace Core
+{
+    public static class TransactionHandlers
+    {
+        public delegate void TransactionHandler( NmsProtocol protocol, TransactionStep step, Packet packet );
+
+        /// <summary>
+        /// Array count modes go to HandleArrayCountFirst. A SETVAL to 1.3091 goes to
+        /// HandleGetAllValues. Everything else goes to HandleDefaultReply.
+        /// </summary>
+        public static TransactionHandlers.TransactionHandler SelectItemHandler( ref DataItem item, Packet packet, ref string info )
+        {
+            TransactionHandlers.TransactionHandler result = null;
+            ProtocolHelper.ArrayAccessMode mode = ProtocolHelper.ArrayAccessMode.None;
+            if( item != null )
+            {
+                mode = (ProtocolHelper.ArrayAccessMode)item.ProtoOpt;
+            }
+            switch( mode )
+            {
+                case ProtocolHelper.ArrayAccessMode.GetItemCountForGet1By1:
+                case ProtocolHelper.ArrayAccessMode.GetItemCountForDelete1By1:
+                case ProtocolHelper.ArrayAccessMode.GetItemCount:
+                    result = new TransactionHandlers.TransactionHandler( TransactionHandlers.HandleArrayCountFirst );
+                    break;
+                case ProtocolHelper.ArrayAccessMode.None:
+                    break;
+            }
+            if( result == null )
+            {
+                result = new TransactionHandlers.TransactionHandler( TransactionHandlers.HandleDefaultReply );
+                FrameInfo.FrameType frameType = packet.Command.GetFrameType();
+                if( frameType == FrameInfo.FrameType.SETVAL && ( (DataMessage)packet.Command ).Id.FormatDotted() == "1.3091" )
+                {
+                    result = new TransactionHandlers.TransactionHandler( TransactionHandlers.HandleGetAllValues );
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Only the first VALUE frame is read as the array count, taken as a big-endian ushort from
+        /// the first two bytes. For example, 0x00 0x05 gives 5. For ProtoOpt 2, one internal GET
+        /// per index is then queued, indexes 0 to 4 in that example. Frames after the first are
+        /// only stored as replies.
+        /// </summary>
+        public static void HandleArrayCountFirst( NmsProtocol protocol, TransactionStep step, Packet packet )
+        {
+            ValueCommand valueCmd = null;
+            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool flag2 = false;
+            string text = "ProtNms.GetArrCntFstHdlr( ): ";
+            Log.Debug( text + protocol.GetTraceName() );
+            DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
+            if( dataItem != null )
+            {
+                packet.ProtocolOption = dataItem.ProtoOpt;
+                packet.ProtocolOptionParam = dataItem.ProtoOptPar;
+                packet.ArrayIndex = dataItem.GetArrayIndex();
+            }
+            if( value )
+            {
+                valueCmd = (ValueCommand)packet.Command;
+                step.got_values++;
+                if( step.got_values == 1 )
+                {
+                    ushort num = 0;
+                    Log.Debug( text + protocol.GetTraceName() + " DataLen: " + valueCmd.Data.Count.ToString() );
+                    if( valueCmd.Data.Count >= 2 )
+                    {
+                        byte[] b = valueCmd.GetPayload().ToArray();
+                        Log.Debug( " " );
+                        num = (ushort)( ( (int)b[ 0 ] << 8 ) + (int)b[ 1 ] );
+                        Log.Debug( text + "GetItemCount says " + num.ToString() + " items " + protocol.GetTraceName() );
+                        Log.Debug( text + "Adding item count response to the list " + valueCmd.ToString() );
+                        // -1 marks this reply as the count and not as an element, so
+                        // CompleteTransactionItems reads it with AppendPayload.
+                        packet.ArrayIndex = -1;
+                        step.AddReply( packet );
+                        if( num == 0 )
+                        {
+                            Log.Debug( text + "No items in array " + protocol.GetTraceName() );
+                            dataItem = null;
+                        }
+                        else
+                        {
+                            ( (TransactionItem)step._req ).GetRelatedTextItem().AddSubTrnItemsTotal( 1 );
+                        }
+                        flag2 = true;
+                    }
+                    else
+                    {
+                        Log.Warning( text + "Invalid response to Array count query operation. Consider updating device firmware(!)" );
+                        dataItem = null;
+                        flag2 = true;
+                    }
+                    if( dataItem != null )
+                    {
+                        Log.Debug( " " );
+                        TextTransaction textTrn = ( (TransactionItem)step._req ).GetRelatedTextItem();
+                        if( dataItem.ProtoOpt == 2 && num > 0 )
+                        {
+                            DataItemList items = new DataItemList();
+                            for( int i = 0; i < (int)num; i++ )
+                            {
+                                items.Clear();
+                                DataItem indexedItem = new DataItem( dataItem );
+                                indexedItem.SetArrayIndex( i );
+                                indexedItem.ProtoOpt = 0;
+                                items.AddItem( indexedItem );
+                                TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetDataItemCount().ToString(), (Address)step._req.GetSingleDataItem().ToString(), (NmsId)indexedItem.GetDataId() );
+                                request.CopyFrom( (TransactionItem)step._req );
+                                // The first indexed request keeps the original related text index;
+                                // the later ones all use index 1.
+                                if( i > 0 )
+                                {
+                                    request.SetRelatedTextIndex( 1 );
+                                }
+                                Log.Debug( "ProtNms.GetArrayCountFirstHandler( ): Adding internal REQ for array Index " + i.ToString() + " from " + step._req.GetDataItemCount().ToString() + " to " + step._req.GetSingleDataItem().ToString() );
+                                Log.Debug( " " );
+                                request.IsProtocolInternal = false;
+                                // Added to the list that ExecuteTransaction is currently draining,
+                                // so these requests are sent after this step ends.
+                                protocol._InternalTrnList.Add( request );
+                            }
+                        }
+                    }
+                    if( flag2 )
+                    {
+                        step.Finish( true, "" );
+                        return;
+                    }
+                    protocol.FinishInternalStep( step, true, "" );
+                    return;
+                }
+                else
+                {
+                    step.AddReply( packet );
+                }
+            }
+            else if( flag )
+            {
+                string data = "error in ARRAY handling procedure";
+                try
+                {
+                    ErrorMessage errorMsg = (ErrorMessage)packet.Command;
+                    data = ( (int)errorMsg.ErrorCode ).ToString() + " : " + errorMsg.GetErrorCodeText();
+                }
+                catch( Exception )
+                {
+                }
+                step.Finish( false, data );
+            }
+        }
+
+        public static void RejectUnsupported( NmsProtocol protocol, TransactionStep step, Packet packet )
+        {
+            step.Finish( false, "Rejection handler handled (not supported operation or such)" );
+        }
+
+        public static void HandleGetAllEnd( NmsProtocol protocol, TransactionStep step, Packet packet )
+        {
+            step.AddReply( packet );
+            protocol.DecrementJobCount();
+            if( packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
+            {
+                step.Finish( false, "error in ARRAY GET ALL" );
+            }
+        }
+
+        /// <summary>
+        /// The first VALUE with id cGetAll_id is the echo of the SETVAL that started GET ALL, so it
+        /// is not counted. The operation ends at the cEnd_id value, when got_values reaches a
+        /// non-zero expected_count, or on any ERROR frame.
+        /// </summary>
+        public static void HandleGetAllValues( NmsProtocol protocol, TransactionStep step, Packet packet )
+        {
+            ValueCommand valueCmd = null;
+            step.AddReply( packet );
+            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool flag2 = false;
+            string text = "";
+            if( value )
+            {
+                valueCmd = (ValueCommand)packet.Command;
+                if( step.got_values == 0 && valueCmd.Id == NmsProtocol.cGetAll_id )
+                {
+                    Log.Debug( "ProtNms.GetAllHandler: GET ALL - Not counting in the the response VALUE of orig 1.3091=01 write" );
+                    value = false;
+                }
+            }
+            if( value )
+            {
+				step.got_values ++;
+                if( step.got_values == 1 )
+				{
+					Log.Debug("ProtNms.GetAllHandler: GET ALL counter # " + step.got_values.ToString());
+				}
+                protocol.DecrementJobCount();
+                // The count value gives expected_count from its first two bytes. Data with fewer
+                // than 2 bytes would make CopyTo throw.
+                if( valueCmd.Id == (NmsId)NmsProtocol.cCount_id )
+                {
+                    byte[] array = new byte[ 2 ];
+                    valueCmd.Data.CopyTo( array, 0 );
+                    step.expected_count = ByteConverter.ToUInt16( array );
+                    Log.Notice( "ProtNms.GetAllHandler: GET ALL Expected count is " + step.expected_count.ToString() );
+                }
+                if( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id )
+                {
+                    Log.Debug( "ProtNms.GetAllHandler: GET ALL Ending to END ID. Expected # " + step.expected_count.ToString() + " currently " + step.got_values.ToString() );
+                }
+                if( step.expected_count == step.got_values && step.expected_count > 0 )
+                {
+                    Log.Debug( "ProtNms.GetAllHandler: GET ALL Ending to EXPECTED COUNT" );
+                }
+                flag2 = ( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id || ( step.expected_count > 0 && step.expected_count == step.got_values ) );
+            }
+            if( flag2 || flag )
+            {
+                if( flag )
+                {
+                    text = "error in GET ALL";
+                    step.Finish( false, text );
+                    return;
+                }
+                step.Finish( true, text );
+            }
+        }
+
+        /// <summary>
+        /// Internal requests get no stored replies. ERROR finishes the step as failed and VALUE
+        /// finishes it as successful. Other frame types, such as ACK, keep the step open.
+        /// </summary>
+        public static void HandleDefaultReply( NmsProtocol protocol, TransactionStep step, Packet packet )
+        {
+            DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
+            if( dataItem != null )
+            {
+                packet.ProtocolOption = dataItem.ProtoOpt;
+                packet.ProtocolOptionParam = dataItem.ProtoOptPar;
+                packet.ArrayIndex = dataItem.GetArrayIndex();
+            }
+            protocol.DecrementJobCount();
+            if( !step._req.IsProtocolInternal )
+            {
+                step.AddReply( packet );
+            }
+            else
+            {
+                Log.Debug( "ProtNms.defaultHandler, _replies. Not adding " + protocol.GetTraceName() + " : internal operation" );
+            }
+            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            if( packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
+            {
+                ErrorMessage errorMsg = (ErrorMessage)packet.Command;
+                int num = (int)errorMsg.ErrorCode;
+                string text = errorMsg.GetErrorCodeText();
+                // Error code 0 is reported as 6, with the text ERROR_OUT_OF_RANGE.
+                if( num == 0 )
+                {
+                    Log.Warning( "ProtNms.defaultHandler: Translating error code ERROR_UNKNONW into ERROR_OUT_OF_RANGE for better UI communication" );
+                    num = 6;
+                    text = ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE.ToString();
+                }
+                step.Finish( false, num.ToString() + " : " + text );
+                return;
+            }
+            if( flag )
+            {
+                step.Finish( true, "" );
+            }
+        }
+    }
+}

@@ -1,0 +1,48 @@
+namespace Core {
+
+/// <summary>
+/// Header fields of a transaction
+/// </summary>
+public class TransactionHeader {
+	public string verb;
+	public string origin_id;
+	public string refid;
+	public string data_id;
+	public string comment;
+	public string rule;
+	public int in_parallel;
+	public int in_threadidx;
+
+	public string GetVerb() {
+		return verb;
+	}
+
+	public void SetVerb(string value) {
+		verb = value;
+	}
+
+	public TransactionHeader() {
+		verb = "";
+		origin_id = "";
+		refid = "";
+		data_id = "";
+		comment = "";
+		rule = "";
+		// Defaults to one worker at thread index 0.
+		in_parallel = 1;
+		in_threadidx = 0;
+	}
+
+	public TransactionHeader(TransactionHeader tvrRow) {
+		verb = tvrRow.verb;
+		origin_id = tvrRow.origin_id;
+		refid = tvrRow.refid;
+		data_id = tvrRow.data_id;
+		comment = tvrRow.comment;
+		rule = tvrRow.rule;
+		in_parallel = tvrRow.in_parallel;
+		in_threadidx = tvrRow.in_threadidx;
+	}
+}
+
+}

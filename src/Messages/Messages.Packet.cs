@@ -1,0 +1,112 @@
+using System.Collections.Generic;
+using Core;
+using Calendar;
+using Messages;
+using Commands;
+
+namespace Messages
+{
+    ///<summary>
+    /// Combines the routing header and command structures
+    ///</summary>
+    public class Packet : PacketBase
+    {
+        private int _arrIdx = -1;
+
+        private RoutingHeader _routing;
+        private NmsCommand _command;
+
+        private int _protoOpt = 0;
+        private int _protoOptPar = 0;
+
+        public int ArrayIndex()
+        {
+            return _arrIdx;
+        }
+
+        public void ArrayIndex(int value)
+        {
+            _arrIdx = value;
+        }
+
+        public int ProtocolOption()
+        {
+            return _protoOpt;
+        }
+
+        public void ProtocolOption(int value)
+        {
+            _protoOpt = value;
+        }
+
+        public int ProtocolOptionParam()
+        {
+            return _protoOptPar;
+        }
+
+        public void ProtocolOptionParam(int value)
+        {
+            _protoOptPar = value;
+        }
+
+        protected void ResetArrayIndex()
+        {
+            _arrIdx = -1;
+        }
+
+        public RoutingHeader Routing()
+        {
+            return _routing;
+        }
+
+        public NmsCommand Command()
+        {
+            return _command;
+        }
+
+        public Address SourceAddress()
+        {
+            return _routing.SourceAddress();
+        }
+
+        public void SourceAddress(Address source)
+        {
+            _routing.SetSourceAddress(source);
+        }
+
+        public Address DestinationAddress()
+        {
+            return _routing.DestinationAddress();
+        }
+
+        public void DestinationAddress(Address destination)
+        {
+            _routing.SetDestinationAddress(destination);
+        }
+
+        public Packet(RoutingHeader routing, NmsCommand command)
+        {
+            ResetArrayIndex();
+            _routing = routing;
+            _command = command;
+        }
+
+        public Packet(List<byte> inData)
+        {
+            ResetArrayIndex();
+            // The first 8 bytes are the routing header; everything after them is passed to the
+            // command parser.
+            _routing = new RoutingHeader(inData.GetRange(0, 8));
+            _command = CommandParser.Parse(inData.GetRange(8, inData.Count - 8));
+        }
+
+        /// <summary>
+        /// Writes the routing header before the command, the order the byte constructor expects.
+        /// </summary>
+        public void Serialize(List<byte> dataOut)
+        {
+            _routing.Serialize(dataOut);
+            _command.Serialize(dataOut);
+        }
+    }
+}
