@@ -147,7 +147,7 @@ namespace Calendar
             if ( response == null )
             {
 				// Wait some more and try again
-                Log.Write("No DATA message, waiting for 3 seconds");
+                Log.Debug("No DATA message, waiting for 3 seconds");
                 System.Threading.Thread.Sleep( 3000 );
                 response = (TransactionResponse)nmsGetManyValues.GetResponse();
             }
@@ -156,12 +156,12 @@ namespace Calendar
             {
                 foreach ( Packet item in response.GetDataContent())  
                 {
-                    if (item.Command.GetMessageType() == ProtocolDefinitions.MessageKind.VALUE)
+                    if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                     {
                         val.AddRange(((ValueCommand)(item.Command)).GetValue());
                         break;
                     }
-                    else if (item.Command.GetMessageType() == ProtocolDefinitions.MessageKind.ERROR )
+                    else if (item.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
                     {
                         string error = "Error: NMS ID=" + nmsId.ToString() + "." + nmsArrayIndex.ToString()
                             + "  Error code=" + ((ErrorMessage)(item.Command)).ErrorCode.ToString();
@@ -209,7 +209,7 @@ namespace Calendar
             Commands.TransactionItem nmsSetValue = new SetRequest(_from, _to, new NmsId(nmsId, nmsArrayIndex), val);
 			// Sends the SET request to the modem
             _netConnection.Request(nmsSetValue);
-            Log.Write("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetDataContent()) );
+            Log.Debug("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetDataContent()) );
             _netConnection.SwitchDuplex(false);
 
 			System.Threading.Thread.Sleep(100);
@@ -218,7 +218,7 @@ namespace Calendar
             if ( response == null )
             {
 				// Wait some more and try again
-                Log.Write("No DATA message, waiting for 3 seconds");
+                Log.Debug("No DATA message, waiting for 3 seconds");
                 System.Threading.Thread.Sleep( 3000 );
                 response = (TransactionResponse)nmsSetValue.GetResponse();
             }
@@ -230,7 +230,7 @@ namespace Calendar
 
             foreach (Packet item in response.GetDataContent())  
             {
-                if (item.Command.GetMessageType() == ProtocolDefinitions.MessageKind.ERROR )
+                if (item.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
                 {
 		            if (printOnlyResults == false)
 		            {
@@ -242,7 +242,7 @@ namespace Calendar
 			            break;
 		            }
                 }
-                Log.Write("Device.WriteData: response " + FrameUtil.FormatPacket( item ) );
+                Log.Debug("Device.WriteData: response " + FrameUtil.FormatPacket( item ) );
 
             }
 
@@ -284,7 +284,7 @@ namespace Calendar
             // Create peer media connection
             MediaConnection iface = MediaFactory.CreateMedia(peerProtocolString);
 		    // Set protocol string to the new network connection
-            ConnectionOptions peerNetProtocol = ProtocolFactory.CreateProtocol(protocolString);
+            ProtocolBase peerNetProtocol = ProtocolFactory.CreateProtocol(protocolString);
             _netConnection = new NetConnector(iface, peerNetProtocol);
 
             _netConnection.Connect();
@@ -304,7 +304,7 @@ namespace Calendar
 			SerialPort( periphMedia );
 
 		    // Set protocol string to the new network connection
-            ConnectionOptions peerNetProtocol = ProtocolFactory.CreateProtocol(protocolString);
+            ProtocolBase peerNetProtocol = ProtocolFactory.CreateProtocol(protocolString);
 			
 			_netConnection = new NetConnector(periphMedia, peerNetProtocol);
 	
@@ -499,7 +499,7 @@ namespace Calendar
 			while(aPeriphMedia.CanWrite()) {
 				List<byte> result = new List<byte>();
 				aPeriphMedia.ReadBytes(result);
-				Log.Write("Device:  Clean buffer: " + result.Count.ToString() + " bytes read");
+				Log.Debug("Device:  Clean buffer: " + result.Count.ToString() + " bytes read");
 				System.Threading.Thread.Sleep(10);
 			}
 		}
@@ -539,7 +539,7 @@ namespace Calendar
 				    {
 				        string readBytes = HexCodec.AsciiSubstring(readBuf, 0, all_read_bytes);
 				        totalResponse += readBytes;
-				        Log.Write("Text received: " + readBytes );
+				        Log.Debug("Text received: " + readBytes );
 				        if (totalResponse.IndexOf("Enter selection >") >= 0 ||
 				            totalResponse.IndexOf("Enter selection or ESC to previous menu >") >= 0)
 				        {
@@ -562,7 +562,7 @@ namespace Calendar
 
 			now = DateTime.Now;
 			diff = now.Subtract(sendTime);
-			Log.Write("Exit from loop " + diff.TotalMilliseconds.ToString());
+			Log.Debug("Exit from loop " + diff.TotalMilliseconds.ToString());
 
 			return responded;			
 		}
@@ -632,7 +632,7 @@ namespace Calendar
             TransactionResponse response = (TransactionResponse)nmsGetManyValues.GetResponse();
             foreach (Packet item in response.GetDataContent())
             {
-                if (item.Command.GetMessageType() == ProtocolDefinitions.MessageKind.VALUE)
+                if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                 {
                     ValueCommand value = (ValueCommand)item.Command;
                     var nmsId = value.GetNmsId().FormatDotted();

@@ -88,7 +88,7 @@ namespace Calendar
             byte[] data = null;
             try
             {
-                data = FileHelper.ReadAllBytes(inFileName);
+                data = File.ReadAllBytes(inFileName);
             }
             catch(Exception e)
             {
@@ -112,13 +112,13 @@ namespace Calendar
                     so.Add(bi);
 
                 if (this._isDataCompressed)
-                    inData = X.A(so.ToArray());
+                    inData = ZlibHelper.Compress(so.ToArray());
                 else
                     inData = so.ToArray();
             }
             else if(this._isDataCompressed)
             { 
-                inData = X.A(inData);
+                inData = ZlibHelper.Compress(inData);
             }
 
             ProtectionHeader when = new ProtectionHeader(PROTECTOR_ID, VERSION, Convert.ToUInt32(inData.Length), this._isDataCompressed, Convert.ToUInt32(this._fileID.Length));
@@ -160,7 +160,7 @@ namespace Calendar
                 so.Add(xor2);
                 so.Add(enc);
             }
-            ushort crc = s.a(so.ToArray());
+            ushort crc = Checksum.Compute(so.ToArray());
             byte[] cccr = new byte[2];
             cccr = BitConverter.GetBytes(crc);
             so.Add(cccr[1]);
@@ -193,7 +193,7 @@ namespace Calendar
             byte[] cw = null;
             try
             {
-                cw = FileHelper.ReadAllBytes(inFileName, true);
+                cw = File.ReadAllBytes(inFileName);
             }
             catch (Exception e)
             {
@@ -218,7 +218,7 @@ namespace Calendar
             hdr.FromBytes(hdrBa);
             if (((hdr.dataSize * 2) + hdrBa.Length  + 2) != inData.Length)
                 throw new ProtectionException("Invalid file size!");
-            if (!s.B(inData))
+            if (!Checksum.EndsWithOwnCrc(inData))
                 throw new ProtectionException("Invalid CRC!");
 
             int cr = 0;
@@ -265,7 +265,7 @@ namespace Calendar
             {
                 try
                 {
-                    dec = X.a(dec);
+                    dec = ZlibHelper.Decompress(dec);
                 }
                 catch(Exception)
                 {
@@ -311,7 +311,7 @@ namespace Calendar
             {
                 try
                 {
-                    result = X.a(result);
+                    result = ZlibHelper.Decompress(result);
                 }
                 catch (Exception)
                 {
@@ -349,7 +349,7 @@ namespace Calendar
 
         public void UnprotectToStream(string inFileName, ref MemoryStream outms, bool ck)
         {
-            FileStream fs = new FileStream(inFileName, FileMode.Open);
+            FileStream fs = new FileStream(inFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
                 this.UnprotectToStream(fs, ref outms, ck);
@@ -367,7 +367,7 @@ namespace Calendar
                 throw new ProtectionException("Invalid file size!");
 
             // CRC CONTROL
-            ushort crc = s.A(fs, 0u, fs.Length - 2);
+            ushort crc = Checksum.Compute(fs, 0, fs.Length - 2);
             fs.Position = fs.Length - 2;
             byte[] cc = new byte[2];
             fs.Read(cc, 1, 1);
@@ -433,7 +433,7 @@ namespace Calendar
             {
                 try
                 {
-                    ms = X.A(mss, CompressionLevel.BestCompression);
+                    ms = ZlibHelper.Decompress(mss);
                 }
                 catch (Exception)
                 {

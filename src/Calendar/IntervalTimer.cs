@@ -112,7 +112,7 @@ namespace Calendar
             protected void Log(string msg)
             {
                 if (_traceEnabled)
-                    Calendar.Log.H(stdTraceStart + msg);
+                    Calendar.Log.Debug(stdTraceStart + msg);
             }
             
 

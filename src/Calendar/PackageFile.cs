@@ -412,6 +412,8 @@ namespace Calendar
             List<string> list = new List<string>();
 
             XmlNode attNode = GetAttachmentsNode();
+            foreach (XmlNode idNode in attNode.SelectNodes("attachment/id"))
+                list.Add(idNode.InnerText);
             return list;            
         }
 

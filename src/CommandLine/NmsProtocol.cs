@@ -53,7 +53,7 @@ namespace CommandLine
         private JobMetadata _noJobMeta = null;
 
         // Transaction context per NMS Request ID so we can have several transactions "in the air" simultaneously
-        private TransactionContexts _trnContexts = new TransactionContexts();
+        private TransactionRegistry _trnContexts = new TransactionRegistry();
 
         // nmsReqId contains unique request ID for that instance. Same ID is not reused during the execution session
         private RequestIdGenerator _nmsReqId = new RequestIdGenerator( false );
@@ -67,9 +67,9 @@ namespace CommandLine
         /// </summary>
         public NmsProtocol(Dictionary<string, string> settings)
         {
-            _cfgErrorFrameHandleMode = ParsedArguments.GetInt(settings, NmsProtocol.csParameterErrMod, 0);              // This will revert to default 0 on parameter error 
-            _cfgTrnTimeoutMs = ParsedArguments.GetInt(settings, NmsProtocol.csParameterTrnTimeout, cDefaultTransactionTimeoutMs);
-            _cfgBufResetOpts = ParsedArguments.GetInt(settings, NmsProtocol.csParameterBufReset, -1);
+            _cfgErrorFrameHandleMode = SettingsLoader.GetIntOrDefault(settings, NmsProtocol.csParameterErrMod, 0);              // This will revert to default 0 on parameter error 
+            _cfgTrnTimeoutMs = SettingsLoader.GetIntOrDefault(settings, NmsProtocol.csParameterTrnTimeout, cDefaultTransactionTimeoutMs);
+            _cfgBufResetOpts = SettingsLoader.GetIntOrDefault(settings, NmsProtocol.csParameterBufReset, -1);
             // cGetAll_id is static, so only the first instance builds it and every later instance
             // reuses it. HandleGetAllValues compares reply ids against it, so at least one
             // instance must exist before that handler runs.
@@ -114,7 +114,6 @@ namespace CommandLine
         public void ResetDiagCounters() { lock (_diagCountLock) { _diagCountReq = _diagCountValue = _diagCountError = _diagCountTimeout = 0; } }
 
         private object _addNewTransactionLock = new object();
-        protected Mutex _recvMutex = new Mutex();
         protected Mutex _sendmutex = new Mutex();
         /// <summary>
         /// Filled by FrameUtil.ParseIncomingData while _recvMutex is held. Only whole frames get
@@ -179,7 +178,7 @@ namespace CommandLine
             }
         }
 
-        public void OnResponseReceived(TransactionStep step, Packet packet)
+        public void OnResponseReceived(TransactionContext step, Packet packet)
         {
             if (ResponseReceived != null)
             {
@@ -237,20 +236,20 @@ namespace CommandLine
                 {
                     if (trnItem.GetTrnType() == TransactionItem.TransactionKind.REQUEST)
                     {
-                        TransactionStep step = null;
+                        TransactionContext step = null;
                         lock (_addNewTransactionLock)
                         {
                             ((Commands.TransactionItem)(object)trnItem).SetValueId(this._nmsReqId.NextRequestId());
                             ushort nmsReqId = ((Commands.TransactionItem)(object)trnItem).GetOtherItem(); // nmsReqId is GlobalHostElement request Id (See page 27 (nmsg1p2))
 
                             int _concur = 0;
-                            step = this._trnContexts.Register(this, (Commands.TransactionItem)(object)trnItem, (ushort)nmsReqId, out _concur);
+                            step = this._trnContexts.CreateTransaction(this, (Commands.TransactionItem)(object)trnItem, (ushort)nmsReqId, out _concur);
                             Log.Debug("ProtNms.ETrI v " + base.GetInstanceId() + " sending DOWNSTRM REQ #" + jobNumber.ToString() + " reqId=" + nmsReqId.ToString() + " 0x" + nmsReqId.ToString("X4") + " parallel=" + _concur.ToString());
 
                         }
                         // Runs outside the lock so that other transactions can be registered while
                         // this step waits for its replies.
-                        response = step.Start(true, meta);
+                        response = step.SendRequest(true, meta);
                     }
                     else
                     {
@@ -344,7 +343,7 @@ namespace CommandLine
         /// second call adds nothing. step may be null for requests started by a device; that path
         /// relies on isHostRequest being true.
         /// </summary>
-        public void CompleteTransactionItems( TransactionStep step, bool success, List<Packet> packets, TransactionItem item, bool isHostRequest, string optErrorMsg )
+        public void CompleteTransactionItems( TransactionContext step, bool success, List<Packet> packets, TransactionItem item, bool isHostRequest, string optErrorMsg )
         {
             List<byte> list = null;
             DataItem dataItem = null;
@@ -357,8 +356,8 @@ namespace CommandLine
             TextTransaction textTrn = item.GetRelatedTextItem();
             if (textTrn != null)
             {
-                fromAddr = (Address)textTrn.Content.GetFromAddress();
-                Address contentTo = (Address)textTrn.Content.GetToAddress();
+                fromAddr = (Address)textTrn.Content.GetFromDevice();
+                Address contentTo = (Address)textTrn.Content.GetToDevice();
                 fromText = fromAddr.ToDottedString();
                 toText = contentTo.ToDottedString();
             }
@@ -490,7 +489,7 @@ namespace CommandLine
                         item.GetDataContent().AddItem(dataItem);
                     }
                 }
-                Log.Verbose("ProtNms.CTTI ^ " + base.GetInstanceId() + " END  [NEW] avail " + packets.Count.ToString() + " -- added " + item.GetDataContent().GetCount().ToString() + " @ " + this._traceName);
+                Log.Debug("ProtNms.CTTI ^ " + base.GetInstanceId() + " END  [NEW] avail " + packets.Count.ToString() + " -- added " + item.GetDataContent().GetCount().ToString() + " @ " + this._traceName);
             }
         }
 #endregion
@@ -518,7 +517,7 @@ namespace CommandLine
         /// does not handle the addresses as it should
         /// </summary>
         #region Fix for packetAddress swap of a Host Tx / firmware SW version 4273  (byte-level transmit buffer handling problem)
-        public void FixAddressMismatch( TransactionStep step, Packet incoming )
+        public void FixAddressMismatch( TransactionContext step, Packet incoming )
         {
             Packet request = step._req.GetDataContent();
             TextTransaction textTrn = ((TransactionItem)step._req).GetRelatedTextItem();
@@ -587,7 +586,7 @@ namespace CommandLine
 
         #region "Transaction-close"
 
-        public void FinishInternalStep(TransactionStep step, bool success, string errorText)
+        public void FinishInternalStep(TransactionContext step, bool success, string errorText)
         {
             string text = "ProtNms.FinishIntStep: Success=" + success.ToString() + " ErrText=\"" + errorText + "\" " + this._traceName + " tmoMs=" + step._req.TimeoutMs.ToString();
             if (!success)
@@ -608,7 +607,7 @@ namespace CommandLine
                 response.OptErrorText = errorText;
             }
             step._waitingResp = false;
-            step._aTimer.Enable(false);
+            step._aTimer.SetEnabled2(false);
             base.DecrementJobCount();
         }
         #endregion
@@ -638,7 +637,7 @@ namespace CommandLine
             {
                 // Returns false when no open transaction matches the frame's request id; such a
                 // frame is only logged.
-                if (!this._trnContexts.DispatchFrame(packet))
+                if (!this._trnContexts.PushResponse(packet))
                 {
                     Log.Warning("ProtNms.HRF  ^ " + base.GetInstanceId() + " #---- " + FrameUtil.FormatPacket(packet) + " !UPSTREAM, !REQ-ID or !NMS ID match : unexpected message");
                 }
@@ -690,7 +689,7 @@ namespace CommandLine
             }
 
             StatusFrame ackObj = new StatusFrame(packet.Command.GetFrameType(), FrameInfo.FrameStatus.ACK_OK);
-            RoutingHeader routing = new RoutingHeader(packet.Routing);
+            RoutingHeader routing = new RoutingHeader(packet.Routing());
             routing.SwapAddresses();
             Frame response = new Frame(new Packet(routing, ackObj));
 
@@ -702,8 +701,8 @@ namespace CommandLine
                 return;
             }
 
-            item.AddrFromAsString = packet.Routing.SourceAddress.ToString();
-            item.AddrToAsString = packet.Routing.DestinationAddress.ToString();
+            item.AddrFromAsString = packet.Routing().SourceAddress().ToString();
+            item.AddrToAsString = packet.Routing().DestinationAddress().ToString();
             _upstreamContent.Add(packet);
             this.CompleteTransactionItems(null, false, _upstreamContent, item, true, "");
             _upstreamContent.Clear();

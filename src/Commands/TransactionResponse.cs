@@ -101,8 +101,8 @@ public class TransactionResponse : Messages.Response {
 	/// Only a VALUE command carries an id; any other command code yields id 0.
 	/// </summary>
 	public Calendar.NmsId GetRelatedTextItem() {
-		if ( _responses[0].Command().GetCode() == Core.Command.CommandCode.VALUE ) {
-			return ((Messages.ValueCommand)_responses[0].Command()).Id();
+		if ( _responses[0].Command.GetFrameType() == Messages.FrameInfo.FrameType.VALUE ) {
+			return ((Messages.ValueCommand)_responses[0].Command).Id;
 		}
 		return (Calendar.NmsId)(ushort)0;
 	}

@@ -28,7 +28,7 @@ namespace Commands {
 		/// <summary>
 		/// The command send to the destination system.
 		/// </summary>
-		private Core.Command _command;
+		private Messages.NmsCommand _command;
 
 		/// <summary>
 		/// the route - Routing object. Describes the route back and for between source and destination.
@@ -165,24 +165,24 @@ namespace Commands {
 			TransactionItem item = new TransactionItem();
 			item._waiting_for = packet;
 			item._route = packet.Routing();
-			item._command = packet.Command();
-			switch (item._command.GetCode()) {
-				case Core.Command.CommandCode.SETVAL:
+			item._command = packet.Command;
+			switch (item._command.GetFrameType()) {
+				case Messages.FrameInfo.FrameType.SETVAL:
 					item.OperType = Core.TransactionItem.OperationType.SET;
 					break;
-				case Core.Command.CommandCode.GETVAL:
+				case Messages.FrameInfo.FrameType.GETVAL:
 					item.OperType = Core.TransactionItem.OperationType.GET;
 					break;
-				case Core.Command.CommandCode.SETVLD:
+				case Messages.FrameInfo.FrameType.SETVLD:
 					item.OperType = Core.TransactionItem.OperationType.SETVLD;
 					break;
-				case Core.Command.CommandCode.GETVLD:
+				case Messages.FrameInfo.FrameType.GETVLD:
 					item.OperType = Core.TransactionItem.OperationType.GETVLD;
 					break;
-				case Core.Command.CommandCode.ERROR:
+				case Messages.FrameInfo.FrameType.ERROR:
 					item.OperType = Core.TransactionItem.OperationType.ERROR;
 					break;
-				case Core.Command.CommandCode.VALUE:
+				case Messages.FrameInfo.FrameType.VALUE:
 					item.OperType = Core.TransactionItem.OperationType.VALUE;
 					break;
 			}
@@ -325,17 +325,17 @@ namespace Commands {
 		/// </summary>
 		/// <returns></returns>
 		public Calendar.NmsId GetOperTypeName() {
-			switch (_command.GetCode()) {
-				case Core.Command.CommandCode.VALUE:
-					return ((Messages.ValueCommand)_command).Id();
-				case Core.Command.CommandCode.SETVAL:
-					return ((Messages.DataMessage)_command).Id();
-				case Core.Command.CommandCode.GETVAL:
-					return ((Messages.GetCommand)_command).Id();
-				case Core.Command.CommandCode.SETVLD:
+			switch (_command.GetFrameType()) {
+				case Messages.FrameInfo.FrameType.VALUE:
+					return ((Messages.ValueCommand)_command).Id;
+				case Messages.FrameInfo.FrameType.SETVAL:
+					return ((Messages.DataMessage)_command).Id;
+				case Messages.FrameInfo.FrameType.GETVAL:
+					return ((Messages.GetCommand)_command).Id;
+				case Messages.FrameInfo.FrameType.SETVLD:
 					Calendar.Log.Error("[ProtNms.] NmsTrnItems.GetValueId( ): SETVLD Not supported yet");
 					return (Calendar.NmsId)(ushort)0;
-				case Core.Command.CommandCode.GETVLD:
+				case Messages.FrameInfo.FrameType.GETVLD:
 					Calendar.Log.Error("[ProtNms.] NmsTrnItems.GetValueId( ): GETVLD Not supported yet");
 					return (Calendar.NmsId)(ushort)0;
 				default:

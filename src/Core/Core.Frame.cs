@@ -35,9 +35,9 @@ namespace Core
             dataOut.Clear();
             _content.Serialize(dataOut);
             ushort clen = (ushort)dataOut.Count;
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes(ExitCode.Checksum.Compute(dataOut.ToArray())));
+            dataOut.AddRange(ByteConverter.GetBytes(Checksum.Compute(dataOut.ToArray())));
             dataOut.Insert(0, _stx);
-            dataOut.InsertRange(1, ExitCode.ByteConverter.GetBytes(clen));
+            dataOut.InsertRange(1, ByteConverter.GetBytes(clen));
         }
     }
 }

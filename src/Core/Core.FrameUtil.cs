@@ -94,7 +94,7 @@ namespace Core
             // STX + 2 bytes content length + content + 2 bytes CRC
             if (index + 5 < ioData.Count)
             {
-                ushort contLength = ExitCode.ByteConverter.ToUInt16(ioData.GetRange(index + 1, 2).ToArray()); // get content length
+                ushort contLength = ByteConverter.ToUInt16(ioData.GetRange(index + 1, 2).ToArray()); // get content length
                 // Example: a content length of 20 gives 1 + 2 + 20 + 2 = 25 bytes for the whole
                 // frame.
                 int allLen = contLength + 5; // calculate predicted frame length
@@ -103,8 +103,8 @@ namespace Core
                 if (contLength <= 4096 && contLength > 5 && index + allLen <= ioData.Count)
                 {
                     // check CRC
-                    ushort r_crc = ExitCode.ByteConverter.ToUInt16(ioData.GetRange(index + allLen - 2, 2).ToArray()); // read CRC
-                    ushort c_crc = ExitCode.Checksum.Compute(ioData.GetRange(index + 3, contLength).ToArray()); // calculate CRC of cont
+                    ushort r_crc = ByteConverter.ToUInt16(ioData.GetRange(index + allLen - 2, 2).ToArray()); // read CRC
+                    ushort c_crc = Checksum.Compute(ioData.GetRange(index + 3, contLength).ToArray()); // calculate CRC of cont
                     Log.Debug("NmsFrameUtil.CheckPacket: " + debug + " All frame pot. received,  "
                         + "contLength: " + contLength
                         + " index: " + index
@@ -169,7 +169,7 @@ namespace Core
         public static string FormatPacket(Packet lItem)
         {
             string str_routing = FormatRouting(lItem.Routing());
-            string str_command = lItem.Command().ToString();
+            string str_command = lItem.Command.ToString();
             return str_routing + " " + str_command;
         }
         public static void PrintCommand(NmsCommand frameType)

@@ -203,18 +203,18 @@ namespace Core
         public RoutingHeader(System.Collections.Generic.List<byte> inBuff)
         {
             _flags = inBuff[0];
-            _reqId = ExitCode.ByteConverter.ToUInt16(inBuff.GetRange(1, 2).ToArray());
-            _daddr = (Address)ExitCode.ByteConverter.ToUInt16(inBuff.GetRange(3, 2).ToArray());
-            _saddr = (Address)ExitCode.ByteConverter.ToUInt16(inBuff.GetRange(5, 2).ToArray());
+            _reqId = ByteConverter.ToUInt16(inBuff.GetRange(1, 2).ToArray());
+            _daddr = (Address)ByteConverter.ToUInt16(inBuff.GetRange(3, 2).ToArray());
+            _saddr = (Address)ByteConverter.ToUInt16(inBuff.GetRange(5, 2).ToArray());
             _ttl = inBuff[7];
         }
 
         public void Serialize(System.Collections.Generic.List<byte> dataOut)
         {
             dataOut.Add(_flags);
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes(_reqId));
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes((ushort)_daddr));
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes((ushort)_saddr));
+            dataOut.AddRange(ByteConverter.GetBytes(_reqId));
+            dataOut.AddRange(ByteConverter.GetBytes((ushort)_daddr));
+            dataOut.AddRange(ByteConverter.GetBytes((ushort)_saddr));
             dataOut.Add(_ttl);
         }
 

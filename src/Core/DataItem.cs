@@ -204,7 +204,7 @@ namespace Core
 
         public string FormatData(DataFormat format)
         {
-            return DataCodec.ToText(format, this.Data);
+            return this.Format(format);
         }
 
         public void SetDataFromText(DataFormat format, string text)
@@ -250,5 +250,20 @@ namespace Core
 
         [System.Runtime.CompilerServices.SpecialName]
         public void SetRefObject(object refObject) { this._refobject = refObject; }
+    }
+
+    /// <summary>
+    /// Turns value text in the given format into bytes; the reverse of DataItem.Format.
+    /// </summary>
+    public static class DataCodec
+    {
+        public static List<byte> FromText(DataFormat format, string text)
+        {
+            if (format == DataFormat.Raw || format == DataFormat.TextASC)
+                return new List<byte>(System.Text.Encoding.ASCII.GetBytes(text));
+            if (format == DataFormat.TextUTF8)
+                return new List<byte>(HexCodec.GetUtf8Bytes(text));
+            return HexCodec.HexToByteList(text);
+        }
     }
 }

@@ -27,11 +27,11 @@ namespace Core
 
         private bool VerifyNmsResponse(string nmsId, string expectedResponse, out string errorMessage, out string response)
         {
-            Log.A(Log.LogLevel.Info, "Verifying NMSID " + nmsId);
+            Log.Write(Log.LogSymbol.Info, "Verifying NMSID " + nmsId);
             errorMessage = "";
             response = "";
             string reply = HexCodec.BytesToString(_device.ReadDataByAddress(nmsId, false, false, out errorMessage).ToArray());
-            Log.A(Log.LogLevel.Info, "Response: '" + reply + "'. Expected response: '" + expectedResponse + "'");
+            Log.Write(Log.LogSymbol.Info, "Response: '" + reply + "'. Expected response: '" + expectedResponse + "'");
             response = reply;
             if (!PackageFile.MatchesAnyPattern(reply, expectedResponse))
             {
@@ -79,11 +79,11 @@ namespace Core
             {
                 if (step.subunit != "")
                 {
-                    _device.To(new Address("0." + step.subunit));
+                    _device.To = new Address("0." + step.subunit);
                 }
                 else
                 {
-                    _device.To(new Address("0.0"));
+                    _device.To = new Address("0.0");
                 }
                 if (step.request.type == "GET")
                 {
@@ -115,7 +115,7 @@ namespace Core
                                 _device.CloseConnection();
                                 return ExitCode.EC_COMPATIBILITY;
                             }
-                            Log.A(Log.LogLevel.Info, "Retry number " + retry);
+                            Log.Write(Log.LogSymbol.Info, "Retry number " + retry);
                         }
                     }
                 }
@@ -153,7 +153,7 @@ namespace Core
                     int pollTimeout;
                     DateTime startTime;
                     ready = false;
-                    Log.A(Log.LogLevel.Info, "NMS poll");
+                    Log.Write(Log.LogSymbol.Info, "NMS poll");
                     Console.WriteLine("--Waiting for device to be ready...");
                     pollReply = "";
                     lastProgress = -1;
@@ -202,11 +202,11 @@ namespace Core
                         }
                         catch (Exception)
                         {
-                            Log.A(Log.LogLevel.Info, "Poll exception");
+                            Log.Write(Log.LogSymbol.Info, "Poll exception");
                         }
                         if (ready == false)
                         {
-                            Log.A(Log.LogLevel.Info, "Poll wrong reply");
+                            Log.Write(Log.LogSymbol.Info, "Poll wrong reply");
                             if (pollReply != "")
                             {
                                 byte progress;
@@ -214,13 +214,13 @@ namespace Core
                                 if (progress != lastProgress)
                                 {
                                     lastProgress = progress;
-                                    C.A("--Flashing " + fileName + " phase 2... " + progress.ToString() + "%");
+                                    Log.Summary("--Flashing " + fileName + " phase 2... " + progress.ToString() + "%");
                                 }
                             }
                             _device.CloseConnection();
                             Thread.Sleep(pollInterval);
                         }
-                        Log.A(Log.LogLevel.Debug, "Poll elapsed: " + DateTime.Now.Subtract(startTime).ToString());
+                        Log.Write(Log.LogSymbol.Debug, "Poll elapsed: " + DateTime.Now.Subtract(startTime).ToString());
                         if (pollTimeout > 0)
                         {
                             if (DateTime.Now.Subtract(startTime).TotalSeconds > pollTimeout)
@@ -230,7 +230,7 @@ namespace Core
                             }
                         }
                     }
-                    Log.A(Log.LogLevel.Info, "Poll done");
+                    Log.Write(Log.LogSymbol.Info, "Poll done");
                     success = true;
                 }
                 else
@@ -276,14 +276,14 @@ namespace Core
                     errorMessage = "Invalid response to Raw write";
                     return ExitCode.EC_COMPATIBILITY;
                 }
-                Log.A(Log.LogLevel.Info, "Correct response to raw write");
+                Log.Write(Log.LogSymbol.Info, "Correct response to raw write");
                 success = true;
             }
             #endregion
             #region Sleep
             else if (step.protocol == "Sleep")
             {
-                Log.A(Log.LogLevel.Info, "Sleeping for " + step.request.data + " seconds");
+                Log.Write(Log.LogSymbol.Info, "Sleeping for " + step.request.data + " seconds");
                 Thread.Sleep(int.Parse(step.request.data) * 1000);
                 success = true;
             }
@@ -384,7 +384,7 @@ namespace Core
             }
             _oem_flash_speed = flashSpeed;
             //открытие файла
-            Log.A(Log.LogLevel.Info, "Loading file");
+            Log.Write(Log.LogSymbol.Info, "Loading file");
             string fileId;
             result = this.LoadFirmwareFile(filePath, out fileId);
             if (result != ExitCode.EC_OK)
@@ -440,7 +440,7 @@ namespace Core
             }
             if (!compatible)
             {
-                Log.b("FWUpdater: Compatibility failed. Modem: " + modemId + ", FW file: " + fileId);
+                Log.Info("FWUpdater: Compatibility failed. Modem: " + modemId + ", FW file: " + fileId);
 
                 Console.WriteLine("Firmware file is not compatible with this device!");
                 Console.WriteLine("Modem: " + modemId + ", FW file: " + fileId);
@@ -460,7 +460,7 @@ namespace Core
                 _dataStream.Close();
                 return result;
             }
-            Log.A(Log.LogLevel.Info, "File is OK");
+            Log.Write(Log.LogSymbol.Info, "File is OK");
             //соединение по порту
             _media = MediaFactory.CreateMedia(_mediaConnectionString);
             SetBaudRate(flashSpeed);
@@ -520,7 +520,7 @@ namespace Core
                 errorMessage = ex.Message;
                 return ExitCode.EC_SERIAL_PORT_OPEN;
             }
-            Log.b("Programming mode has been set");
+            Log.Info("Programming mode has been set");
             if (_forceFlashing)
             {
                 Console.WriteLine("NOTE: Force flashing mode is switched on!");
@@ -546,7 +546,7 @@ namespace Core
             {
                 _device.CloseConnection();
             }
-            Log.A(Log.LogLevel.Info, "Loading file");
+            Log.Write(Log.LogSymbol.Info, "Loading file");
             result = this.LoadFirmwareFile(filePath, out fileId);
             if (result != ExitCode.EC_OK)
             {
@@ -574,7 +574,7 @@ namespace Core
             }
             if (!compatible)
             {
-                Log.b("FWUpdater: Compatibility failed. Modem: " + modemVersion + ", FW file: " + fileId);
+                Log.Info("FWUpdater: Compatibility failed. Modem: " + modemVersion + ", FW file: " + fileId);
 
                 Console.WriteLine("Firmware file is not compatible with this device!");
                 Console.WriteLine("Modem: " + modemVersion + ", FW file: " + fileId);
@@ -593,7 +593,7 @@ namespace Core
                 _dataStream.Close();
                 return result;
             }
-            Log.A(Log.LogLevel.Info, "File is OK");
+            Log.Write(Log.LogSymbol.Info, "File is OK");
             //соединение по порту
             _media = MediaFactory.CreateMedia(_mediaConnectionString);
             _media.OpenConnection();
@@ -637,7 +637,7 @@ namespace Core
                 errorMessage = filePath + " can't be found";
                 return ExitCode.EC_FW_FILE_MISSING;
             }
-            Log.A(Log.LogLevel.Info, "Loading file");
+            Log.Write(Log.LogSymbol.Info, "Loading file");
             string fileId;
             result = this.LoadFirmwareFile(filePath, out fileId);
             if (result != ExitCode.EC_OK)
@@ -653,7 +653,7 @@ namespace Core
                 _dataStream.Close();
                 return result;
             }
-            Log.A(Log.LogLevel.Info, "File is OK");
+            Log.Write(Log.LogSymbol.Info, "File is OK");
             //соединение по порту
             _media = MediaFactory.CreateMedia(_mediaConnectionString);
             _media.OpenConnection();
@@ -734,7 +734,7 @@ namespace Core
                 return ExitCode.EC_BLOCK_COUNT;
             }
             //расчет CRC файла
-            checksum = Checksum.A(ref _dataStream, 0, length - 2);
+            checksum = Checksum.Compute(_dataStream, 0, length - 2);
             _dataStream.Position = length - 2;
             if ((ushort)(_dataStream.ReadByte() << 8 | _dataStream.ReadByte()) != checksum)
             {
@@ -764,25 +764,25 @@ namespace Core
         {
             ExitCode result;
             errorMessage = "";
-            Log.A(Log.LogLevel.Info, "Go into OEM mode");
+            Log.Write(Log.LogSymbol.Info, "Go into OEM mode");
             foreach (IdentificationStep item in steps)
             {
                 IdentificationStep step = item;
-                Log.A(Log.LogLevel.Info, "Preparing...");
+                Log.Write(Log.LogSymbol.Info, "Preparing...");
                 string response;
                 if (step.protocol == "NorviniaSLFlash" && step.request.type.StartsWith("SLFLOEM"))
                 {
                     string request = step.request.type;
-                    Log.A(Log.LogLevel.Info, "Sending " + request);
+                    Log.Write(Log.LogSymbol.Info, "Sending " + request);
                     SendText(request);
                 }
                 else
                 {
-                    Log.A(Log.LogLevel.Error, "Wrong parameters! Protocol=" + step.protocol + "  type=" + step.request.type);
+                    Log.Write(Log.LogSymbol.Error, "Wrong parameters! Protocol=" + step.protocol + "  type=" + step.request.type);
                     errorMessage = "Prepare upgrade failed. Wrong parameters: Protocol=" + step.protocol + "  type=" + step.request.type;
                     return ExitCode.EC_PREPARE_UPGRADE;
                 }
-                Log.A(Log.LogLevel.Info, "Waiting for response...");
+                Log.Write(Log.LogSymbol.Info, "Waiting for response...");
                 response = string.Empty;
                 Thread.Sleep(3000);
                 while (_media.CanWrite())
@@ -791,27 +791,27 @@ namespace Core
                     _media.ReadBytes(chunk);
                     response += HexCodec.BytesToString(chunk.ToArray());
                 }
-                Log.A(Log.LogLevel.Info, "Response received: " + response + ". Expected response: " + step.response);
+                Log.Write(Log.LogSymbol.Info, "Response received: " + response + ". Expected response: " + step.response);
                 if (!PackageFile.MatchesAnyPattern(response, step.response))
                 {
-                    Log.A(Log.LogLevel.Error, "Invalid response from device: " + response + ". Expected response: " + step.response);
+                    Log.Write(Log.LogSymbol.Error, "Invalid response from device: " + response + ". Expected response: " + step.response);
                     errorMessage = "Invalid response from device: " + response + ". Expected response: " + step.response;
                     return ExitCode.EC_PREPARE_UPGRADE_START_RESP;
                 }
-                Log.A(Log.LogLevel.Info, "OEM mode has been set");
+                Log.Write(Log.LogSymbol.Info, "OEM mode has been set");
             }
             Thread.Sleep(150);
-            Log.A(Log.LogLevel.Info, "Set boudrate to OEM flash speed and wait for 150ms");
+            Log.Write(Log.LogSymbol.Info, "Set boudrate to OEM flash speed and wait for 150ms");
             SetBaudRate(_oem_flash_speed);
             Thread.Sleep(150);
-            Log.A(Log.LogLevel.Info, "Checking mode...");
+            Log.Write(Log.LogSymbol.Info, "Checking mode...");
             SendBytes(new byte[] { 0x05 }, 1);
             if (!WaitForAck(300))
             {
                 errorMessage = "Checking of flash mode failed";
                 return ExitCode.EC_PREPARE_UPGRADE_0x05_RESP;
             }
-            Log.A(Log.LogLevel.Info, "Preparing for erase...");
+            Log.Write(Log.LogSymbol.Info, "Preparing for erase...");
             SendBytes(new byte[] { 0x48 }, 1);
             if (!WaitForAck(300))
             {
@@ -849,7 +849,7 @@ namespace Core
             command[0x00] = 0x58;
             command[0x01] = 0x01;
             erasedSize = 0;
-            Log.A(Log.LogLevel.Info, "Erasing...");
+            Log.Write(Log.LogSymbol.Info, "Erasing...");
             for (int block = 0; block < blockSizes.Length && erasedSize < _dataStream.Length; block++)
             {
                 erasedSize += blockSizes[block];
@@ -904,7 +904,7 @@ namespace Core
             endCommand = new byte[] { 0x50, 0x55, 0xaa, 0x55, 0xaa, 0xb2 };
             startCommand[0] = (byte)'C';
             errorMessage = "";
-            Log.A(Log.LogLevel.Info, "Flashing...");
+            Log.Write(Log.LogSymbol.Info, "Flashing...");
             SendBytes(startCommand, 1);
             //ожидаем подтверждение начала записи
             if (!WaitForAck(3000))
@@ -922,7 +922,7 @@ namespace Core
                 if (perc != percprev)
                 {
                     percprev = perc;
-                    C.A("--Flashing " + fileName + "... " + perc + "%");
+                    Log.Summary("--Flashing " + fileName + "... " + perc + "%");
                 }
                 // получаем блок данных из потока файла
                 _dataStream.Read(block, 0, ONE_SEND_BLOCK_LEN);
@@ -954,7 +954,7 @@ namespace Core
                 errorMessage = "Write firmware failed. Invalid block count";
                 return ExitCode.EC_BLOCK_COUNT;
             }
-            Log.A(Log.LogLevel.Info, "End command sending...");
+            Log.Write(Log.LogSymbol.Info, "End command sending...");
             SendBytes(endCommand, 6);
             if (!WaitForAck(3000))
             {

@@ -135,10 +135,10 @@ namespace Core
                     MediaConnection imedia = null;
                     // Read before the switch so every media type gets the same connection timeout
                     // and prefix settings; a timeout of 0 means conntmo was absent.
-                    int ConnTimeout = ParameterHelper.GetConfigurationValueFromDictionaryList<int>(mediaparams, "conntmo", 0);
-                    string RedValveCID = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, "rvcid", "");
-                    string ConnectionPrefix = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, "prefix", "");
-                    string ConnectionPrefixFormat = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, "prefixtype", "crlf");
+                    int ConnTimeout = SettingsLoader.GetIntOrDefault(mediaparams, "conntmo", 0);
+                    string RedValveCID = SettingsLoader.GetOrDefault(mediaparams, "rvcid", "");
+                    string ConnectionPrefix = SettingsLoader.GetOrDefault(mediaparams, "prefix", "");
+                    string ConnectionPrefixFormat = SettingsLoader.GetOrDefault(mediaparams, "prefixtype", "crlf");
 
 
                     switch (match.Groups["media"].Value)

@@ -53,18 +53,8 @@ namespace Core {
                 // other casing reaches the unsupported exception.
                 switch( ( ( match.Groups[ "protocol" ].Value == NmsProtocol.NMSProtocolDeprName ) ? NmsProtocol.NMSProtocolName : match.Groups[ "protocol" ].Value ) )
                 {
-                    case "transp":
-                        return new TransparentTrnBuilder( dictionary )
-                        {
-                            ProtocolSettings = dictionary
-                        };
                     case "norvinia_nmsg1p2":
                         return new NmsProtocol( dictionary )
-                        {
-                            ProtocolSettings = dictionary
-                        };
-                    case "textprotocol":
-                        return new TextProtocol( dictionary )
                         {
                             ProtocolSettings = dictionary
                         };

@@ -51,19 +51,19 @@ namespace Core
       return _replies;
     }
 
-    public TransactionResponse SendRequest(bool waitForResponse, N request)
+    public TransactionResponse SendRequest(bool waitForResponse, JobMetadata request)
     {
       string text = "";
       _proto.LockReceive();
       _jobQueueId = request.iJobId;
       if (_proto.GetBufResetOpts() == 1)
       {
-        Log.H("ProtNms.HREQ v " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " : Clearing received data buffer 2022-11-16");
-        ((G)_proto).d();
+        Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " : Clearing received data buffer 2022-11-16");
+        _proto.ClearReceivedData();
       }
 
       int count = _proto.IncrementReqCount();
-      Log.H(" ");
+      Log.Debug(" ");
       _replies.Clear();
       // A zero or negative timeout falls back to the protocol default.
       if (_req.TimeoutMs <= 0)
@@ -73,9 +73,9 @@ namespace Core
       if (_req.IsProtocolInternal)
         str1 = "(Internal)";
       DataItem t = null;
-      if (((TransactionItem)_req).GetDataContent().a() == 1)
+      if (((TransactionItem)_req).GetDataContent().GetCount() == 1)
       {
-        t = ((TransactionItem)_req).GetDataContent().A(0);
+        t = ((TransactionItem)_req).GetDataContent().GetItem(0);
         if (t.GetArrayIndex() >= 0)
         {
           int arrayIndex = t.GetArrayIndex();
@@ -84,13 +84,13 @@ namespace Core
       string str2 = "";
       if (t != null)
         str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
-      Log.h("ProtNms.HREQ v " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.A(" "));
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
       if (t != null && t.TrnTimeoutMs > 0 && t.TrnTimeoutMs < 600000)
         _req.TimeoutMs = t.TrnTimeoutMs;
-      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetSingleItemArrayIndex().A(), ref text);
+      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetSingleItemArrayIndex().Content(), ref text);
       // Delegate equality compares target and method, so a freshly built delegate matches the one
       // SelectItemHandler returned.
       if (_requestHandler != new TransactionHandlers.TransactionHandler(TransactionHandlers.RejectUnsupported))
@@ -135,10 +135,10 @@ namespace Core
     /// </summary>
     protected void OnTimeout(object sender, ElapsedEventArgs args)
     {
-      Log.e("SNmsCtx( ).OnTmo - timeout tmoMs=" + _req.TimeoutMs.ToString());
+      Log.Error("SNmsCtx( ).OnTmo - timeout tmoMs=" + _req.TimeoutMs.ToString());
       if (_requestHandler == new TransactionHandlers.TransactionHandler(TransactionHandlers.HandleGetAllEnd) && _replies.Count > 0)
       {
-        Log.e("ProtNms.OnTmo( ) - ArrayGetAllHndlr ending via tmo");
+        Log.Error("ProtNms.OnTmo( ) - ArrayGetAllHndlr ending via tmo");
         CompleteRequest(true, "");
       }
       else
@@ -152,7 +152,7 @@ namespace Core
 
     public void AddReply(Packet packet)
     {
-      Log.H("SNmsCtx( ) AddR ^  NewCount=" + (_replies.Count + 1).ToString());
+      Log.Debug("SNmsCtx( ) AddR ^  NewCount=" + (_replies.Count + 1).ToString());
       _replies.Add(packet);
     }
 
@@ -176,7 +176,7 @@ namespace Core
         if ((int) now2.Subtract(now1).TotalMilliseconds > 999)
         {
           now1 = now2;
-          ((G)_proto).c();
+          _proto.ProcessReceivedData();
         }
       }
     }
@@ -184,16 +184,16 @@ namespace Core
     public void HandleResponse(Packet packet)
     {
       _proto.FixAddressMismatch(this, packet);
-      Log.h("ProtNms.HRF  ^ " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
-      if (packet.Command().B() == o.ResponseCode.ERROR)
+      Log.Msg("ProtNms.HRF  ^ " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
+      if (packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR)
       {
         _proto.IncrementErrorCount();
       }
-      else if (packet.Command().B() == o.ResponseCode.VALUE)
+      else if (packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
       {
         _proto.IncrementValueCount();
       }
-      else if (packet.Command().B() == o.ResponseCode.ACK && _req.AckDurationMs == 0)
+      else if (packet.Command.GetFrameType() == FrameInfo.FrameType.ACK && _req.AckDurationMs == 0)
       {
         try
         {
@@ -201,7 +201,7 @@ namespace Core
         }
         catch (Exception ex)
         {
-          Log.E("ProtNms.handleRES: Exception: ackdur calc failed");
+          Log.Error("ProtNms.handleRES: Exception: ackdur calc failed");
         }
       }
 
@@ -211,7 +211,7 @@ namespace Core
       _requestHandler(_proto, this, packet);
       _req.SetResponseItem(packet);
       // ACKs return here, so only VALUE and ERROR packets reset the timer.
-      if (packet.Command().B() == o.ResponseCode.ACK)
+      if (packet.Command.GetFrameType() == FrameInfo.FrameType.ACK)
         return;
       _aTimer.ResetTiming2();
     }
@@ -227,28 +227,28 @@ namespace Core
       bool flag = success;
       if (!success)
         str1 = "--FAIL-- Err=\"" + error + "\" ";
-      string text = "ProtNms.FnCr * " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
+      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
       if (!success)
-        Log.e(text);
+        Log.Error(text);
       else
-        Log.H(text);
+        Log.Debug(text);
 
       DataItem t = null;
-      if (((TransactionItem)_req).GetDataContent().a() == 1)
+      if (((TransactionItem)_req).GetDataContent().GetCount() == 1)
       {
-        t = ((TransactionItem)_req).GetDataContent().A(0);
+        t = ((TransactionItem)_req).GetDataContent().GetItem(0);
         // An item op containing "nrok" turns a timeout into success. Only the response flags
         // change: the log above and CompleteTransactionItems still get the original failure.
         if (t.GetItemOp() != null && t.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
         {
           OnFinished();
-          Log.e("ProtNms.FnCr *  " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
+          Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
           flag = true;
         }
       }
       _req.SetInDataBuffer(_replies);
-      _req.AddrFromAsString = _req.GetDataItemCount().C();
-      _req.AddrToAsString = _req.GetSingleDataItem().C();
+      _req.AddrFromAsString = _req.GetDataItemCount().ToString();
+      _req.AddrToAsString = _req.GetSingleDataItem().ToString();
       Response nr = _req.GetResponse();
       _req.DoneOK = flag;
       nr.DoneOK = flag;
@@ -262,21 +262,21 @@ namespace Core
         // not retried.
         if (!string.IsNullOrEmpty(error) && !success && !ProtocolHelper.IsValidResponse(error))
         {
-          Log.e("ProtNms.FnCr * " + ((G)_proto).C() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
+          Log.Error("ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
           _req.TriesLeft = 0;
           nr.TriesLeft = _req.TriesLeft;
         }
 
         _proto.CompleteTransactionItems(this, true, ((TransactionResponse)nr).GetRelatedTextCount(), nr, success, error);
-        Log.H("ProtNms.FnCr * " + ((G)_proto).C() + " (SNmsCtx) MakeCb RECEIVE_TRN_ITEM w/ resp #" + nr.GetWorkQueueId().ToString());
-        _proto.A(G.ah.RECEIVE_TRN_ITEM, nr);
+        Log.Debug("ProtNms.FnCr * " + _proto.GetInstanceId() + " (SNmsCtx) MakeCb RECEIVE_TRN_ITEM w/ resp #" + nr.GetWorkQueueId().ToString());
+        _proto.RaiseEvent(TransactionEvent.RECEIVE_TRN_ITEM, nr);
       }
 
       // Clearing _waitingResp releases WaitForResponse. The dispose callback runs last, so the
       // context leaves the registry only after its response is signalled.
       _waitingResp = false;
       _aTimer.SetEnabled2(false);
-      ((G)_proto).c();
+      _proto.ProcessReceivedData();
       _dlgContextDispose?.Invoke(this, _nmsReqId);
     }
   }

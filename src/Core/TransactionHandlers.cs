@@ -8,7 +8,7 @@ namespace Core
 {
     public static class TransactionHandlers
     {
-        public delegate void TransactionHandler( NmsProtocol protocol, TransactionStep step, Packet packet );
+        public delegate void TransactionHandler( NmsProtocol protocol, TransactionContext step, Packet packet );
 
         /// <summary>
         /// Array count modes go to HandleArrayCountFirst. A SETVAL to 1.3091 goes to
@@ -50,7 +50,7 @@ namespace Core
         /// per index is then queued, indexes 0 to 4 in that example. Frames after the first are
         /// only stored as replies.
         /// </summary>
-        public static void HandleArrayCountFirst( NmsProtocol protocol, TransactionStep step, Packet packet )
+        public static void HandleArrayCountFirst( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             ValueCommand valueCmd = null;
             bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
@@ -134,7 +134,7 @@ namespace Core
                     }
                     if( flag2 )
                     {
-                        step.Finish( true, "" );
+                        step.CompleteRequest( true, "" );
                         return;
                     }
                     protocol.FinishInternalStep( step, true, "" );
@@ -156,22 +156,22 @@ namespace Core
                 catch( Exception )
                 {
                 }
-                step.Finish( false, data );
+                step.CompleteRequest( false, data );
             }
         }
 
-        public static void RejectUnsupported( NmsProtocol protocol, TransactionStep step, Packet packet )
+        public static void RejectUnsupported( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
-            step.Finish( false, "Rejection handler handled (not supported operation or such)" );
+            step.CompleteRequest( false, "Rejection handler handled (not supported operation or such)" );
         }
 
-        public static void HandleGetAllEnd( NmsProtocol protocol, TransactionStep step, Packet packet )
+        public static void HandleGetAllEnd( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             step.AddReply( packet );
             protocol.DecrementJobCount();
             if( packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
             {
-                step.Finish( false, "error in ARRAY GET ALL" );
+                step.CompleteRequest( false, "error in ARRAY GET ALL" );
             }
         }
 
@@ -180,7 +180,7 @@ namespace Core
         /// is not counted. The operation ends at the cEnd_id value, when got_values reaches a
         /// non-zero expected_count, or on any ERROR frame.
         /// </summary>
-        public static void HandleGetAllValues( NmsProtocol protocol, TransactionStep step, Packet packet )
+        public static void HandleGetAllValues( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             ValueCommand valueCmd = null;
             step.AddReply( packet );
@@ -212,7 +212,7 @@ namespace Core
                     byte[] array = new byte[ 2 ];
                     valueCmd.Data.CopyTo( array, 0 );
                     step.expected_count = ByteConverter.ToUInt16( array );
-                    Log.Notice( "ProtNms.GetAllHandler: GET ALL Expected count is " + step.expected_count.ToString() );
+                    Log.Info( "ProtNms.GetAllHandler: GET ALL Expected count is " + step.expected_count.ToString() );
                 }
                 if( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id )
                 {
@@ -229,10 +229,10 @@ namespace Core
                 if( flag )
                 {
                     text = "error in GET ALL";
-                    step.Finish( false, text );
+                    step.CompleteRequest( false, text );
                     return;
                 }
-                step.Finish( true, text );
+                step.CompleteRequest( true, text );
             }
         }
 
@@ -240,7 +240,7 @@ namespace Core
         /// Internal requests get no stored replies. ERROR finishes the step as failed and VALUE
         /// finishes it as successful. Other frame types, such as ACK, keep the step open.
         /// </summary>
-        public static void HandleDefaultReply( NmsProtocol protocol, TransactionStep step, Packet packet )
+        public static void HandleDefaultReply( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
             if( dataItem != null )
@@ -271,12 +271,12 @@ namespace Core
                     num = 6;
                     text = ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE.ToString();
                 }
-                step.Finish( false, num.ToString() + " : " + text );
+                step.CompleteRequest( false, num.ToString() + " : " + text );
                 return;
             }
             if( flag )
             {
-                step.Finish( true, "" );
+                step.CompleteRequest( true, "" );
             }
         }
     }

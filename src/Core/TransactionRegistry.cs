@@ -131,8 +131,8 @@ namespace Core
     public bool PushResponse(Packet packet)
     {
       ushort rcvdReqId = packet.Routing().RequestId();
-      bool isErrorOrValue = packet.Command().B() == o.ResponseCode.ERROR || packet.Command().B() == o.ResponseCode.VALUE;
-      bool isAck = packet.Command().B() == o.ResponseCode.ACK;
+      bool isErrorOrValue = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR || packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+      bool isAck = packet.Command.GetFrameType() == FrameInfo.FrameType.ACK;
       int found_idx = -1;
       bool flag = false;
       _datamutex.WaitOne();
@@ -144,7 +144,7 @@ namespace Core
           return 0;
         if (isErrorOrValue && (rcvdReqId == candidate.expectedResponseReqId || rcvdReqId == candidate._nmsReqId))
         {
-          Log.e("ProtNms.PushToTrnCtx( ): Sent REQ w/ REQID=x" + candidate._nmsReqId.ToString("X4") + " -> Expected RES REQID=x" + candidate.expectedResponseReqId.ToString("X4") + " DOES NOT MATCH received REQID=x" + rcvdReqId.ToString("X4"));
+          Log.Error("ProtNms.PushToTrnCtx( ): Sent REQ w/ REQID=x" + candidate._nmsReqId.ToString("X4") + " -> Expected RES REQID=x" + candidate.expectedResponseReqId.ToString("X4") + " DOES NOT MATCH received REQID=x" + rcvdReqId.ToString("X4"));
           return 0;
         }
         return -1;
@@ -160,7 +160,7 @@ namespace Core
           try
           {
             requestedId = context._req.GetOperTypeName();
-            receivedId = packet.Command().a();
+            receivedId = packet.Command.GetId();
           }
           catch (Exception)
           {
@@ -174,11 +174,11 @@ namespace Core
             // a get-all.
             if (!ProtocolHelper.IsKnownCommandId(requestedId.FormatDotted()))
             {
-              Log.E("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
+              Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
               flag = false;
             }
             if (!ProtocolHelper.IsGetAllValuesId(requestedId.FormatDotted()))
-              Log.e("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
+              Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
           }
         }
         // This runs with the mutex held. Mutex is reentrant for its owning thread, so a completion
@@ -191,9 +191,9 @@ namespace Core
       if (context == null)
       {
         if (isAck)
-          Log.e("ProtNms.PushToTrnContext() WARNING unexpected ACK trn id x" + rcvdReqId.ToString("X4"));
+          Log.Error("ProtNms.PushToTrnContext() WARNING unexpected ACK trn id x" + rcvdReqId.ToString("X4"));
         else if (isErrorOrValue)
-          Log.e("ProtNms.PushToTrnContext() WARNING unexpected VALUE/ERROR trn id x" + rcvdReqId.ToString("X4"));
+          Log.Error("ProtNms.PushToTrnContext() WARNING unexpected VALUE/ERROR trn id x" + rcvdReqId.ToString("X4"));
       }
       return flag;
     }
@@ -203,11 +203,11 @@ namespace Core
     /// </summary>
     protected void OnContextDispose(TransactionContext context, ushort requestId)
     {
-      Log.g("ProtNms.CtxDisp() v 1/2 x" + requestId.ToString("X4") + " about the delete");
+      Log.Debug("ProtNms.CtxDisp() v 1/2 x" + requestId.ToString("X4") + " about the delete");
       bool found = false;
       FindByRequestId(requestId, out found);
       int count = _transactions.Count;
-      Log.g("ProtNms.CtxDisp() v 2/2 x" + requestId.ToString("X4") + ". Found and deleted is " + found.ToString() + " left: " + count.ToString());
+      Log.Debug("ProtNms.CtxDisp() v 2/2 x" + requestId.ToString("X4") + ". Found and deleted is " + found.ToString() + " left: " + count.ToString());
     }
   }
 }

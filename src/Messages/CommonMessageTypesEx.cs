@@ -6,13 +6,13 @@ namespace Messages
     /// <summary>
     /// Every request starts with kind REQUEST.
     /// </summary>
-    public abstract class RequestBase : TransactionItem
+    public abstract class RequestBase : Core.TransactionItem
     {
         public abstract Response GetResponse();
 
         public RequestBase()
         {
-            this.SetTrnType(TransactionItem.TransactionKind.REQUEST);
+            this.SetTrnType(Core.TransactionItem.TransactionKind.REQUEST);
         }
 
     }

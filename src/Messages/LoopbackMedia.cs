@@ -45,10 +45,10 @@ namespace Messages
         /// </summary>
         public LoopbackMedia(Dictionary<string, string> mediaparams)
         {
-            this.id = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, CfgIdKey, "notset");
-            this.uniqopts = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, CfgUniqOptsKey, "");
-            this.opts = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, CfgOptsKey, "");
-            this.readInFile = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, "readinfile", "");
+            this.id = SettingsLoader.GetOrDefault(mediaparams, CfgIdKey, "notset");
+            this.uniqopts = SettingsLoader.GetOrDefault(mediaparams, CfgUniqOptsKey, "");
+            this.opts = SettingsLoader.GetOrDefault(mediaparams, CfgOptsKey, "");
+            this.readInFile = SettingsLoader.GetOrDefault(mediaparams, "readinfile", "");
         }
 
         public override string GetMediaType()
@@ -121,7 +121,7 @@ namespace Messages
             do
             {
                
-                if (this.HasEventHandler())
+                if (this.HasEventHandler)
                 {
                     // Count is read without the incoming mutex.
                     this.bDataAvailable = this.incomingData.Count > 0;
@@ -175,10 +175,10 @@ namespace Messages
                 if (!this.outgoingDataMutex.WaitOne(3000, false))
                     return;
 
-                Log.Diag("medialoopback: writing/adding 0:  " + buffer.Length.ToString() + " bytes to outgoing buffer, before write at " + this.outgoingData.Count + " bytes");
+                Log.Debug("medialoopback: writing/adding 0:  " + buffer.Length.ToString() + " bytes to outgoing buffer, before write at " + this.outgoingData.Count + " bytes");
                 // Appends the whole buffer and ignores offset and count.
                 this.outgoingData.AddRange((IEnumerable<byte>)buffer);
-                Log.Diag("medialoopback: writing/adding 1:  " + buffer.Length.ToString() + " bytes to outgoing buffer, after write at " + outgoingData.Count + " bytes");
+                Log.Debug("medialoopback: writing/adding 1:  " + buffer.Length.ToString() + " bytes to outgoing buffer, after write at " + outgoingData.Count + " bytes");
 
                 this.outgoingDataMutex.ReleaseMutex();
             }
@@ -193,7 +193,7 @@ namespace Messages
             if (!this.incomingDataMutex.WaitOne(3000, false))
                 return 0;
 
-            Log.Diag("medialoopback: writing to input 0:  " + readbuffer.Count.ToString() + " bytes. Before write has " + incomingData.Count.ToString() + " bytes");
+            Log.Debug("medialoopback: writing to input 0:  " + readbuffer.Count.ToString() + " bytes. Before write has " + incomingData.Count.ToString() + " bytes");
 
             this.incomingData.AddRange((IEnumerable<byte>)readbuffer);
             this.incomingDataMutex.ReleaseMutex();
@@ -217,10 +217,10 @@ namespace Messages
                 });
 
 
-            Log.Diag("medialoopback: reading from output 0:  " + _listOfBytes.Count.ToString() + " bytes to outgoing buffer");
+            Log.Debug("medialoopback: reading from output 0:  " + _listOfBytes.Count.ToString() + " bytes to outgoing buffer");
             this.outgoingData.Clear();
             this.outgoingDataMutex.ReleaseMutex();
-            Log.Diag("medialoopback: reading from output 1:  " + _listOfBytes.Count.ToString() + " bytes to outgoing buffer");
+            Log.Debug("medialoopback: reading from output 1:  " + _listOfBytes.Count.ToString() + " bytes to outgoing buffer");
             return _listOfBytes;
         }
 
@@ -326,7 +326,7 @@ namespace Messages
 
         public static string BuildConnectionString(Dictionary<string, string> mediaparams)
         {
-            return "loopback:" + ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, CfgIdKey, "notset");
+            return "loopback:" + SettingsLoader.GetOrDefault(mediaparams, CfgIdKey, "notset");
         }
     }
 }

@@ -15,29 +15,29 @@ namespace Messages
         private NmsId _id;
         private List<byte> _data = new List<byte>();
 
-        public NmsId Id()
+        public NmsId Id
         {
-            return _id;
+            get { return _id; }
         }
 
-        public ReadOnlyCollection<byte> Data()
+        public ReadOnlyCollection<byte> Data
         {
-            return new ReadOnlyCollection<byte>(_data);
+            get { return new ReadOnlyCollection<byte>(_data); }
         }
 
         public DataMessage(NmsId id, byte[] data)
-            : base(NmsCommand.CommandType.SETVAL)
+            : base(FrameInfo.FrameType.SETVAL)
         {
             _id = id;
             _data.AddRange(data);
         }
 
         public DataMessage(List<byte> contents)
-            : base(NmsCommand.CommandType.SETVAL)
+            : base(FrameInfo.FrameType.SETVAL)
         {
             // Byte 1 counts the data id plus the data, so the data is len - 2 bytes.
             int len = contents[1]; // get content length
-            _id = (NmsId)ExitCode.ByteConverter.ToUInt16(contents.GetRange(2, 2).ToArray()); // data id
+            _id = (NmsId)ByteConverter.ToUInt16(contents.GetRange(2, 2).ToArray()); // data id
             // Takes the smaller of the announced and the received length, so a short buffer does
             // not throw.
             int dataLen = System.Math.Min(len - 2, contents.Count - 4); // data length, limited to the received bytes
@@ -51,7 +51,7 @@ namespace Messages
         /// subCmdType is not stored or used.
         /// </summary>
         public DataMessage(NmsId id, ProtocolHelper.ArrayOperation subCmdType, byte[] data)
-            : base(NmsCommand.CommandType.SETVAL)
+            : base(FrameInfo.FrameType.SETVAL)
         {
             _id = id;
             _data.AddRange(data);
@@ -67,7 +67,7 @@ namespace Messages
             dataOut.Add((byte)_dType);
             // The length is a single byte, so data over 253 bytes would wrap.
             dataOut.Add((byte)(_data.Count + 2)); // data id + data
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes((ushort)_id)); // data id
+            dataOut.AddRange(ByteConverter.GetBytes((ushort)_id)); // data id
             dataOut.AddRange(_data); // data
         }
 
@@ -91,7 +91,7 @@ namespace Messages
 
         public override NmsId GetId()
         {
-            return Id();
+            return Id;
         }
     }
 }

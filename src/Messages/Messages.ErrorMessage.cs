@@ -11,39 +11,39 @@ namespace Messages
     ///</summary>
     public class ErrorMessage : NmsCommand
     {
-        private NmsCommand.CommandType _errorCmd;
+        private FrameInfo.FrameType _errorCmd;
         private ProtocolHelper.ErrorCode _errorCode;
 
-        public NmsCommand.CommandType ErrorCommand()
+        public FrameInfo.FrameType ErrorCommand()
         {
             return _errorCmd;
         }
 
-        public ProtocolHelper.ErrorCode ErrorCode()
+        public ProtocolHelper.ErrorCode ErrorCode
         {
-            return _errorCode;
+            get { return _errorCode; }
         }
 
-        public ErrorMessage(NmsCommand.CommandType errorcmd, ProtocolHelper.ErrorCode errorcode)
-            : base(NmsCommand.CommandType.ERROR)
+        public ErrorMessage(FrameInfo.FrameType errorcmd, ProtocolHelper.ErrorCode errorcode)
+            : base(FrameInfo.FrameType.ERROR)
         {
             _errorCmd = errorcmd;
             _errorCode = errorcode;
         }
 
         public ErrorMessage(List<byte> contents)
-            : base(NmsCommand.CommandType.ERROR)
+            : base(FrameInfo.FrameType.ERROR)
         {
             // Layout: type, failed command byte, 2 byte error code.
-            _errorCmd = (NmsCommand.CommandType)contents[1];
-            _errorCode = (ProtocolHelper.ErrorCode)ExitCode.ByteConverter.ToUInt16(contents.GetRange(2, 2).ToArray());
+            _errorCmd = (FrameInfo.FrameType)contents[1];
+            _errorCode = (ProtocolHelper.ErrorCode)ByteConverter.ToUInt16(contents.GetRange(2, 2).ToArray());
         }
 
         public override void Serialize(List<byte> dataOut)
         {
             dataOut.Add((byte)_dType);
             dataOut.Add((byte)_errorCmd);
-            dataOut.AddRange(ExitCode.ByteConverter.GetBytes((ushort)_errorCode));
+            dataOut.AddRange(ByteConverter.GetBytes((ushort)_errorCode));
         }
 
         public override List<byte> GetPayload()

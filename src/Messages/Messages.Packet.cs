@@ -19,34 +19,22 @@ namespace Messages
         private int _protoOpt = 0;
         private int _protoOptPar = 0;
 
-        public int ArrayIndex()
+        public int ArrayIndex
         {
-            return _arrIdx;
+            get { return _arrIdx; }
+            set { _arrIdx = value; }
         }
 
-        public void ArrayIndex(int value)
+        public int ProtocolOption
         {
-            _arrIdx = value;
+            get { return _protoOpt; }
+            set { _protoOpt = value; }
         }
 
-        public int ProtocolOption()
+        public int ProtocolOptionParam
         {
-            return _protoOpt;
-        }
-
-        public void ProtocolOption(int value)
-        {
-            _protoOpt = value;
-        }
-
-        public int ProtocolOptionParam()
-        {
-            return _protoOptPar;
-        }
-
-        public void ProtocolOptionParam(int value)
-        {
-            _protoOptPar = value;
+            get { return _protoOptPar; }
+            set { _protoOptPar = value; }
         }
 
         protected void ResetArrayIndex()
@@ -59,29 +47,21 @@ namespace Messages
             return _routing;
         }
 
-        public NmsCommand Command()
+        public NmsCommand Command
         {
-            return _command;
+            get { return _command; }
         }
 
-        public Address SourceAddress()
+        public Address SourceAddress
         {
-            return _routing.SourceAddress();
+            get { return _routing.SourceAddress(); }
+            set { _routing.SetSourceAddress(value); }
         }
 
-        public void SourceAddress(Address source)
+        public Address DestinationAddress
         {
-            _routing.SetSourceAddress(source);
-        }
-
-        public Address DestinationAddress()
-        {
-            return _routing.DestinationAddress();
-        }
-
-        public void DestinationAddress(Address destination)
-        {
-            _routing.SetDestinationAddress(destination);
+            get { return _routing.DestinationAddress(); }
+            set { _routing.SetDestinationAddress(value); }
         }
 
         public Packet(RoutingHeader routing, NmsCommand command)

@@ -86,19 +86,19 @@ namespace Messages
             string str1 = "";
             string str2 = "";
             bool flag = false;
-            if (_serialPort.PortName != ParameterHelper.GetConfigurationValueFromDictionaryList(mediaparams, SerialMedia.SPort))
-                _serialPort.PortName = ParameterHelper.GetConfigurationValueFromDictionaryList(mediaparams, SerialMedia.SPort);
+            if (_serialPort.PortName != SettingsLoader.GetRequired(mediaparams, SerialMedia.SPort))
+                _serialPort.PortName = SettingsLoader.GetRequired(mediaparams, SerialMedia.SPort);
 
             // The speed is taken from the first of baud, speed, bitrate, rate and bps whose value
             // is not "0". If none is set, it falls back to 9600.
-            if ((str2 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SBaud, "0")) == "0")
-                str2 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SBitspeed1, "0");
+            if ((str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBaud, "0")) == "0")
+                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed1, "0");
             if (str2 == "0")
-                str2 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SBitspeed2, "0");
+                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed2, "0");
             if (str2 == "0")
-                str2 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SBitspeed3, "0");
+                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed3, "0");
             if (str2 == "0")
-                str2 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SBitspeed4, "0");
+                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed4, "0");
             if (str2 == "0" || str2.Length == 0)
                 str2 = "9600";
             switch (str2)
@@ -192,17 +192,17 @@ namespace Messages
                 default:
                     // Any other text is parsed from the baud key only. A value given under speed,
                     // rate and the like falls back to 9600 here.
-                    _serialPort.BaudRate = ParameterHelper.GetConfigurationValueFromDictionaryList<int>(mediaparams, SerialMedia.SBaud, 9600);
+                    _serialPort.BaudRate = SettingsLoader.GetIntOrDefault(mediaparams, SerialMedia.SBaud, 9600);
                     break;
             }
             string Value = "";
             string input1 = "";
             bool flag2 = false;
-            if (ParameterHelper.ContainsConfigurationValue(mediaparams, SerialMedia.SParity))
+            if (SettingsLoader.ContainsKey(mediaparams, SerialMedia.SParity))
             {
                 // Only the first letter counts, so "even" and "e" both give Even. Other values go
                 // to Enum.Parse, which throws on unknown names.
-                input1 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SParity, "n").ToLower();
+                input1 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SParity, "n").ToLower();
                 if (input1.IndexOf("n") == 0)
                 {
                     _serialPort.Parity = Parity.None;
@@ -220,25 +220,25 @@ namespace Messages
                 }
             }
             if (!flag2)
-                _serialPort.Parity = (Parity)Enum.Parse(typeof(Parity), ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SParity, "None"), true);
+                _serialPort.Parity = (Parity)Enum.Parse(typeof(Parity), SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SParity, "None"), true);
 
 
             Value = SerialMedia.SData;
             // The long key wins when both long and short forms are given. The same holds for stop
             // bits and handshake.
-            if (!ParameterHelper.ContainsConfigurationValue(mediaparams, Value))
+            if (!SettingsLoader.ContainsKey(mediaparams, Value))
                 Value = SerialMedia.shortSData;
             // int.Parse throws on non-numeric data bits.
-            _serialPort.DataBits = int.Parse(ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, Value, "8"));
+            _serialPort.DataBits = int.Parse(SettingsLoader.GetOrDefault(mediaparams, Value, "8"));
 
             Value = SerialMedia.SStop;
             input1 = "";
             flag2 = false;
-            if (!ParameterHelper.ContainsConfigurationValue(mediaparams, Value))
+            if (!SettingsLoader.ContainsKey(mediaparams, Value))
                 Value = SerialMedia.shortSStop;
-            if (ParameterHelper.ContainsConfigurationValue(mediaparams, Value))
+            if (SettingsLoader.ContainsKey(mediaparams, Value))
             {
-                input1 = ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, Value, "1").ToLower();
+                input1 = SettingsLoader.GetOrDefault(mediaparams, Value, "1").ToLower();
                 // Accepts digits or lowercase names. Anything else is passed to Enum.Parse and
                 // throws if it is not a StopBits name.
                 if (input1 == "0" || input1 == "none")
@@ -263,29 +263,29 @@ namespace Messages
                 }
             }
             if (!flag2)
-                _serialPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, Value, "One"), true);
+                _serialPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), SettingsLoader.GetOrDefault(mediaparams, Value, "One"), true);
 
             Value = SerialMedia.SHand;
-            if (!ParameterHelper.ContainsConfigurationValue(mediaparams, Value))
+            if (!SettingsLoader.ContainsKey(mediaparams, Value))
                 Value = SerialMedia.shortSHand;
             // Needs a Handshake enum name, matched without case, such as "RequestToSend".
-            _serialPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, Value, "None"), true);
+            _serialPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), SettingsLoader.GetOrDefault(mediaparams, Value, "None"), true);
 
             Value = SerialMedia.SRdTmo;
-            if (!ParameterHelper.ContainsConfigurationValue(mediaparams, SerialMedia.SRdTmo))
+            if (!SettingsLoader.ContainsKey(mediaparams, SerialMedia.SRdTmo))
                 Value = SerialMedia.shortSRdTmo;
             // A default of -1 is SerialPort's infinite timeout.
-            _serialPort.ReadTimeout = ParameterHelper.GetConfigurationValueFromDictionaryList<int>(mediaparams, Value, -1);
+            _serialPort.ReadTimeout = SettingsLoader.GetIntOrDefault(mediaparams, Value, -1);
 
             Value = SerialMedia.SWrTmo;
-            if (!ParameterHelper.ContainsConfigurationValue(mediaparams, SerialMedia.SWrTmo))
+            if (!SettingsLoader.ContainsKey(mediaparams, SerialMedia.SWrTmo))
                 Value = SerialMedia.shortSWrTmo;
-            _serialPort.WriteTimeout = ParameterHelper.GetConfigurationValueFromDictionaryList<int>(mediaparams, Value, -1);
+            _serialPort.WriteTimeout = SettingsLoader.GetIntOrDefault(mediaparams, Value, -1);
 
 
             // The cts key sets RTS, not CTS. Both RTS and DTR default to on.
-            _serialPort.RtsEnable = ParameterHelper.GetConfigurationValueFromDictionaryList<bool>(mediaparams, SerialMedia.SCtsEnable, true);
-            _serialPort.DtrEnable = ParameterHelper.GetConfigurationValueFromDictionaryList<bool>(mediaparams, SerialMedia.SDtrEnable, true);
+            _serialPort.RtsEnable = SettingsLoader.GetBoolOrDefault(mediaparams, SerialMedia.SCtsEnable, true);
+            _serialPort.DtrEnable = SettingsLoader.GetBoolOrDefault(mediaparams, SerialMedia.SDtrEnable, true);
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace Messages
             bool isOpen = _serialPort.IsOpen;
             if (String.Compare(mediaName, SerialMedia.mediaName, true) != 0)
                 throw new Exception("MediaSerial.ApplyMediaImpl: not supported media parameters!");
-            if (ParameterHelper.GetConfigurationValueFromDictionaryList<string>(mediaparams, SerialMedia.SPort, _serialPort.PortName) != _serialPort.PortName)
+            if (SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SPort, _serialPort.PortName) != _serialPort.PortName)
             {
                 flag = true;
                 CloseInternal();
@@ -378,7 +378,7 @@ namespace Messages
             do
             {
                 flag = false;
-                if (this.HasEventHandler())
+                if (this.HasEventHandler)
                 {
                     if (valid_port == true)
                     {
@@ -532,7 +532,7 @@ namespace Messages
 
         public static string BuildConnectionString(Dictionary<string, string> mediaparams)
         {
-            return "serial:" + SPort + "=" + ParameterHelper.GetConfigurationValueFromDictionaryList(mediaparams, SPort);
+            return "serial:" + SPort + "=" + SettingsLoader.GetRequired(mediaparams, SPort);
         }
     }
 }
