@@ -1,0 +1,84 @@
+using System.Collections.Specialized;
+using CommandLine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Flasher.Tests
+{
+    /// <summary>
+    /// Runs the start with the console captured.
+    /// </summary>
+    public static class Start
+    {
+        public static int Run(out string output, params string[] args)
+        {
+            return Capture(() => Program.Run(args), out output);
+        }
+
+        public static int Capture(Func<int> action, out string output)
+        {
+            TextWriter original = Console.Out;
+            StringWriter writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                return action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+                output = writer.ToString();
+            }
+        }
+    }
+
+    public class StartTests
+    {
+        [Fact]
+        public void UserCheckRefusesHereWithTheNote()
+        {
+            string output;
+            int code = Start.Capture(() => Program.Main(new[] { "-h" }), out output);
+            Assert.Equal(10, code);
+            Assert.Contains("Use of this software is not allowed", output);
+            Assert.DoesNotContain("Help:", output);
+        }
+
+        [Fact]
+        public void HelpListsEverySwitch()
+        {
+            string output;
+            Assert.Equal(9, Start.Run(out output, "-h"));
+            foreach (var field in typeof(Core.ArgumentNames).GetFields())
+                Assert.Contains("--" + field.GetValue(null) + " or -", output);
+        }
+
+        [Fact]
+        public void BadArgumentsEndWithCode8()
+        {
+            string output;
+            Assert.Equal(8, Start.Run(out output, "--cmd", "bogus", "--fwfile", "x.bin", "---exit"));
+            Assert.Contains("Illegal value for cmd", output);
+            Assert.Equal(8, Start.Run(out output, "--cmd", "get", "---exit"));
+            Assert.Contains("Required parameter fwfile is missing", output);
+        }
+
+        [Fact]
+        public void EnvironmentVariableOverridesTheCommandLine()
+        {
+            SettingsLoader settings = new SettingsLoader();
+            settings.LoadFromCollection(new NameValueCollection { { "outdir", "cli" } });
+            Assert.Equal("cli", settings.GetValue("outdir", "default"));
+            Environment.SetEnvironmentVariable("env_outdir", "env");
+            try
+            {
+                Assert.Equal("env", settings.GetValue("outdir", "default"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("env_outdir", null);
+            }
+        }
+    }
+}
