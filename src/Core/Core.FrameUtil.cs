@@ -115,7 +115,15 @@ namespace Core
                     if (r_crc == c_crc) // check CRC of cont
                     {
                         // packet is OK, put it to the queue
-                        inFrames.Add(new Packet(ioData.GetRange(index + 3, contLength)));
+                        // A command the parser doesn't know is dropped with its frame.
+                        try
+                        {
+                            inFrames.Add(new Packet(ioData.GetRange(index + 3, contLength)));
+                        }
+                        catch (System.ArgumentException e)
+                        {
+                            Log.Error("NmsFrameUtil.CheckPacket: " + debug + " dropping frame: " + e.Message);
+                        }
 
                         int endIdx = (index + allLen);
                         Log.Debug("NmsFrameUtil.CheckPacket: " + debug + " OK, putting to handling (handled 0..." + "endIdx: " + endIdx + ")");

@@ -33,6 +33,7 @@ namespace ModemStandIn
         private static readonly byte[] MenuText = Encoding.ASCII.GetBytes(
             "\r\nProgramming menu\r\n1) Radio settings\r\n2) Exit programming mode\r\nEnter selection >");
         private static readonly byte[] OemText = Encoding.ASCII.GetBytes("*H8_OEM*");
+        private static readonly string[] TypeNames = { "", "GETVAL", "SETVAL", "VALUE", "ERROR", "ACK" };
 
         private readonly ModemOptions _options;
         private readonly List<byte> _buffer = new List<byte>();
@@ -156,7 +157,7 @@ namespace ModemStandIn
             byte type = command[0];
             ushort id = command.Length >= 4 ? (ushort)(command[2] << 8 | command[3]) : (ushort)0;
             byte[] data = type == SetVal && command.Length >= 4
-                ? command[4..Math.Min(command.Length, 2 + command[1])]
+                ? command[4..Math.Max(4, Math.Min(command.Length, 2 + command[1]))]
                 : new byte[0];
             string request = "<- " + TypeName(type) + (command.Length >= 4 ? " " + Dotted(id) : "")
                 + (type == SetVal ? " data " + Show(data) : "")
@@ -190,7 +191,7 @@ namespace ModemStandIn
                 SendValue(header, replyId, id, data);
                 int count = _options.Values.Count + 2;
                 SendValue(header, replyId, CountId, new byte[] { (byte)(count >> 8), (byte)count });
-                foreach (KeyValuePair<ushort, byte[]> pair in _options.Values.ToList())
+                foreach (KeyValuePair<ushort, byte[]> pair in _options.Values)
                     SendValue(header, replyId, pair.Key, pair.Value);
                 SendValue(header, replyId, EndId, new byte[0]);
             }
@@ -243,7 +244,7 @@ namespace ModemStandIn
                 Take(1);
                 string name = first == 0x05 ? "check" : first == 0x48 ? "prepare erase" : "start write";
                 Console.WriteLine("<- boot " + first.ToString("X2") + " (" + name + ")");
-                Send(new byte[] { Ack }, "ACK 06");
+                SendAck("");
                 return true;
             }
             if (first == 0x58)
@@ -252,7 +253,7 @@ namespace ModemStandIn
                     return false;
                 Console.WriteLine("<- boot erase " + Hex(_buffer.GetRange(0, 4)) + " (block " + _buffer[2] + ")");
                 Take(4);
-                Send(new byte[] { Ack }, "ACK 06");
+                SendAck("");
                 return true;
             }
             if (first != 0x50)
@@ -271,14 +272,14 @@ namespace ModemStandIn
                 _image.AddRange(_buffer.GetRange(1, BlockLength - 2));
                 Take(BlockLength);
                 Console.WriteLine("<- boot data block " + (_image.Count / (BlockLength - 2)) + ", image " + _image.Count + " bytes");
-                Send(new byte[] { Ack }, "ACK 06");
+                SendAck("");
                 return true;
             }
             if (endCommand && (_buffer.Count >= BlockLength || _buffer.Count == EndCommand.Length && quiet))
             {
                 Take(EndCommand.Length);
                 Console.WriteLine("<- boot end command");
-                Send(new byte[] { Ack }, "ACK 06, normal mode");
+                SendAck(", normal mode");
                 _bootloader = false;
                 SaveImage();
                 return true;
@@ -325,6 +326,11 @@ namespace ModemStandIn
             Console.WriteLine("-> " + description);
         }
 
+        private void SendAck(string note)
+        {
+            Send(new byte[] { Ack }, "ACK 06" + note);
+        }
+
         private void Take(int count)
         {
             _buffer.RemoveRange(0, count);
@@ -367,15 +373,7 @@ namespace ModemStandIn
 
         private static string TypeName(byte type)
         {
-            switch (type)
-            {
-                case GetVal: return "GETVAL";
-                case SetVal: return "SETVAL";
-                case Value: return "VALUE";
-                case Error: return "ERROR";
-                case AckFrame: return "ACK";
-                default: return "type " + type.ToString("X2");
-            }
+            return type >= GetVal && type <= AckFrame ? TypeNames[type] : "type " + type.ToString("X2");
         }
 
         private static string Dotted(ushort id)
