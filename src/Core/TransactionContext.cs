@@ -95,9 +95,19 @@ namespace Core
       // SelectItemHandler returned.
       if (_requestHandler != new TransactionHandlers.TransactionHandler(TransactionHandlers.RejectUnsupported))
       {
+        // The wait is armed before the frame goes out, so a reply that completes the request at
+        // once is kept and no timer fires after it.
+        if (waitForResponse)
+        {
+          expected_count = 0;
+          got_values = 0;
+          _aTimer.SetInterval2(_req.TimeoutMs);
+          _waitingResp = true;
+          _aTimer.SetEnabled2(true);
+        }
         _proto.SendFrame(_req, _req.GetSendDelegate(), _req.GetSingleItemArrayIndex());
         if (waitForResponse)
-          WaitForResponse(_req.TimeoutMs);
+          WaitForResponse();
       }
       else
       {
@@ -160,13 +170,8 @@ namespace Core
     /// Polls every 5 ms until CompleteRequest clears _waitingResp, from the timer or from a
     /// response. The protocol's c() is also called about once a second.
     /// </summary>
-    protected void WaitForResponse(int timeoutMs)
+    protected void WaitForResponse()
     {
-      expected_count = 0;
-      got_values = 0;
-      _aTimer.SetInterval2(timeoutMs);
-      _waitingResp = true;
-      _aTimer.SetEnabled2(true);
       DateTime now1 = DateTime.Now;
       DateTime now2 = now1;
       while (_waitingResp)

@@ -130,8 +130,6 @@ namespace Flasher.Tests
             Assert.Equal(FrameInfo.FrameType.GETVAL, get.Command.GetFrameType());
             if (reply != null)
             {
-                // A reply that comes before WaitForResponse starts is lost (it sets _waitingResp again).
-                Thread.Sleep(30);
                 protocol.ReceiveBytes(reply(get.Routing().RequestId()).ToList());
             }
             Assert.True(run.Wait(trntmo + 3000), "request never ended");
