@@ -135,10 +135,10 @@ namespace Core
             if (rTrn != null && rTrn.Content != null)
             {
                 // This overrides the parallelism given when each item was created, including the 1
-                // passed for the start marker and OPEN; only CLOSE is forced to 1.
+                // passed for the start marker; only OPEN and CLOSE are forced to 1.
                 foreach (TransactionItem jobitem in mylist)
                 {
-                    if (jobitem.OperType == TransactionItem.OperationType.VIRT_CLOSE)
+                    if (jobitem.OperType == TransactionItem.OperationType.VIRT_CLOSE || jobitem.OperType == TransactionItem.OperationType.VIRT_OPEN)
                     {
                         jobitem.parallelism = 1;
                     }
@@ -187,11 +187,11 @@ namespace Core
         {
             bool bCreate = false;
             bool bNoDataId = string.IsNullOrEmpty(rItem.GetDataId());
-            // Items with no common op but also no data id enter this branch, so CommonOp may be
-            // null here and Trim would then throw.
+            // Items with no common op but also no data id enter this branch; a null CommonOp is
+            // taken as empty.
             if (!string.IsNullOrEmpty(rItem.CommonOp) || bNoDataId)
             {
-                string sOp = rItem.CommonOp.Trim().ToLower();
+                string sOp = (rItem.CommonOp ?? "").Trim().ToLower();
                 if (sOp.Length > 0)
                 {
                     switch (sOp)
