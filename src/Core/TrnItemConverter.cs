@@ -206,7 +206,7 @@ public static class TrnItemConverter
 							string id = identityIds[k];
 							// Ids of length 1 or shorter are skipped.
 							if (id.Length > 1) {
-								AddIdentityRequest(message, ref textTrn, ref items, (Address)textTrn.FromDevice(), (Address)textTrn.ToDevice(), id);
+								AddIdentityRequest(message, ref textTrn, ref items, from, to, id);
 							}
 						}
 						item = null;
@@ -286,6 +286,7 @@ public static class TrnItemConverter
 									if (dataItem.GetArrayIndex() < 0 && itemOp.IndexOf("array") == 0) {
 										dataItem.SetArrayIndex(0);
 										dataItem.SetItemOp("all1by1");
+										itemOp = dataItem.GetItemOp();
 									}
 									bool getAllOneByOne = false;
 									if (itemOp.IndexOf("all1by1") >= 0 || itemOp.IndexOf("array.all") >= 0 || itemOp.IndexOf("array.getall") >= 0 || itemOp.IndexOf("array.all1by1") >= 0) {
@@ -304,14 +305,9 @@ public static class TrnItemConverter
 										item = new Commands.SetRequest(ref singleItems, from, to, (Calendar.NmsId)dataItem.GetDataId(), ProtocolHelper.ArrayOperation.GetAllItems, allData);
 									} else {
 										Calendar.Log.Info(logPrefix + " GET");
-										// A plain GET is built only when the whole transaction is
-										// GET; a verb override to get under another type builds
-										// nothing.
-										if (trnType == TextTransaction.TrnType.GET) {
-											item = new Commands.GetRequest(ref singleItems, from, to, (Calendar.NmsId)dataItem.GetDataId());
-										} else {
-											item = null;
-										}
+										// A plain GET is built also for a verb override to get
+										// under another type.
+										item = new Commands.GetRequest(ref singleItems, from, to, (Calendar.NmsId)dataItem.GetDataId());
 									}
 									break;
 								}
