@@ -389,6 +389,7 @@ namespace Calendar
                 if (TrySetProgrammingMode(periphMedia) == false)
                 {
                     message = "Can't connect to device";
+                    periphMedia.CloseConnection();
 				    return false;
                 }
 			}
@@ -431,6 +432,7 @@ namespace Calendar
                         else if (wrongResponse.StartsWith("\\02\\00\\0B\\00\\00"))
             		    {
                             message = "Your device is not in recovery mode. Connect to the device first and run normal flashing process";
+                            periphMedia.CloseConnection();
                             return false;
             		    }
                     }
@@ -535,7 +537,7 @@ namespace Calendar
 				    // Reads all the data and store to the defined buffer
 				    all_read_bytes = aPeriphMedia.ReadData(readBuf, 0,  readBuf.Length );
 				
-				    if (all_read_bytes >= 17)
+				    if (all_read_bytes > 0)
 				    {
 				        string readBytes = HexCodec.AsciiSubstring(readBuf, 0, all_read_bytes);
 				        totalResponse += readBytes;
@@ -630,6 +632,10 @@ namespace Calendar
 			_netConnection.SwitchDuplex(false);
 
             TransactionResponse response = (TransactionResponse)nmsGetManyValues.GetResponse();
+            if (response == null || ((Response)response).GetOtherItem() == false)
+            {
+                throw new TimeoutException("No response from the modem!");
+            }
             foreach (Packet item in response.GetDataContent())
             {
                 if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)

@@ -1,6 +1,9 @@
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using Calendar;
 using Core;
 using Xunit;
@@ -152,6 +155,45 @@ namespace Flasher.Tests
             string output;
             Assert.Equal(13, Start.Run(out output, "--cmd", "recovery", "--fwfile", Firmware(), "--connection", modem.Connection, "---exit"));
             Assert.Contains("Your device is not in recovery mode", output);
+        }
+
+        [Fact]
+        public void DeviceGivesUpOnASilentModem()
+        {
+            using StandIn modem = new StandIn("--recovery");
+            Device device = new Device();
+            string message, deviceId;
+            int baudRate;
+            Assert.False(device.TryReadRecoveryData(modem.Connection, out message, out deviceId, out baudRate));
+            Assert.Equal("Can't connect to device", message);
+            Assert.Contains("connection closed", modem.Output);
+
+            device.NetConnection = new NetConnector(MediaFactory.CreateMedia(modem.Connection), ProtocolFactory.CreateProtocol(device.ProtocolString));
+            device.NetConnection.Connect();
+            Assert.Throws<TimeoutException>(() => device.ReadNamedValues());
+            device.CloseConnection();
+        }
+
+        [Fact]
+        public void ProgrammingModeTakesAPromptInPieces()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                Thread.Sleep(300);
+                foreach (string piece in new[] { "Main menu\r\n", "Enter sel", "ection >" })
+                {
+                    client.GetStream().Write(Encoding.ASCII.GetBytes(piece));
+                    Thread.Sleep(300);
+                }
+                Thread.Sleep(3000);
+            });
+            MediaConnection media = MediaFactory.CreateMedia("sockettcp:ip=127.0.0.1,port=" + ((IPEndPoint)listener.LocalEndpoint).Port + ",baud=38400");
+            Assert.True(new Device().TrySetProgrammingMode(media));
+            media.CloseConnection();
+            listener.Stop();
         }
 
         [Fact]
