@@ -307,7 +307,7 @@ namespace Commands {
 		/// <param name="index"></param>
 		/// <param name="value"></param>
 		protected void BuildIndexedCommand(Calendar.NmsId nmsId, Core.ProtocolHelper.ArrayOperation operation, int index, byte[] value) {
-			if (index >= 0) {
+			if (index >= 0 || operation != Core.ProtocolHelper.ArrayOperation.None) {
 				byte[] r_Data = BuildArrayCommandData(operation, (ushort)index, value);
 				_command = new Messages.DataMessage(nmsId, r_Data);
 			} else {

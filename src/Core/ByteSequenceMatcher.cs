@@ -37,9 +37,8 @@ namespace Core
         /// <returns>TRUE: when the whole word has just been matched</returns>
         public bool MatchNextByte(byte bIn)
         {
-            // On a mismatch the position resets to zero without rechecking the current byte
-            // against the first pattern byte, so overlapping starts can be missed; a match returns
-            // true once and restarts for the next occurrence.
+            // On a mismatch the position resets, and the current byte is checked again against the
+            // first pattern byte; a match returns true once and restarts for the next occurrence.
             if (bIn == _byteBuf[_indexIn])
             {
                 _indexIn++;
@@ -52,7 +51,7 @@ namespace Core
             }
             else
             {
-                _indexIn = 0;
+                _indexIn = (bIn == _byteBuf[0]) ? 1 : 0;
             }
             return false;
         }

@@ -97,6 +97,13 @@ namespace Core
             this.OvrdAddr = source.OvrdAddr;
 
             this._arrIdx = source._arrIdx;
+            this._itemOp = source._itemOp;
+            this.CommonOp = source.CommonOp;
+            this.Opt1 = source.Opt1;
+            this.OptDelayMs = source.OptDelayMs;
+            this.TrnDurationMs = source.TrnDurationMs;
+            this.AckDurationMs = source.AckDurationMs;
+            this.ProtoTrnType = source.ProtoTrnType;
 
             // Stays null when the source has no data; only a non-null source list is copied byte
             // by byte into a new list.

@@ -269,6 +269,7 @@ namespace Core {   // json lite version - do not be confused
         /// </summary>
         public ParseStatus ScanTokens(string js, out int count) {
             count = 0;
+            Reset();
             scan_only_mode = 1;
             ParseStatus res = jsmn_parse(1, js);
             scan_only_mode = 0;

@@ -92,7 +92,7 @@ namespace Core
                     if (CountString(Media, ".") == 3)
                     {
                         PortPos = Media.IndexOf(":");
-                        if (PortPos > 8)
+                        if (PortPos > 0)
                             Media = Media.Substring(0, PortPos) + ",port=" + Media.Substring(PortPos + 1);
                         Media = "sockettcp:ip=" + Media;
                     }
@@ -120,7 +120,7 @@ namespace Core
                     }
                     // Accepts only hosts with fewer than three dots and no spaces, commas or '='.
                     // Input that fails is left unchanged and usually fails the match below.
-                    if ((CountString(ip, ".") < 3 && CountString(ip, " ") == 0 && (CountString(ip, ",") == 0 && CountString(ip, "=") == 0)) && portnumber > 0 && portnumber < 65535)
+                    if ((CountString(ip, ".") < 3 && CountString(ip, " ") == 0 && (CountString(ip, ",") == 0 && CountString(ip, "=") == 0)) && portnumber > 0 && portnumber <= 65535)
                     {
                         Media = "sockettcp:ip=" + ip;
                         if (portnumberpos > 0)

@@ -266,6 +266,7 @@ namespace Core
             this.contmoms = source.contmoms;
             this.fromdevice = source.fromdevice;
             this.todevice = source.todevice;
+            this._addr = source._addr;
 
             this.datacount = 0;
             this.status = source.status;

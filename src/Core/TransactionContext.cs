@@ -31,6 +31,7 @@ namespace Core
     private List<Packet> _replies = new List<Packet>();
     public TransactionHandlers.TransactionHandler _requestHandler = new TransactionHandlers.TransactionHandler(TransactionHandlers.HandleDefaultReply);
     public IntervalTimer _aTimer = new IntervalTimer();
+    private int _completed;
 
     public TransactionContext(ContextDisposeHandler disposeHandler, NmsProtocol protocol, Commands.TransactionItem request, ushort requestId)
     {
@@ -227,6 +228,9 @@ namespace Core
 
     public void CompleteRequest(bool success, string error)
     {
+      // Only the first call completes: the timer and a final reply can both get here.
+      if (Interlocked.Exchange(ref _completed, 1) == 1)
+        return;
       bool isProtocolInternal = _req.IsProtocolInternal;
       string str1 = "++OK++ ";
       bool flag = success;
@@ -257,8 +261,8 @@ namespace Core
       Response nr = _req.GetResponse();
       _req.DoneOK = flag;
       nr.DoneOK = flag;
-      nr.Signal(flag);
       nr.OptErrorText = error;
+      nr.Signal(flag);
       // Protocol-internal requests skip the retry cut-off, item completion and the
       // RECEIVE_TRN_ITEM callback.
       if (!isProtocolInternal)

@@ -95,6 +95,30 @@ namespace Flasher.Tests
         }
 
         [Fact]
+        public void AnAddNewItemSetWithoutIndexKeepsItsArrayOperation()
+        {
+            var items = new DataItemList();
+            var set = new Commands.SetRequest(ref items, Host, Node, Id, ProtocolHelper.ArrayOperation.AddNewItem, new byte[] { 0xAA });
+            var command = Assert.IsType<DataMessage>(Assert.Single(Parse(Bytes(set.GetSingleItemArrayIndex()))).Command);
+            Assert.Equal(new byte[] { 0x02, 0xAA }, command.Data);
+        }
+
+        [Fact]
+        public void CopiesKeepEverySetting()
+        {
+            var item = new DataItem("9.1223", new List<byte> { 1 }) { CommonOp = "op", Opt1 = "o", OptDelayMs = 5, TrnDurationMs = 6, AckDurationMs = 7 };
+            item.SetItemOp("nrok");
+            var copy = new DataItem(item);
+            Assert.Equal(("nrok", "op", "o", 5, 6, 7), (copy.GetItemOp(), copy.CommonOp, copy.Opt1, copy.OptDelayMs, copy.TrnDurationMs, copy.AckDurationMs));
+
+            var frame = new MessageFrame();
+            frame.SetAddress("291");
+            var text = new TextTransaction();
+            text.SetContent(frame);
+            Assert.Equal("291", text.Content.GetAddress());
+        }
+
+        [Fact]
         public void AnErrorFrameGivesItsCode()
         {
             // header with request id 0x0007, then ERROR, failed GETVAL, code 0x0004
@@ -175,6 +199,20 @@ namespace Flasher.Tests
         }
 
         [Fact]
+        public void ATimeoutAfterTheReplyLeavesTheGetDone()
+        {
+            var protocol = (CommandLine.NmsProtocol)ProtocolFactory.CreateProtocol("norvinia_nmsg1p2:trntmo=300");
+            var request = new Commands.GetRequest(NmsFrameTests.Host, NmsFrameTests.Node, Id);
+            var step = new TransactionContext(null, protocol, request, 2);
+            step.CompleteRequest(true, "");
+            step.CompleteRequest(false, "timeout"); // the timer firing as the VALUE ends the request
+
+            var response = (Commands.TransactionResponse)request.GetResponse();
+            Assert.True(((Response)response).GetOtherItem(), response.OptErrorText);
+            Assert.Equal("", response.OptErrorText);
+        }
+
+        [Fact]
         public void AnErrorReplyFailsTheGetAtOnce()
         {
             var (response, ms) = Get(2000, r => Reply((ushort)(r + 1), new ErrorMessage(FrameInfo.FrameType.GETVAL, ProtocolHelper.ErrorCode.ERROR_NO_ACCESS)));
@@ -182,6 +220,33 @@ namespace Flasher.Tests
             Assert.False(((Response)response).GetOtherItem());
             Assert.Contains("ERROR_NO_ACCESS", response.OptErrorText);
             Assert.True(ms < 1500, "ended by the timeout, not by the ERROR: " + ms + " ms");
+        }
+    }
+
+    public class MediaTests
+    {
+        [Fact]
+        public void AShortIpAndPortGoToTcp()
+        {
+            Assert.Equal("10.0.0.1:5555", MediaFactory.CreateMedia("10.0.0.1:5555").GetMediaAddress());
+        }
+
+        [Fact]
+        public void AWordIsFoundAfterARepeatedFirstByte()
+        {
+            var matcher = new ByteSequenceMatcher("*H8_*");
+            foreach (byte b in HexCodec.GetUtf8Bytes("x**H8_*y"))
+                matcher.MatchNextByte(b);
+            Assert.Equal(1, matcher.GetTotalMatchCount());
+        }
+
+        [Fact]
+        public void ScanningAfterAParseCountsTheNewText()
+        {
+            var parser = new JsmnParser();
+            parser.Parse("{\"a\":[1,2]}");
+            Assert.Equal(JsmnParser.ParseStatus.JSMN_SUCCESS, parser.ScanTokens("{\"b\":2}", out int count));
+            Assert.Equal(3, count);
         }
     }
 }
