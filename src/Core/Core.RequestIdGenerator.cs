@@ -20,7 +20,9 @@ namespace Core
         private ushort RandomEvenValue()
         {
             // Even value in 0..65532.
-            ushort val = (ushort)(_rand.Next() % _randomMax);
+            ushort val;
+            lock (_rand)
+                val = (ushort)(_rand.Next() % _randomMax);
             return (ushort)(val - val % 2);
         }
 
@@ -231,7 +233,7 @@ namespace Core
 
         private int GetFlagBit(string flagOrHex)
         {
-            int flagAsInteger = 0;
+            int flagAsInteger = -1;
 
             switch (flagOrHex.Trim().ToLower())
             {
@@ -319,10 +321,13 @@ namespace Core
             }
 
             int flagAsInteger = GetFlagBit(flagOrName);
+            if (flagAsInteger < 0)
+            {
+                return _flags;
+            }
 
             if (bValue)
             {
-                // Unknown names fall back to bit 0, so they change the send mode bit.
                 _flags |= (byte)(1 << flagAsInteger);
             }
             else

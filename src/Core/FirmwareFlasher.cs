@@ -221,7 +221,7 @@ namespace Core
                             Thread.Sleep(pollInterval);
                         }
                         Log.Write(Log.LogSymbol.Debug, "Poll elapsed: " + DateTime.Now.Subtract(startTime).ToString());
-                        if (pollTimeout > 0)
+                        if (pollTimeout > 0 && ready == false)
                         {
                             if (DateTime.Now.Subtract(startTime).TotalSeconds > pollTimeout)
                             {

@@ -49,9 +49,8 @@ namespace Core {
             {
                 Dictionary<string, string> dictionary = ProtocolFactory.ParseSettings( match.Groups[ "protocolparams" ].Value );
                 // The short name is mapped to the canonical one so that both names reach the same
-                // case. The match ignores case, but the switch is case-sensitive, so a name in
-                // other casing reaches the unsupported exception.
-                switch( ( ( match.Groups[ "protocol" ].Value == NmsProtocol.NMSProtocolDeprName ) ? NmsProtocol.NMSProtocolName : match.Groups[ "protocol" ].Value ) )
+                // case, in any casing.
+                switch( ( ( match.Groups[ "protocol" ].Value.ToLower() == NmsProtocol.NMSProtocolDeprName ) ? NmsProtocol.NMSProtocolName : match.Groups[ "protocol" ].Value.ToLower() ) )
                 {
                     case "norvinia_nmsg1p2":
                         return new NmsProtocol( dictionary )
