@@ -41,8 +41,8 @@ namespace Calendar
             _aesCipher = new RijndaelManaged();
             _aesCipher.BlockSize = 128;
             _aesCipher.KeySize = 128;
-            _aesCipher.Mode = CipherMode.CFB;
-            _aesCipher.Padding = PaddingMode.PKCS7;
+            _aesCipher.Mode = CipherMode.ECB;
+            _aesCipher.Padding = PaddingMode.None;
             SetIV(CRYPT_STATIC_DATA);
         }
 

@@ -655,8 +655,7 @@ namespace Calendar
                         _return = false;
                     }
                 }
-                if (_shouldbedigit) t *= _base;
-                if (digit > _base)
+                if (digit >= _base)
                 {
                     _shouldbedigit = false;
                     if (_strict)
@@ -664,9 +663,9 @@ namespace Calendar
                         _return = false;
                     }
                 }
-                else
+                else if (_shouldbedigit)
                 {
-                    t += digit;
+                    t = t * _base + digit;
                 }
                 if (_shouldbedigit) ++index;
             }
@@ -1111,9 +1110,10 @@ namespace Calendar
                 case DataType.BYTE:
                 case DataType.INT8:
                     int retval = ParseIntChecked(input, out parsed);
-                    // Convert.ToByte throws for values outside 0 to 255, which includes any
-                    // negative INT8 value.
-                    ret[0] = Convert.ToByte(retval);
+                    // A negative value is stored as its two's complement byte; a value outside
+                    // -128 to 255 does not fit in a byte and is reported as not parsed.
+                    if (retval < -128 || retval > 255) parsed = false;
+                    ret[0] = (byte)retval;
                     break;
                 case DataType.UINT16:
                 case DataType.WORD:

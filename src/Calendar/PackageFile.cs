@@ -113,7 +113,7 @@ namespace Calendar
                     if (id != child.attachmentid)
                     {
                         this.WriteAttachment(ref textWriter, child);
-                        attList.Add(child.attachment, child.attachmentid);
+                        attList[child.attachment] = child.attachmentid;
                     }
                 }
             }            
@@ -580,8 +580,8 @@ namespace Calendar
             string[] array = patterns;
             foreach (string input in array)
             {
-                string input2 = System.Text.RegularExpressions.Regex.Replace(input, "\\*", ".*");
-                if (System.Text.RegularExpressions.Regex.IsMatch(value, input2))
+                string input2 = "^" + System.Text.RegularExpressions.Regex.Escape(input).Replace("\\*", ".*") + "$";
+                if (System.Text.RegularExpressions.Regex.IsMatch(value, input2, RegexOptions.Singleline))
                 {
                     result = true;
                     break;

@@ -158,6 +158,58 @@ namespace Flasher.Tests
             Assert.Equal("Old version of pff file!", ex.Message);
         }
 
+        [Fact]
+        public void ProductsSharingAFileUnderTwoIdsGetBoth()
+        {
+            List<IdentificationStep> none = new List<IdentificationStep>();
+            string fw = Protect("fw.bin", Key);
+            List<ProductDescriptor> products = new List<ProductDescriptor>();
+            foreach (string id in new[] { "fw1", "fw2" })
+                products.Add(new ProductDescriptor { productName = "Modem " + id, identificationMethods = none, inittransfer = none, prerun = none, postrun = none, attachmentid = id, version = "1", attachment = fw, encryption = "0", expression = "", selectors = "eu" });
+            string pff = Path.Combine(_dir, "two.pff");
+            new PackageFile().WritePackage(pff, new NameValueCollection { { "selectorsavailable", "eu" } }, products);
+            PackageFile package = new PackageFile();
+            package.LoadAndVerify(pff, out bool valid);
+            Assert.True(valid);
+            Assert.Equal(new[] { "fw1", "fw2" }, package.ListAttachmentIds());
+        }
+
+        [Fact]
+        public void WildcardPatternsMatchTheWholeTextLiterally()
+        {
+            Assert.True(PackageFile.MatchesAnyPattern("SLFLOEM\r\nH8_ ok\r\n", "*H8_*"));
+            Assert.True(PackageFile.MatchesAnyPattern("2.0.28", "1.9|2.0.*"));
+            Assert.False(PackageFile.MatchesAnyPattern("XSPL0020", "SPL0020"));
+            Assert.False(PackageFile.MatchesAnyPattern("2x0", "2.0"));
+        }
+
+        [Fact]
+        public void NumbersTakeOnlyTheirBaseDigitsAndBytesDoNotOverflow()
+        {
+            int value = 0, consumed = 0;
+            Assert.False(HexCodec.TryParseNumberStrict("0b12", ref value, ref consumed));
+            Assert.Equal(1, value);
+            Assert.True(HexCodec.TryParseNumber("12a", ref value, ref consumed));
+            Assert.Equal(12, value);
+            Assert.Equal(new byte[] { 0xFE }, HexCodec.ParseValue("-2", HexCodec.DataType.INT8, out bool parsed));
+            Assert.True(parsed);
+            HexCodec.ParseValue("300", HexCodec.DataType.UINT8, out parsed);
+            Assert.False(parsed);
+        }
+
+        [Fact]
+        public void AesCtrCipherDecryptsWhatItEncrypted()
+        {
+            AesCtrCipher cipher = new AesCtrCipher();
+            cipher.SetCryptoKey(TestKey);
+            cipher.SetEncryptAuxKey(Key);
+            cipher.SetDecryptAuxKey(Key);
+            cipher.EncryptMessage(7, Payload[..40], out byte[] sealedText);
+            Assert.NotEqual(Payload[..40], sealedText);
+            cipher.DecryptMessage(7, sealedText, out byte[] plain);
+            Assert.Equal(Payload[..40], plain);
+        }
+
         private int Get(string pff, string id, out string output)
             => Start.Run(out output, "--cmd", "get", "--fwfile", pff, "--id", id, "--outdir", Path.Combine(_dir, "out"), "---exit");
 
