@@ -73,7 +73,7 @@ namespace Calendar
             if (EnsureEntry(id, value))
             {
                 _valueMap[id].ModelValue = value;
-                if (!_valueMap[id].IsInSync())
+                if (!_valueMap[id].IsInSync() && !_changedValues.Contains(id))
                 {
                     _changedValues.Add(id);
                 }

@@ -72,10 +72,7 @@ namespace Calendar
 
         public void ProtectStream(MemoryStream ms, string outFileName, bool ck)
         {
-            StreamReader sr = new StreamReader(ms, Encoding.UTF8);
-            ms.Position = 0;
-            string data = sr.ReadToEnd();
-            this.WriteProtectedFile(HexCodec.GetUtf8Bytes(data), outFileName, ck);
+            this.WriteProtectedFile(ms.ToArray(), outFileName, ck);
         }
 
         public void ProtectFile(string inFileName, string outFileName)

@@ -80,8 +80,9 @@ namespace Calendar
         /// </summary>
         static TransactionResponse QueryItems(Commands.TransactionItem aNMS, NetConnector aConn)
         {
-            // Clear the previous result of the values
+            // Clear the previous result of the values and the errors
             _valList.Clear();
+            _errList.Clear();
 
 			// sends the request to the peer system
             aConn.Request(aNMS);

@@ -153,7 +153,7 @@ namespace Calendar
                 }
                 json.Append("{");
                 json.Append(" \"value\" : " + string.Format("{0,-7}", error.Code.ToString()) + ", ");
-                json.Append(" \"description\" : \"" + error.Description.Trim() + "\"");
+                json.Append(" \"description\" : \"" + System.Web.HttpUtility.JavaScriptStringEncode(error.Description.Trim()) + "\"");
                 json.Append(" }");
                 json.Append("\r\n");
             }
@@ -194,7 +194,7 @@ namespace Calendar
                     json.Append(", \"nms_type\": \"" + descriptor.NmsType.ToString() + "\"\r\n");
 
                     json.Append(indent);
-                    json.Append(", \"description\" : \"" + descriptor.Description + "\"\r\n");
+                    json.Append(", \"description\" : \"" + System.Web.HttpUtility.JavaScriptStringEncode(descriptor.Description) + "\"\r\n");
                     json.Append(indent);
                     json.Append(", \"value_type\" : \"" + descriptor.ValueKind.ToString() + "\"\r\n");
 
@@ -220,7 +220,7 @@ namespace Calendar
                             }
                             key = key.Replace("\\", "-");
                             key = key.Substring(1); // " removal
-                            json.Append("{ \"" + description + "\" : \"" + key + "\" }\r\n");
+                            json.Append("{ \"" + System.Web.HttpUtility.JavaScriptStringEncode(description) + "\" : \"" + key + "\" }\r\n");
                         }
                         json.Append(indent + "    ]\r\n");
                     }

@@ -32,7 +32,7 @@ namespace Calendar
             , System.Collections.Specialized.NameValueCollection infoTags
             , List<ProductDescriptor> products)
         {
-            var fs = new FileStream(path,FileMode.Create);
+            using var fs = new FileStream(path,FileMode.Create);
             var textWriter = new XmlTextWriter(fs, Encoding.UTF8);
 
             textWriter.Formatting = Formatting.Indented;

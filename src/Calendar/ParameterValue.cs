@@ -427,11 +427,13 @@ namespace Calendar
                 case DataKind.INT8:
                 case DataKind.UINT8:
                 case DataKind.BYTE:
-                    // inRange carries the checked parser's verdict back to the caller.
+                    // inRange carries the checked parser's verdict, and for the unsigned kinds the
+                    // 0 to 255 range, back to the caller.
                     number = HexCodec.ParseIntChecked(text, out inRange);
                     if (resolved != DataKind.INT8)
                     {
-                        result[0] = Convert.ToByte(number);
+                        inRange = inRange && number >= 0 && number <= 255;
+                        result[0] = (byte)number;
                     }
                     else
                     {
@@ -472,9 +474,10 @@ namespace Calendar
 
                     if (parts.Length >= 2)
                     {
-                        // When both parts are present, inRange ends up holding only the second
-                        // part's check.
-                        number = HexCodec.ParseIntChecked(parts[1], out inRange);
+                        // When both parts are present, inRange holds both parts' checks.
+                        bool secondInRange;
+                        number = HexCodec.ParseIntChecked(parts[1], out secondInRange);
+                        inRange = inRange && secondInRange;
                         // Only the first byte of the 16-bit conversion is kept as the signed third
                         // byte.
                         result[2] = Util.ToBytes((short) number)[0];
@@ -549,9 +552,9 @@ namespace Calendar
                     break;
 
                 case DataKind.PRROUTE_ARRAY:
-                    // Each part has the form "name: number"; the part after the first colon is
-                    // parsed.
-                    parts = text.Split(' ');
+                    // Each part has the form "name: number" (the space after the colon is dropped
+                    // before the split); the part after the first colon is parsed.
+                    parts = text.Replace(": ", ":").Split(' ');
                     ushort via = 0;
                     ushort to = 0;
                     byte lq = 0;

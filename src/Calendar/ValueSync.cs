@@ -73,10 +73,16 @@ namespace Calendar
             _vm = vm;            
 
             _handlers.SubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(handler));
-            _lastResponse = _handlers.Transmit(new GetAllRequest(sender, dest));
-            // A new delegate of the same method and target compares equal, so this removes the one
-            // added above.
-            _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(handler));
+            try
+            {
+                _lastResponse = _handlers.Transmit(new GetAllRequest(sender, dest));
+            }
+            finally
+            {
+                // A new delegate of the same method and target compares equal, so this removes the
+                // one added above, also when Transmit throws.
+                _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(handler));
+            }
         }
 
         /// <summary>
@@ -135,9 +141,14 @@ namespace Calendar
 
             _handlers.SubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(OnResponseReceived));
             // The value to write is the record's model value in its raw bytes.
-            _lastResponse = _handlers.Transmit(new SetRequest(sender, dest, _reqVID, vm.GetValue(_reqVID).ModelValue.ToBytes()));
-
-            _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(OnResponseReceived));
+            try
+            {
+                _lastResponse = _handlers.Transmit(new SetRequest(sender, dest, _reqVID, vm.GetValue(_reqVID).ModelValue.ToBytes()));
+            }
+            finally
+            {
+                _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(OnResponseReceived));
+            }
         }
 
         public void ReadParameter(Address sender, Address dest, ChangeTracker vm, NmsId id)
@@ -147,9 +158,14 @@ namespace Calendar
             _reqVID = id;
             _vm = vm;
 
-            _lastResponse = _handlers.Transmit(new GetRequest(sender, dest, _reqVID));
-
-            _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(OnResponseReceived));
+            try
+            {
+                _lastResponse = _handlers.Transmit(new GetRequest(sender, dest, _reqVID));
+            }
+            finally
+            {
+                _handlers.UnsubscribeProtocol(new NmsProtocol.ResponseReceivedHandler(OnResponseReceived));
+            }
         }
 
     }
