@@ -105,8 +105,9 @@ namespace Calendar
 
             protected virtual void OnElapsed(ElapsedEventArgs e)
             {
-                if (Elapsed != null)
-                    Elapsed(this, e);
+                ProgressHandler elapsed = Elapsed;
+                if (elapsed != null)
+                    elapsed(this, e);
             }
 
             protected void Log(string msg)
@@ -173,7 +174,7 @@ namespace Calendar
                         OnElapsed(e);
                     }
                 }
-                while (_enabled);
+                while (_enabled && _timerThread == Thread.CurrentThread);
 
 
                 Log("TimerThread() exits at " + DateTime.Now.Subtract(_comparisonTime).TotalMilliseconds.ToString("F0"));
@@ -193,7 +194,8 @@ namespace Calendar
                             Log("SetEnabled() Enabled");
 
                             // Clears signals left over from a previous run so the new thread does
-                            // not exit at once.
+                            // not exit at once; a previous thread still running ends on its next
+                            // loop, as it is no longer _timerThread.
                             threadIsDead.Reset();
                             threadShouldExit.Reset();
 
@@ -202,6 +204,7 @@ namespace Calendar
 
                             // Start Thread
                             _timerThread = new Thread(new ThreadStart(TimerThread2));
+                            _timerThread.IsBackground = true;
                             _timerThread.Start();
 
                         }
@@ -216,6 +219,13 @@ namespace Calendar
                         }
                     }
                 }
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    ApplyEnabled(false);
+                base.Dispose(disposing);
             }
         }
 }

@@ -184,4 +184,27 @@ namespace Flasher.Tests
             Assert.True(ms < 1500, "ended by the timeout, not by the ERROR: " + ms + " ms");
         }
     }
+
+    /// <summary>
+    /// The timer that bounds a request's wait (TransactionContext arms and disarms it per request).
+    /// </summary>
+    public class IntervalTimerTests
+    {
+        [Fact]
+        public void DisabledAndEnabledAtOnceTheOldThreadStops()
+        {
+            var timer = new IntervalTimer(50);
+            var threads = new BlockingCollection<Thread>();
+            timer.AddElapsedHandler((sender, args) => threads.Add(Thread.CurrentThread));
+            timer.SetEnabled2(true);
+            Assert.True(threads.TryTake(out Thread first, 2000), "never elapsed");
+            timer.SetEnabled2(false);
+            timer.SetEnabled2(true);
+            Thread.Sleep(300);
+            timer.Dispose();
+            Thread.Sleep(100);
+            Assert.NotEmpty(threads);
+            Assert.DoesNotContain(first, threads);
+        }
+    }
 }
