@@ -42,7 +42,7 @@ namespace Calendar
 
         public bool IsHoliday(DateTime d)
         {
-            string strDate = d.ToString("dd.MM.");
+            string strDate = d.ToString("dd.MM.", System.Globalization.CultureInfo.InvariantCulture);
 
             // Plain substring match, so each entry needs the trailing dot and a comma separator;
             // an empty list never matches, and the year is ignored, so every entry recurs yearly.
@@ -56,10 +56,6 @@ namespace Calendar
 
         public bool IsWeekend(DateTime d)
         {
-            // Sets the culture of the calling thread as a side effect; the weekday test itself
-            // does not depend on culture.
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("fi-FI");
-
             if (d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday)
             {
                 return true;
@@ -71,9 +67,6 @@ namespace Calendar
 
         public int GetWeekdayIndex(DateTime d)
         {
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("fi-FI");
-
-
             // Week starts on Monday
             switch (d.DayOfWeek)
             {
@@ -240,7 +233,7 @@ namespace Calendar
                     break;
                 case PeriodUnit.Quarter:
                     dtStart = GetMonthBoundary(dtDate, iValue * 3, false);
-                    dtEnd = GetMonthBoundary(dtDate, iValue * 3, true);
+                    dtEnd = GetMonthBoundary(dtDate, iValue * 3 + 2, true);
                     break;
 
             }
@@ -289,11 +282,11 @@ namespace Calendar
 
                 TimeSpan ts = dtStartDate.TimeOfDay;
 
-                // Leaves the start at 00:00:01 rather than midnight.
+                // Moves the start back to midnight.
                 if (ts.TotalSeconds > 0)
                 {
                     // Add for the milliseconds count
-                    dtStartDate = dtStartDate.AddSeconds((-1) * (ts.TotalSeconds - 1));
+                    dtStartDate = dtStartDate.Subtract(ts);
                 }
             }
 
@@ -330,9 +323,8 @@ namespace Calendar
             for (int i = 0; i <= iRows; i++)
             {
                 dt = dtStart.AddDays(i);
-                // Only non-working days add to the total, so this counts days off rather than
-                // business days.
-                if (this.IsWorkingDay(dt) == false)
+                // Only working days add to the total.
+                if (this.IsWorkingDay(dt) == true)
                 {
                     if (this.IsSameDay(dtStart, dtEnd))
                     {

@@ -1558,8 +1558,8 @@ namespace Calendar {
                             inS += "Z";
                         }
                     }
-                    else if (inS.Length - Format.Length != 1)
-                        inS += "Z";
+                    else if (inS.Length - Format.Length == 1)
+                        Format += "Z";
                 }
             }
 
