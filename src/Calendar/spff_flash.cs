@@ -170,7 +170,7 @@ namespace Calendar {
         public FileTraceListener(string fileName, string name)
             : base(name)
         {
-            _FileName = fileName;
+            _Filename_in = fileName;
         }
 
         /// <summary>Writes a string</summary>
@@ -260,6 +260,7 @@ namespace Calendar {
         internal string GetFullFileName(System.DateTime tStamp, int idx)
         {
             string filename = System.IO.Directory.GetCurrentDirectory();
+            if (_Filename_in.Length == 0) return _Filename_in;
 
             filename = System.IO.Path.Combine(filename, global::CommandLine.EnvironmentInfo.NormalizePath(this.ExpandFileName(tStamp, idx)));
             return filename;
@@ -749,7 +750,10 @@ namespace Calendar {
             System.Boolean traceFileSet = false;
             _appName = appName;
             // 'O' is taken out of the filter so EnableFilter does not create the default file in
-            // overwrite mode; the default file is then opened in append mode below.
+            // overwrite mode; the default file is then opened in append mode below. EnableFilter
+            // reads the letters in either case, so a lowercase 'o' counts too, but not inside the
+            // "none" and "off" keywords.
+            if (filter != "none" && filter != "off") filter = filter.Replace("o", "O");
             EnableFilter(false, filter.Replace("O", ""));
             if (System.String.IsNullOrEmpty(TraceTargetFile) == false)
             {
@@ -957,8 +961,8 @@ namespace Calendar {
             System.Boolean takeUp = false;
             System.Int32 nnw = 0;
             System.Int32 nnw2 = 0;
-            // The loop ends when enabled is false; the last dump below writes whatever was already
-            // moved to the write queue.
+            // The loop ends when enabled is false; the last dump below writes whatever is still
+            // queued.
             while (enabled)
             {
                 // The 100 ms wait also lets queued lines leave after the 500 ms flush interval
@@ -1024,6 +1028,14 @@ namespace Calendar {
                     System.Threading.Thread.Sleep(1);
                 }
             }
+            // Lines queued since the last pass are moved too, so none is lost at Close.
+            _queueMutex.WaitOne();
+            foreach (System.String s in _queue)
+            {
+                if (s.IndexOf(cFlushImmediately) != 0) _writequeue.Add(s);
+            }
+            _queue.Clear();
+            _queueMutex.ReleaseMutex();
             DumpWriteQueue();// take from writequeue, not locked
         }
 
@@ -1032,6 +1044,7 @@ namespace Calendar {
             if (_writerTh == null)
             {
                 _writerTh = new System.Threading.Thread(WriterThread);
+                _writerTh.IsBackground = true;
                 _writerTh.Start();
             }
         }
@@ -1039,7 +1052,7 @@ namespace Calendar {
         public static System.String DateTimeToTraceString(System.DateTime dt)
         {
             if (_timestampFormat != null) return dt.ToString(_timestampFormat);
-            System.TimeSpan tsMs = dt.Subtract(_dtStart);
+            System.TimeSpan tsMs = dt.ToUniversalTime().Subtract(_dtStart.ToUniversalTime());
             // Elapsed-time format, for example 1 day 2 h 3 min 4.005 s gives "01 02:03:04.005".
             return System.String.Format("{0:D2} {1:D2}:{2:D2}:{3:D2}.{4:D3}",
                  tsMs.Days, tsMs.Hours, tsMs.Minutes, tsMs.Seconds, tsMs.Milliseconds);

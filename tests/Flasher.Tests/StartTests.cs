@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using Calendar;
 using CommandLine;
 using Xunit;
 
@@ -78,6 +79,34 @@ namespace Flasher.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("env_outdir", null);
+            }
+        }
+
+        [Fact]
+        public void TheTraceReachesItsFileAndWritersUpToClose()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "flasher-log-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // the job's log file, with a lowercase o (default file) in the filter
+                string log = Path.Combine(dir, "run.log"), output;
+                Assert.Equal(1, Start.Run(out output, "--cmd", "get", "--fwfile", Path.Combine(dir, "x.pff"), "--id", "x", "--logfile", log, "--tracefilter", "allo", "---exit"));
+                Assert.Contains("Exit code 1", File.ReadAllText(log));
+
+                // a listener on a writer, and one on a file with a listener name
+                var text = new StringWriter();
+                Log.AddTraceListener(new FileTraceListener(text));
+                Log.AddTraceListener(new FileTraceListener(Path.Combine(dir, "named.log"), "named"));
+                Log.Enable("all!");
+                Log.Info("queued just before Close");
+                Log.Close();
+                Assert.Contains("queued just before Close", text.ToString());
+                Assert.Contains("queued just before Close", File.ReadAllText(Path.Combine(dir, "named.log")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
     }
