@@ -191,7 +191,7 @@ namespace Flasher.Tests
     public class IntervalTimerTests
     {
         [Fact]
-        public void DisabledAndEnabledAtOnceTheOldThreadStops()
+        public void TimerThreadsEndWhenReEnabledAtOnceOrDisposed()
         {
             var timer = new IntervalTimer(50);
             var threads = new BlockingCollection<Thread>();
@@ -205,6 +205,9 @@ namespace Flasher.Tests
             Thread.Sleep(100);
             Assert.NotEmpty(threads);
             Assert.DoesNotContain(first, threads);
+            int count = threads.Count;
+            Thread.Sleep(200);
+            Assert.Equal(count, threads.Count);
         }
     }
 }
