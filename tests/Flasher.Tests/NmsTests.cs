@@ -249,4 +249,30 @@ namespace Flasher.Tests
             Assert.Equal(3, count);
         }
     }
+
+    /// <summary>
+    /// The timer that bounds a request's wait (TransactionContext arms and disarms it per request).
+    /// </summary>
+    public class IntervalTimerTests
+    {
+        [Fact]
+        public void TimerThreadsEndWhenReEnabledAtOnceOrDisposed()
+        {
+            var timer = new IntervalTimer(50);
+            var threads = new BlockingCollection<Thread>();
+            timer.AddElapsedHandler((sender, args) => threads.Add(Thread.CurrentThread));
+            timer.SetEnabled2(true);
+            Assert.True(threads.TryTake(out Thread first, 2000), "never elapsed");
+            timer.SetEnabled2(false);
+            timer.SetEnabled2(true);
+            Thread.Sleep(300);
+            timer.Dispose();
+            Thread.Sleep(100);
+            Assert.NotEmpty(threads);
+            Assert.DoesNotContain(first, threads);
+            int count = threads.Count;
+            Thread.Sleep(200);
+            Assert.Equal(count, threads.Count);
+        }
+    }
 }
