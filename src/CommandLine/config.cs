@@ -648,6 +648,12 @@ namespace CommandLine
         /// </summary>
         private void ReadSettings()
         {
+            // A reload reads the chain again from its start, so the chained collections of an
+            // earlier load are dropped first.
+            _listOfNextSettings.Clear();
+            _listOfNextLocations.Clear();
+            if (_congfigLocation == ConfigLocationKind.FromCollection)
+                _currentLocation = "CLI";
             _settingsCollection = ResolveRedirects(_firstCollection, ref _settingsLocations);
             if (_settingsCollection != null)
             {
@@ -690,7 +696,7 @@ namespace CommandLine
                         else
                         {
                             _settingsCollection.Add(currentSettingKey, _settings[currentSettingKey]);
-                            _settingsLocations.Add(currentSettingKey, _listOfNextLocations[nextIndex][currentSettingKey]);
+                            _settingsLocations.Set(currentSettingKey, _listOfNextLocations[nextIndex][currentSettingKey]);
                         }
 
                     }
@@ -730,7 +736,7 @@ namespace CommandLine
                 // location just read is dropped and ends the loop. A location starting with "http"
                 // makes the whole result null. If the last allowed file still redirects, its
                 // marker key is left in the result.
-                while (!string.IsNullOrEmpty(returnNVC[REDIRECT_SETTING_NAME]) && depthCounter > 0)
+                while (returnNVC != null && !string.IsNullOrEmpty(returnNVC[REDIRECT_SETTING_NAME]) && depthCounter > 0)
                 {
                     depthCounter--;
                     currentLocation = returnNVC[REDIRECT_SETTING_NAME];
@@ -779,6 +785,8 @@ namespace CommandLine
                 if (_settings != null)
                 {
                     _settings = ResolveRedirects(_settings, ref nextLocations);
+                    if (_settings == null)
+                        break;
                     if (_settings != null && !string.IsNullOrEmpty(_settings[NEXT_LOCATION_SETTING_NAME]))
                     {
                         nextLocation = _settings[NEXT_LOCATION_SETTING_NAME];

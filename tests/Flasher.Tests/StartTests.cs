@@ -80,5 +80,29 @@ namespace Flasher.Tests
                 Environment.SetEnvironmentVariable("env_outdir", null);
             }
         }
+
+        [Fact]
+        public void ConfigFileChainIsReadAfreshOnEachLoad()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "flasher_chain_" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, "{\"outdir\": \"fromfile\"}");
+            try
+            {
+                SettingsLoader settings = new SettingsLoader();
+                settings.LoadFromCollection(new NameValueCollection { { "__FlexSettingsNextLocation", file } });
+                settings.TakeFirstOccurrence = false; // the next lookup reloads the chain
+                Assert.Equal(file, settings.GetLocation("outdir"));
+                Assert.Equal("fromfile", settings.GetValue("outdir", ""));
+                settings.LoadFromCollection(new NameValueCollection { { "cmd", "get" } });
+                Assert.False(settings.IsSettingDefined("outdir"));
+                // a redirect to a file that isn't there loads nothing
+                settings.LoadFromCollection(new NameValueCollection { { "__FlexSettingsRedirect", file + ".missing" } });
+                Assert.Equal("default", settings.GetValue("cmd", "default"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
