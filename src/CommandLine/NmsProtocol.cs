@@ -95,7 +95,7 @@ namespace CommandLine
         /// Each request can get any number of reply frames, so a transaction is never limited to a
         /// single frame.
         /// </summary>
-        public override bool IsMultiFrameAllowed() { return false; }// nms_protocol has 1:N transaction model, never 1:1
+        public override bool IsMultiFrameAllowed() { return true; }// nms_protocol has 1:N transaction model, never 1:1
 
         /// <summary>
         /// Interlocked is used inside the lock, so the value returned is the count just after this
@@ -229,7 +229,6 @@ namespace CommandLine
                     else
                     {
                         trnItem = null;
-                        response = null;
                     }
                 }
                 if (trnItem != null)
@@ -498,17 +497,23 @@ namespace CommandLine
         public void SendFrame(object context, TransactionItem.SendDataHandler sender, Frame frame)
         {
             this._sendmutex.WaitOne();
-            List<byte> list = new List<byte>();
-            frame.Serialize(list);
-            if (sender != null)
+            try
             {
-                sender(context, list);
+                List<byte> list = new List<byte>();
+                frame.Serialize(list);
+                if (sender != null)
+                {
+                    sender(context, list);
+                }
+                else if (this._defaultSendFunc != null)
+                {
+                    this._defaultSendFunc(context, list);
+                }
             }
-            else if (this._defaultSendFunc != null)
+            finally
             {
-                this._defaultSendFunc(context, list);
+                this._sendmutex.ReleaseMutex();
             }
-            this._sendmutex.ReleaseMutex();
         }
         #endregion
 
@@ -603,8 +608,8 @@ namespace CommandLine
             if (response != null)
             {
                 response.DoneOK = success;
-                response.Signal(success);
                 response.OptErrorText = errorText;
+                response.Signal(success);
             }
             step._waitingResp = false;
             step._aTimer.SetEnabled2(false);

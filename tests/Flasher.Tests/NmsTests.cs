@@ -183,5 +183,16 @@ namespace Flasher.Tests
             Assert.Contains("ERROR_NO_ACCESS", response.OptErrorText);
             Assert.True(ms < 1500, "ended by the timeout, not by the ERROR: " + ms + " ms");
         }
+
+        [Fact]
+        public void ASendThatFailsLeavesTheLineFreeForTheNext()
+        {
+            var protocol = (CommandLine.NmsProtocol)ProtocolFactory.CreateProtocol("norvinia_nmsg1p2:trntmo=1000");
+            Frame frame = new Commands.GetRequest(NmsFrameTests.Host, NmsFrameTests.Node, Id).GetSingleItemArrayIndex();
+            Assert.Throws<IOException>(() => protocol.SendFrame(null, (sender, data) => throw new IOException("line lost"), frame));
+            var sent = new List<List<byte>>();
+            Assert.True(Task.Run(() => protocol.SendFrame(null, (sender, data) => sent.Add(data), frame)).Wait(2000), "the next send is blocked");
+            Assert.Single(sent);
+        }
     }
 }
