@@ -210,7 +210,7 @@ namespace CommandLine
             string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             int idx = path.IndexOf(@"\..");
             if (idx < 0)
-                idx = path.IndexOf(@"//..");
+                idx = path.IndexOf(@"/..");
             if (idx > 1)
                 path = Path.GetFullPath(path);
             return path;

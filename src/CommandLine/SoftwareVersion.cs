@@ -206,7 +206,7 @@ namespace CommandLine
 
                         diff = ext_int_val1 - ext_int_val2;
                     }
-                    catch (FormatException )
+                    catch (Exception)
                     {
                         diff = string.Compare(ext_elements1[i], ext_elements2[i]);
                     }                   
@@ -217,6 +217,8 @@ namespace CommandLine
                         return VersionDiffKind.EXT_DIFFER;
                     }
                 }
+                if (ext_elements1.Length == ext_elements2.Length)
+                    return VersionDiffKind.IDENTICAL;
             }
             catch (FormatException )
             {
@@ -237,7 +239,7 @@ namespace CommandLine
             if (skippedPartsAtStart == 0)
                 return config;
             int idx = 0;
-            for (int n = 0; n < skippedPartsAtStart; n++)
+            for (int n = 0; n < skippedPartsAtStart && idx >= 0; n++)
                 idx = config.IndexOf('.', idx + 1);
             if (idx > 0)
                 result = config.Substring(idx + 1);

@@ -82,6 +82,13 @@ namespace Flasher.Tests
         }
 
         [Fact]
+        public void VersionsCompareByValue()
+        {
+            bool firstIsBigger;
+            Assert.Equal(VersionDiffKind.IDENTICAL, SoftwareVersion.CompareVersions("1.02.3", "1.2.3", out firstIsBigger));
+        }
+
+        [Fact]
         public void ConfigFileChainIsReadAfreshOnEachLoad()
         {
             string file = Path.Combine(Path.GetTempPath(), "flasher_chain_" + Guid.NewGuid().ToString("N") + ".json");
