@@ -109,5 +109,36 @@ namespace Flasher.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void VersionsCompareByValue()
+        {
+            bool firstIsBigger;
+            Assert.Equal(VersionDiffKind.IDENTICAL, SoftwareVersion.CompareVersions("1.02.3", "1.2.3", out firstIsBigger));
+        }
+
+        [Fact]
+        public void ConfigFileChainIsReadAfreshOnEachLoad()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "flasher_chain_" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, "{\"outdir\": \"fromfile\"}");
+            try
+            {
+                SettingsLoader settings = new SettingsLoader();
+                settings.LoadFromCollection(new NameValueCollection { { "__FlexSettingsNextLocation", file } });
+                settings.TakeFirstOccurrence = false; // the next lookup reloads the chain
+                Assert.Equal(file, settings.GetLocation("outdir"));
+                Assert.Equal("fromfile", settings.GetValue("outdir", ""));
+                settings.LoadFromCollection(new NameValueCollection { { "cmd", "get" } });
+                Assert.False(settings.IsSettingDefined("outdir"));
+                // a redirect to a file that isn't there loads nothing
+                settings.LoadFromCollection(new NameValueCollection { { "__FlexSettingsRedirect", file + ".missing" } });
+                Assert.Equal("default", settings.GetValue("cmd", "default"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
