@@ -146,7 +146,7 @@ namespace Messages
             // Signals CloseInternal, which blocks until this runs. DISCONNECTED is therefore
             // raised before close returns.
             isConnThreadDead.Set();
-            thConnThread = (Thread)null;
+            Interlocked.CompareExchange(ref thConnThread, (Thread)null, Thread.CurrentThread);
         }
 
         public override bool IsOpen()
@@ -175,10 +175,10 @@ namespace Messages
                 if (!this.outgoingDataMutex.WaitOne(3000, false))
                     return;
 
-                Log.Debug("medialoopback: writing/adding 0:  " + buffer.Length.ToString() + " bytes to outgoing buffer, before write at " + this.outgoingData.Count + " bytes");
-                // Appends the whole buffer and ignores offset and count.
-                this.outgoingData.AddRange((IEnumerable<byte>)buffer);
-                Log.Debug("medialoopback: writing/adding 1:  " + buffer.Length.ToString() + " bytes to outgoing buffer, after write at " + outgoingData.Count + " bytes");
+                Log.Debug("medialoopback: writing/adding 0:  " + count.ToString() + " bytes to outgoing buffer, before write at " + this.outgoingData.Count + " bytes");
+                // Appends only the count bytes from offset.
+                this.outgoingData.AddRange(new ArraySegment<byte>(buffer, offset, count));
+                Log.Debug("medialoopback: writing/adding 1:  " + count.ToString() + " bytes to outgoing buffer, after write at " + outgoingData.Count + " bytes");
 
                 this.outgoingDataMutex.ReleaseMutex();
             }
@@ -225,21 +225,22 @@ namespace Messages
         }
 
         /// <summary>
-        /// Clears both buffers as a side effect and always reports 0.
+        /// Counts the bytes both buffers hold, written but not polled and received but not read.
         /// </summary>
         public override int GetPendingCount()
         {
+            int count = 0;
             if (this.outgoingDataMutex.WaitOne(3000, false))
             {
-                outgoingData.Clear();
+                count += outgoingData.Count;
                 this.outgoingDataMutex.ReleaseMutex();
             }
             if (this.incomingDataMutex.WaitOne(3000, false))
             {
-                incomingData.Clear();
+                count += incomingData.Count;
                 this.incomingDataMutex.ReleaseMutex();
             }
-            return 0;
+            return count;
         }
 
         /// <summary>

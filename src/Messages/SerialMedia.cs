@@ -424,7 +424,7 @@ namespace Messages
             Log.Info("MediaSerial.RdThrd:    " + GetUniqueId() + " Port is closed");
             // Signals CloseInternal, which waits up to 1 s for this.
             _connThreadDead.Set();
-            _readThread = (Thread)null;
+            Interlocked.CompareExchange(ref _readThread, (Thread)null, Thread.CurrentThread);
             Log.Info("MediaSerial.RdThrd EXIT" + GetUniqueId());
         }
 
@@ -512,8 +512,8 @@ namespace Messages
 
         public override bool CanWrite()
         {
-            // True only while unread input is pending, and it throws if the port is closed.
-            return _serialPort.BytesToRead > 0;
+            // True only while unread input is pending; false on a closed port.
+            return _serialPort.IsOpen && _serialPort.BytesToRead > 0;
         }
 
         public static void GetAvailablePorts(ref List<string> list)

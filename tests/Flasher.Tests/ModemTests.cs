@@ -176,5 +176,24 @@ namespace Flasher.Tests
             Assert.Contains("image saved", modem.Output);
             Assert.Equal(payload[..^2], File.ReadAllBytes(image));
         }
+
+        [Fact]
+        public void LoopbackQueuesTheSliceWrittenAndCountsWithoutLosingData()
+        {
+            MediaConnection media = MediaFactory.CreateMedia("loopback:id=1");
+            media.OpenConnection();
+            media.WriteData(new byte[] { 1, 2, 3, 4 }, 1, 2);
+            media.ReadAvailable(new List<byte> { 9 });
+            Assert.Equal(3, media.GetPendingCount());
+            Assert.Equal(new byte[] { 2, 3 }, media.PollReceivedData());
+            Assert.Equal(1, media.ReadData(new byte[4], 0, 4));
+            media.CloseConnection();
+        }
+
+        [Fact]
+        public void AClosedSerialPortHasNoInputPending()
+        {
+            Assert.False(MediaFactory.CreateMedia("serial:port=/dev/ttyNONE,baud=38400").CanWrite());
+        }
     }
 }
