@@ -294,9 +294,8 @@ namespace Norvinia.Protocol
 				key = _workQueueID++;
 				transaction.setKey(key);
 				_previouslyOutstandingItems++;
+				_workItemQueue.push(transaction);
 			}
-
-			_workItemQueue.push(transaction);
 
 			lock (_workItemQueue)
 			{
@@ -392,7 +391,10 @@ namespace Norvinia.Protocol
 			{
 				hadWork = false;
 				
-				processTransactionsQueue (sender, out hadWork);
+				if (processTransactionsQueue (sender, out hadWork))
+				{
+					break;
+				}
 			}
 		}
 		
@@ -557,7 +559,7 @@ namespace Norvinia.Protocol
 					
 					// Runs outside the lock, so other workers can keep dispatching meanwhile.
 					transaction.isProcessing = true;
-					_workItemQueue.processItem (sender, transaction, sender.getThreadID (), getThreadCount ());
+					_workItemQueue.processItem (sender, transaction, sender.getThreadID (), _workProcessingThreads.Count);
 					transaction.isProcessing = false;
 
 					if (progress != null)

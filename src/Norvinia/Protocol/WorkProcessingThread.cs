@@ -99,10 +99,12 @@ namespace Norvinia.Protocol
 			// leave its loop.
 			terminate (20);
 
-			if (_thread != null)
+			// Read once: the worker nulls _thread as it finishes.
+			Thread thread = _thread;
+			if (thread != null)
 			{
-				BugLog.ONDEBUG ("Thread exit requested for " + getThreadID ().ToString () + " waiting from thread " + Thread.CurrentThread.ManagedThreadId.ToString () + " for thread " + _thread.ManagedThreadId.ToString () + ".");
-				_thread.Join ();
+				BugLog.ONDEBUG ("Thread exit requested for " + getThreadID ().ToString () + " waiting from thread " + Thread.CurrentThread.ManagedThreadId.ToString () + " for thread " + thread.ManagedThreadId.ToString () + ".");
+				thread.Join ();
 			}
 			
 			_thread=null;
@@ -183,6 +185,11 @@ namespace Norvinia.Protocol
 		
 		protected void threadOperatingLoop ()
 		{
+			while (_dispatcher != null && !_isThreadWaiting && _isThreadRunning)
+			{
+				Thread.Sleep(5);
+			}
+			
 			if (_dispatcher != null && _isThreadWaiting)
 			{
 				_ready = false;
