@@ -13,7 +13,7 @@ namespace Norvinia.Protocol
 		public delegate bool workProcessDelegate (WorkProcessingThread sender, out bool didWork);
 		
 		protected Thread _thread;
-		protected bool _isThreadWaiting = false;
+		protected bool _dispatchAllowed = false;
 		protected bool _isThreadRunning = false;
 		protected bool _stopCompleted = false;
 		protected bool _terminateInProgress = false;
@@ -45,7 +45,7 @@ namespace Norvinia.Protocol
 				
 				// jumpStart decides whether the processor runs at once. False keeps the thread
 				// sleeping in 5 ms steps until allowDispatch.
-				_isThreadWaiting = jumpStart;
+				_dispatchAllowed = jumpStart;
 				_stopCompleted = false;
 				_terminateInProgress = false;
 				_isThreadRunning = true;
@@ -70,7 +70,7 @@ namespace Norvinia.Protocol
 				_thread = new Thread (new ThreadStart(threadWorkProcessingLoop));
 				_thread.IsBackground=true;
 				
-				_isThreadWaiting = jumpStart;
+				_dispatchAllowed = jumpStart;
 				_stopCompleted = false;
 				_terminateInProgress = false;
 				_isThreadRunning = true;
@@ -108,7 +108,7 @@ namespace Norvinia.Protocol
 			}
 			
 			_thread=null;
-			_isThreadWaiting = true;
+			_dispatchAllowed = true;
 			
 			sendRunCompleted();
 		}
@@ -132,9 +132,9 @@ namespace Norvinia.Protocol
 			return _runCompletedEvent.WaitOne (timeout, false);
 		}
 
-		public bool isThreadWaiting ()
+		public bool isDispatchAllowed ()
 		{
-			return _isThreadWaiting;
+			return _dispatchAllowed;
 		}
 		
 		public int getThreadID()
@@ -166,7 +166,7 @@ namespace Norvinia.Protocol
 		{
 			if (_thread != null)
 			{
-				_isThreadWaiting = false;
+				_dispatchAllowed = false;
 			}
 		}
 		
@@ -179,18 +179,18 @@ namespace Norvinia.Protocol
 		{
 			if (_thread != null)
 			{
-				_isThreadWaiting = true;
+				_dispatchAllowed = true;
 			}
 		}
 		
 		protected void threadOperatingLoop ()
 		{
-			while (_dispatcher != null && !_isThreadWaiting && _isThreadRunning)
+			while (_dispatcher != null && !_dispatchAllowed && _isThreadRunning)
 			{
 				Thread.Sleep(5);
 			}
 			
-			if (_dispatcher != null && _isThreadWaiting)
+			if (_dispatcher != null && _dispatchAllowed)
 			{
 				_ready = false;
 				_runCompletedEvent.Reset ();
@@ -212,7 +212,7 @@ namespace Norvinia.Protocol
 		protected void threadWorkProcessingLoop()
 		{
 			bool hadWork = false;
-			bool priorSignalledState = _isThreadWaiting;
+			bool priorSignalledState = _dispatchAllowed;
 			int workCount = 0;
 			DateTime now = DateTime.Now;
 			
@@ -230,13 +230,13 @@ namespace Norvinia.Protocol
 					_lastTimeMessaged = now;
 				}
 				
-				if (_isThreadWaiting != priorSignalledState)
+				if (_dispatchAllowed != priorSignalledState)
 				{
-					BugLog.ONDEBUG ("Thread:  " + _threadQueueID.ToString () + " is waiting = " + _isThreadWaiting.ToString ());
-					priorSignalledState = _isThreadWaiting;
+					BugLog.ONDEBUG ("Thread:  " + _threadQueueID.ToString () + " is waiting = " + _dispatchAllowed.ToString ());
+					priorSignalledState = _dispatchAllowed;
 				}
 			
-				if (_isThreadWaiting)
+				if (_dispatchAllowed)
 				{
 					if (_processor != null)
 					{
