@@ -39,8 +39,8 @@ namespace Norvinia.Protocol
 		protected List<WorkProcessingThread> _workProcessingThreads = new List<WorkProcessingThread>();
 		private NonBlockingList<TransactionItem> _workItemQueue = new NonBlockingList<TransactionItem>();
 		
-		private object _statusLock1 = new object();
-		private object _statusLock2 = new object();
+		private object _poolResizeLock = new object();
+		private object _threadListLock = new object();
 		private int _previouslyOutstandingItems;
 		protected int _maxParallelThreads=1;
 		
@@ -144,7 +144,7 @@ namespace Norvinia.Protocol
 		
 		public int getThreadCount ()
 		{
-			lock (_statusLock2)
+			lock (_threadListLock)
 			{
 				if (_workProcessingThreads.Count > 0)
 				{
@@ -164,7 +164,7 @@ namespace Norvinia.Protocol
 		
 		protected void setMaximumParallelThreads (string description, int threadCount)
 		{
-			lock (_statusLock1)
+			lock (_poolResizeLock)
 			{
 				int count = getThreadCount ();
 				// Thread IDs carry on from the current count. With 2 threads and a target of 4,
