@@ -17,7 +17,7 @@ namespace Norvinia.Protocol
 		public delegate int TransactionItemIDReadyWorkSelectionFilter (TransactionItem transaction, int threadQueueID, int queueThreadsInUse);
 		public delegate TransactionItem TransactionSegmentedTriggerDelegate (TransactionItem transaction, TransactionItemEventArgs e);
 		
-		private ProcessTransactionDelegate _processWorkProcessDelegate;
+		private ProcessTransactionDelegate _processTransactionDelegate;
 		private WorkCompletedDelegate _workCompletedDelegate;
 		private QueueDrainedDelegate _queueDrainedDelegate;
 		private TransactionSegmentedTriggerDelegate _transactionSegmentedTriggerDelegate;
@@ -117,7 +117,7 @@ namespace Norvinia.Protocol
 
 		public void setProcessTransactionDelegate (ProcessTransactionDelegate transactionProcessingDelegate)
 		{
-			_processWorkProcessDelegate = transactionProcessingDelegate;
+			_processTransactionDelegate = transactionProcessingDelegate;
 		}
 		
 		public int getWorkItemQueueCount ()
@@ -590,7 +590,7 @@ namespace Norvinia.Protocol
 		
 		public void processTransactionQueued (object sender, ProcessQueueCompletionArgument<TransactionItem> arg)
 		{
-			if (_processWorkProcessDelegate == null && _transactionSegmentedTriggerDelegate == null)
+			if (_processTransactionDelegate == null && _transactionSegmentedTriggerDelegate == null)
 			{
 				BugLog.ONERROR ("No consumer of:" + _description);
 				return;
@@ -629,9 +629,9 @@ namespace Norvinia.Protocol
                      " Key=" + arg.getTransactionItem().getKey().ToString () + 
                      " Queue=" + arg.getTransactionItem().queueID.ToString ());
 			
-			if (_processWorkProcessDelegate != null)
+			if (_processTransactionDelegate != null)
 			{
-				_processWorkProcessDelegate (arg.getTransactionItem ().getKey (), arg.getTransactionItem ());
+				_processTransactionDelegate (arg.getTransactionItem ().getKey (), arg.getTransactionItem ());
 			}
 			else if (_transactionSegmentedTriggerDelegate != null)
 			{
