@@ -133,12 +133,12 @@ namespace Norvinia.Protocol
 			}
 		}
 		
-		public void setCanDispatchWorkItems (bool workItem)
+		public void setCanDispatchWorkItems (bool canDispatch)
 		{
 			lock (_workItemQueue)
 			{
-				BugLog.ONDEBUG ("CAN DISPATCH WORK ITEMS SET TO " + workItem.ToString ());
-				_workItemQueue.setCanReadyNextItem (workItem);
+				BugLog.ONDEBUG ("CAN DISPATCH WORK ITEMS SET TO " + canDispatch.ToString ());
+				_workItemQueue.setCanReadyNextItem (canDispatch);
 			}
 		}
 		
