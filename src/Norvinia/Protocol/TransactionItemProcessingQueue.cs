@@ -416,12 +416,12 @@ namespace Norvinia.Protocol
 			{
 				lock (_workItemQueue)
 				{
-					int requiredIndex = 1;
+					int requiredWidth = 1;
 					int threadCount = getThreadCount ();
 					int numberUnqueued = _workItemQueue.getUnqueuedItemsCount ();
 					int threadIndex = sender.getThreadID ();
 					int reqCommited = 0;
-					int previousIndex = 0;
+					int previousWidth = 0;
 					bool previousFlushRequired = false;
 					
 					haveWorkItem = _workItemQueue.readyItem (ref transaction);
@@ -430,7 +430,7 @@ namespace Norvinia.Protocol
 					{
 						// The item's queueID is the thread width it needs. Values below 1 are
 						// treated as 1.
-						requiredIndex = transaction.queueID;
+						requiredWidth = transaction.queueID;
 						progress = transaction.getProgressTracker ();
 
 						if (progress != null)
@@ -439,9 +439,9 @@ namespace Norvinia.Protocol
 							reqCommited = progress.getCommitedCount ();
 						}
 						
-						if (requiredIndex < 1)
+						if (requiredWidth < 1)
 						{
-							requiredIndex = 1;
+							requiredWidth = 1;
 						}
 
 						// A flush-download-page item may only run once the work ahead of it has
@@ -450,32 +450,32 @@ namespace Norvinia.Protocol
 					}
 					if (!haveWorkItem)
 					{
-						requiredIndex = 1;
+						requiredWidth = 1;
 					}
 					
 					if (previousFlushRequired)
 					{
-						previousIndex = 1;
+						previousWidth = 1;
 						if (numberUnqueued > 1)
 						{
 							// The filter scores the flush itself as 0, so only the other items'
 							// widths count.
-							previousIndex = _workItemQueue.selectItemFromQueue ((item, threadQueueID, queueThreadsInUse) => item == transaction ? 0 : item.queueID);
+							previousWidth = _workItemQueue.selectItemFromQueue ((item, threadQueueID, queueThreadsInUse) => item == transaction ? 0 : item.queueID);
 						}
 					}
 					
 					string status = "Thread=" + threadIndex.ToString () + 
 						", " + threadCount.ToString () + 
 						" Unqueued=" + numberUnqueued.ToString () + 
-						" Required Width=" + requiredIndex.ToString () + 
+						" Required Width=" + requiredWidth.ToString () + 
 						" Previous must finish=" + previousFlushRequired.ToString () + 
 						" Committed=" + reqCommited.ToString () + 
-						" Previous Width=" + previousIndex.ToString () + 
+						" Previous Width=" + previousWidth.ToString () + 
 						" Id=" + transaction.getID ().ToString () + 
 						" Key=" + transaction.getKey ().ToString ();
 
 					// a flush must wait until the work ahead of it has finished
-					if (reqCommited + previousIndex > 1)
+					if (reqCommited + previousWidth > 1)
 					{
 						if (previousFlushRequired)
 						{
@@ -498,12 +498,12 @@ namespace Norvinia.Protocol
 					}
 
                     // Covers no item, or an item whose width already equals the pool size.
-                    if (!haveWorkItem || (haveWorkItem && requiredIndex == threadCount))
+                    if (!haveWorkItem || (haveWorkItem && requiredWidth == threadCount))
                     {
                         // An idle thread retires when there is no committed work, the width is
                         // below the pool size and its ID lies outside the width. With width 2 and
                         // 4 threads, IDs 2 and 3 retire.
-                        if (!haveWorkItem && reqCommited == 0 && requiredIndex < threadCount && threadIndex + 1 > requiredIndex)
+                        if (!haveWorkItem && reqCommited == 0 && requiredWidth < threadCount && threadIndex + 1 > requiredWidth)
                         {
                             // surplus thread with nothing to do
                             haveWorkItem = false;
@@ -512,26 +512,26 @@ namespace Norvinia.Protocol
                             BugLog.ONDEBUG ("Thread Width restriction ahead: " + status);
                         }
                     }
-                    else if (requiredIndex < threadCount && threadIndex + 1 > requiredIndex)
+                    else if (requiredWidth < threadCount && threadIndex + 1 > requiredWidth)
                     {
                         // thread lies outside the required width
                         BugLog.ONDEBUG ("Decrease, thread retiring: " + status);
                         haveWorkItem = false;
                         exitThread = true;
                     }
-                    else if (requiredIndex < threadCount)
+                    else if (requiredWidth < threadCount)
                     {
                         // Threads inside the width hold the item until the surplus threads have
                         // retired.
                         BugLog.ONDEBUG ("Waiting for thread width: " + status);
                         haveWorkItem = false;
                     }
-                    else if (requiredIndex > threadCount)
+                    else if (requiredWidth > threadCount)
                     {
                         BugLog.ONDEBUG ("Expand: " + status);
                         // Grows the pool to the item's width, then this thread runs the item in
                         // the same pass.
-                        setMaximumParallelThreads ("Execute: ", requiredIndex);
+                        setMaximumParallelThreads ("Execute: ", requiredWidth);
                     }
 
                     if (haveWorkItem)
