@@ -239,7 +239,7 @@ namespace Norvinia.Protocol
 						// Removes from the end, so the highest IDs go first. This matches the rule
 						// that threads whose ID + 1 exceeds the width retire.
 						int j = getThreadCount () - 1;
-						_workProcessingThreads[j].prohibtDispatch ();
+						_workProcessingThreads[j].prohibitDispatch ();
 						// When exitAsPossible is false, waits up to terminateTimeout for the
 						// thread's current pass to finish before exit.
 						if (exitAsPossible == false)

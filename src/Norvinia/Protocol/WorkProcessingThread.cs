@@ -282,7 +282,7 @@ namespace Norvinia.Protocol
 		protected void sendRunCompleted ()
 		{
 			_terminateInProgress = true;
-			prohibtDispatch ();
+			prohibitDispatch ();
 			
 			_ready=true;
 			
