@@ -17,7 +17,7 @@ namespace Norvinia.Protocol
 		public delegate int TransactionItemIDReadyWorkSelectionFilter (TransactionItem transaction, int threadQueueID, int queueThreadsInUse);
 		public delegate TransactionItem TransactionSegmentedTriggerDelegate (TransactionItem transaction, TransactionItemEventArgs e);
 		
-		private ProcessTransactionDelegate _processWorkProcessDelegate;
+		private ProcessTransactionDelegate _processTransactionDelegate;
 		private WorkCompletedDelegate _workCompletedDelegate;
 		private QueueDrainedDelegate _queueDrainedDelegate;
 		private TransactionSegmentedTriggerDelegate _transactionSegmentedTriggerDelegate;
@@ -39,8 +39,8 @@ namespace Norvinia.Protocol
 		protected List<WorkProcessingThread> _workProcessingThreads = new List<WorkProcessingThread>();
 		private NonBlockingList<TransactionItem> _workItemQueue = new NonBlockingList<TransactionItem>();
 		
-		private object _statusLock1 = new object();
-		private object _statusLock2 = new object();
+		private object _poolResizeLock = new object();
+		private object _threadListLock = new object();
 		private int _previouslyOutstandingItems;
 		protected int _maxParallelThreads=1;
 		
@@ -117,7 +117,7 @@ namespace Norvinia.Protocol
 
 		public void setProcessTransactionDelegate (ProcessTransactionDelegate transactionProcessingDelegate)
 		{
-			_processWorkProcessDelegate = transactionProcessingDelegate;
+			_processTransactionDelegate = transactionProcessingDelegate;
 		}
 		
 		public int getWorkItemQueueCount ()
@@ -133,18 +133,18 @@ namespace Norvinia.Protocol
 			}
 		}
 		
-		public void setCanDispatchWorkItems (bool workItem)
+		public void setCanDispatchWorkItems (bool canDispatch)
 		{
 			lock (_workItemQueue)
 			{
-				BugLog.ONDEBUG ("CAN DISPATCH WORK ITEMS SET TO " + workItem.ToString ());
-				_workItemQueue.setCanReadyNextItem (workItem);
+				BugLog.ONDEBUG ("CAN DISPATCH WORK ITEMS SET TO " + canDispatch.ToString ());
+				_workItemQueue.setCanReadyNextItem (canDispatch);
 			}
 		}
 		
 		public int getThreadCount ()
 		{
-			lock (_statusLock2)
+			lock (_threadListLock)
 			{
 				if (_workProcessingThreads.Count > 0)
 				{
@@ -164,7 +164,7 @@ namespace Norvinia.Protocol
 		
 		protected void setMaximumParallelThreads (string description, int threadCount)
 		{
-			lock (_statusLock1)
+			lock (_poolResizeLock)
 			{
 				int count = getThreadCount ();
 				// Thread IDs carry on from the current count. With 2 threads and a target of 4,
@@ -239,7 +239,7 @@ namespace Norvinia.Protocol
 						// Removes from the end, so the highest IDs go first. This matches the rule
 						// that threads whose ID + 1 exceeds the width retire.
 						int j = getThreadCount () - 1;
-						_workProcessingThreads[j].prohibtDispatch ();
+						_workProcessingThreads[j].prohibitDispatch ();
 						// When exitAsPossible is false, waits up to terminateTimeout for the
 						// thread's current pass to finish before exit.
 						if (exitAsPossible == false)
@@ -416,12 +416,12 @@ namespace Norvinia.Protocol
 			{
 				lock (_workItemQueue)
 				{
-					int requiredIndex = 1;
+					int requiredWidth = 1;
 					int threadCount = getThreadCount ();
 					int numberUnqueued = _workItemQueue.getUnqueuedItemsCount ();
 					int threadIndex = sender.getThreadID ();
 					int reqCommited = 0;
-					int previousIndex = 0;
+					int previousWidth = 0;
 					bool previousFlushRequired = false;
 					
 					haveWorkItem = _workItemQueue.readyItem (ref transaction);
@@ -430,7 +430,7 @@ namespace Norvinia.Protocol
 					{
 						// The item's queueID is the thread width it needs. Values below 1 are
 						// treated as 1.
-						requiredIndex = transaction.queueID;
+						requiredWidth = transaction.queueID;
 						progress = transaction.getProgressTracker ();
 
 						if (progress != null)
@@ -439,9 +439,9 @@ namespace Norvinia.Protocol
 							reqCommited = progress.getCommitedCount ();
 						}
 						
-						if (requiredIndex < 1)
+						if (requiredWidth < 1)
 						{
-							requiredIndex = 1;
+							requiredWidth = 1;
 						}
 
 						// A flush-download-page item may only run once the work ahead of it has
@@ -450,32 +450,32 @@ namespace Norvinia.Protocol
 					}
 					if (!haveWorkItem)
 					{
-						requiredIndex = 1;
+						requiredWidth = 1;
 					}
 					
 					if (previousFlushRequired)
 					{
-						previousIndex = 1;
+						previousWidth = 1;
 						if (numberUnqueued > 1)
 						{
 							// The filter scores the flush itself as 0, so only the other items'
 							// widths count.
-							previousIndex = _workItemQueue.selectItemFromQueue ((item, threadQueueID, queueThreadsInUse) => item == transaction ? 0 : item.queueID);
+							previousWidth = _workItemQueue.selectItemFromQueue ((item, threadQueueID, queueThreadsInUse) => item == transaction ? 0 : item.queueID);
 						}
 					}
 					
 					string status = "Thread=" + threadIndex.ToString () + 
 						", " + threadCount.ToString () + 
 						" Unqueued=" + numberUnqueued.ToString () + 
-						" Required Width=" + requiredIndex.ToString () + 
+						" Required Width=" + requiredWidth.ToString () + 
 						" Previous must finish=" + previousFlushRequired.ToString () + 
 						" Committed=" + reqCommited.ToString () + 
-						" Previous Width=" + previousIndex.ToString () + 
+						" Previous Width=" + previousWidth.ToString () + 
 						" Id=" + transaction.getID ().ToString () + 
 						" Key=" + transaction.getKey ().ToString ();
 
 					// a flush must wait until the work ahead of it has finished
-					if (reqCommited + previousIndex > 1)
+					if (reqCommited + previousWidth > 1)
 					{
 						if (previousFlushRequired)
 						{
@@ -498,12 +498,12 @@ namespace Norvinia.Protocol
 					}
 
                     // Covers no item, or an item whose width already equals the pool size.
-                    if (!haveWorkItem || (haveWorkItem && requiredIndex == threadCount))
+                    if (!haveWorkItem || (haveWorkItem && requiredWidth == threadCount))
                     {
                         // An idle thread retires when there is no committed work, the width is
                         // below the pool size and its ID lies outside the width. With width 2 and
                         // 4 threads, IDs 2 and 3 retire.
-                        if (!haveWorkItem && reqCommited == 0 && requiredIndex < threadCount && threadIndex + 1 > requiredIndex)
+                        if (!haveWorkItem && reqCommited == 0 && requiredWidth < threadCount && threadIndex + 1 > requiredWidth)
                         {
                             // surplus thread with nothing to do
                             haveWorkItem = false;
@@ -512,26 +512,26 @@ namespace Norvinia.Protocol
                             BugLog.ONDEBUG ("Thread Width restriction ahead: " + status);
                         }
                     }
-                    else if (requiredIndex < threadCount && threadIndex + 1 > requiredIndex)
+                    else if (requiredWidth < threadCount && threadIndex + 1 > requiredWidth)
                     {
                         // thread lies outside the required width
                         BugLog.ONDEBUG ("Decrease, thread retiring: " + status);
                         haveWorkItem = false;
                         exitThread = true;
                     }
-                    else if (requiredIndex < threadCount)
+                    else if (requiredWidth < threadCount)
                     {
                         // Threads inside the width hold the item until the surplus threads have
                         // retired.
                         BugLog.ONDEBUG ("Waiting for thread width: " + status);
                         haveWorkItem = false;
                     }
-                    else if (requiredIndex > threadCount)
+                    else if (requiredWidth > threadCount)
                     {
                         BugLog.ONDEBUG ("Expand: " + status);
                         // Grows the pool to the item's width, then this thread runs the item in
                         // the same pass.
-                        setMaximumParallelThreads ("Execute: ", requiredIndex);
+                        setMaximumParallelThreads ("Execute: ", requiredWidth);
                     }
 
                     if (haveWorkItem)
@@ -590,7 +590,7 @@ namespace Norvinia.Protocol
 		
 		public void processTransactionQueued (object sender, ProcessQueueCompletionArgument<TransactionItem> arg)
 		{
-			if (_processWorkProcessDelegate == null && _transactionSegmentedTriggerDelegate == null)
+			if (_processTransactionDelegate == null && _transactionSegmentedTriggerDelegate == null)
 			{
 				BugLog.ONERROR ("No consumer of:" + _description);
 				return;
@@ -629,9 +629,9 @@ namespace Norvinia.Protocol
                      " Key=" + arg.getTransactionItem().getKey().ToString () + 
                      " Queue=" + arg.getTransactionItem().queueID.ToString ());
 			
-			if (_processWorkProcessDelegate != null)
+			if (_processTransactionDelegate != null)
 			{
-				_processWorkProcessDelegate (arg.getTransactionItem ().getKey (), arg.getTransactionItem ());
+				_processTransactionDelegate (arg.getTransactionItem ().getKey (), arg.getTransactionItem ());
 			}
 			else if (_transactionSegmentedTriggerDelegate != null)
 			{
