@@ -149,12 +149,12 @@ namespace Core
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID end received" );
                                         // calculate RVCID string
-                                        string sparta = Encoding.UTF8.GetString(cidBuffer, cidStartIndex, cidBytesRead-(cidStartIndex)-cidWordMatchEnd.GetPatternLength());
-                                        RVCID = sparta;
+                                        string cidText = Encoding.UTF8.GetString(cidBuffer, cidStartIndex, cidBytesRead-(cidStartIndex)-cidWordMatchEnd.GetPatternLength());
+                                        RVCID = cidText;
                                         // last item...
                                         cidEndReceived = true;
                                         cidEndIndex = i;
-                                        Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " CID='" + sparta + "'" );
+                                        Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " CID='" + cidText + "'" );
                                     }
                                 }
                             }
