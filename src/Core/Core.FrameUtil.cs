@@ -67,7 +67,7 @@ namespace Core
 
             do
             {
-                int idx = list.FindIndex(startIdx, delegate (byte b) { return (b == (byte)0x02); });
+                int idx = list.FindIndex(startIdx, delegate (byte b) { return (b == Frame._stx); });
                 found = (idx >= 0);
                 if (found)
                 {
