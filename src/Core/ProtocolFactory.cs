@@ -28,7 +28,7 @@ namespace Core {
         }
         public static string ExtractProtocolName( string protocolString )
         {
-            Regex regex = new Regex("^(?<protocol>transp|norvinia_nmsg1p2|nmsg1p2|textprotocol):(?<protocolparams>.*)$", RegexOptions.IgnoreCase);
+            Regex regex = new Regex(NamePattern, RegexOptions.IgnoreCase);
             Match match = regex.Match( protocolString );
             string Result;
             if( match.Success )
@@ -43,7 +43,7 @@ namespace Core {
         }
         public static ProtocolBase CreateProtocol( string protocolString )
         {
-            Regex regex = new Regex("^(?<protocol>transp|norvinia_nmsg1p2|nmsg1p2|textprotocol):(?<protocolparams>.*)$", RegexOptions.IgnoreCase);
+            Regex regex = new Regex(NamePattern, RegexOptions.IgnoreCase);
             Match match = regex.Match( protocolString );
             if( match.Success )
             {
@@ -52,7 +52,7 @@ namespace Core {
                 // case, in any casing.
                 switch( ( ( match.Groups[ "protocol" ].Value.ToLower() == NmsProtocol.NMSProtocolDeprName ) ? NmsProtocol.NMSProtocolName : match.Groups[ "protocol" ].Value.ToLower() ) )
                 {
-                    case "norvinia_nmsg1p2":
+                    case NmsProtocol.NMSProtocolName:
                         return new NmsProtocol( dictionary )
                         {
                             ProtocolSettings = dictionary
