@@ -135,10 +135,10 @@ namespace Core
                     MediaConnection imedia = null;
                     // Read before the switch so every media type gets the same connection timeout
                     // and prefix settings; a timeout of 0 means conntmo was absent.
-                    int ConnTimeout = SettingsLoader.GetIntOrDefault(mediaparams, "conntmo", 0);
-                    string RedValveCID = SettingsLoader.GetOrDefault(mediaparams, "rvcid", "");
-                    string ConnectionPrefix = SettingsLoader.GetOrDefault(mediaparams, "prefix", "");
-                    string ConnectionPrefixFormat = SettingsLoader.GetOrDefault(mediaparams, "prefixtype", "crlf");
+                    int ConnTimeout = SettingsLoader.GetIntOrDefault(mediaparams, MediaConnection.cCONNTMO_NAME, 0);
+                    string RedValveCID = SettingsLoader.GetOrDefault(mediaparams, MediaConnection.cRVCID_NAME, "");
+                    string ConnectionPrefix = SettingsLoader.GetOrDefault(mediaparams, MediaConnection.cCONNPREFIX_NAME, "");
+                    string ConnectionPrefixFormat = SettingsLoader.GetOrDefault(mediaparams, MediaConnection.cCONNPREFIXTYPE_NAME, "crlf");
 
 
                     switch (match.Groups["media"].Value)
