@@ -105,7 +105,7 @@ namespace Core
                     {
                         Log.Debug( " " );
                         TextTransaction textTrn = ( (TransactionItem)step._req ).GetRelatedTextItem();
-                        if( dataItem.ProtoOpt == 2 && num > 0 )
+                        if( dataItem.ProtoOpt == (int)ProtocolHelper.ArrayAccessMode.GetItemCountForGet1By1 && num > 0 )
                         {
                             DataItemList items = new DataItemList();
                             for( int i = 0; i < (int)num; i++ )
@@ -113,7 +113,7 @@ namespace Core
                                 items.Clear();
                                 DataItem indexedItem = new DataItem( dataItem );
                                 indexedItem.SetArrayIndex( i );
-                                indexedItem.ProtoOpt = 0;
+                                indexedItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.None;
                                 items.AddItem( indexedItem );
                                 TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetDataItemCount().ToString(), (Address)step._req.GetSingleDataItem().ToString(), (NmsId)indexedItem.GetDataId() );
                                 request.CopyFrom( (TransactionItem)step._req );
@@ -265,10 +265,10 @@ namespace Core
                 int num = (int)errorMsg.ErrorCode;
                 string text = errorMsg.GetErrorCodeText();
                 // Error code 0 is reported as 6, with the text ERROR_OUT_OF_RANGE.
-                if( num == 0 )
+                if( num == (int)ProtocolHelper.ErrorCode.ERROR_UNKNOWN )
                 {
                     Log.Warning( "ProtNms.defaultHandler: Translating error code ERROR_UNKNONW into ERROR_OUT_OF_RANGE for better UI communication" );
-                    num = 6;
+                    num = (int)ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE;
                     text = ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE.ToString();
                 }
                 step.CompleteRequest( false, num.ToString() + " : " + text );

@@ -296,7 +296,7 @@ public static class TrnItemConverter
 									if (dataItem.GetArrayIndex() == 0 && getAllOneByOne) {
 										byte[] countData = null;
 										Calendar.Log.Info(logPrefix + " GET Implicit ARRAY.GetAllItems (all1by1-wGetItemCnt(1))");
-										dataItem.ProtoOpt = 2;
+										dataItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.GetItemCountForGet1By1;
 										dataItem.ProtoOptPar = num;
 										item = new Commands.SetRequest(ref singleItems, from, to, (Calendar.NmsId)dataItem.GetDataId(), ProtocolHelper.ArrayOperation.GetItemCount, countData);
 									} else if (dataItem.GetArrayIndex() == 0 && dataItem.GetItemOp() == "all") {
@@ -326,7 +326,7 @@ public static class TrnItemConverter
 										if (itemOp.IndexOf("array.clear") >= 0) {
 											byte[] clearData = null;
 											dataItem.SetArrayIndex(0);
-											dataItem.ProtoOpt = 4;
+											dataItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.DeleteAllForAdd1By1;
 											dataItem.ProtoOptPar = num;
 											Calendar.Log.Info(logPrefix + " [1o2] ARRAY SET / Explicit ARRAY.DeleAllItems(6) - array.clear requested");
 											item = new Commands.SetRequest(ref singleItems, from, to, (Calendar.NmsId)dataItem.GetDataId(), ProtocolHelper.ArrayOperation.DeleteAllItems, clearData);
@@ -343,7 +343,7 @@ public static class TrnItemConverter
 											arraySet = false;
 										} else if (dataItem.GetArrayIndex() == 0 && itemOp != "array.aclear" && itemOp != "array.set") {
 											byte[] deleteData = null;
-											dataItem.ProtoOpt = 4;
+											dataItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.DeleteAllForAdd1By1;
 											dataItem.ProtoOptPar = num;
 											dataItem.SetArrayIndex(0);
 											Calendar.Log.Info(logPrefix + " ARRAY SET / Implicit ARRAY.DeleAllItems(6) without array.aclear");
