@@ -56,7 +56,7 @@ namespace Core
       int idx = 0;
       TransactionContext item = null;
       int found_idx = -1;
-      _transactions.ForEach((Action<TransactionContext>) (context =>
+      _transactions.ForEach(context =>
       {
         if (matcher(context, idx) == 0)
         {
@@ -64,10 +64,8 @@ namespace Core
           found_idx = idx;
         }
 
-        int num = idx;
-        int num2 = num;
-        idx = num2 + 1;
-      }));
+        idx++;
+      });
       index = found_idx;
       if (remove && found_idx > -1)
         _transactions.RemoveAt(found_idx);
