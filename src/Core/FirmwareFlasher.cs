@@ -991,8 +991,7 @@ namespace Core
                 {
                     break;
                 }
-                DateTime now = DateTime.Now;
-                elapsed = now.Subtract(startTime);
+                elapsed = DateTime.Now.Subtract(startTime);
             }
             while (elapsed.TotalMilliseconds < timeout);
             return acknowledged;
