@@ -208,7 +208,7 @@ namespace Core {   // json lite version - do not be confused
             parser.pos++;
             // Skip starting quote
             while (parser.pos < js.Length && js[parser.pos] != '\0') {
-                c = (char)js[parser.pos];
+                c = js[parser.pos];
                 if (c == '"') {
                     token = jsmn_alloc_token();
                     if (token == null) {
@@ -225,7 +225,7 @@ namespace Core {   // json lite version - do not be confused
                 if (c == '\\') {
                     parser.pos++;
                     if (parser.pos >= js.Length) break;
-                    char ch1 = (char)js[parser.pos];
+                    char ch1 = js[parser.pos];
                     switch (ch1) {
                         case '\\':
                         case '/':
@@ -299,7 +299,7 @@ namespace Core {   // json lite version - do not be confused
             while (parser.pos < js.Length) {
                 char c;
                 TokenType type;
-                c = (char)js[parser.pos];
+                c = js[parser.pos];
                 switch (c) {
                     case '{':
                     case '[':
@@ -337,7 +337,7 @@ namespace Core {   // json lite version - do not be confused
                         // these counters are the only bracket check, and unclosed containers are
                         // not reported.
                         if (c == '}') { _refCountCurlyOpen--; if (_refCountCurlyOpen == -1) return ParseStatus.JSMN_ERROR_PART_PARSE1; }
-                        TokenType type_t = (char)c == '}' ? TokenType.JSMN_OBJECT : TokenType.JSMN_ARRAY;
+                        TokenType type_t = c == '}' ? TokenType.JSMN_OBJECT : TokenType.JSMN_ARRAY;
                         if ((parser.toknext) < 1) {
                             return ParseStatus.JSMN_ERROR_INVAL;
                         }
