@@ -658,16 +658,16 @@ namespace Core
             _media = MediaFactory.CreateMedia(_mediaConnectionString);
             _media.OpenConnection();
             //попытка установки режима
-            bool denied = _device.TrySetProgrammingMode(_media);
-            if (denied == false)
+            bool modeSet = _device.TrySetProgrammingMode(_media);
+            if (modeSet == false)
             {
                 _device.SendEscapeSequence(_media, 300);
                 Thread.Sleep(1000);
-                denied = _device.TrySetProgrammingMode(_media);
+                modeSet = _device.TrySetProgrammingMode(_media);
             }
             Thread.Sleep(2000);
             //если режим не установлен, закроем порт и файл и выйдем
-            if (denied == false)
+            if (modeSet == false)
             {
                 errorMessage = "Can't set programming mode at " + _mediaConnectionString;
                 _dataStream.Close();
@@ -913,12 +913,12 @@ namespace Core
                 return ExitCode.EC_WRITE_SEQ_RESP;
             }
             _dataStream.Position = 0L;
-            long LD = _dataStream.Length;
-            long ND = 0;
+            long dataLength = _dataStream.Length;
+            long sentLength = 0;
             int percprev = -1;
-            while (LD - ND >= ONE_SEND_BLOCK_LEN)
+            while (dataLength - sentLength >= ONE_SEND_BLOCK_LEN)
             {
-                int perc = (int)(100f * ((float)ND / (float)LD));
+                int perc = (int)(100f * ((float)sentLength / (float)dataLength));
                 if (perc != percprev)
                 {
                     percprev = perc;
@@ -926,7 +926,7 @@ namespace Core
                 }
                 // получаем блок данных из потока файла
                 _dataStream.Read(block, 0, ONE_SEND_BLOCK_LEN);
-                ND += ONE_SEND_BLOCK_LEN;
+                sentLength += ONE_SEND_BLOCK_LEN;
                 //добавляем к блоку данных загловок
                 packet[0] = 0x50;
                 checksum = packet[0];
@@ -949,7 +949,7 @@ namespace Core
                     return ExitCode.EC_BLOCK_WRITE_RESP;
                 }
             }
-            if (LD - ND != 2)
+            if (dataLength - sentLength != 2)
             {
                 errorMessage = "Write firmware failed. Invalid block count";
                 return ExitCode.EC_BLOCK_COUNT;
