@@ -233,7 +233,7 @@ namespace Core
         return;
       bool isProtocolInternal = _req.IsProtocolInternal;
       string str1 = "++OK++ ";
-      bool flag = success;
+      bool doneOk = success;
       if (!success)
         str1 = "--FAIL-- Err=\"" + error + "\" ";
       string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
@@ -252,17 +252,17 @@ namespace Core
         {
           OnFinished();
           Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
-          flag = true;
+          doneOk = true;
         }
       }
       _req.SetInDataBuffer(_replies);
       _req.AddrFromAsString = _req.GetDataItemCount().ToString();
       _req.AddrToAsString = _req.GetSingleDataItem().ToString();
       Response nr = _req.GetResponse();
-      _req.DoneOK = flag;
-      nr.DoneOK = flag;
+      _req.DoneOK = doneOk;
+      nr.DoneOK = doneOk;
       nr.OptErrorText = error;
-      nr.Signal(flag);
+      nr.Signal(doneOk);
       // Protocol-internal requests skip the retry cut-off, item completion and the
       // RECEIVE_TRN_ITEM callback.
       if (!isProtocolInternal)

@@ -53,9 +53,9 @@ namespace Core
         public static void HandleArrayCountFirst( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             ValueCommand valueCmd = null;
-            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
-            bool flag2 = false;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isError = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool isComplete = false;
             string text = "ProtNms.GetArrCntFstHdlr( ): ";
             Log.Debug( text + protocol.GetTraceName() );
             DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
@@ -65,7 +65,7 @@ namespace Core
                 packet.ProtocolOptionParam = dataItem.ProtoOptPar;
                 packet.ArrayIndex = dataItem.GetArrayIndex();
             }
-            if( value )
+            if( isValue )
             {
                 valueCmd = (ValueCommand)packet.Command;
                 step.got_values++;
@@ -93,13 +93,13 @@ namespace Core
                         {
                             ( (TransactionItem)step._req ).GetRelatedTextItem().AddSubTrnItemsTotal( 1 );
                         }
-                        flag2 = true;
+                        isComplete = true;
                     }
                     else
                     {
                         Log.Warning( text + "Invalid response to Array count query operation. Consider updating device firmware(!)" );
                         dataItem = null;
-                        flag2 = true;
+                        isComplete = true;
                     }
                     if( dataItem != null )
                     {
@@ -132,7 +132,7 @@ namespace Core
                             }
                         }
                     }
-                    if( flag2 )
+                    if( isComplete )
                     {
                         step.CompleteRequest( true, "" );
                         return;
@@ -145,7 +145,7 @@ namespace Core
                     step.AddReply( packet );
                 }
             }
-            else if( flag )
+            else if( isError )
             {
                 string data = "error in ARRAY handling procedure";
                 try
@@ -184,20 +184,20 @@ namespace Core
         {
             ValueCommand valueCmd = null;
             step.AddReply( packet );
-            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
-            bool flag2 = false;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isError = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool isComplete = false;
             string text = "";
-            if( value )
+            if( isValue )
             {
                 valueCmd = (ValueCommand)packet.Command;
                 if( step.got_values == 0 && valueCmd.Id == NmsProtocol.cGetAll_id )
                 {
                     Log.Debug( "ProtNms.GetAllHandler: GET ALL - Not counting in the the response VALUE of orig 1.3091=01 write" );
-                    value = false;
+                    isValue = false;
                 }
             }
-            if( value )
+            if( isValue )
             {
 				step.got_values ++;
                 if( step.got_values == 1 )
@@ -222,11 +222,11 @@ namespace Core
                 {
                     Log.Debug( "ProtNms.GetAllHandler: GET ALL Ending to EXPECTED COUNT" );
                 }
-                flag2 = ( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id || ( step.expected_count > 0 && step.expected_count == step.got_values ) );
+                isComplete = ( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id || ( step.expected_count > 0 && step.expected_count == step.got_values ) );
             }
-            if( flag2 || flag )
+            if( isComplete || isError )
             {
-                if( flag )
+                if( isError )
                 {
                     text = "error in GET ALL";
                     step.CompleteRequest( false, text );
@@ -258,7 +258,7 @@ namespace Core
             {
                 Log.Debug( "ProtNms.defaultHandler, _replies. Not adding " + protocol.GetTraceName() + " : internal operation" );
             }
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
             if( packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
             {
                 ErrorMessage errorMsg = (ErrorMessage)packet.Command;
@@ -274,7 +274,7 @@ namespace Core
                 step.CompleteRequest( false, num.ToString() + " : " + text );
                 return;
             }
-            if( flag )
+            if( isValue )
             {
                 step.CompleteRequest( true, "" );
             }

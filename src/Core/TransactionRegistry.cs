@@ -132,7 +132,7 @@ namespace Core
       bool isErrorOrValue = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR || packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
       bool isAck = packet.Command.GetFrameType() == FrameInfo.FrameType.ACK;
       int found_idx = -1;
-      bool flag = false;
+      bool delivered = false;
       _datamutex.WaitOne();
       TransactionContext context = Find((candidate, _) =>
       {
@@ -149,7 +149,7 @@ namespace Core
       }, false, out found_idx);
       if (context != null)
       {
-        flag = true;
+        delivered = true;
         if (isErrorOrValue)
         {
           // Both ids start equal, so if the lookup throws, the data-id check is skipped.
@@ -173,7 +173,7 @@ namespace Core
             if (!ProtocolHelper.IsKnownCommandId(requestedId.FormatDotted()))
             {
               Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
-              flag = false;
+              delivered = false;
             }
             if (!ProtocolHelper.IsGetAllValuesId(requestedId.FormatDotted()))
               Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
@@ -181,7 +181,7 @@ namespace Core
         }
         // This runs with the mutex held. Mutex is reentrant for its owning thread, so a completion
         // here that reaches OnContextDispose can lock it again.
-        if (flag)
+        if (delivered)
           context.HandleResponse(packet);
       }
       _datamutex.ReleaseMutex();
@@ -193,7 +193,7 @@ namespace Core
         else if (isErrorOrValue)
           Log.Error("ProtNms.PushToTrnContext() WARNING unexpected VALUE/ERROR trn id x" + rcvdReqId.ToString("X4"));
       }
-      return flag;
+      return delivered;
     }
 
     /// <summary>
