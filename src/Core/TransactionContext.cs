@@ -169,7 +169,7 @@ namespace Core
 
     /// <summary>
     /// Polls every 5 ms until CompleteRequest clears _waitingResp, from the timer or from a
-    /// response. The protocol's c() is also called about once a second.
+    /// response. The protocol's ProcessReceivedData() is also called about once a second.
     /// </summary>
     protected void WaitForResponse()
     {
