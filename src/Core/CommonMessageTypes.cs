@@ -15,10 +15,8 @@ namespace Core
         {
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public List<DataItem> GetItems() { return this._dataList; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetCount() { return this._dataList.Count; }
 
         /// <summary>
@@ -73,7 +71,6 @@ namespace Core
 
         public TransactionItem GetOtherItem() { return this._otherTrnItem; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetOtherItem(TransactionItem item) { this._otherTrnItem = item; }
 
         public DataItem refBda;
@@ -104,16 +101,13 @@ namespace Core
         /// <summary>
         /// The argument is ignored; any call sets the ready event and releases WaitDone.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void Signal(bool value) { this._mrevIsReady.Set(); }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public DataItemList GetDataContent() { return this._dataContent; }
 
         /// <summary>
         /// Returns the work queue id of the related text item, or 0 when there is none.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetRelatedTextCount()
         {
             if (this._iRelatedTextTransactionItem != null)

@@ -172,32 +172,25 @@ namespace Core
             this._refobject = null;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetDataId() { return this._dataId; }
 
         /// <summary>
         /// Sets the header origin id only if it is empty, so the first id given wins for the
         /// header.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetDataId(string dataId) { this._dataId = dataId; if (this.Nuclei.origin_id.Length < 1) this.Nuclei.origin_id = this._dataId; }
 
         /// <summary>
         /// Throws if Data is null, which the copy constructor leaves when the source had no data.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetDataCount() { return this.Data.Count; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetArrayIndex() { return this._arrIdx; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetArrayIndex(int index) { this._arrIdx = index; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetItemOp() { return this._itemOp; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetItemOp(string itemOp) { this._itemOp = itemOp; }
 
         public byte[] ToByteArray() { return this.Data.ToArray(); }
@@ -252,10 +245,8 @@ namespace Core
             return this.GetDefaultText();
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public object GetRefObject() { return this._refobject; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetRefObject(object refObject) { this._refobject = refObject; }
     }
 

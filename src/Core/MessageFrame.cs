@@ -55,14 +55,12 @@ namespace Core
         private int _timing;
         public int TrnDurationMs, TrnCoreDurationMs;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetOperation() { return this.operation; }
 
         /// <summary>
         /// A null verb sets the default verb without touching the original verb; the first non-null
         /// verb is also kept as the original.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetOperation(string verb)
         {
             if (verb == null)
@@ -77,13 +75,11 @@ namespace Core
             }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetOriginalVerb() { return this.orig_verb; }
 
         /// <summary>
         /// Null or empty falls back to the default verb.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetOriginalVerb(string verb)
         {
             if (System.String.IsNullOrEmpty(verb))
@@ -94,20 +90,16 @@ namespace Core
             this.orig_verb = verb;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetAppMessageType() { return this._appmsgtype; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetAppMessageType(string messageType) { this._appmsgtype = messageType; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetProtocol() { return this.protocol; }
 
         /// <summary>
         /// Null or empty gives the default protocol; a name without a colon gets one appended, so
         /// "abc" becomes "abc:".
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetProtocol(string protocolName)
         {
             if (System.String.IsNullOrEmpty(protocolName))
@@ -122,61 +114,43 @@ namespace Core
             }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetNetwork() { return this.network; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetNetwork(string networkName) { this.network = networkName; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetFromDevice() { return this.fromdevice; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetFromDevice(string device) { this.fromdevice = device; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetToDevice() { return this.todevice; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetToDevice(string device) { this.todevice = device; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetAddress() { return this._addr; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetAddress(string address) { this._addr = address; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetRetriesCount() { return this._retriesCount; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetRetriesCount(int count) { this._retriesCount = count; }
 
         /// <summary>
         /// This and the Value pair below read and write the same field.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetErrorBudget() { return this._errorbudget; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetErrorBudget(int budget) { this._errorbudget = budget; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetErrorBudgetValue() { return this._errorbudget; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetErrorBudgetValue(int budget) { this._errorbudget = budget; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetErrorsOccurredCount() { return this._errorsOccuredCount; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetErrorsOccurredCount(int count) { this._errorsOccuredCount = count; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetConnectionErrorsCount() { return this._connectionErrorsOccuredCount; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetConnectionErrorsCount(int count) { this._connectionErrorsOccuredCount = count; }
 
 
@@ -207,22 +181,16 @@ namespace Core
             return retriesOccuredCount;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetTimeoutMs() { return this._timeoutMs; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetTimeoutMs(int timeoutMs) { this._timeoutMs = timeoutMs; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetTiming() { return this._timing; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetTiming(int timing) { this._timing = timing; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetTransportFrameEndTimeoutMs() { return this._transpFrameEndTmoMs; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetTransportFrameEndTimeoutMs(int timeoutMs) { this._transpFrameEndTmoMs = timeoutMs; }
 
 
