@@ -87,7 +87,7 @@ namespace Core
         protected abstract int ReadInternal(byte[] rRecBuffer, int offset, int capacity);
         protected abstract void CloseInternal();
         protected abstract void ApplyConnectionTimeout(int iValue);
-        protected abstract void ApplyIntSetting2(int iValue);
+        protected abstract void ApplyWriteTimeoutInternal(int iValue);
         protected abstract void ApplyMediaSettings(string sMediaType, Dictionary<string, string> mapOfAttrs);
 
         // constructor
@@ -520,9 +520,9 @@ namespace Core
         }
 
 
-        public void ApplyIntSetting(int iValue)
+        public void ApplyWriteTimeout(int iValue)
         {
-            this.ApplyIntSetting2(iValue);
+            this.ApplyWriteTimeoutInternal(iValue);
         }
 
 

@@ -105,7 +105,7 @@ namespace Messages
             iPollTimeOutUs = iReadTOms;
         }
 
-        protected override void ApplyIntSetting2(int iWriteTOms)
+        protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
         {
             throw new InvalidOperationException("Not implemented!");
         }

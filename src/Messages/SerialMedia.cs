@@ -505,7 +505,7 @@ namespace Messages
             _serialPort.ReadTimeout = iReadTOms;
         }
 
-        protected override void ApplyIntSetting2(int iWriteTOms)
+        protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
         {
             _serialPort.WriteTimeout = iWriteTOms;
         }

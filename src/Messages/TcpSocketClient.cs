@@ -157,7 +157,7 @@ namespace Messages
             _connectionTmoMs = iValue;
         }
 
-        protected override void ApplyIntSetting2(int iWriteTOms)
+        protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
         {
             _writeTimeoutMs = iWriteTOms;
         }
