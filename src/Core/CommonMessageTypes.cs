@@ -108,7 +108,7 @@ namespace Core
         /// <summary>
         /// Returns the work queue id of the related text item, or 0 when there is none.
         /// </summary>
-        public int GetRelatedTextCount()
+        public int GetRelatedTextWorkQueueId()
         {
             if (this._iRelatedTextTransactionItem != null)
                 return this._iRelatedTextTransactionItem.GetWorkQueueId(); else return 0;
@@ -135,7 +135,7 @@ namespace Core
         /// Adds the count to the related text item's total; does nothing when no text item is
         /// linked.
         /// </summary>
-        public void SetRelatedTextIndex(int count)
+        public void AddRelatedTextSubItems(int count)
         {
             TextTransaction textItem = this.GetRelatedTextItem();
             if (textItem != null)

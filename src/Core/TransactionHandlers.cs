@@ -117,11 +117,11 @@ namespace Core
                                 items.AddItem( indexedItem );
                                 TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetDataItemCount().ToString(), (Address)step._req.GetSingleDataItem().ToString(), (NmsId)indexedItem.GetDataId() );
                                 request.CopyFrom( (TransactionItem)step._req );
-                                // The first indexed request keeps the original related text index;
-                                // the later ones all use index 1.
+                                // The first indexed request adds nothing to the related text item;
+                                // the later ones each add 1 to its sub-item total.
                                 if( i > 0 )
                                 {
-                                    request.SetRelatedTextIndex( 1 );
+                                    request.AddRelatedTextSubItems( 1 );
                                 }
                                 Log.Debug( "ProtNms.GetArrayCountFirstHandler( ): Adding internal REQ for array Index " + i.ToString() + " from " + step._req.GetDataItemCount().ToString() + " to " + step._req.GetSingleDataItem().ToString() );
                                 Log.Debug( " " );
