@@ -413,7 +413,7 @@ namespace Calendar
             //Check that the device is in recovery mode
             do
 			{
-			    if(periphMedia.CanWrite())
+			    if(periphMedia.HasPendingInput())
 			    {
 					readBytes += periphMedia.ReadData(read, currentSize, read.Length - currentSize);
                     currentSize = readBytes;
@@ -498,7 +498,7 @@ namespace Calendar
 		private void SerialPort( MediaConnection aPeriphMedia ) {
 
 			System.Threading.Thread.Sleep(10);
-			while(aPeriphMedia.CanWrite()) {
+			while(aPeriphMedia.HasPendingInput()) {
 				List<byte> result = new List<byte>();
 				aPeriphMedia.ReadBytes(result);
 				Log.Debug("Device:  Clean buffer: " + result.Count.ToString() + " bytes read");
@@ -532,7 +532,7 @@ namespace Calendar
 			TimeSpan diff;
             do
 			{
-			    if(aPeriphMedia.CanWrite())
+			    if(aPeriphMedia.HasPendingInput())
 			    {
 				    // Reads all the data and store to the defined buffer
 				    all_read_bytes = aPeriphMedia.ReadData(readBuf, 0,  readBuf.Length );

@@ -251,7 +251,7 @@ namespace Core
                 _media.WriteData(rawRequest, 0, Buffer.ByteLength(rawRequest));
                 Thread.Sleep(100);
                 rawResponse = new List<byte>();
-                while (_media.CanWrite())
+                while (_media.HasPendingInput())
                 {
                     List<byte> chunk = new List<byte>();
                     _media.ReadBytes(chunk);
@@ -785,7 +785,7 @@ namespace Core
                 Log.Write(Log.LogSymbol.Info, "Waiting for response...");
                 response = string.Empty;
                 Thread.Sleep(3000);
-                while (_media.CanWrite())
+                while (_media.HasPendingInput())
                 {
                     List<byte> chunk = new List<byte>();
                     _media.ReadBytes(chunk);
@@ -975,7 +975,7 @@ namespace Core
             buffer = new byte[1];
             do
             {
-                if (_media.CanWrite())
+                if (_media.HasPendingInput())
                 {
                     int num = _media.ReadData(buffer, 0, buffer.Length);
                     if (num == 1 && buffer[0] == 6)

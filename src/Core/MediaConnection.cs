@@ -80,7 +80,7 @@ namespace Core
         public abstract string GetMediaType();
         public abstract string GetMediaAddress();
         public abstract bool CanRead();
-        public abstract bool CanWrite();
+        public abstract bool HasPendingInput();
         public abstract bool IsOpen();
         protected abstract void OpenInternal();
         protected abstract void WriteInternal(byte[] pSendBuffer, int offset, int size);

@@ -320,7 +320,7 @@ namespace Messages
         {
         }
 
-        public override bool CanWrite()
+        public override bool HasPendingInput()
         {
             return false;
         }

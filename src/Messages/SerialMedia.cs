@@ -510,7 +510,7 @@ namespace Messages
             _serialPort.WriteTimeout = iWriteTOms;
         }
 
-        public override bool CanWrite()
+        public override bool HasPendingInput()
         {
             // True only while unread input is pending; false on a closed port.
             return _serialPort.IsOpen && _serialPort.BytesToRead > 0;

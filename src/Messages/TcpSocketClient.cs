@@ -55,7 +55,7 @@ namespace Messages
         /// <summary>
         /// True while unread input is pending, as in SerialMedia.
         /// </summary>
-        public override bool CanWrite()
+        public override bool HasPendingInput()
         {
             return IsOpen() && _client.Available > 0;
         }
@@ -102,7 +102,7 @@ namespace Messages
                 bool pending = false;
                 try
                 {
-                    pending = HasEventHandler && CanWrite();
+                    pending = HasEventHandler && HasPendingInput();
                 }
                 catch (Exception)
                 {
@@ -136,7 +136,7 @@ namespace Messages
         /// </summary>
         protected override int ReadInternal(byte[] buffer, int offset, int count)
         {
-            if (!CanWrite())
+            if (!HasPendingInput())
                 return 0;
             return _client.GetStream().Read(buffer, offset, Math.Min(count, _client.Available));
         }

@@ -235,7 +235,7 @@ namespace Flasher.Tests
         [Fact]
         public void AClosedSerialPortHasNoInputPending()
         {
-            Assert.False(MediaFactory.CreateMedia("serial:port=/dev/ttyNONE,baud=38400").CanWrite());
+            Assert.False(MediaFactory.CreateMedia("serial:port=/dev/ttyNONE,baud=38400").HasPendingInput());
         }
     }
 }
