@@ -15,10 +15,8 @@ namespace Core
         {
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public List<DataItem> GetItems() { return this._dataList; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetCount() { return this._dataList.Count; }
 
         /// <summary>
@@ -73,7 +71,6 @@ namespace Core
 
         public TransactionItem GetOtherItem() { return this._otherTrnItem; }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public void SetOtherItem(TransactionItem item) { this._otherTrnItem = item; }
 
         public DataItem refBda;
@@ -104,17 +101,14 @@ namespace Core
         /// <summary>
         /// The argument is ignored; any call sets the ready event and releases WaitDone.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
         public void Signal(bool value) { this._mrevIsReady.Set(); }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public DataItemList GetDataContent() { return this._dataContent; }
 
         /// <summary>
         /// Returns the work queue id of the related text item, or 0 when there is none.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
-        public int GetRelatedTextCount()
+        public int GetRelatedTextWorkQueueId()
         {
             if (this._iRelatedTextTransactionItem != null)
                 return this._iRelatedTextTransactionItem.GetWorkQueueId(); else return 0;
@@ -141,7 +135,7 @@ namespace Core
         /// Adds the count to the related text item's total; does nothing when no text item is
         /// linked.
         /// </summary>
-        public void SetRelatedTextIndex(int count)
+        public void AddRelatedTextSubItems(int count)
         {
             TextTransaction textItem = this.GetRelatedTextItem();
             if (textItem != null)

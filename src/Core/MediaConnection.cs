@@ -80,14 +80,14 @@ namespace Core
         public abstract string GetMediaType();
         public abstract string GetMediaAddress();
         public abstract bool CanRead();
-        public abstract bool CanWrite();
+        public abstract bool HasPendingInput();
         public abstract bool IsOpen();
         protected abstract void OpenInternal();
         protected abstract void WriteInternal(byte[] pSendBuffer, int offset, int size);
         protected abstract int ReadInternal(byte[] rRecBuffer, int offset, int capacity);
         protected abstract void CloseInternal();
         protected abstract void ApplyConnectionTimeout(int iValue);
-        protected abstract void ApplyIntSetting2(int iValue);
+        protected abstract void ApplyWriteTimeoutInternal(int iValue);
         protected abstract void ApplyMediaSettings(string sMediaType, Dictionary<string, string> mapOfAttrs);
 
         // constructor
@@ -149,12 +149,12 @@ namespace Core
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID end received" );
                                         // calculate RVCID string
-                                        string sparta = Encoding.UTF8.GetString(cidBuffer, cidStartIndex, cidBytesRead-(cidStartIndex)-cidWordMatchEnd.GetPatternLength());
-                                        RVCID = sparta;
+                                        string cidText = Encoding.UTF8.GetString(cidBuffer, cidStartIndex, cidBytesRead-(cidStartIndex)-cidWordMatchEnd.GetPatternLength());
+                                        RVCID = cidText;
                                         // last item...
                                         cidEndReceived = true;
                                         cidEndIndex = i;
-                                        Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " CID='" + sparta + "'" );
+                                        Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " CID='" + cidText + "'" );
                                     }
                                 }
                             }
@@ -520,9 +520,9 @@ namespace Core
         }
 
 
-        public void ApplyIntSetting(int iValue)
+        public void ApplyWriteTimeout(int iValue)
         {
-            this.ApplyIntSetting2(iValue);
+            this.ApplyWriteTimeoutInternal(iValue);
         }
 
 

@@ -59,7 +59,7 @@ namespace Core
       _jobQueueId = request.iJobId;
       if (_proto.GetBufResetOpts() == 1)
       {
-        Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " : Clearing received data buffer 2022-11-16");
+        Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + " : Clearing received data buffer 2022-11-16");
         _proto.ClearReceivedData();
       }
 
@@ -85,7 +85,7 @@ namespace Core
       string str2 = "";
       if (t != null)
         str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
-      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
@@ -169,7 +169,7 @@ namespace Core
 
     /// <summary>
     /// Polls every 5 ms until CompleteRequest clears _waitingResp, from the timer or from a
-    /// response. The protocol's c() is also called about once a second.
+    /// response. The protocol's ProcessReceivedData() is also called about once a second.
     /// </summary>
     protected void WaitForResponse()
     {
@@ -190,7 +190,7 @@ namespace Core
     public void HandleResponse(Packet packet)
     {
       _proto.FixAddressMismatch(this, packet);
-      Log.Msg("ProtNms.HRF  ^ " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
+      Log.Msg("ProtNms.HRF  ^ " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
       if (packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR)
       {
         _proto.IncrementErrorCount();
@@ -233,10 +233,10 @@ namespace Core
         return;
       bool isProtocolInternal = _req.IsProtocolInternal;
       string str1 = "++OK++ ";
-      bool flag = success;
+      bool doneOk = success;
       if (!success)
         str1 = "--FAIL-- Err=\"" + error + "\" ";
-      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
+      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
       if (!success)
         Log.Error(text);
       else
@@ -251,18 +251,18 @@ namespace Core
         if (t.GetItemOp() != null && t.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
         {
           OnFinished();
-          Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
-          flag = true;
+          Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
+          doneOk = true;
         }
       }
       _req.SetInDataBuffer(_replies);
       _req.AddrFromAsString = _req.GetDataItemCount().ToString();
       _req.AddrToAsString = _req.GetSingleDataItem().ToString();
       Response nr = _req.GetResponse();
-      _req.DoneOK = flag;
-      nr.DoneOK = flag;
+      _req.DoneOK = doneOk;
+      nr.DoneOK = doneOk;
       nr.OptErrorText = error;
-      nr.Signal(flag);
+      nr.Signal(doneOk);
       // Protocol-internal requests skip the retry cut-off, item completion and the
       // RECEIVE_TRN_ITEM callback.
       if (!isProtocolInternal)
@@ -271,7 +271,7 @@ namespace Core
         // not retried.
         if (!string.IsNullOrEmpty(error) && !success && !ProtocolHelper.IsValidResponse(error))
         {
-          Log.Error("ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
+          Log.Error("ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
           _req.TriesLeft = 0;
           nr.TriesLeft = _req.TriesLeft;
         }

@@ -53,9 +53,9 @@ namespace Core
         public static void HandleArrayCountFirst( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
             ValueCommand valueCmd = null;
-            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
-            bool flag2 = false;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isError = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool isComplete = false;
             string text = "ProtNms.GetArrCntFstHdlr( ): ";
             Log.Debug( text + protocol.GetTraceName() );
             DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
@@ -65,7 +65,7 @@ namespace Core
                 packet.ProtocolOptionParam = dataItem.ProtoOptPar;
                 packet.ArrayIndex = dataItem.GetArrayIndex();
             }
-            if( value )
+            if( isValue )
             {
                 valueCmd = (ValueCommand)packet.Command;
                 step.got_values++;
@@ -93,19 +93,19 @@ namespace Core
                         {
                             ( (TransactionItem)step._req ).GetRelatedTextItem().AddSubTrnItemsTotal( 1 );
                         }
-                        flag2 = true;
+                        isComplete = true;
                     }
                     else
                     {
                         Log.Warning( text + "Invalid response to Array count query operation. Consider updating device firmware(!)" );
                         dataItem = null;
-                        flag2 = true;
+                        isComplete = true;
                     }
                     if( dataItem != null )
                     {
                         Log.Debug( " " );
                         TextTransaction textTrn = ( (TransactionItem)step._req ).GetRelatedTextItem();
-                        if( dataItem.ProtoOpt == 2 && num > 0 )
+                        if( dataItem.ProtoOpt == (int)ProtocolHelper.ArrayAccessMode.GetItemCountForGet1By1 && num > 0 )
                         {
                             DataItemList items = new DataItemList();
                             for( int i = 0; i < (int)num; i++ )
@@ -113,15 +113,15 @@ namespace Core
                                 items.Clear();
                                 DataItem indexedItem = new DataItem( dataItem );
                                 indexedItem.SetArrayIndex( i );
-                                indexedItem.ProtoOpt = 0;
+                                indexedItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.None;
                                 items.AddItem( indexedItem );
                                 TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetDataItemCount().ToString(), (Address)step._req.GetSingleDataItem().ToString(), (NmsId)indexedItem.GetDataId() );
                                 request.CopyFrom( (TransactionItem)step._req );
-                                // The first indexed request keeps the original related text index;
-                                // the later ones all use index 1.
+                                // The first indexed request adds nothing to the related text item;
+                                // the later ones each add 1 to its sub-item total.
                                 if( i > 0 )
                                 {
-                                    request.SetRelatedTextIndex( 1 );
+                                    request.AddRelatedTextSubItems( 1 );
                                 }
                                 Log.Debug( "ProtNms.GetArrayCountFirstHandler( ): Adding internal REQ for array Index " + i.ToString() + " from " + step._req.GetDataItemCount().ToString() + " to " + step._req.GetSingleDataItem().ToString() );
                                 Log.Debug( " " );
@@ -132,7 +132,7 @@ namespace Core
                             }
                         }
                     }
-                    if( flag2 )
+                    if( isComplete )
                     {
                         step.CompleteRequest( true, "" );
                         return;
@@ -145,7 +145,7 @@ namespace Core
                     step.AddReply( packet );
                 }
             }
-            else if( flag )
+            else if( isError )
             {
                 string data = "error in ARRAY handling procedure";
                 try
@@ -184,20 +184,20 @@ namespace Core
         {
             ValueCommand valueCmd = null;
             step.AddReply( packet );
-            bool value = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
-            bool flag2 = false;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isError = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR;
+            bool isComplete = false;
             string text = "";
-            if( value )
+            if( isValue )
             {
                 valueCmd = (ValueCommand)packet.Command;
                 if( step.got_values == 0 && valueCmd.Id == NmsProtocol.cGetAll_id )
                 {
                     Log.Debug( "ProtNms.GetAllHandler: GET ALL - Not counting in the the response VALUE of orig 1.3091=01 write" );
-                    value = false;
+                    isValue = false;
                 }
             }
-            if( value )
+            if( isValue )
             {
 				step.got_values ++;
                 if( step.got_values == 1 )
@@ -222,11 +222,11 @@ namespace Core
                 {
                     Log.Debug( "ProtNms.GetAllHandler: GET ALL Ending to EXPECTED COUNT" );
                 }
-                flag2 = ( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id || ( step.expected_count > 0 && step.expected_count == step.got_values ) );
+                isComplete = ( valueCmd.Id == (NmsId)NmsProtocol.cEnd_id || ( step.expected_count > 0 && step.expected_count == step.got_values ) );
             }
-            if( flag2 || flag )
+            if( isComplete || isError )
             {
-                if( flag )
+                if( isError )
                 {
                     text = "error in GET ALL";
                     step.CompleteRequest( false, text );
@@ -258,23 +258,23 @@ namespace Core
             {
                 Log.Debug( "ProtNms.defaultHandler, _replies. Not adding " + protocol.GetTraceName() + " : internal operation" );
             }
-            bool flag = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isValue = packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
             if( packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
             {
                 ErrorMessage errorMsg = (ErrorMessage)packet.Command;
                 int num = (int)errorMsg.ErrorCode;
                 string text = errorMsg.GetErrorCodeText();
                 // Error code 0 is reported as 6, with the text ERROR_OUT_OF_RANGE.
-                if( num == 0 )
+                if( num == (int)ProtocolHelper.ErrorCode.ERROR_UNKNOWN )
                 {
                     Log.Warning( "ProtNms.defaultHandler: Translating error code ERROR_UNKNONW into ERROR_OUT_OF_RANGE for better UI communication" );
-                    num = 6;
+                    num = (int)ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE;
                     text = ProtocolHelper.ErrorCode.ERROR_OUT_OF_RANGE.ToString();
                 }
                 step.CompleteRequest( false, num.ToString() + " : " + text );
                 return;
             }
-            if( flag )
+            if( isValue )
             {
                 step.CompleteRequest( true, "" );
             }

@@ -56,7 +56,7 @@ namespace Core
       int idx = 0;
       TransactionContext item = null;
       int found_idx = -1;
-      _transactions.ForEach((Action<TransactionContext>) (context =>
+      _transactions.ForEach(context =>
       {
         if (matcher(context, idx) == 0)
         {
@@ -64,10 +64,8 @@ namespace Core
           found_idx = idx;
         }
 
-        int num = idx;
-        int num2 = num;
-        idx = num2 + 1;
-      }));
+        idx++;
+      });
       index = found_idx;
       if (remove && found_idx > -1)
         _transactions.RemoveAt(found_idx);
@@ -134,7 +132,7 @@ namespace Core
       bool isErrorOrValue = packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR || packet.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
       bool isAck = packet.Command.GetFrameType() == FrameInfo.FrameType.ACK;
       int found_idx = -1;
-      bool flag = false;
+      bool delivered = false;
       _datamutex.WaitOne();
       TransactionContext context = Find((candidate, _) =>
       {
@@ -151,7 +149,7 @@ namespace Core
       }, false, out found_idx);
       if (context != null)
       {
-        flag = true;
+        delivered = true;
         if (isErrorOrValue)
         {
           // Both ids start equal, so if the lookup throws, the data-id check is skipped.
@@ -175,7 +173,7 @@ namespace Core
             if (!ProtocolHelper.IsKnownCommandId(requestedId.FormatDotted()))
             {
               Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
-              flag = false;
+              delivered = false;
             }
             if (!ProtocolHelper.IsGetAllValuesId(requestedId.FormatDotted()))
               Log.Error("ProtNms.IsExpctResp( ): Expected req-DATA ID=" + requestedId.FormatDotted() + " DOES NOT MATCH res-DATA ID=" + receivedId.FormatDotted());
@@ -183,7 +181,7 @@ namespace Core
         }
         // This runs with the mutex held. Mutex is reentrant for its owning thread, so a completion
         // here that reaches OnContextDispose can lock it again.
-        if (flag)
+        if (delivered)
           context.HandleResponse(packet);
       }
       _datamutex.ReleaseMutex();
@@ -195,7 +193,7 @@ namespace Core
         else if (isErrorOrValue)
           Log.Error("ProtNms.PushToTrnContext() WARNING unexpected VALUE/ERROR trn id x" + rcvdReqId.ToString("X4"));
       }
-      return flag;
+      return delivered;
     }
 
     /// <summary>

@@ -105,7 +105,7 @@ namespace Messages
             iPollTimeOutUs = iReadTOms;
         }
 
-        protected override void ApplyIntSetting2(int iWriteTOms)
+        protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
         {
             throw new InvalidOperationException("Not implemented!");
         }
@@ -320,7 +320,7 @@ namespace Messages
         {
         }
 
-        public override bool CanWrite()
+        public override bool HasPendingInput()
         {
             return false;
         }

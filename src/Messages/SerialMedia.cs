@@ -505,12 +505,12 @@ namespace Messages
             _serialPort.ReadTimeout = iReadTOms;
         }
 
-        protected override void ApplyIntSetting2(int iWriteTOms)
+        protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
         {
             _serialPort.WriteTimeout = iWriteTOms;
         }
 
-        public override bool CanWrite()
+        public override bool HasPendingInput()
         {
             // True only while unread input is pending; false on a closed port.
             return _serialPort.IsOpen && _serialPort.BytesToRead > 0;
