@@ -213,9 +213,9 @@ namespace Core
 
 
 		/// <summary>
-		/// public property member used to get/set the sender id (frame operation)
+		/// public property member used to get/set the frame operation
 		/// </summary>
-		public string SenderId
+		public string Operation
 		{
 			set
 			{ Content.SetOperation(value); }
@@ -225,9 +225,9 @@ namespace Core
 
 
 		/// <summary>
-		/// public property member used to get/set the sender route
+		/// public property member used to get/set the application message type
 		/// </summary>
-		public string SenderRoute
+		public string AppMessageType
 		{
 			set
 			{ Content.SetAppMessageType(value); }
@@ -237,9 +237,9 @@ namespace Core
 
 
 		/// <summary>
-		/// public property member used to get/set the receiver id
+		/// public property member used to get/set the protocol
 		/// </summary>
-		public string ReceiverId
+		public string Protocol
 		{
 			set
 			{ Content.SetProtocol(value); }
@@ -804,7 +804,7 @@ namespace Core
 			// the caller's verb back, so the frame keeps the original spelling while _trnType
 			// holds the parsed type.
 			SetTrnType(ParseTrnType(Content.GetOperation()));
-			SenderId = rMessage.GetOperation();
+			Operation = rMessage.GetOperation();
 		}
 
 
@@ -818,7 +818,7 @@ namespace Core
 			// holder of rMessage.
 			Content = rMessage;
 			SetTrnType(ParseTrnType(Content.GetOperation()));
-			SenderId = rMessage.GetOperation();
+			Operation = rMessage.GetOperation();
 		}
 
 
@@ -886,9 +886,9 @@ namespace Core
             
             if (bStripAwayFirstFrameComponents == false)
             {
-				// Header layout is sender/receiver/network/from/to/ followed by the data part, the
+				// Header layout is operation/protocol/network/from/to/ followed by the data part, the
 				// same order ParseTrnLine reads.
-				sPkt = sPkt + this.SenderId + "/" + this.ReceiverId + "/" + this.NetworkName + "/" + this.FromDevice + "/" + this.ToDevice + "/";
+				sPkt = sPkt + this.Operation + "/" + this.Protocol + "/" + this.NetworkName + "/" + this.FromDevice + "/" + this.ToDevice + "/";
 			}
 
             bool bSemicolonNeeded = false;
@@ -993,12 +993,12 @@ namespace Core
                         // The type is stored directly rather than through SetTrnType, so the frame
                         // operation keeps the text as received.
                         _trnType = ParseTrnType(sPart);
-                        SenderId = sPart;
+                        Operation = sPart;
                         break;
 
-                    // Receiver id
+                    // Protocol
                     case 1:
-                        this.ReceiverId = sPart;
+                        this.Protocol = sPart;
                         break;
 
                     // Network

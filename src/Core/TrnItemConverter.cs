@@ -19,19 +19,19 @@ public static class TrnItemConverter
 		TextTransaction message = new TextTransaction();
 		switch (item.OperType) {
 			case TransactionItem.OperationType.GET:
-				message.SenderId("GET");
+				message.Operation("GET");
 				break;
 			case TransactionItem.OperationType.SET:
-				message.SenderId("SET");
+				message.Operation("SET");
 				break;
 			case TransactionItem.OperationType.VALUE:
-				message.SenderId("VALUE");
+				message.Operation("VALUE");
 				break;
 			case TransactionItem.OperationType.PING:
-				message.SenderId("PING");
+				message.Operation("PING");
 				break;
 			case TransactionItem.OperationType.STATUS:
-				message.SenderId("STATUS");
+				message.Operation("STATUS");
 				break;
 		}
 		// Requests take their addresses from the route, while responses take them from the first
