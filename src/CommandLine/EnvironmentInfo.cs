@@ -36,14 +36,11 @@ namespace CommandLine
             return osInfo.ToString();
         }
         /// <summary>
-        /// Reads MajorRevision and MinorRevision but returns only "Major.Minor", e.g. "6.1" on a
-        /// 6.1.7601 build.
+        /// Returns only "Major.Minor", e.g. "6.1" on a 6.1.7601 build.
         /// </summary>
         public static string GetOsVersionNumber()  // just 2 numbers major and minor
         {
             System.OperatingSystem osInfo = Environment.OSVersion;
-            int _d0 = osInfo.Version.MajorRevision;
-            int _d1 = osInfo.Version.MinorRevision;
             return osInfo.Version.Major.ToString() + "." + osInfo.Version.Minor.ToString();
         }
         public static string GetShortOsVersion() // just 2 numbers major and minor
