@@ -57,7 +57,7 @@ namespace CommandLine
         {
             OperatingSystem os = Environment.OSVersion;
             int i = (int)os.Platform;
-            int unix = 4;
+            int unix = (int)PlatformID.Unix;
             int linuxmono = 128;
             if (i == unix || i == linuxmono)
                 return true;
@@ -72,9 +72,9 @@ namespace CommandLine
         {
             OperatingSystem os = Environment.OSVersion;
             int i = (int)os.Platform;
-            int unix = 4;
+            int unix = (int)PlatformID.Unix;
             int linuxmono = 128;
-            int mac = 6;
+            int mac = (int)PlatformID.MacOSX;
             if (i == unix || i == linuxmono)
                 return "Linux";
             if (i == mac)
