@@ -141,22 +141,22 @@ namespace CommandLine
         {
             string knownOSName = "";
 
-            string _version = "";
-            string current_os = "";
-            foreach (string version in knownVersionList)
+            string name = "";
+            string versionPrefix = "";
+            foreach (string entry in knownVersionList)
             {
-                string[] _v = version.Split(new char[] { ',' });
-                if (_v.Length == 2)
+                string[] parts = entry.Split(new char[] { ',' });
+                if (parts.Length == 2)
                 {
-                    _version = _v[0];
-                    current_os = _v[1];
+                    name = parts[0];
+                    versionPrefix = parts[1];
 
                     // With a short entry such as "6.1." any version "6.1.x" matches here, and a
                     // later, more specific entry overrides the result.
-                    if (OS.IndexOf(current_os.Trim()) == 0)
-                        knownOSName = _version;
-                    if (current_os.Trim().IndexOf(OS.Trim()) == 0)
-                        knownOSName = _version;
+                    if (OS.IndexOf(versionPrefix.Trim()) == 0)
+                        knownOSName = name;
+                    if (versionPrefix.Trim().IndexOf(OS.Trim()) == 0)
+                        knownOSName = name;
                 }
             }
             
