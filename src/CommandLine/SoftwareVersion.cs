@@ -115,10 +115,6 @@ namespace CommandLine
                 if (m.Success && m.Groups.Count > 2)
                 {
                     GroupCollection groups = m.Groups;
-                    string raw = groups[0].Value;
-                    string val1 = groups[1].Value;
-                    string val2 = groups[2].Value;
-                    string val3 = groups[3].Value;
                     major= UInt32.Parse(groups[1].Value);
                     minor = UInt32.Parse(groups[2].Value);
                     if (m.Groups.Count > 3 && !string.IsNullOrEmpty(groups[3].Value))
