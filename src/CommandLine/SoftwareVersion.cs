@@ -40,17 +40,17 @@ namespace CommandLine
         /// Leading non-version text is stripped before parsing; a string without at least "n.n"
         /// throws FormatException.
         /// </summary>
-        public SoftwareVersion(string config)
+        public SoftwareVersion(string version)
         {
-            split(StripLeadingNonVersion(config), out _major, out _minor, out _revision, out _extension);
+            split(StripLeadingNonVersion(version), out _major, out _minor, out _revision, out _extension);
         }
         /// <summary>
         /// skipatstart drops that many dot-separated leading parts first, so parsing starts at a
         /// later number.
         /// </summary>
-        public SoftwareVersion(string config, uint skipatstart)
+        public SoftwareVersion(string version, uint skipatstart)
         {
-            split(trimToNum(StripLeadingNonVersion(config), skipatstart), out _major, out _minor, out _revision, out _extension);
+            split(trimToNum(StripLeadingNonVersion(version), skipatstart), out _major, out _minor, out _revision, out _extension);
         }
         public uint Major
         {
@@ -98,12 +98,12 @@ namespace CommandLine
             }
         }
 
-        private static void split(string config, out uint major, out uint minor, out uint revision, out string extension)
+        private static void split(string version, out uint major, out uint minor, out uint revision, out string extension)
         {
             // Requires two dotted numbers and makes revision and extension optional; the extension
             // keeps everything after the third number, e.g. "7.20.1s" gives revision 1 and
             // extension "s", and "1.2.4.5.6" gives extension "5.6".
-            Match m = new Regex(@"(\d+)\.(\d+)\.?(\d+)?\.?(.+)?").Match(config);
+            Match m = new Regex(@"(\d+)\.(\d+)\.?(\d+)?\.?(.+)?").Match(version);
 
             major = 0;
             minor = 0;
@@ -123,21 +123,21 @@ namespace CommandLine
                         extension = groups[4].Value;
                 }
                 else
-                    throw new FormatException("" + config + " - incorrect format");
+                    throw new FormatException("" + version + " - incorrect format");
             }
             catch (Exception)
             {
                 // A part too large for uint also ends up here, reported as the same format error.
-                throw new FormatException("" + config + " - incorrect format");
+                throw new FormatException("" + version + " - incorrect format");
             }
 
         }
 
-        public static string StripLeadingNonVersion(string config)
+        public static string StripLeadingNonVersion(string version)
         {
             // Removes one leading run that ends in a letter, dash, underscore or space, e.g.
             // "norvinia-1.3169" becomes "1.3169" and "rt6tt 4.5.334" becomes "4.5.334".
-            return new Regex(@"^[A-Za-z0-9\-_\s]*[A-Za-z\-_\s]+").Replace(config, "", 1);
+            return new Regex(@"^[A-Za-z0-9\-_\s]*[A-Za-z\-_\s]+").Replace(version, "", 1);
         }
 
         /// <summary>
@@ -149,14 +149,14 @@ namespace CommandLine
             string _ver1 = StripLeadingNonVersion(ver1);
             string _ver2 = StripLeadingNonVersion(ver2);
 
-            string config1 = trimToNum(_ver1, skippedPartsAtStart);
-            string config2 = trimToNum(_ver2, skippedPartsAtStart);
+            string version1 = trimToNum(_ver1, skippedPartsAtStart);
+            string version2 = trimToNum(_ver2, skippedPartsAtStart);
 
             first_is_bigger = false;
 
             // Equal text after trimming counts as identical without being parsed, even when it is
             // not a valid version.
-            if (string.Compare(config1, config2) == 0)
+            if (string.Compare(version1, version2) == 0)
                 return VersionDiffKind.IDENTICAL;
 
             try
@@ -165,8 +165,8 @@ namespace CommandLine
                 uint major2, minor2, revision2;
                 string extension1, extension2;
 
-                split(config1, out major1, out minor1, out revision1, out extension1);
-                split(config2, out major2, out minor2, out revision2, out extension2);
+                split(version1, out major1, out minor1, out revision1, out extension1);
+                split(version2, out major2, out minor2, out revision2, out extension2);
 
                 if (major1 != major2)
                 {
@@ -229,16 +229,16 @@ namespace CommandLine
         /// Returns the text after the n-th dot; with too few dots IndexOf returns -1 and the input
         /// is returned whole. E.g. skipping 2 in "1.3.2.169.3" gives "2.169.3".
         /// </summary>
-        private static string trimToNum(string config, uint skippedPartsAtStart)
+        private static string trimToNum(string version, uint skippedPartsAtStart)
         {
-            string result = config;
+            string result = version;
             if (skippedPartsAtStart == 0)
-                return config;
+                return version;
             int idx = 0;
             for (int n = 0; n < skippedPartsAtStart && idx >= 0; n++)
-                idx = config.IndexOf('.', idx + 1);
+                idx = version.IndexOf('.', idx + 1);
             if (idx > 0)
-                result = config.Substring(idx + 1);
+                result = version.Substring(idx + 1);
             return result;
         }
 
