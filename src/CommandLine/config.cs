@@ -43,7 +43,7 @@ namespace CommandLine
         /// <summary>
         /// Decides what EnsureLoaded re-reads.
         /// </summary>
-        private ConfigLocationKind _congfigLocation = ConfigLocationKind.Local;
+        private ConfigLocationKind _configLocation = ConfigLocationKind.Local;
         private SectionDescriptor _settingsDescription = new SectionDescriptor();
         /// <summary>
         /// Holds the last location handed to getFileNameValueCollection, or "CLI", so redirects and
@@ -169,7 +169,7 @@ namespace CommandLine
             _initialCollection = nvc;
             this._takeFirstOccurrence = takeFirstOccurrence;
             this._settingsDescription = settingsDescr;
-            _congfigLocation = ConfigLocationKind.FromCollection;
+            _configLocation = ConfigLocationKind.FromCollection;
             _firstCollection = nvc;
             _settingsLocations = new NameValueCollection();
             foreach (string asetting in nvc.AllKeys)
@@ -206,7 +206,7 @@ namespace CommandLine
             this._takeFirstOccurrence = takeFirstOccurrence;
             this._settingsDescription = settingsDescr;
             this._fileConfigLocation = fileConfigLocation;
-            _congfigLocation = ConfigLocationKind.Local;
+            _configLocation = ConfigLocationKind.Local;
             // Locations come from the file and stay null when nothing was read.
             this._firstCollection = getFileNameValueCollection(settingsDescr, fileConfigLocation, out _settingsLocations);
 
@@ -628,7 +628,7 @@ namespace CommandLine
 
         public void LoadSettingsChain()
         {
-            switch (_congfigLocation)
+            switch (_configLocation)
             {
                 case ConfigLocationKind.FromCollection:
 
@@ -652,7 +652,7 @@ namespace CommandLine
             // earlier load are dropped first.
             _listOfNextSettings.Clear();
             _listOfNextLocations.Clear();
-            if (_congfigLocation == ConfigLocationKind.FromCollection)
+            if (_configLocation == ConfigLocationKind.FromCollection)
                 _currentLocation = "CLI";
             _settingsCollection = ResolveRedirects(_firstCollection, ref _settingsLocations);
             if (_settingsCollection != null)
@@ -668,7 +668,7 @@ namespace CommandLine
 
                     ReadNextLocations(nextLocation);
                 }
-                else if (_congfigLocation == ConfigLocationKind.FromCollection)
+                else if (_configLocation == ConfigLocationKind.FromCollection)
                 {
                     _currentLocation = "CLI";
 
