@@ -238,11 +238,11 @@ namespace CommandLine
                         TransactionContext step = null;
                         lock (_addNewTransactionLock)
                         {
-                            ((Commands.TransactionItem)(object)trnItem).SetValueId(this._nmsReqId.NextRequestId());
-                            ushort nmsReqId = ((Commands.TransactionItem)(object)trnItem).GetOtherItem(); // nmsReqId is GlobalHostElement request Id (See page 27 (nmsg1p2))
+                            ((Commands.TransactionItem)trnItem).SetValueId(this._nmsReqId.NextRequestId());
+                            ushort nmsReqId = ((Commands.TransactionItem)trnItem).GetOtherItem(); // nmsReqId is GlobalHostElement request Id (See page 27 (nmsg1p2))
 
                             int _concur = 0;
-                            step = this._trnContexts.CreateTransaction(this, (Commands.TransactionItem)(object)trnItem, (ushort)nmsReqId, out _concur);
+                            step = this._trnContexts.CreateTransaction(this, (Commands.TransactionItem)trnItem, nmsReqId, out _concur);
                             Log.Debug("ProtNms.ETrI v " + base.GetInstanceId() + " sending DOWNSTRM REQ #" + jobNumber.ToString() + " reqId=" + nmsReqId.ToString() + " 0x" + nmsReqId.ToString("X4") + " parallel=" + _concur.ToString());
 
                         }
@@ -254,7 +254,7 @@ namespace CommandLine
                     {
                         Log.Debug("ProtNms.ETrI v " + base.GetInstanceId() + " sending DOWNSTRM RES ****");
                         List<byte> list = new List<byte>();
-                        Commands.TransactionResponse trnResponse = (Commands.TransactionResponse)(object)trnItem;
+                        Commands.TransactionResponse trnResponse = (Commands.TransactionResponse)trnItem;
                         // The first NMS id is set to the data item count plus one, for example 3
                         // items gives 4. This must happen before Serialize so that the value is
                         // included in the bytes sent.
