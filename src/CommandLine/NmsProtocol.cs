@@ -300,24 +300,24 @@ namespace CommandLine
         #region non-payload frame handling  DATA,VALUE,ERR
         protected int CountFramesOfType(List<Packet> packets, FrameInfo.FrameType frameType)
         {
-            int i;
+            int result;
             if (packets.Count <= 0)
             {
-                i = 0;
+                result = 0;
             }
             else
             {
-                int num = 0;
+                int count = 0;
                 foreach (Packet current in packets)
                 {
                     if (current.Command.GetFrameType() == frameType)
                     {
-                        num++;
+                        count++;
                     }
                 }
-                i = num;
+                result = count;
             }
-            return i;
+            return result;
         }
         /// <summary>
         /// Copies the request's override addresses onto a reply item with from and to swapped. If
@@ -360,11 +360,11 @@ namespace CommandLine
                 fromText = fromAddr.ToDottedString();
                 toText = contentTo.ToDottedString();
             }
-            int num = this.CountFramesOfType(packets, FrameInfo.FrameType.VALUE);
+            int valueFrameCount = this.CountFramesOfType(packets, FrameInfo.FrameType.VALUE);
             // Failure with no VALUE frames and no data: one placeholder item is added so the
             // caller still gets an entry that carries optErrorMsg. Its id is the request's first
             // data item, or the operation type name if the request has none.
-            if (!isHostRequest && num == 0 && item.GetDataContent().GetCount() == 0)
+            if (!isHostRequest && valueFrameCount == 0 && item.GetDataContent().GetCount() == 0)
             {
                 // Handle special case - no response in error mode (OK response expexted or not - this needs special handling)
                 Log.Error(string.Concat(new string[]
@@ -400,20 +400,20 @@ namespace CommandLine
             }
             else if (packets.Count > 0 && item.GetDataContent().GetCount() == 0)
             {
-                int num2 = -1;
+                int readIndex = -1;
                 //  we have new values, add them to call back class
                 foreach (Packet current in packets)
                 {
-                    num2 = -1;
+                    readIndex = -1;
                     idx = current.ArrayIndex;
                     list = new List<byte>();
-                    // A non-negative ArrayIndex means the frame is read as an array element. num2
+                    // A non-negative ArrayIndex means the frame is read as an array element. readIndex
                     // is the index read from the payload and is only logged against the expected
                     // index.
                     if (idx >= 0)
                     {
-                        current.Command.AppendArrayPayload(list, out num2);
-                        Log.Debug("ProtNms.CTTI ^ " + base.GetInstanceId() + " Read Array item  expectIdx=" + idx.ToString() + " rdIdx=" + num2.ToString() + " dLen=" + list.Count.ToString() + " @ " + this._traceName);
+                        current.Command.AppendArrayPayload(list, out readIndex);
+                        Log.Debug("ProtNms.CTTI ^ " + base.GetInstanceId() + " Read Array item  expectIdx=" + idx.ToString() + " rdIdx=" + readIndex.ToString() + " dLen=" + list.Count.ToString() + " @ " + this._traceName);
                     }
                     else
                     {
@@ -421,15 +421,15 @@ namespace CommandLine
                     }
                     string data = "";
                     string text = "";
-                    bool flag = true;
+                    bool addItem = true;
                     switch (current.Command.GetFrameType())
                     {
                         case FrameInfo.FrameType.ERROR:
                             {
                                 ErrorMessage errorMsg = (ErrorMessage)current.Command;
-                                ushort num3 = (ushort)errorMsg.ErrorCode;
+                                ushort errorCode = (ushort)errorMsg.ErrorCode;
                                 data = step._req.GetOperTypeName().FormatDotted();
-                                text = "Device: " + num3.ToString() + " " + errorMsg.GetErrorCodeText();
+                                text = "Device: " + errorCode.ToString() + " " + errorMsg.GetErrorCodeText();
                                 break;
                             }
                         case FrameInfo.FrameType.SETVAL:
@@ -442,14 +442,14 @@ namespace CommandLine
                             data = ((ValueCommand)current.Command).Id.FormatDotted();
                             break;
                         case FrameInfo.FrameType.ACK:
-                            flag = false;
+                            addItem = false;
                             break;
                         default:
-                            flag = false;
+                            addItem = false;
                             break;
                     }
                     // ACK and any unlisted frame types produce no data item.
-                    if (flag)
+                    if (addItem)
                     {
                         dataItem = null;
                         if (step != null && step._req != null)
@@ -526,25 +526,25 @@ namespace CommandLine
         {
             Packet request = step._req.GetDataContent();
             TextTransaction textTrn = ((TransactionItem)step._req).GetRelatedTextItem();
-            bool flag = false;
+            bool fixAddresses = false;
             if (textTrn != null)
             {
                 if (textTrn.Content.protopts.IndexOf("x4273") >= 0)
                 {
-                    flag = true;
+                    fixAddresses = true;
                 }
             }
-            bool flag2 = incoming.Command.GetFrameType() == FrameInfo.FrameType.ERROR || incoming.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
-            bool flag3 = incoming.Command.GetFrameType() == FrameInfo.FrameType.ACK;
+            bool isValueOrError = incoming.Command.GetFrameType() == FrameInfo.FrameType.ERROR || incoming.Command.GetFrameType() == FrameInfo.FrameType.VALUE;
+            bool isAck = incoming.Command.GetFrameType() == FrameInfo.FrameType.ACK;
             string addrInfo = "REQ " + request.SourceAddress.ToDottedString() + " > " + request.DestinationAddress.ToDottedString() + " INC " + incoming.SourceAddress.ToDottedString() + " > " + incoming.DestinationAddress.ToDottedString();
             string text = " (Not fixing)";
-            if (flag)
+            if (fixAddresses)
             {
                 text = " (Fixing)";
             }
             // An ACK should carry the request's own from and to addresses. Broadcast requests are
             // only checked when the status is ACK_OK.
-            if (flag3)
+            if (isAck)
             {
                 StatusFrame status = (StatusFrame)incoming.Command;
                 if (!ProtocolHelper.IsBroadcastAddress(request.DestinationAddress.ToDottedString()) || status.GetStatus() == FrameInfo.FrameStatus.ACK_OK)
@@ -552,7 +552,7 @@ namespace CommandLine
                     if (!incoming.DestinationAddress.IsSameAddress(request.DestinationAddress) || !incoming.SourceAddress.IsSameAddress(request.SourceAddress))
                     {
                         Log.Info("ProtNms.Fix4273 " + base.GetInstanceId() + " ACK: Addresses !same  " + text + "  " + addrInfo);
-                        if (flag)
+                        if (fixAddresses)
                         {
                             incoming.SourceAddress = request.SourceAddress;
                             incoming.DestinationAddress = request.DestinationAddress;
@@ -562,14 +562,14 @@ namespace CommandLine
             }
             // A VALUE or ERROR reply to a unicast request should have from and to swapped relative
             // to the request. Broadcast replies are only logged.
-            if (flag2)
+            if (isValueOrError)
             {
                 if (!ProtocolHelper.IsBroadcastAddress(request.DestinationAddress.ToDottedString()))
                 {
                     if (!incoming.DestinationAddress.IsSameAddress(request.SourceAddress) || !incoming.SourceAddress.IsSameAddress(request.DestinationAddress))
                     {
                         Log.Info("ProtNms.Fix4273 " + base.GetInstanceId() + " VALUE/ERR: Addresses !mirrored " + text + "  " + addrInfo + " in UNICAST");
-                        if (flag)
+                        if (fixAddresses)
                         {
                             incoming.SourceAddress = request.DestinationAddress;
                             incoming.DestinationAddress = request.SourceAddress;
@@ -637,8 +637,8 @@ namespace CommandLine
         }
         private void HandleReceivedFrame(Packet packet)
         {
-            bool flag = this.IsUpstreamRequest(ref packet);
-            if (!flag)
+            bool isUpstream = this.IsUpstreamRequest(ref packet);
+            if (!isUpstream)
             {
                 // Returns false when no open transaction matches the frame's request id; such a
                 // frame is only logged.
