@@ -40,11 +40,11 @@ namespace CommandLine
 			return info;
 		}
 
-		public static Argumentlist ParseArgumentsWithName(string arguments, string[] args)
+		public static Argumentlist ParseArgumentsWithName(string programArguments, string[] args)
 		{
-			Argumentlist info = new Argumentlist(arguments);
-			NameValueCollection arguments2 = ParseArgumentArray(args);
-			info.ConvertFrom(arguments2);
+			Argumentlist info = new Argumentlist(programArguments);
+			NameValueCollection arguments = ParseArgumentArray(args);
+			info.ConvertFrom(arguments);
 			return info;
 		}
 
@@ -64,16 +64,16 @@ namespace CommandLine
 		//
 		// Arguments
 		//
-		public static void RegisterSwitch(SwitchDefinition arge)
+		public static void RegisterSwitch(SwitchDefinition arg)
 		{
 			// An empty short name passes this length check, but only one switch can have it.
-			if (arge.ShortName.Length > 1) { throw new ArgumentException("ArgumentHandler: Short name should contain one letter only!"); }
-			if (shortNames.Contains(arge.ShortName))
+			if (arg.ShortName.Length > 1) { throw new ArgumentException("ArgumentHandler: Short name should contain one letter only!"); }
+			if (shortNames.Contains(arg.ShortName))
 			{
-				throw new ArgumentException("ArgumentHandler: Parameter with short name " + arge.ShortName + " already exists");
+				throw new ArgumentException("ArgumentHandler: Parameter with short name " + arg.ShortName + " already exists");
 			}
-			shortNames.Add(arge.ShortName);
-			switchCollection.Add(arge);
+			shortNames.Add(arg.ShortName);
+			switchCollection.Add(arg);
 		}
 
 		/// <summary>
@@ -99,7 +99,7 @@ namespace CommandLine
 			return TryParseArgumentsWithName(null, args, out info);
 		}
 
-		public static bool TryParseArgumentsWithName(string programgarguments, string[] args, out Argumentlist info)
+		public static bool TryParseArgumentsWithName(string programArguments, string[] args, out Argumentlist info)
         {
             NameValueCollection nvc = ParseArgumentArray(args);
             // AllKeys returns a separate array, so adding and removing keys inside this loop does
@@ -121,7 +121,7 @@ namespace CommandLine
                     }
                 }
             }
-            info = new Argumentlist(programgarguments);
+            info = new Argumentlist(programArguments);
             info.ConvertFrom(nvc);
             nvc = info.GetArguments();
             // Help, hidden help, version and info are checked before validation. These requests
@@ -193,20 +193,20 @@ namespace CommandLine
         public static void PrintHelp(bool showHidden)
         {
             Console.WriteLine("Help:");
-            foreach (SwitchDefinition arger in switchCollection)
+            foreach (SwitchDefinition arg in switchCollection)
             {
-                if (showHidden == true || (showHidden == false && arger.Hidden == false))
+                if (showHidden == true || (showHidden == false && arg.Hidden == false))
                 {
-                    Console.Write("--{0} or -{1} ", arger.LongName, arger.ShortName);
-                    if (arger.values != null)
+                    Console.Write("--{0} or -{1} ", arg.LongName, arg.ShortName);
+                    if (arg.values != null)
                     {
                         int m = 0;
-                        foreach (string s in arger.values)
+                        foreach (string s in arg.values)
                         {
                             if (m == 0) Console.Write("<");
                             Console.Write("\"{0}\"", s);
                             m++;
-                            if (m == arger.values.Count)
+                            if (m == arg.values.Count)
                             {
                                 Console.Write(">");
                             }
@@ -216,16 +216,16 @@ namespace CommandLine
                             }
                         }
                     }
-                    if (arger.Required == true)
+                    if (arg.Required == true)
                     {
                         Console.WriteLine("");
                         Console.Write("\tRequired parameter");
                     }
                     Console.WriteLine("");
-                    Console.WriteLine("\t" + arger.Description);
-                    if (String.IsNullOrEmpty(arger.DefaultValue) == false)
+                    Console.WriteLine("\t" + arg.Description);
+                    if (String.IsNullOrEmpty(arg.DefaultValue) == false)
                     {
-                        Console.WriteLine("\tThe default is \"{0}\"", arger.DefaultValue);
+                        Console.WriteLine("\tThe default is \"{0}\"", arg.DefaultValue);
                     }
                     Console.WriteLine("");
                 }
