@@ -38,7 +38,7 @@ namespace CommandLine
         /// Starts at the same 4000 ms as the default, but the constructor always overwrites it,
         /// either with the trntmo setting or with the default.
         /// </summary>
-        private int _cfgTrnTimeoutMs = 4000;
+        private int _cfgTrnTimeoutMs = cDefaultTransactionTimeoutMs;
         private int _cfgErrorFrameHandleMode = 0;         // 0 = Wait until timeout, 1 = Fail operation immediately
         /// <summary>
         /// -1 is the value used when the bufreset setting is absent.
