@@ -36,14 +36,11 @@ namespace CommandLine
             return osInfo.ToString();
         }
         /// <summary>
-        /// Reads MajorRevision and MinorRevision but returns only "Major.Minor", e.g. "6.1" on a
-        /// 6.1.7601 build.
+        /// Returns only "Major.Minor", e.g. "6.1" on a 6.1.7601 build.
         /// </summary>
         public static string GetOsVersionNumber()  // just 2 numbers major and minor
         {
             System.OperatingSystem osInfo = Environment.OSVersion;
-            int _d0 = osInfo.Version.MajorRevision;
-            int _d1 = osInfo.Version.MinorRevision;
             return osInfo.Version.Major.ToString() + "." + osInfo.Version.Minor.ToString();
         }
         public static string GetShortOsVersion() // just 2 numbers major and minor
@@ -60,7 +57,7 @@ namespace CommandLine
         {
             OperatingSystem os = Environment.OSVersion;
             int i = (int)os.Platform;
-            int unix = 4;
+            int unix = (int)PlatformID.Unix;
             int linuxmono = 128;
             if (i == unix || i == linuxmono)
                 return true;
@@ -75,9 +72,9 @@ namespace CommandLine
         {
             OperatingSystem os = Environment.OSVersion;
             int i = (int)os.Platform;
-            int unix = 4;
+            int unix = (int)PlatformID.Unix;
             int linuxmono = 128;
-            int mac = 6;
+            int mac = (int)PlatformID.MacOSX;
             if (i == unix || i == linuxmono)
                 return "Linux";
             if (i == mac)
@@ -144,22 +141,22 @@ namespace CommandLine
         {
             string knownOSName = "";
 
-            string _version = "";
-            string current_os = "";
-            foreach (string version in knownVersionList)
+            string name = "";
+            string versionPrefix = "";
+            foreach (string entry in knownVersionList)
             {
-                string[] _v = version.Split(new char[] { ',' });
-                if (_v.Length == 2)
+                string[] parts = entry.Split(new char[] { ',' });
+                if (parts.Length == 2)
                 {
-                    _version = _v[0];
-                    current_os = _v[1];
+                    name = parts[0];
+                    versionPrefix = parts[1];
 
                     // With a short entry such as "6.1." any version "6.1.x" matches here, and a
                     // later, more specific entry overrides the result.
-                    if (OS.IndexOf(current_os.Trim()) == 0)
-                        knownOSName = _version;
-                    if (current_os.Trim().IndexOf(OS.Trim()) == 0)
-                        knownOSName = _version;
+                    if (OS.IndexOf(versionPrefix.Trim()) == 0)
+                        knownOSName = name;
+                    if (versionPrefix.Trim().IndexOf(OS.Trim()) == 0)
+                        knownOSName = name;
                 }
             }
             
