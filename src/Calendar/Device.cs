@@ -152,7 +152,7 @@ namespace Calendar
                 response = (TransactionResponse)nmsGetManyValues.GetResponse();
             }
 
-            if (response != null && ((Response)response).GetOtherItem() )
+            if (response != null && ((Response)response).IsValid() )
             {
                 foreach ( Packet item in response.GetDataContent())  
                 {
@@ -223,7 +223,7 @@ namespace Calendar
                 response = (TransactionResponse)nmsSetValue.GetResponse();
             }
 
-            if (response == null || ((Response)response).GetOtherItem() == false)
+            if (response == null || ((Response)response).IsValid() == false)
             {
                 throw new TimeoutException("No response from the modem!");
             }
@@ -632,7 +632,7 @@ namespace Calendar
 			_netConnection.SwitchDuplex(false);
 
             TransactionResponse response = (TransactionResponse)nmsGetManyValues.GetResponse();
-            if (response == null || ((Response)response).GetOtherItem() == false)
+            if (response == null || ((Response)response).IsValid() == false)
             {
                 throw new TimeoutException("No response from the modem!");
             }

@@ -609,7 +609,7 @@ namespace CommandLine
             {
                 response.DoneOK = success;
                 response.OptErrorText = errorText;
-                response.Signal(success);
+                response.SetValid(success);
             }
             step._waitingResp = false;
             step._aTimer.SetEnabled2(false);

@@ -17,7 +17,7 @@ public class TransactionResponse : Messages.Response {
 	}
 	public TransactionResponse(Messages.RequestBase request, Messages.Packet packet) : base(request) {
 		_responses.Add(packet);
-		base.Signal(true);
+		base.SetValid(true);
 	}
 	/// <summary>
 	/// Every packet is kept in arrival order, and the response is signalled as successful even when
@@ -25,7 +25,7 @@ public class TransactionResponse : Messages.Response {
 	/// </summary>
 	public TransactionResponse(Messages.RequestBase request, List<Messages.Packet> packets) : base(request) {
 		_responses.AddRange(packets);
-		base.Signal(true);
+		base.SetValid(true);
 	}
 	/// <summary>
 	/// A response built from an error holds no packets and is signalled as failed; GetDescription
@@ -33,7 +33,7 @@ public class TransactionResponse : Messages.Response {
 	/// </summary>
 	public TransactionResponse(Messages.RequestBase request, string error) : base(request) {
 		_generalError = error;
-		base.Signal(false);
+		base.SetValid(false);
 	}
 
 	// member property
@@ -117,11 +117,11 @@ public class TransactionResponse : Messages.Response {
 	}
 
 	/// <summary>
-	/// The base flag set by Signal picks the output: the error text after a failure, otherwise one
+	/// The base flag set by SetValid picks the output: the error text after a failure, otherwise one
 	/// formatted line per packet.
 	/// </summary>
 	public override string GetDescription() {
-		if (!base.GetOtherItem()) {
+		if (!base.IsValid()) {
 			return _generalError;
 		}
 		return FormatResponses();

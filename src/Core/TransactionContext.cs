@@ -133,7 +133,7 @@ namespace Core
         this.resp = resp;
         _req.DoneOK = false;
         resp.DoneOK = false;
-        ((Response)resp).Signal(false);
+        ((Response)resp).SetValid(false);
       }
 
       resp.SetWorkQueueId(_req.GetWorkQueueId());
@@ -262,7 +262,7 @@ namespace Core
       _req.DoneOK = flag;
       nr.DoneOK = flag;
       nr.OptErrorText = error;
-      nr.Signal(flag);
+      nr.SetValid(flag);
       // Protocol-internal requests skip the retry cut-off, item completion and the
       // RECEIVE_TRN_ITEM callback.
       if (!isProtocolInternal)

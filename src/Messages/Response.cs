@@ -16,24 +16,17 @@ namespace Messages
             this.LinkToRequest(request);
         }
 
-        /// <summary>
-        /// Hides the base GetOtherItem; through a Response reference it returns the valid flag, not
-        /// the linked request.
-        /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
-        public bool GetOtherItem() { return this._valid; }
+        public bool IsValid() { return this._valid; }
 
         /// <summary>
-        /// Hides the base Signal: it stores the valid flag and does not set the ready event.
+        /// Stores the valid flag only; it does not set the ready event as Signal does.
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
-        public void Signal(bool valid) { this._valid = valid; }
+        public void SetValid(bool valid) { this._valid = valid; }
 
         private void LinkToRequest(RequestBase request)
         {
             this.SetRelatedTextItem(request.GetRelatedTextItem());
-            // base is used because this class hides SetOtherItem-related names; both links are set
-            // so either side can find the other.
+            // Both links are set so either side can find the other.
             base.SetOtherItem(request);
             request.SetOtherItem(this);
 
