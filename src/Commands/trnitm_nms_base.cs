@@ -565,7 +565,7 @@ namespace Commands {
 		/// </summary>
 		public override string GetDescription() {
 			string text = string.Empty;
-			if (((Messages.RawFrame)_trFrame).Content()) {
+			if (((Messages.RawFrame)_trFrame).IsValid()) {
 				text = Core.FrameUtil.FormatPacket(_trFrame.Content());
 			} else {
 				List<byte> list = new List<byte>();

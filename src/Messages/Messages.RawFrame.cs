@@ -29,9 +29,9 @@ namespace Messages
         private bool _valid = true;
 
         /// <summary>
-        /// Hides the base Content() and reports whether parsing worked.
+        /// Reports whether parsing worked.
         /// </summary>
-        public new bool Content()
+        public bool IsValid()
         {
             return _valid;
         }
