@@ -261,7 +261,7 @@ namespace Messages
                 int ch;
                 do
                 {
-                    ch = this.GetUniqueId();
+                    ch = this.ReadNextByte();
                     if (ch >= 0 && ch < 256)
                         buffer[offset + num1++] = (byte)ch;
                 }
@@ -274,7 +274,7 @@ namespace Messages
         /// Removes and returns the oldest incoming byte, or -1 when closed, empty or the lock is
         /// not acquired in 100 ms.
         /// </summary>
-        protected int GetUniqueId()
+        protected int ReadNextByte()
         {
             int num = -1;
             lock (this.lockObject)

@@ -64,7 +64,7 @@ namespace Messages
             return SerialMedia.mediaName;
         }
 
-        public SerialPort GetRvcidValue()
+        public SerialPort GetSerialPort()
         {
             return _serialPort;
         }
