@@ -22,7 +22,7 @@ namespace Messages
         private string uniqopts = "";
         private string opts = "";
         protected bool bMediaOpen = false;
-        protected Thread thConnThread = (Thread)null;
+        protected Thread thConnThread = null;
         /// <summary>
         /// Set from the connection timeout but never read in the class.
         /// </summary>
@@ -87,7 +87,7 @@ namespace Messages
                 catch (Exception ex)
                 {
                     bMediaOpen = false;
-                    thConnThread = (Thread)null;
+                    thConnThread = null;
                     Log.Warning("MediaLoopBack.OpenImpl: failed to connect to " + connectString);
                     throw new Exception("MediaLoopBack failed to connect to " + connectString);
                 }
@@ -195,7 +195,7 @@ namespace Messages
 
             Log.Debug("medialoopback: writing to input 0:  " + readbuffer.Count.ToString() + " bytes. Before write has " + incomingData.Count.ToString() + " bytes");
 
-            this.incomingData.AddRange((IEnumerable<byte>)readbuffer);
+            this.incomingData.AddRange(readbuffer);
             this.incomingDataMutex.ReleaseMutex();
             return readbuffer.Count;
         }
@@ -303,7 +303,7 @@ namespace Messages
                 Log.Info("MediaLoopBack.CloseImpl ( " + this.GetMediaAddress() + "): request conn thread close WAIT");
                 // Captured before clearing the flag, since the thread nulls its own reference on
                 // exit.
-                bool flag = this.thConnThread != (Thread)null;
+                bool flag = this.thConnThread != null;
                 bMediaOpen = false;
                 if (flag)
                     this.isConnThreadDead.WaitOne();

@@ -329,7 +329,7 @@ namespace Messages
                 }
                 catch (Exception ex)
                 {
-                    this._readThread = (Thread)null;
+                    this._readThread = null;
                     Log.Error("MediaSerial.OpenImpl:  Failed to open " + _serialPort.PortName + " Msg: " + ex.Message);
                     throw ex;
                 }
