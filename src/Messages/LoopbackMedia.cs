@@ -26,7 +26,7 @@ namespace Messages
         /// <summary>
         /// Set from the connection timeout but never read in the class.
         /// </summary>
-        protected int iPollTimeOutUs = 3000;
+        protected int iPollTimeOutMs = 3000;
         protected AutoResetEvent isConnThreadDead = new AutoResetEvent(false);
         protected object lockObject = new object();
         protected bool bDataAvailable = false;
@@ -60,10 +60,10 @@ namespace Messages
         {
             // Gives, for example, "loopback_7_x" for id=7 and uniqopts=x. Without uniqopts it is
             // "loopback_7".
-            string ReturnValue = "loopback_" + this.id;
+            string address = "loopback_" + this.id;
             if (!string.IsNullOrEmpty(this.uniqopts))
-                ReturnValue = ReturnValue + "_" + this.uniqopts;
-            return ReturnValue;
+                address = address + "_" + this.uniqopts;
+            return address;
         }
 
         public override bool CanRead()
@@ -102,7 +102,7 @@ namespace Messages
 
         protected override void ApplyConnectionTimeout(int iReadTOms)
         {
-            iPollTimeOutUs = iReadTOms;
+            iPollTimeOutMs = iReadTOms;
         }
 
         protected override void ApplyIntSetting2(int iWriteTOms)
@@ -249,25 +249,25 @@ namespace Messages
         /// </summary>
         protected override int ReadInternal(byte[] buffer, int offset, int count)
         {
-            int num1 = 0;
+            int bytesRead = 0;
             if (this.IsOpen())
             {
                 if (!this.incomingDataMutex.WaitOne(2000, false))
                     return 0;
-                int count1 = this.incomingData.Count;
+                int pending = this.incomingData.Count;
                 this.incomingDataMutex.ReleaseMutex();
-                if (count1 == 0)
+                if (pending == 0)
                     return 0;
                 int ch;
                 do
                 {
                     ch = this.ReadNextByte();
                     if (ch >= 0 && ch < 256)
-                        buffer[offset + num1++] = (byte)ch;
+                        buffer[offset + bytesRead++] = (byte)ch;
                 }
-                while (num1 < count && this.incomingData.Count > 0 && ch >= 0);
+                while (bytesRead < count && this.incomingData.Count > 0 && ch >= 0);
             }
-            return num1;
+            return bytesRead;
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace Messages
         /// </summary>
         protected int ReadNextByte()
         {
-            int num = -1;
+            int value = -1;
             lock (this.lockObject)
             {
                 if (this.IsOpen())
@@ -288,12 +288,12 @@ namespace Messages
                         this.incomingDataMutex.ReleaseMutex();
                         return -1;
                     }
-                    num = (int)this.incomingData[0];
+                    value = (int)this.incomingData[0];
                     this.incomingData.RemoveAt(0);
                     this.incomingDataMutex.ReleaseMutex();
                 }
             }
-            return num;
+            return value;
         }
 
         protected override void CloseInternal()
@@ -303,9 +303,9 @@ namespace Messages
                 Log.Info("MediaLoopBack.CloseImpl ( " + this.GetMediaAddress() + "): request conn thread close WAIT");
                 // Captured before clearing the flag, since the thread nulls its own reference on
                 // exit.
-                bool flag = this.thConnThread != null;
+                bool threadRunning = this.thConnThread != null;
                 bMediaOpen = false;
-                if (flag)
+                if (threadRunning)
                     this.isConnThreadDead.WaitOne();
                 Log.Info("MediaLoopBack.CloseImpl ( " + this.GetMediaAddress() + "): request conn thread close DONE");
             }
