@@ -23,10 +23,10 @@ namespace Messages
 
         private const string SPort = "port";
         private const string SBaud = "baud";
-        private const string SBitspeed1 = "speed";
-        private const string SBitspeed2 = "bitrate";
-        private const string SBitspeed3 = "rate";
-        private const string SBitspeed4 = "bps";
+        private const string SSpeed = "speed";
+        private const string SBitrate = "bitrate";
+        private const string SRate = "rate";
+        private const string SBps = "bps";
         private const string SParity = "parity";
         private const string SData = "databits";
         private const string shortSData = "data";
@@ -83,25 +83,23 @@ namespace Messages
         /// </summary>
         private void ApplyMediaImpl(Dictionary<string, string> mediaparams)
         {
-            string str1 = "";
-            string str2 = "";
-            bool flag = false;
+            string baud = "";
             if (_serialPort.PortName != SettingsLoader.GetRequired(mediaparams, SerialMedia.SPort))
                 _serialPort.PortName = SettingsLoader.GetRequired(mediaparams, SerialMedia.SPort);
 
             // The speed is taken from the first of baud, speed, bitrate, rate and bps whose value
             // is not "0". If none is set, it falls back to 9600.
-            if ((str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBaud, "0")) == "0")
-                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed1, "0");
-            if (str2 == "0")
-                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed2, "0");
-            if (str2 == "0")
-                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed3, "0");
-            if (str2 == "0")
-                str2 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitspeed4, "0");
-            if (str2 == "0" || str2.Length == 0)
-                str2 = "9600";
-            switch (str2)
+            if ((baud = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBaud, "0")) == "0")
+                baud = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SSpeed, "0");
+            if (baud == "0")
+                baud = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBitrate, "0");
+            if (baud == "0")
+                baud = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SRate, "0");
+            if (baud == "0")
+                baud = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SBps, "0");
+            if (baud == "0" || baud.Length == 0)
+                baud = "9600";
+            switch (baud)
             {
                 case "0.3k":
                 case "0k3":
@@ -195,92 +193,92 @@ namespace Messages
                     _serialPort.BaudRate = SettingsLoader.GetIntOrDefault(mediaparams, SerialMedia.SBaud, 9600);
                     break;
             }
-            string Value = "";
-            string input1 = "";
-            bool flag2 = false;
+            string key = "";
+            string text = "";
+            bool matched = false;
             if (SettingsLoader.ContainsKey(mediaparams, SerialMedia.SParity))
             {
                 // Only the first letter counts, so "even" and "e" both give Even. Other values go
                 // to Enum.Parse, which throws on unknown names.
-                input1 = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SParity, "n").ToLower();
-                if (input1.IndexOf("n") == 0)
+                text = SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SParity, "n").ToLower();
+                if (text.IndexOf("n") == 0)
                 {
                     _serialPort.Parity = Parity.None;
-                    flag2 = true;
+                    matched = true;
                 }
-                else if (input1.IndexOf("e") == 0)
+                else if (text.IndexOf("e") == 0)
                 {
                     _serialPort.Parity = Parity.Even;
-                    flag2 = true;
+                    matched = true;
                 }
-                else if (input1.IndexOf("o") == 0)
+                else if (text.IndexOf("o") == 0)
                 {
                     _serialPort.Parity = Parity.Odd;
-                    flag2 = true;
+                    matched = true;
                 }
             }
-            if (!flag2)
+            if (!matched)
                 _serialPort.Parity = (Parity)Enum.Parse(typeof(Parity), SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SParity, "None"), true);
 
 
-            Value = SerialMedia.SData;
+            key = SerialMedia.SData;
             // The long key wins when both long and short forms are given. The same holds for stop
             // bits and handshake.
-            if (!SettingsLoader.ContainsKey(mediaparams, Value))
-                Value = SerialMedia.shortSData;
+            if (!SettingsLoader.ContainsKey(mediaparams, key))
+                key = SerialMedia.shortSData;
             // int.Parse throws on non-numeric data bits.
-            _serialPort.DataBits = int.Parse(SettingsLoader.GetOrDefault(mediaparams, Value, "8"));
+            _serialPort.DataBits = int.Parse(SettingsLoader.GetOrDefault(mediaparams, key, "8"));
 
-            Value = SerialMedia.SStop;
-            input1 = "";
-            flag2 = false;
-            if (!SettingsLoader.ContainsKey(mediaparams, Value))
-                Value = SerialMedia.shortSStop;
-            if (SettingsLoader.ContainsKey(mediaparams, Value))
+            key = SerialMedia.SStop;
+            text = "";
+            matched = false;
+            if (!SettingsLoader.ContainsKey(mediaparams, key))
+                key = SerialMedia.shortSStop;
+            if (SettingsLoader.ContainsKey(mediaparams, key))
             {
-                input1 = SettingsLoader.GetOrDefault(mediaparams, Value, "1").ToLower();
+                text = SettingsLoader.GetOrDefault(mediaparams, key, "1").ToLower();
                 // Accepts digits or lowercase names. Anything else is passed to Enum.Parse and
                 // throws if it is not a StopBits name.
-                if (input1 == "0" || input1 == "none")
+                if (text == "0" || text == "none")
                 {
                     _serialPort.StopBits = StopBits.None;
-                    flag2 = true;
+                    matched = true;
                 }
-                else if (input1 == "1" || input1 == "one")
+                else if (text == "1" || text == "one")
                 {
                     _serialPort.StopBits = StopBits.One;
-                    flag2 = true;
+                    matched = true;
                 }
-                else if (input1 == "1.5" || input1 == "onepointfive")
+                else if (text == "1.5" || text == "onepointfive")
                 {
                     _serialPort.StopBits = StopBits.OnePointFive;
-                    flag2 = true;
+                    matched = true;
                 }
-                else if (input1 == "2" || input1 == "two")
+                else if (text == "2" || text == "two")
                 {
                     _serialPort.StopBits = StopBits.Two;
-                    flag2 = true;
+                    matched = true;
                 }
             }
-            if (!flag2)
-                _serialPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), SettingsLoader.GetOrDefault(mediaparams, Value, "One"), true);
+            if (!matched)
+                _serialPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), SettingsLoader.GetOrDefault(mediaparams, key, "One"), true);
 
-            Value = SerialMedia.SHand;
-            if (!SettingsLoader.ContainsKey(mediaparams, Value))
-                Value = SerialMedia.shortSHand;
+            key = SerialMedia.SHand;
+            if (!SettingsLoader.ContainsKey(mediaparams, key))
+                key = SerialMedia.shortSHand;
             // Needs a Handshake enum name, matched without case, such as "RequestToSend".
-            _serialPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), SettingsLoader.GetOrDefault(mediaparams, Value, "None"), true);
+            _serialPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), SettingsLoader.GetOrDefault(mediaparams, key, "None"), true);
 
-            Value = SerialMedia.SRdTmo;
+            key = SerialMedia.SRdTmo;
             if (!SettingsLoader.ContainsKey(mediaparams, SerialMedia.SRdTmo))
-                Value = SerialMedia.shortSRdTmo;
+                key = SerialMedia.shortSRdTmo;
             // A default of -1 is SerialPort's infinite timeout.
-            _serialPort.ReadTimeout = SettingsLoader.GetIntOrDefault(mediaparams, Value, -1);
+            _serialPort.ReadTimeout = SettingsLoader.GetIntOrDefault(mediaparams, key, -1);
 
-            Value = SerialMedia.SWrTmo;
+            key = SerialMedia.SWrTmo;
             if (!SettingsLoader.ContainsKey(mediaparams, SerialMedia.SWrTmo))
-                Value = SerialMedia.shortSWrTmo;
-            _serialPort.WriteTimeout = SettingsLoader.GetIntOrDefault(mediaparams, Value, -1);
+                key = SerialMedia.shortSWrTmo;
+            _serialPort.WriteTimeout = SettingsLoader.GetIntOrDefault(mediaparams, key, -1);
 
 
             // The cts key sets RTS, not CTS. Both RTS and DTR default to on.
@@ -294,17 +292,17 @@ namespace Messages
         /// </summary>
         protected override void ApplyMediaSettings(string mediaName, Dictionary<string, string> mediaparams)
         {
-            bool flag = false;
+            bool portChanged = false;
             bool isOpen = _serialPort.IsOpen;
             if (String.Compare(mediaName, SerialMedia.mediaName, true) != 0)
                 throw new Exception("MediaSerial.ApplyMediaImpl: not supported media parameters!");
             if (SettingsLoader.GetOrDefault(mediaparams, SerialMedia.SPort, _serialPort.PortName) != _serialPort.PortName)
             {
-                flag = true;
+                portChanged = true;
                 CloseInternal();
             }
             this.ApplyMediaImpl(mediaparams);
-            if (flag && isOpen)
+            if (portChanged && isOpen)
                 this.OpenInternal();
         }
 
@@ -373,11 +371,11 @@ namespace Messages
             _connThreadDead.Reset();
             Log.Info("MediaSerial.RdThrd: " + GetUniqueId() + " Thread start");
 
-            bool flag = false;
+            bool bytesPending = false;
             bool valid_port = true;
             do
             {
-                flag = false;
+                bytesPending = false;
                 if (this.HasEventHandler)
                 {
                     if (valid_port == true)
@@ -385,7 +383,7 @@ namespace Messages
                         try
                         {
                             if (this._serialPort.BytesToRead > 0)
-                                flag = true;
+                                bytesPending = true;
                         }
                         catch (Exception ex)
                         {
@@ -395,15 +393,15 @@ namespace Messages
                             // After the first failure the loop stops polling and only sleeps,
                             // until CloseInternal clears _threadRunning.
                             valid_port = false;
-                            flag = false;
+                            bytesPending = false;
                         }
-                        if (flag)
+                        if (bytesPending)
                         {
                             RaiseEvent(MediaEvent.RX_BYTES);
                         }
                     }
                 }
-                if (!flag)
+                if (!bytesPending)
                     Thread.Sleep(1);
             }
             while (_threadRunning);
@@ -470,7 +468,7 @@ namespace Messages
 
         protected override void CloseInternal()
         {
-            bool flag = true;
+            bool closeOk = true;
 
             Log.Info("MediaSerial.CloseImpl: " + GetUniqueId() + " Enter");
 
@@ -487,12 +485,12 @@ namespace Messages
 
                     // On timeout it goes on anyway, and the port may still be open when
                     // DISCONNECTED is raised.
-                    flag = _connThreadDead.WaitOne(1000, false);
-                    if (!flag)
+                    closeOk = _connThreadDead.WaitOne(1000, false);
+                    if (!closeOk)
                         Log.Warning("MediaSerial.CloseImpl: WARNING !!!!! No sig rcvd " + GetUniqueId());
                 }
 
-                Log.Info("MediaSerial.CloseImpl: " + GetUniqueId() + " Close serial port. CloseOk=" + flag);
+                Log.Info("MediaSerial.CloseImpl: " + GetUniqueId() + " Close serial port. CloseOk=" + closeOk);
 
                 _closing = false;
 
