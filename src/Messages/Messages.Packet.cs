@@ -76,8 +76,8 @@ namespace Messages
             ResetArrayIndex();
             // The first 8 bytes are the routing header; everything after them is passed to the
             // command parser.
-            _routing = new RoutingHeader(inData.GetRange(0, 8));
-            _command = CommandParser.Parse(inData.GetRange(8, inData.Count - 8));
+            _routing = new RoutingHeader(inData.GetRange(0, RoutingHeader.Lenght));
+            _command = CommandParser.Parse(inData.GetRange(RoutingHeader.Lenght, inData.Count - RoutingHeader.Lenght));
         }
 
         /// <summary>
