@@ -133,7 +133,7 @@ namespace Core
         this.resp = resp;
         _req.DoneOK = false;
         resp.DoneOK = false;
-        ((Response)resp).Signal(false);
+        ((Response)resp).SetValid(false);
       }
 
       resp.SetWorkQueueId(_req.GetWorkQueueId());
@@ -262,7 +262,7 @@ namespace Core
       _req.DoneOK = doneOk;
       nr.DoneOK = doneOk;
       nr.OptErrorText = error;
-      nr.Signal(doneOk);
+      nr.SetValid(doneOk);
       // Protocol-internal requests skip the retry cut-off, item completion and the
       // RECEIVE_TRN_ITEM callback.
       if (!isProtocolInternal)

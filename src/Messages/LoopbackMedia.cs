@@ -22,11 +22,11 @@ namespace Messages
         private string uniqopts = "";
         private string opts = "";
         protected bool bMediaOpen = false;
-        protected Thread thConnThread = (Thread)null;
+        protected Thread thConnThread = null;
         /// <summary>
         /// Set from the connection timeout but never read in the class.
         /// </summary>
-        protected int iPollTimeOutUs = 3000;
+        protected int iPollTimeOutMs = 3000;
         protected AutoResetEvent isConnThreadDead = new AutoResetEvent(false);
         protected object lockObject = new object();
         protected bool bDataAvailable = false;
@@ -60,10 +60,10 @@ namespace Messages
         {
             // Gives, for example, "loopback_7_x" for id=7 and uniqopts=x. Without uniqopts it is
             // "loopback_7".
-            string ReturnValue = "loopback_" + this.id;
+            string address = "loopback_" + this.id;
             if (!string.IsNullOrEmpty(this.uniqopts))
-                ReturnValue = ReturnValue + "_" + this.uniqopts;
-            return ReturnValue;
+                address = address + "_" + this.uniqopts;
+            return address;
         }
 
         public override bool CanRead()
@@ -87,7 +87,7 @@ namespace Messages
                 catch (Exception ex)
                 {
                     bMediaOpen = false;
-                    thConnThread = (Thread)null;
+                    thConnThread = null;
                     Log.Warning("MediaLoopBack.OpenImpl: failed to connect to " + connectString);
                     throw new Exception("MediaLoopBack failed to connect to " + connectString);
                 }
@@ -102,7 +102,7 @@ namespace Messages
 
         protected override void ApplyConnectionTimeout(int iReadTOms)
         {
-            iPollTimeOutUs = iReadTOms;
+            iPollTimeOutMs = iReadTOms;
         }
 
         protected override void ApplyWriteTimeoutInternal(int iWriteTOms)
@@ -195,7 +195,7 @@ namespace Messages
 
             Log.Debug("medialoopback: writing to input 0:  " + readbuffer.Count.ToString() + " bytes. Before write has " + incomingData.Count.ToString() + " bytes");
 
-            this.incomingData.AddRange((IEnumerable<byte>)readbuffer);
+            this.incomingData.AddRange(readbuffer);
             this.incomingDataMutex.ReleaseMutex();
             return readbuffer.Count;
         }
@@ -249,34 +249,34 @@ namespace Messages
         /// </summary>
         protected override int ReadInternal(byte[] buffer, int offset, int count)
         {
-            int num1 = 0;
+            int bytesRead = 0;
             if (this.IsOpen())
             {
                 if (!this.incomingDataMutex.WaitOne(2000, false))
                     return 0;
-                int count1 = this.incomingData.Count;
+                int pending = this.incomingData.Count;
                 this.incomingDataMutex.ReleaseMutex();
-                if (count1 == 0)
+                if (pending == 0)
                     return 0;
                 int ch;
                 do
                 {
-                    ch = this.GetUniqueId();
+                    ch = this.ReadNextByte();
                     if (ch >= 0 && ch < 256)
-                        buffer[offset + num1++] = (byte)ch;
+                        buffer[offset + bytesRead++] = (byte)ch;
                 }
-                while (num1 < count && this.incomingData.Count > 0 && ch >= 0);
+                while (bytesRead < count && this.incomingData.Count > 0 && ch >= 0);
             }
-            return num1;
+            return bytesRead;
         }
 
         /// <summary>
         /// Removes and returns the oldest incoming byte, or -1 when closed, empty or the lock is
         /// not acquired in 100 ms.
         /// </summary>
-        protected int GetUniqueId()
+        protected int ReadNextByte()
         {
-            int num = -1;
+            int value = -1;
             lock (this.lockObject)
             {
                 if (this.IsOpen())
@@ -288,12 +288,12 @@ namespace Messages
                         this.incomingDataMutex.ReleaseMutex();
                         return -1;
                     }
-                    num = (int)this.incomingData[0];
+                    value = (int)this.incomingData[0];
                     this.incomingData.RemoveAt(0);
                     this.incomingDataMutex.ReleaseMutex();
                 }
             }
-            return num;
+            return value;
         }
 
         protected override void CloseInternal()
@@ -303,9 +303,9 @@ namespace Messages
                 Log.Info("MediaLoopBack.CloseImpl ( " + this.GetMediaAddress() + "): request conn thread close WAIT");
                 // Captured before clearing the flag, since the thread nulls its own reference on
                 // exit.
-                bool flag = this.thConnThread != (Thread)null;
+                bool threadRunning = this.thConnThread != null;
                 bMediaOpen = false;
-                if (flag)
+                if (threadRunning)
                     this.isConnThreadDead.WaitOne();
                 Log.Info("MediaLoopBack.CloseImpl ( " + this.GetMediaAddress() + "): request conn thread close DONE");
             }
