@@ -72,7 +72,7 @@ namespace Calendar
                 return _enabled;
             }
 
-            public void SetEnabled2(bool value)
+            public void SetEnabled(bool value)
             {
                 ApplyEnabled(value);
             }
@@ -98,7 +98,7 @@ namespace Calendar
                 return _interval;
             }
 
-            public void SetInterval2(int value)
+            public void SetInterval(int value)
             {
                 ApplyInterval(value);
             }
@@ -140,7 +140,7 @@ namespace Calendar
                 }
             }
 
-            public void ResetTiming2()
+            public void ResetTiming()
             {
                 lock (_lock)
                 {
@@ -149,7 +149,7 @@ namespace Calendar
                 }
             }
 
-            protected void TimerThread2()
+            protected void TimerThread()
             {
                 Log("TimerThread() starts");
 
@@ -200,10 +200,10 @@ namespace Calendar
                             threadShouldExit.Reset();
 
                             // Timing comparison
-                            ResetTiming2();
+                            ResetTiming();
 
                             // Start Thread
-                            _timerThread = new Thread(new ThreadStart(TimerThread2));
+                            _timerThread = new Thread(new ThreadStart(TimerThread));
                             _timerThread.IsBackground = true;
                             _timerThread.Start();
 

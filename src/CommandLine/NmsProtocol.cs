@@ -612,7 +612,7 @@ namespace CommandLine
                 response.Signal(success);
             }
             step._waitingResp = false;
-            step._aTimer.SetEnabled2(false);
+            step._aTimer.SetEnabled(false);
             base.DecrementJobCount();
         }
         #endregion

@@ -102,9 +102,9 @@ namespace Core
         {
           expected_count = 0;
           got_values = 0;
-          _aTimer.SetInterval2(_req.TimeoutMs);
+          _aTimer.SetInterval(_req.TimeoutMs);
           _waitingResp = true;
-          _aTimer.SetEnabled2(true);
+          _aTimer.SetEnabled(true);
         }
         _proto.SendFrame(_req, _req.GetSendDelegate(), _req.GetSingleItemArrayIndex());
         if (waitForResponse)
@@ -158,7 +158,7 @@ namespace Core
         CompleteRequest(false, "timeout");
       }
 
-      _aTimer.SetEnabled2(false);
+      _aTimer.SetEnabled(false);
     }
 
     public void AddReply(Packet packet)
@@ -219,7 +219,7 @@ namespace Core
       // ACKs return here, so only VALUE and ERROR packets reset the timer.
       if (packet.Command.GetFrameType() == FrameInfo.FrameType.ACK)
         return;
-      _aTimer.ResetTiming2();
+      _aTimer.ResetTiming();
     }
 
     protected void OnFinished()
@@ -284,7 +284,7 @@ namespace Core
       // Clearing _waitingResp releases WaitForResponse. The dispose callback runs last, so the
       // context leaves the registry only after its response is signalled.
       _waitingResp = false;
-      _aTimer.SetEnabled2(false);
+      _aTimer.SetEnabled(false);
       _proto.ProcessReceivedData();
       _dlgContextDispose?.Invoke(this, _nmsReqId);
     }

@@ -272,10 +272,10 @@ namespace Flasher.Tests
             var timer = new IntervalTimer(50);
             var threads = new BlockingCollection<Thread>();
             timer.AddElapsedHandler((sender, args) => threads.Add(Thread.CurrentThread));
-            timer.SetEnabled2(true);
+            timer.SetEnabled(true);
             Assert.True(threads.TryTake(out Thread first, 2000), "never elapsed");
-            timer.SetEnabled2(false);
-            timer.SetEnabled2(true);
+            timer.SetEnabled(false);
+            timer.SetEnabled(true);
             Thread.Sleep(300);
             timer.Dispose();
             Thread.Sleep(100);
