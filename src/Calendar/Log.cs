@@ -660,7 +660,7 @@ namespace Calendar {
             return _diagCounters[(System.Int32)type];
         }
 
-        public static System.Boolean hasMarkupSupport(Log.LogSymbol type)
+        public static System.Boolean IsTypeEnabled(Log.LogSymbol type)
         {
             return (System.Int32)type < _typeEnabled.Length ? _typeEnabled[(System.Int32)type] : false;
         }
@@ -898,14 +898,14 @@ namespace Calendar {
             }
         }
         // revert back filter char
-        public static void InvokeDisable(Log.LogSymbol type)
+        public static void SetTypeDisabled(Log.LogSymbol type)
         {
             if ((System.Int32)type < _typeEnabled.Length)
             {
                 _typeEnabled[(System.Int32)type] = false;
             }
         }
-        private static void AddToStreamLu(System.Diagnostics.TraceListener listener)
+        private static void WriteQueueTo(System.Diagnostics.TraceListener listener)
         {
             foreach (System.String s in _writequeue)
             {
@@ -931,14 +931,14 @@ namespace Calendar {
 
             foreach (System.Diagnostics.TraceListener wlistener in _listeners)
             {
-                AddToStreamLu(wlistener);
+                WriteQueueTo(wlistener);
             }
             if (_monitorCb != null) callMonitorCB();
             _writequeue.Clear();
 
             _dtLastFlush = System.DateTime.Now;
 
-            // With continuous flush each listener was already flushed in AddToStreamLu, so the
+            // With continuous flush each listener was already flushed in WriteQueueTo, so the
             // extra flush is skipped.
             if (!_continous_flush)
             {
@@ -959,8 +959,8 @@ namespace Calendar {
             System.Boolean doFlush = false;
             System.Boolean doSend = false;
             System.Boolean takeUp = false;
-            System.Int32 nnw = 0;
-            System.Int32 nnw2 = 0;
+            System.Int32 queuedCount = 0;
+            System.Int32 toWriteCount = 0;
             // The loop ends when enabled is false; the last dump below writes whatever is still
             // queued.
             while (enabled)
@@ -970,17 +970,17 @@ namespace Calendar {
                 takeUp = _tracesToWrite.WaitOne(100, false);
 
                 _queueMutex.WaitOne();
-                nnw = _queue.Count;
-                nnw2 = _writequeue.Count;
+                queuedCount = _queue.Count;
+                toWriteCount = _writequeue.Count;
                 _queueMutex.ReleaseMutex();
 
                 doSend = false;
-                if (nnw > 0 || nnw2 > 0)
+                if (queuedCount > 0 || toWriteCount > 0)
                 {
                     takeUp = true;
                     // More than 255 waiting lines are written at once instead of waiting for the
                     // flush interval.
-                    if (nnw2 > 255)
+                    if (toWriteCount > 255)
                     { // writequeue can has something in case of sync mode. flush in this context
                         doSend = true;
                     }
@@ -990,7 +990,7 @@ namespace Calendar {
                     doDump = false;
                     doFlush = false;
                     _queueMutex.WaitOne();
-                    if (nnw > 0 || nnw2 > 0)
+                    if (queuedCount > 0 || toWriteCount > 0)
                     {
                         // Normal lines are held until 500 ms have passed since the last dump;
                         // warnings and errors are sent at once through the marker.
