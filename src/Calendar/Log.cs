@@ -835,31 +835,31 @@ namespace Calendar {
                 switch (filterUpper[i])
                 {
                     case 'B':
-                        _typeEnabled[8] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Bytes] = on;
                         break;
                     case 'F':
-                        _typeEnabled[0] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Fatal] = on;
                         break;//Fatal err
                     case 'E':
-                        _typeEnabled[1] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Error] = on;
                         break;//Error
                     case 'W':
-                        _typeEnabled[2] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Warn] = on;
                         break;
                     case 'A':
-                        _typeEnabled[3] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.App] = on;
                         break;
                     case 'I':
-                        _typeEnabled[4] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Info] = on;
                         break;
                     case 'D':
-                        _typeEnabled[5] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Debug] = on;
                         break;
                     case 'M':
-                        _typeEnabled[6] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Msg] = on;
                         break;
                     case 'G':
-                        _typeEnabled[7] = on;
+                        _typeEnabled[(System.Int32)Log.LogSymbol.Gen] = on;
                         break;
                     case 'C':
                         // C, O, L, S, Q, T and "!" are not affected by "-" and take effect
