@@ -136,20 +136,20 @@ namespace Calendar
             List<byte> val = new List<byte>();
 
 			// Initialize the GET request with NMS ID
-            Commands.TransactionItem nmsGetManyValues = new GetRequest(_from, _to, new NmsId(nmsId, nmsArrayIndex));
+            Commands.TransactionItem nmsGetValue = new GetRequest(_from, _to, new NmsId(nmsId, nmsArrayIndex));
 			// Sends the GET request to the modem
-            _netConnection.Request(nmsGetManyValues);
+            _netConnection.Request(nmsGetValue);
             _netConnection.SwitchDuplex(false);
 
 			System.Threading.Thread.Sleep(100);
 
-			TransactionResponse response = (TransactionResponse)nmsGetManyValues.GetResponse();
+			TransactionResponse response = (TransactionResponse)nmsGetValue.GetResponse();
             if ( response == null )
             {
 				// Wait some more and try again
                 Log.Debug("No DATA message, waiting for 3 seconds");
                 System.Threading.Thread.Sleep( 3000 );
-                response = (TransactionResponse)nmsGetManyValues.GetResponse();
+                response = (TransactionResponse)nmsGetValue.GetResponse();
             }
 
             if (response != null && ((Response)response).GetOtherItem() )
@@ -301,7 +301,7 @@ namespace Calendar
 			MediaConnection periphMedia = MediaFactory.CreateMedia(modemMediaString);
 			periphMedia.OpenConnection();
 			
-			SerialPort( periphMedia );
+			CleanBuffer( periphMedia );
 
 		    // Set protocol string to the new network connection
             ProtocolBase peerNetProtocol = ProtocolFactory.CreateProtocol(protocolString);
@@ -398,7 +398,7 @@ namespace Calendar
 	
             periphMedia.OpenConnection();
 			
-			SerialPort( periphMedia );
+			CleanBuffer( periphMedia );
 			
 			periphMedia.WriteData(syncWord, 0, syncWord.Length);
 
@@ -419,9 +419,9 @@ namespace Calendar
                     currentSize = readBytes;
                     if (readBytes >= 34)
                     {
-                        string wrongResponse = HexCodec.BytesToHexWithSeparatorMode(read, 16, "\\", true);
+                        string receivedHeader = HexCodec.BytesToHexWithSeparatorMode(read, 16, "\\", true);
             		    string openResponse = "\\02\\00\\0B\\00\\00\\2D\\00\\00\\00\\00\\00\\22\\3A\\01\\E6\\18";
-            		    if (wrongResponse == openResponse)
+            		    if (receivedHeader == openResponse)
             		    {
                             int responseDataLength = read[28]-2;
                             if (readBytes == 33 + responseDataLength) {
@@ -429,7 +429,7 @@ namespace Calendar
                                 gotResponse = true;
                             }
             		    }
-                        else if (wrongResponse.StartsWith("\\02\\00\\0B\\00\\00"))
+                        else if (receivedHeader.StartsWith("\\02\\00\\0B\\00\\00"))
             		    {
                             message = "Your device is not in recovery mode. Connect to the device first and run normal flashing process";
                             periphMedia.CloseConnection();
@@ -495,7 +495,7 @@ namespace Calendar
 		/// <summary>
 		/// Reads and discards the data waiting in the input buffer
 		/// </summary>
-		private void SerialPort( MediaConnection aPeriphMedia ) {
+		private void CleanBuffer( MediaConnection aPeriphMedia ) {
 
 			System.Threading.Thread.Sleep(10);
 			while(aPeriphMedia.CanWrite()) {
