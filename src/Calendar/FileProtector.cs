@@ -118,8 +118,8 @@ namespace Calendar
                 inData = ZlibHelper.Compress(inData);
             }
 
-            ProtectionHeader when = new ProtectionHeader(PROTECTOR_ID, VERSION, Convert.ToUInt32(inData.Length), this._isDataCompressed, Convert.ToUInt32(this._fileID.Length));
-            byte[] hdrBa = when.ToBytes();
+            ProtectionHeader header = new ProtectionHeader(PROTECTOR_ID, VERSION, Convert.ToUInt32(inData.Length), this._isDataCompressed, Convert.ToUInt32(this._fileID.Length));
+            byte[] hdrBa = header.ToBytes();
 
             so.Clear();
             foreach (byte bi in hdrBa)
@@ -127,12 +127,12 @@ namespace Calendar
 
             Random rn = new Random();
             int locKeyLength = 0;
-            SingleKeyStorage crPR = null;
+            SingleKeyStorage keyStorage = null;
             if (ck)
             {
-                crPR = new SingleKeyStorage();
-                crPR.Load(this._cryptKey);
-                locKeyLength = crPR.GetLength();
+                keyStorage = new SingleKeyStorage();
+                keyStorage.Load(this._cryptKey);
+                locKeyLength = keyStorage.GetLength();
             }
             else
             {
@@ -146,7 +146,7 @@ namespace Calendar
 
                 byte xor3 = 0xFF;
                 if (ck)
-                    xor3 = crPR.GetByte(kP);
+                    xor3 = keyStorage.GetByte(kP);
                 else
                     xor3 = this._cryptKey[kP];
                 kP++;
@@ -158,10 +158,9 @@ namespace Calendar
                 so.Add(enc);
             }
             ushort crc = Checksum.Compute(so.ToArray());
-            byte[] cccr = new byte[2];
-            cccr = BitConverter.GetBytes(crc);
-            so.Add(cccr[1]);
-            so.Add(cccr[0]);
+            byte[] crcBytes = BitConverter.GetBytes(crc);
+            so.Add(crcBytes[1]);
+            so.Add(crcBytes[0]);
 
             FileStream sf = null;
             BinaryWriter wr = null;
@@ -220,12 +219,12 @@ namespace Calendar
 
             int cr = 0;
             int h = 0;
-            SingleKeyStorage cQ = null;
+            SingleKeyStorage keyStorage = null;
             if (ck)
             {
-                cQ = new SingleKeyStorage();
-                cQ.Load(this._cryptKey);
-                this._keyLength = cQ.GetLength();
+                keyStorage = new SingleKeyStorage();
+                keyStorage.Load(this._cryptKey);
+                this._keyLength = keyStorage.GetLength();
             }
             else
             {
@@ -249,7 +248,7 @@ namespace Calendar
 
                 xor3 = 0xFF;
                 if (ck)
-                    xor3 = cQ.GetByte(cP);
+                    xor3 = keyStorage.GetByte(cP);
                 else
                     xor3 = this._cryptKey[cP];
                 cP++;
@@ -383,19 +382,19 @@ namespace Calendar
 
             int cr = 0;
             int h = 0;
-            SingleKeyStorage cQ = null;
+            SingleKeyStorage keyStorage = null;
             if (ck)
             {
-                cQ = new SingleKeyStorage();
-                cQ.Load(this._cryptKey);
-                this._keyLength = cQ.GetLength();
+                keyStorage = new SingleKeyStorage();
+                keyStorage.Load(this._cryptKey);
+                this._keyLength = keyStorage.GetLength();
             }
             else
             {
                 this._keyLength = this._cryptKey.Length;
             }
-            byte[] cxxr = new byte[1];
-            byte[] cpcr = new byte[1];
+            byte[] maskByte = new byte[1];
+            byte[] dataByte = new byte[1];
             h = 0;
             cr = hdrBa.Length;
             int cP = 0;
@@ -403,23 +402,23 @@ namespace Calendar
             MemoryStream mss = new MemoryStream();
             while (h < hdr.dataSize)
             {
-                fs.Read(cxxr, 0, 1);
-                fs.Read(cpcr, 0, 1);
+                fs.Read(maskByte, 0, 1);
+                fs.Read(dataByte, 0, 1);
 
-                cpcr[0] = (byte)(cpcr[0] ^ cxxr[0]);
+                dataByte[0] = (byte)(dataByte[0] ^ maskByte[0]);
 
                 if (cP == this._keyLength)
                     cP = 0;
 
                 xor3 = 0xFF;
                 if (ck)
-                    xor3 = cQ.GetByte(cP);
+                    xor3 = keyStorage.GetByte(cP);
                 else
                     xor3 = this._cryptKey[cP];
 
                 cP++;
 
-                mss.WriteByte((byte)(cpcr[0] ^ xor3));
+                mss.WriteByte((byte)(dataByte[0] ^ xor3));
 
                 h++;
                 cr += 2;
@@ -560,20 +559,20 @@ namespace Calendar
             }            
         }
 
-        private static FileProtector.ProtectionHeader ReadHeader(byte[] meto)
+        private static FileProtector.ProtectionHeader ReadHeader(byte[] data)
         {
-            ProtectionHeader laCBZ = new ProtectionHeader();
-            int so = Marshal.SizeOf(laCBZ);
-            IntPtr cr = Marshal.AllocHGlobal(so);
-            Marshal.Copy(meto, 0, cr, so);
-            laCBZ = (ProtectionHeader)Marshal.PtrToStructure(cr, laCBZ.GetType());
-            Marshal.FreeHGlobal(cr);
-            return laCBZ;
+            ProtectionHeader header = new ProtectionHeader();
+            int size = Marshal.SizeOf(header);
+            IntPtr ptr = Marshal.AllocHGlobal(size);
+            Marshal.Copy(data, 0, ptr, size);
+            header = (ProtectionHeader)Marshal.PtrToStructure(ptr, header.GetType());
+            Marshal.FreeHGlobal(ptr);
+            return header;
         }
 
         public class ProtectionException : ApplicationException
         {
-            public ProtectionException(string so) : base(so) { }
+            public ProtectionException(string message) : base(message) { }
         }
     }
 }
