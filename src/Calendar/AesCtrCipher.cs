@@ -187,8 +187,7 @@ namespace Calendar
             result = new byte[16];
             byte i = 0;
             byte[] block = new byte[16];
-            byte[] counterBytes = new byte[4];
-            counterBytes = BitConverter.GetBytes(counter);
+            byte[] counterBytes = BitConverter.GetBytes(counter);
             for (i = 0; i < 16; i++)
             {
                 block[i] = (byte)(seed[i] ^ counterBytes[i % 4]);
