@@ -487,32 +487,31 @@ namespace Calendar
             // Leading '/', ' ' and '\' characters are skipped, then at most two hex characters are
             // read. For example, "/4A/01" gives 0x4A with consumed = 3.
             consumed = 0;
-            int foundslash = 0;
-            int foundunderline = 0;
-            int thho = 0;
+            int separatorCount = 0;
+            int digitEnd = 0;
+            int digitCount = 0;
             string data = "";
-            string ahex = hex;
-            while (((consumed < hex.Length) && ((ahex[consumed] == '/') || (ahex[consumed] == ' ') || (ahex[consumed] == '\\'))))
+            while (((consumed < hex.Length) && ((hex[consumed] == '/') || (hex[consumed] == ' ') || (hex[consumed] == '\\'))))
             {
                 consumed++;
-                foundslash++;
+                separatorCount++;
             }
             consumed = 0;
-            foundunderline = foundslash;
-            while ((foundunderline < hex.Length) && (((foundunderline - foundslash) < 2) && (((ahex[foundunderline] != '/') &&
-                (ahex[foundunderline] != ' ')) && (ahex[foundunderline] != '\\'))))
+            digitEnd = separatorCount;
+            while ((digitEnd < hex.Length) && (((digitEnd - separatorCount) < 2) && (((hex[digitEnd] != '/') &&
+                (hex[digitEnd] != ' ')) && (hex[digitEnd] != '\\'))))
             {
-                if ((ahex[foundunderline] != ' ') && (ahex[foundunderline] != '/') && (ahex[foundunderline] != '\\'))
+                if ((hex[digitEnd] != ' ') && (hex[digitEnd] != '/') && (hex[digitEnd] != '\\'))
                 {
-                    thho++;
+                    digitCount++;
                 }
-                foundunderline++;
+                digitEnd++;
             }
-            data = hex.Substring(foundslash, thho);
+            data = hex.Substring(separatorCount, digitCount);
             // A run of separators with no hex digit after it leaves data empty, which throws here.
             if (data.Length > 2 || data.Length <= 0) throw new ArgumentException("hex must be 1 or 2 characters in length");
             byte @byte = byte.Parse(data, System.Globalization.NumberStyles.HexNumber);
-            consumed = (foundslash + thho);
+            consumed = (separatorCount + digitCount);
             return @byte;
         }
 
@@ -1004,7 +1003,7 @@ namespace Calendar
                 int nRet = 0;
                 int consumed = 0;
                 parse = TryParseNumberStrict(hexAscii, ref nRet, ref consumed);
-                uRet = (int)nRet;
+                uRet = nRet;
             }
             else
             {
