@@ -262,16 +262,16 @@ namespace Calendar
         private void CheckVersion()
         {
             XmlNode majorNode = _xmlDoc.SelectSingleNode("//deployment/header/vermajor");
-            XmlNode xmlNode = _xmlDoc.SelectSingleNode("//deployment/header/verminor");
+            XmlNode minorNode = _xmlDoc.SelectSingleNode("//deployment/header/verminor");
             if (majorNode == null)
             {
                 throw new ApplicationException("Old version of pff file!");
             }
-            if (xmlNode == null)
+            if (minorNode == null)
             {
                 throw new ApplicationException("Old version of pff file!");
             }
-            if (majorNode.InnerText != _verMajor.ToString() || xmlNode.InnerText != _verMinor.ToString())
+            if (majorNode.InnerText != _verMajor.ToString() || minorNode.InnerText != _verMinor.ToString())
             {
                 throw new ApplicationException("Old version of pff file!");
             }
@@ -342,8 +342,8 @@ namespace Calendar
             string text = _xmlDoc.SelectNodes("//deployment/header").Item(0).InnerXml;
             text = text.Substring(0, text.IndexOf("<originalchecksum"));
             byte[] bytes = StringToBytes(text + innerXml);
-            uint num = Crc32.Compute(_crcPolynomial, _crcSeed, bytes);
-            return num.ToString("X");
+            uint crc = Crc32.Compute(_crcPolynomial, _crcSeed, bytes);
+            return crc.ToString("X");
         }
 
 
@@ -459,14 +459,14 @@ namespace Calendar
             string text = _xmlDoc.SelectNodes("//deployment/header").Item(0).InnerXml;
             text = text.Substring(0, text.IndexOf("<originalchecksum"));
             byte[] bytes = StringToBytes(text + innerXml);
-            uint num = Crc32.Compute(_crcPolynomial, _crcSeed, bytes);
-            string innerXml2 = num.ToString("X");
+            uint crc = Crc32.Compute(_crcPolynomial, _crcSeed, bytes);
+            string checksum = crc.ToString("X");
             XmlNode checksumNode = _xmlDoc.SelectSingleNode("//deployment/header/originalchecksum");
             if (checksumNode == null)
             {
                 throw new ApplicationException("<originalchecksum> tag is not found!");
             }
-            checksumNode.InnerXml = innerXml2;
+            checksumNode.InnerXml = checksum;
         }
 
         public List<ProductDescriptor> ReadProducts(bool extractFiles
@@ -493,60 +493,60 @@ namespace Calendar
                 foreach (XmlNode itemNode in _xmlDoc.SelectNodes("//deployment/original/items/item"))
                 {
                     ProductDescriptor product = default(ProductDescriptor);
-                    XmlNode xmlNode2 = itemNode.SelectSingleNode("productname");
-                    product.productName = ((xmlNode2 != null) ? xmlNode2.InnerText : "");
-                    xmlNode2 = itemNode.SelectSingleNode("required");
-                    product.@required = ((xmlNode2 != null) ? int.Parse(xmlNode2.InnerText) : 0);
-                    xmlNode2 = itemNode.SelectSingleNode("reboot");
-                    product.reboot = ((xmlNode2 != null) ? int.Parse(xmlNode2.InnerText) : 0);
-                    xmlNode2 = itemNode.SelectSingleNode("attachmentid");
-                    product.attachmentid = ((xmlNode2 != null) ? xmlNode2.InnerText : "");
-                    xmlNode2 = itemNode.SelectSingleNode("selectors");
-                    product.selectors = ((xmlNode2 != null) ? xmlNode2.InnerText : "");
-                    xmlNode2 = itemNode.SelectSingleNode("identification").SelectSingleNode("expression");
-                    product.expression = ((xmlNode2 != null) ? xmlNode2.InnerText : "");
+                    XmlNode node = itemNode.SelectSingleNode("productname");
+                    product.productName = ((node != null) ? node.InnerText : "");
+                    node = itemNode.SelectSingleNode("required");
+                    product.@required = ((node != null) ? int.Parse(node.InnerText) : 0);
+                    node = itemNode.SelectSingleNode("reboot");
+                    product.reboot = ((node != null) ? int.Parse(node.InnerText) : 0);
+                    node = itemNode.SelectSingleNode("attachmentid");
+                    product.attachmentid = ((node != null) ? node.InnerText : "");
+                    node = itemNode.SelectSingleNode("selectors");
+                    product.selectors = ((node != null) ? node.InnerText : "");
+                    node = itemNode.SelectSingleNode("identification").SelectSingleNode("expression");
+                    product.expression = ((node != null) ? node.InnerText : "");
                     if (attachmentId == "all" || product.attachmentid == attachmentId)
                     {
                         product.identificationMethods = ReadMethods(product.productName, "identification");
                         product.inittransfer = ReadMethods(product.productName, "inittransfer");
                         product.prerun = ReadMethods(product.productName, "prerun");
                         product.postrun = ReadMethods(product.productName, "postrun");
-                        XmlNode xmlNode3 = FindAttachmentNode(product.attachmentid);
-                        if (xmlNode3 != null)
+                        XmlNode attNode = FindAttachmentNode(product.attachmentid);
+                        if (attNode != null)
                         {
-                            product.version = xmlNode3.SelectSingleNode("version").InnerText;
-                            product.attachment = xmlNode3.SelectSingleNode("name").InnerText;
-                            product.encryption = xmlNode3.SelectSingleNode("encryption").InnerText;
+                            product.version = attNode.SelectSingleNode("version").InnerText;
+                            product.attachment = attNode.SelectSingleNode("name").InnerText;
+                            product.encryption = attNode.SelectSingleNode("encryption").InnerText;
                             if (extractFiles)
                             {
                                 if (!Directory.Exists(outputPath))
                                 {
                                     Directory.CreateDirectory(outputPath);
                                 }
-                                string text;
-                                string text2 = (fileNameTypeExt == "original")
+                                string fileName;
+                                string extension = (fileNameTypeExt == "original")
                                     ? Path.GetExtension(product.attachment)
                                     : fileNameTypeExt;
-                                text2 = text2.TrimStart('.');
+                                extension = extension.TrimStart('.');
                                 if (fileNameType == "id")
                                 {
-                                    text = product.attachmentid + "." + text2;
-                                    if (!IsInsideFolder(outputPath, Path.Combine(outputPath, text)))
+                                    fileName = product.attachmentid + "." + extension;
+                                    if (!IsInsideFolder(outputPath, Path.Combine(outputPath, fileName)))
                                     {
                                         throw new ApplicationException("Invalid attachment ID '" + product.attachmentid + "'");
                                     }
                                 }
                                 else if (fileNameType == "original")
                                 {
-                                    text = Path.GetFileName(product.attachment);
+                                    fileName = Path.GetFileName(product.attachment);
                                 }
                                 else 
                                 {
-                                    text = fileNameType;
+                                    fileName = fileNameType;
                                 }
-                                string text3 = Path.Combine(outputPath, text);
-                                ExtractAttachment(product.attachmentid, text3);
-                                product.attachment = text3;
+                                string filePath = Path.Combine(outputPath, fileName);
+                                ExtractAttachment(product.attachmentid, filePath);
+                                product.attachment = filePath;
                             }
                         }
                         list.Add(product);
@@ -577,11 +577,10 @@ namespace Calendar
         {
             string[] patterns = patternList.Split('|');
             bool result = false;
-            string[] array = patterns;
-            foreach (string input in array)
+            foreach (string pattern in patterns)
             {
-                string input2 = "^" + System.Text.RegularExpressions.Regex.Escape(input).Replace("\\*", ".*") + "$";
-                if (System.Text.RegularExpressions.Regex.IsMatch(value, input2, RegexOptions.Singleline))
+                string regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$";
+                if (System.Text.RegularExpressions.Regex.IsMatch(value, regex, RegexOptions.Singleline))
                 {
                     result = true;
                     break;
@@ -609,8 +608,8 @@ namespace Calendar
                     else
                     {
                         i++;
-                        string text2 = encoded.Substring(i, 2);
-                        text += System.Convert.ToChar(System.Convert.ToUInt32(text2, 16)).ToString();
+                        string hex = encoded.Substring(i, 2);
+                        text += System.Convert.ToChar(System.Convert.ToUInt32(hex, 16)).ToString();
                         i++;
                     }
                 }
