@@ -127,7 +127,7 @@ namespace Calendar
             }
         }
 
-        public void ApplyMutation(NmsId id, ProtocolHelper.ErrorCode error)
+        public void SetError(NmsId id, ProtocolHelper.ErrorCode error)
         {
             if (EnsureEntry(id))
             {

@@ -49,15 +49,15 @@ namespace Calendar
 
         private Boolean isEqual(Byte[] first, Byte[] second)
         {
-            Boolean is2 = first.Length == second.Length;
+            Boolean equal = first.Length == second.Length;
 
             // The loop stops at the first mismatch; arrays of different lengths are never equal.
-            for (int i = 0; is2 && (i < first.Length); is2 = first[i] == second[i], i++)
+            for (int i = 0; equal && (i < first.Length); equal = first[i] == second[i], i++)
             {
                 ;
             }
 
-            return is2;
+            return equal;
         }
 
         /// <summary>

@@ -325,11 +325,11 @@ namespace Calendar
                         }
                         break;
                     case DataKind.FW_CALLBOOK_ARRAY:
-                        // OArray returns fewer bytes when data is short, so a short callbook value
+                        // SubArray returns fewer bytes when data is short, so a short callbook value
                         // reaches ToUInt32 with less than 4 bytes.
-                        text = String.Format(format, Util.ToUInt32(OArray(data, 0, 4)));
-                        text = text + "," + String.Format(format, Util.ToUInt32(OArray(data, 4, 4)));
-                        text = text + "," + String.Format(format, Util.ToUInt32(OArray(data, 8, 4)));
+                        text = String.Format(format, Util.ToUInt32(SubArray(data, 0, 4)));
+                        text = text + "," + String.Format(format, Util.ToUInt32(SubArray(data, 4, 4)));
+                        text = text + "," + String.Format(format, Util.ToUInt32(SubArray(data, 8, 4)));
                         break;
                     default:
                         // Kinds without their own text form are shown as hex.
@@ -349,7 +349,7 @@ namespace Calendar
         /// Copies at most size bytes starting at from; past the end of data the result is shorter,
         /// and it is empty when from is beyond the end.
         /// </summary>
-        private static byte[] OArray(byte[] data, int from, int size)
+        private static byte[] SubArray(byte[] data, int from, int size)
         {
             List<byte> ret = new List<byte>();
 

@@ -55,7 +55,7 @@ namespace Calendar
             {
                 ErrorMessage er = packet.Command as ErrorMessage;
                 // An error reply is recorded against the requested id.
-                _vm.ApplyMutation(_reqVID, er.ErrorCode);                
+                _vm.SetError(_reqVID, er.ErrorCode);                
             }            
         }
         
