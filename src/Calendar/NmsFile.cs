@@ -313,14 +313,14 @@ namespace Calendar
             NmsRegistry registry = new NmsRegistry();
 
             // FILE_INFO node:
-            System.Xml.XmlNode fileInfo = document.SelectSingleNode("//FILE_INFO");
+            System.Xml.XmlNode fileInfo = document.SelectSingleNode(_nmsFileInfoXPath);
             ParseFileInfo(registry, fileInfo);
 
             // NMS_ID_LIST node:
-            System.Xml.XmlNodeList ids = document.SelectNodes("//NMS_ID_LIST/NMS_ID");
+            System.Xml.XmlNodeList ids = document.SelectNodes(_nmsIdsXPath);
             ParseIds(registry, ids);
             // NMS_ERROR_LIST node:
-            System.Xml.XmlNodeList errors = document.SelectNodes("//NMS_ERROR_LIST/NMS_ERROR");
+            System.Xml.XmlNodeList errors = document.SelectNodes(_nmsErrorsXPath);
             ParseErrors(registry, errors);
             return registry;
         }
