@@ -1584,7 +1584,7 @@ namespace Calendar {
                 // and no time zone conversion is done; utcMode is not used.
                 d = System.DateTime.ParseExact(inS, Format, provider);
             }
-            catch (System.Exception e) { System.String s = e.Message; bret = false; }
+            catch (System.Exception) { bret = false; }
 
             gmt = d;
             return bret;
