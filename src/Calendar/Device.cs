@@ -209,7 +209,7 @@ namespace Calendar
             Commands.TransactionItem nmsSetValue = new SetRequest(_from, _to, new NmsId(nmsId, nmsArrayIndex), val);
 			// Sends the SET request to the modem
             _netConnection.Request(nmsSetValue);
-            Log.Debug("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetDataContent()) );
+            Log.Debug("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetPacket()) );
             _netConnection.SwitchDuplex(false);
 
 			System.Threading.Thread.Sleep(100);

@@ -238,8 +238,8 @@ namespace CommandLine
                         TransactionContext step = null;
                         lock (_addNewTransactionLock)
                         {
-                            ((Commands.TransactionItem)(object)trnItem).SetValueId(this._nmsReqId.NextRequestId());
-                            ushort nmsReqId = ((Commands.TransactionItem)(object)trnItem).GetOtherItem(); // nmsReqId is GlobalHostElement request Id (See page 27 (nmsg1p2))
+                            ((Commands.TransactionItem)(object)trnItem).SetRequestId(this._nmsReqId.NextRequestId());
+                            ushort nmsReqId = ((Commands.TransactionItem)(object)trnItem).GetRequestId(); // nmsReqId is GlobalHostElement request Id (See page 27 (nmsg1p2))
 
                             int _concur = 0;
                             step = this._trnContexts.CreateTransaction(this, (Commands.TransactionItem)(object)trnItem, (ushort)nmsReqId, out _concur);
@@ -382,7 +382,7 @@ namespace CommandLine
                 }
                 else
                 {
-                    dataItem = new DataItem(step._req.GetOperTypeName().FormatDotted(), list, null);
+                    dataItem = new DataItem(step._req.GetValueId().FormatDotted(), list, null);
                 }
                 dataItem.OptErrorMsg = optErrorMsg;
                 dataItem.SetArrayIndex(idx);
@@ -428,7 +428,7 @@ namespace CommandLine
                             {
                                 ErrorMessage errorMsg = (ErrorMessage)current.Command;
                                 ushort num3 = (ushort)errorMsg.ErrorCode;
-                                data = step._req.GetOperTypeName().FormatDotted();
+                                data = step._req.GetValueId().FormatDotted();
                                 text = "Device: " + num3.ToString() + " " + errorMsg.GetErrorCodeText();
                                 break;
                             }
@@ -524,7 +524,7 @@ namespace CommandLine
         #region Fix for packetAddress swap of a Host Tx / firmware SW version 4273  (byte-level transmit buffer handling problem)
         public void FixAddressMismatch( TransactionContext step, Packet incoming )
         {
-            Packet request = step._req.GetDataContent();
+            Packet request = step._req.GetPacket();
             TextTransaction textTrn = ((TransactionItem)step._req).GetRelatedTextItem();
             bool flag = false;
             if (textTrn != null)
@@ -602,7 +602,7 @@ namespace CommandLine
             {
                 Log.Debug(text);
             }
-            step._req.SetInDataBuffer(step.GetReplies());
+            step._req.SetResponse(step.GetReplies());
             step._req.DoneOK = success;
             Response response = step._req.GetResponse();
             if (response != null)
@@ -690,7 +690,7 @@ namespace CommandLine
             }
             else if (packet.Command is DataMessage || packet.Command is GetCommand)
             {
-                item = Commands.TransactionItem.CreateFromItem(packet);
+                item = Commands.TransactionItem.CreateFromPacket(packet);
             }
 
             StatusFrame ackObj = new StatusFrame(packet.Command.GetFrameType(), FrameInfo.FrameStatus.ACK_OK);

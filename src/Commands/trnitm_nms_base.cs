@@ -63,14 +63,14 @@ namespace Commands {
 		/// Set the request id of the route
 		/// </summary>
 		/// <param name="requestId"></param>
-		public void SetValueId(ushort requestId) {
+		public void SetRequestId(ushort requestId) {
 			_route.RequestId(requestId);
 		}
 
 		/// <summary>
 		/// returns the request id of the route
 		/// </summary>
-		public ushort GetOtherItem() {
+		public ushort GetRequestId() {
 			return _route.RequestId();
 		}
 
@@ -78,7 +78,7 @@ namespace Commands {
 		/// returns the packet with route and command
 		/// </summary>
 		/// <returns></returns>
-		public Messages.Packet GetDataContent() {
+		public Messages.Packet GetPacket() {
 			return _waiting_for;
 		}
 
@@ -86,7 +86,7 @@ namespace Commands {
 		/// returns the flags
 		/// </summary>
 		/// <returns></returns>
-		public byte GetRelatedTextCount() {
+		public byte GetFlags() {
 			return _route.Flags();
 		}
 
@@ -115,7 +115,7 @@ namespace Commands {
 		/// <param name="options">string containing nms_flags or CfgString (OPT-field)</param>
 		/// <returns></returns>
 		public byte ParseFlags(string options) {
-			byte flags = GetRelatedTextCount();
+			byte flags = GetFlags();
 			if (!string.IsNullOrEmpty(options)) {
 				string key = "nms_flags:";
 				int position = options.ToLower().IndexOf(key);
@@ -161,7 +161,7 @@ namespace Commands {
 		/// </summary>
 		/// <param name="packet"></param>
 		/// <returns></returns>
-		public static TransactionItem CreateFromItem(Messages.Packet packet) {
+		public static TransactionItem CreateFromPacket(Messages.Packet packet) {
 			TransactionItem item = new TransactionItem();
 			item._waiting_for = packet;
 			item._route = packet.Routing();
@@ -315,7 +315,7 @@ namespace Commands {
 			}
 		}
 
-		protected void IsVirtualOperation() {
+		protected void BuildGetAllCommand() {
 			base.GetSingleItemArrayIndex();
 			_command = new GetAllValuesCommand();
 		}
@@ -324,7 +324,7 @@ namespace Commands {
 		/// returns the targetted value id
 		/// </summary>
 		/// <returns></returns>
-		public Calendar.NmsId GetOperTypeName() {
+		public Calendar.NmsId GetValueId() {
 			switch (_command.GetFrameType()) {
 				case Messages.FrameInfo.FrameType.VALUE:
 					return ((Messages.ValueCommand)_command).Id;
@@ -347,7 +347,7 @@ namespace Commands {
 		/// returns the source account (address)
 		/// </summary>
 		/// <returns></returns>
-		public Core.Address GetDataItemCount() {
+		public Core.Address GetSourceAddress() {
 			return _route.SourceAddress();
 		}
 
@@ -355,7 +355,7 @@ namespace Commands {
 		/// returns the destination account (address)
 		/// </summary>
 		/// <returns></returns>
-		public Core.Address GetSingleDataItem() {
+		public Core.Address GetDestinationAddress() {
 			return _route.DestinationAddress();
 		}
 
@@ -363,7 +363,7 @@ namespace Commands {
 		/// returns the frame
 		/// </summary>
 		/// <returns></returns>
-		public Core.Frame GetSingleItemArrayIndex() {
+		public Core.Frame GetFrame() {
 			return _trFrame;
 		}
 
@@ -371,7 +371,7 @@ namespace Commands {
 		/// Must run after the route and the command are built; the packet and frame capture both as
 		/// they stand at this moment.
 		/// </summary>
-		protected void GetRelatedTextItem() {
+		protected void BuildPacket() {
 			//we didn't loose command. Command is always inside waiting_for...
 			_waiting_for = new Messages.Packet(_route, _command);
 			_trFrame = new Core.Frame(_waiting_for);
@@ -384,7 +384,7 @@ namespace Commands {
 		/// <summary>
 		/// Replaces any previous response object with a new one holding these packets.
 		/// </summary>
-		public void SetInDataBuffer(List<Messages.Packet> packets) {
+		public void SetResponse(List<Messages.Packet> packets) {
 			_response = new TransactionResponse(this);
 			_response.SetInDataBuffer(packets);
 		}
@@ -403,8 +403,8 @@ namespace Commands {
 		public GetAllRequest(Core.Address source, Core.Address destination) {
 			OperType = Core.TransactionItem.OperationType.GETALL;
 			CreateRoute(source, destination);
-			IsVirtualOperation();
-			GetRelatedTextItem();
+			BuildGetAllCommand();
+			BuildPacket();
 		}
 	}
 
@@ -420,7 +420,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.SET;
 			CreateRoute(source, destination);
 			BuildSetCommand(nmsId, data);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		/// <summary>
@@ -436,7 +436,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.SET;
 			CreateRoute(source, destination);
 			BuildSetCommand(nmsId, data);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		/// <summary>
@@ -452,7 +452,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.SET;
 			CreateRoute(source, destination);
 			BuildSetCommand(nmsId, data);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		public SetRequest(ref Core.DataItemList items, Core.Address source, Core.Address destination, Calendar.NmsId nmsId, Core.ProtocolHelper.ArrayOperation operation, byte[] data) {
@@ -460,7 +460,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.SET;
 			CreateRoute(source, destination);
 			BuildArraySetCommand(nmsId, operation, data);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 	}
 
@@ -473,7 +473,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.GET;
 			CreateRoute(source, destination);
 			BuildGetCommand(nmsId);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		/// <summary>
@@ -488,7 +488,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.GET;
 			CreateRoute(source, destination);
 			BuildGetCommand(nmsId);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		/// <summary>
@@ -508,7 +508,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.GET;
 			CreateRoute(source, destination);
 			BuildGetCommand(nmsId);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 
 		/// <summary>
@@ -523,7 +523,7 @@ namespace Commands {
 			OperType = Core.TransactionItem.OperationType.GET;
 			CreateRoute(source, destination);
 			BuildGetCommand(nmsId);
-			GetRelatedTextItem();
+			BuildPacket();
 		}
 	}
 

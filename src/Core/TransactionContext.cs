@@ -85,13 +85,13 @@ namespace Core
       string str2 = "";
       if (t != null)
         str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
-      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetDataContent()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextCount() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
       if (t != null && t.TrnTimeoutMs > 0 && t.TrnTimeoutMs < 600000)
         _req.TimeoutMs = t.TrnTimeoutMs;
-      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetSingleItemArrayIndex().Content(), ref text);
+      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetFrame().Content(), ref text);
       // Delegate equality compares target and method, so a freshly built delegate matches the one
       // SelectItemHandler returned.
       if (_requestHandler != new TransactionHandlers.TransactionHandler(TransactionHandlers.RejectUnsupported))
@@ -106,7 +106,7 @@ namespace Core
           _waitingResp = true;
           _aTimer.SetEnabled2(true);
         }
-        _proto.SendFrame(_req, _req.GetSendDelegate(), _req.GetSingleItemArrayIndex());
+        _proto.SendFrame(_req, _req.GetSendDelegate(), _req.GetFrame());
         if (waitForResponse)
           WaitForResponse();
       }
@@ -126,9 +126,9 @@ namespace Core
       // gets a failed response instead of null.
       if (resp == null)
       {
-        _req.SetInDataBuffer((List<Packet>) null);
-        _req.AddrFromAsString = _req.GetDataItemCount().ToString();
-        _req.AddrToAsString = _req.GetSingleDataItem().ToString();
+        _req.SetResponse((List<Packet>) null);
+        _req.AddrFromAsString = _req.GetSourceAddress().ToString();
+        _req.AddrToAsString = _req.GetDestinationAddress().ToString();
         resp = (TransactionResponse)_req.GetResponse();
         this.resp = resp;
         _req.DoneOK = false;
@@ -255,9 +255,9 @@ namespace Core
           flag = true;
         }
       }
-      _req.SetInDataBuffer(_replies);
-      _req.AddrFromAsString = _req.GetDataItemCount().ToString();
-      _req.AddrToAsString = _req.GetSingleDataItem().ToString();
+      _req.SetResponse(_replies);
+      _req.AddrFromAsString = _req.GetSourceAddress().ToString();
+      _req.AddrToAsString = _req.GetDestinationAddress().ToString();
       Response nr = _req.GetResponse();
       _req.DoneOK = flag;
       nr.DoneOK = flag;

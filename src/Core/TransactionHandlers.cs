@@ -115,7 +115,7 @@ namespace Core
                                 indexedItem.SetArrayIndex( i );
                                 indexedItem.ProtoOpt = 0;
                                 items.AddItem( indexedItem );
-                                TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetDataItemCount().ToString(), (Address)step._req.GetSingleDataItem().ToString(), (NmsId)indexedItem.GetDataId() );
+                                TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetSourceAddress().ToString(), (Address)step._req.GetDestinationAddress().ToString(), (NmsId)indexedItem.GetDataId() );
                                 request.CopyFrom( (TransactionItem)step._req );
                                 // The first indexed request keeps the original related text index;
                                 // the later ones all use index 1.
@@ -123,7 +123,7 @@ namespace Core
                                 {
                                     request.SetRelatedTextIndex( 1 );
                                 }
-                                Log.Debug( "ProtNms.GetArrayCountFirstHandler( ): Adding internal REQ for array Index " + i.ToString() + " from " + step._req.GetDataItemCount().ToString() + " to " + step._req.GetSingleDataItem().ToString() );
+                                Log.Debug( "ProtNms.GetArrayCountFirstHandler( ): Adding internal REQ for array Index " + i.ToString() + " from " + step._req.GetSourceAddress().ToString() + " to " + step._req.GetDestinationAddress().ToString() );
                                 Log.Debug( " " );
                                 request.IsProtocolInternal = false;
                                 // Added to the list that ExecuteTransaction is currently draining,

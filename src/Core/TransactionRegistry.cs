@@ -159,7 +159,7 @@ namespace Core
           NmsId receivedId = (NmsId)(ushort)0;
           try
           {
-            requestedId = context._req.GetOperTypeName();
+            requestedId = context._req.GetValueId();
             receivedId = packet.Command.GetId();
           }
           catch (Exception)

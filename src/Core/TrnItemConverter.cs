@@ -38,8 +38,8 @@ public static class TrnItemConverter
 		// response packet.
 		if (item.GetTrnType() == TransactionItem.TransactionKind.REQUEST) {
 			Commands.TransactionItem request = (Commands.TransactionItem)item;
-			message.FromDevice(request.GetDataItemCount().ToString());
-			message.ToDevice(request.GetSingleDataItem().ToString());
+			message.FromDevice(request.GetSourceAddress().ToString());
+			message.ToDevice(request.GetDestinationAddress().ToString());
 		} else if (item.GetTrnType() == TransactionItem.TransactionKind.RESPONSE) {
 			Commands.TransactionResponse response = (Commands.TransactionResponse)item;
 			message.FromDevice(((ushort)response.GetSingleDataItem()).ToString());
@@ -383,7 +383,7 @@ public static class TrnItemConverter
 							case TextTransaction.TrnType.VALUE: {
 									Calendar.Log.Info(logPrefix + " VALUE");
 									Commands.TransactionItem requestItem = (Commands.TransactionItem)textTrn.GetRefTrnItem();
-									RoutingHeader routing = new RoutingHeader(requestItem.GetDataContent().Routing());
+									RoutingHeader routing = new RoutingHeader(requestItem.GetPacket().Routing());
 									routing.SwapAddresses();
 									Command valueCommand = new Messages.ValueCommand((Calendar.NmsId)dataItem.GetDataId(), dataItem.Data.ToArray());
 									Messages.Packet packet = new Messages.Packet(routing, valueCommand);

@@ -40,8 +40,8 @@ namespace Flasher.Tests
         public void GetGoesOutInWireOrderAndParsesBack()
         {
             var get = new Commands.GetRequest(Host, Node, Id);
-            get.SetValueId(0x1234);
-            List<byte> bytes = Bytes(get.GetSingleItemArrayIndex());
+            get.SetRequestId(0x1234);
+            List<byte> bytes = Bytes(get.GetFrame());
 
             // flags, request id, destination, source, ttl 250, then GETVAL 2 id
             Assert.Equal(Wrap(0x00, 0x12, 0x34, 0x01, 0x23, 0x00, 0x01, 0xFA, 0x01, 0x02, 0x94, 0xC7), bytes);
@@ -56,8 +56,8 @@ namespace Flasher.Tests
         public void SetKeepsItsDataThroughTheWire()
         {
             var set = new Commands.SetRequest(Host, Node, Id, new byte[] { 0xAA, 0x02, 0x00 });
-            set.SetValueId(0x0BEE);
-            Packet packet = Assert.Single(Parse(Bytes(set.GetSingleItemArrayIndex())));
+            set.SetRequestId(0x0BEE);
+            Packet packet = Assert.Single(Parse(Bytes(set.GetFrame())));
             var command = Assert.IsType<DataMessage>(packet.Command);
             Assert.Equal(FrameInfo.FrameType.SETVAL, command.GetFrameType());
             Assert.Equal(Id, command.Id);
@@ -99,7 +99,7 @@ namespace Flasher.Tests
         {
             var items = new DataItemList();
             var set = new Commands.SetRequest(ref items, Host, Node, Id, ProtocolHelper.ArrayOperation.AddNewItem, new byte[] { 0xAA });
-            var command = Assert.IsType<DataMessage>(Assert.Single(Parse(Bytes(set.GetSingleItemArrayIndex()))).Command);
+            var command = Assert.IsType<DataMessage>(Assert.Single(Parse(Bytes(set.GetFrame()))).Command);
             Assert.Equal(new byte[] { 0x02, 0xAA }, command.Data);
         }
 
@@ -226,7 +226,7 @@ namespace Flasher.Tests
         public void ASendThatFailsLeavesTheLineFreeForTheNext()
         {
             var protocol = (CommandLine.NmsProtocol)ProtocolFactory.CreateProtocol("norvinia_nmsg1p2:trntmo=1000");
-            Frame frame = new Commands.GetRequest(NmsFrameTests.Host, NmsFrameTests.Node, Id).GetSingleItemArrayIndex();
+            Frame frame = new Commands.GetRequest(NmsFrameTests.Host, NmsFrameTests.Node, Id).GetFrame();
             Assert.Throws<IOException>(() => protocol.SendFrame(null, (sender, data) => throw new IOException("line lost"), frame));
             var sent = new List<List<byte>>();
             Assert.True(Task.Run(() => protocol.SendFrame(null, (sender, data) => sent.Add(data), frame)).Wait(2000), "the next send is blocked");
