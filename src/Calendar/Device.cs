@@ -154,7 +154,7 @@ namespace Calendar
 
             if (response != null && ((Response)response).GetOtherItem() )
             {
-                foreach ( Packet item in response.GetDataContent())  
+                foreach ( Packet item in response.GetResponses())  
                 {
                     if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                     {
@@ -228,7 +228,7 @@ namespace Calendar
                 throw new TimeoutException("No response from the modem!");
             }
 
-            foreach (Packet item in response.GetDataContent())  
+            foreach (Packet item in response.GetResponses())  
             {
                 if (item.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
                 {
@@ -636,7 +636,7 @@ namespace Calendar
             {
                 throw new TimeoutException("No response from the modem!");
             }
-            foreach (Packet item in response.GetDataContent())
+            foreach (Packet item in response.GetResponses())
             {
                 if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                 {

@@ -60,7 +60,7 @@ namespace Calendar
             string retstr = String.Empty;
 
             // If response has no rows, its description is returned instead of the error list
-            if (((Response)_lastResponse).GetOtherItem() == false || _lastResponse.GetDataContent().Count == 0)
+            if (((Response)_lastResponse).GetOtherItem() == false || _lastResponse.GetResponses().Count == 0)
             {
                 retstr = _lastResponse.GetDescription();
             }
@@ -105,7 +105,7 @@ namespace Calendar
 
         static void handleresponses()
         {
-            foreach (Packet item in _lastResponse.GetDataContent())
+            foreach (Packet item in _lastResponse.GetResponses())
             {
                 if (item.Command.GetMessageType() == ProtocolDefinitions.MessageKind.VALUE)
                 {

@@ -258,8 +258,8 @@ namespace CommandLine
                         // The first NMS id is set to the data item count plus one, for example 3
                         // items gives 4. This must happen before Serialize so that the value is
                         // included in the bytes sent.
-                        trnResponse.SetFirstNmsId((ushort)((trnResponse.GetDataItemCount() + 1)));
-                        trnResponse.GetRefObject().Serialize(list);
+                        trnResponse.SetRequestId((ushort)((trnResponse.GetRequestId() + 1)));
+                        trnResponse.GetFrame().Serialize(list);
 
                         trnResponse.SendData(this, list);
                         trnItem.DoneOK = true;

@@ -38,32 +38,32 @@ public class TransactionResponse : Messages.Response {
 
 	// member property
 	protected string _generalError = "empty (invalid)";
-	public string GetOtherItem() {
+	public string GetGeneralError() {
 		return _generalError;
 	}
 
 	// member property
 	protected List<Messages.Packet> _responses = new List<Messages.Packet>();
 
-	public ReadOnlyCollection<Messages.Packet> GetDataContent() {
+	public ReadOnlyCollection<Messages.Packet> GetResponses() {
 		return new ReadOnlyCollection<Messages.Packet>(_responses);
 	}
 
 	/// <summary>
 	/// Appends to the packets already held; a null list is ignored instead of clearing them.
 	/// </summary>
-	public void SetInDataBuffer(List<Messages.Packet> packets) {
+	public void AddResponses(List<Messages.Packet> packets) {
 
 		if (packets != null) {
 			_responses.AddRange(packets);
 		}
 	}
 
-	public List<Messages.Packet> GetRelatedTextCount() {
+	public List<Messages.Packet> GetResponseList() {
 		return _responses;
 	}
 
-	public List<Messages.Packet> IsVirtualOperation() {
+	public List<Messages.Packet> GetPackets() {
 		return _responses;
 	}
 
@@ -71,26 +71,26 @@ public class TransactionResponse : Messages.Response {
 	/// The accessors that read index 0 throw when no packet was collected; only the two address
 	/// getters below check for that.
 	/// </summary>
-	public Messages.Packet GetOperTypeName() {
+	public Messages.Packet GetFirstResponse() {
 		return _responses[0];
 	}
-	public void SetFirstNmsId(ushort requestId) {
+	public void SetRequestId(ushort requestId) {
 		_responses[0].Routing().RequestId(requestId);
 	}
-	public ushort GetDataItemCount() {
+	public ushort GetRequestId() {
 		return _responses[0].Routing().RequestId();
 	}
 	/// <summary>
 	/// Returns address 0 when nothing was collected, so logging a failed response still works.
 	/// </summary>
-	public Core.Address GetSingleDataItem() {
+	public Core.Address GetSourceAddress() {
 		if (_responses.Count == 0) {
 			return new Core.Address((ushort)0);
 		}
 		return _responses[0].Routing().SourceAddress();
 	}
 
-	public Core.Address GetSingleItemArrayIndex() {
+	public Core.Address GetDestinationAddress() {
 		if (_responses.Count == 0) {
 			return new Core.Address((ushort)0);
 		}
@@ -100,7 +100,7 @@ public class TransactionResponse : Messages.Response {
 	/// <summary>
 	/// Only a VALUE command carries an id; any other command code yields id 0.
 	/// </summary>
-	public Calendar.NmsId GetRelatedTextItem() {
+	public Calendar.NmsId GetValueId() {
 		if ( _responses[0].Command.GetFrameType() == Messages.FrameInfo.FrameType.VALUE ) {
 			return ((Messages.ValueCommand)_responses[0].Command).Id;
 		}
@@ -131,7 +131,7 @@ public class TransactionResponse : Messages.Response {
 		return GetDescription();
 	}
 
-	public Core.Frame GetRefObject() {
+	public Core.Frame GetFrame() {
 		return new Core.Frame(_responses[0]);
 	}
 }

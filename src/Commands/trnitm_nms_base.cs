@@ -386,7 +386,7 @@ namespace Commands {
 		/// </summary>
 		public void SetResponse(List<Messages.Packet> packets) {
 			_response = new TransactionResponse(this);
-			_response.SetInDataBuffer(packets);
+			_response.AddResponses(packets);
 		}
 
 		public override string GetDescription() {

@@ -276,7 +276,7 @@ namespace Core
           nr.TriesLeft = _req.TriesLeft;
         }
 
-        _proto.CompleteTransactionItems(this, true, ((TransactionResponse)nr).GetRelatedTextCount(), nr, success, error);
+        _proto.CompleteTransactionItems(this, true, ((TransactionResponse)nr).GetResponseList(), nr, success, error);
         Log.Debug("ProtNms.FnCr * " + _proto.GetInstanceId() + " (SNmsCtx) MakeCb RECEIVE_TRN_ITEM w/ resp #" + nr.GetWorkQueueId().ToString());
         _proto.RaiseEvent(TransactionEvent.RECEIVE_TRN_ITEM, nr);
       }

@@ -42,8 +42,8 @@ public static class TrnItemConverter
 			message.ToDevice(request.GetDestinationAddress().ToString());
 		} else if (item.GetTrnType() == TransactionItem.TransactionKind.RESPONSE) {
 			Commands.TransactionResponse response = (Commands.TransactionResponse)item;
-			message.FromDevice(((ushort)response.GetSingleDataItem()).ToString());
-			message.ToDevice(((ushort)response.GetSingleItemArrayIndex()).ToString());
+			message.FromDevice(((ushort)response.GetSourceAddress()).ToString());
+			message.ToDevice(((ushort)response.GetDestinationAddress()).ToString());
 		}
 		return message;
 	}

@@ -173,7 +173,7 @@ namespace Flasher.Tests
 
             Assert.True(((Response)response).GetOtherItem(), response.OptErrorText);
             Assert.True(ms < 1500, "ended by the timeout, not by the VALUE: " + ms + " ms");
-            var value = Assert.IsType<ValueCommand>(Assert.Single(response.GetDataContent(), p => p.Command is ValueCommand).Command);
+            var value = Assert.IsType<ValueCommand>(Assert.Single(response.GetResponses(), p => p.Command is ValueCommand).Command);
             Assert.Equal(Id, value.Id);
             Assert.Equal(new byte[] { 0x0A, 0x0B }, value.Data);
         }
@@ -194,7 +194,7 @@ namespace Flasher.Tests
 
             Assert.False(((Response)response).GetOtherItem());
             Assert.Equal("timeout", response.OptErrorText);
-            Assert.DoesNotContain(response.GetDataContent(), p => p.Command is ValueCommand);
+            Assert.DoesNotContain(response.GetResponses(), p => p.Command is ValueCommand);
             Assert.InRange(ms, 280, 2000);
         }
 
