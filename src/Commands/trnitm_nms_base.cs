@@ -390,9 +390,7 @@ namespace Commands {
 		}
 
 		public override string GetDescription() {
-			string description = string.Empty;
-			description = Core.FrameUtil.FormatPacket(_trFrame.Content());
-			return description;
+			return Core.FrameUtil.FormatPacket(_trFrame.Content());
 		}
 
 	}
