@@ -12,9 +12,9 @@ namespace Commands
 
         List<String> _order;
         /// <summary>
-        /// This hides the base ValueKind and returns the choice texts in their given order.
+        /// Returns the choice texts in their given order.
         /// </summary>
-        public new String[] ValueKind
+        public String[] ChoiceTexts
         {
             get { return _order.ToArray(); }
         }

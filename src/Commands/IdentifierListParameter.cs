@@ -11,10 +11,10 @@ namespace Commands
         private ReadOnlyCollection<NmsId> _roIds;
         private List<NmsId> _ids;
         /// <summary>
-        /// This hides the base ValueKind; the read-only wrapper is made on first use over the live
+        /// The read-only wrapper is made on first use over the live
         /// list.
         /// </summary>
-        public new ReadOnlyCollection<NmsId> ValueKind
+        public ReadOnlyCollection<NmsId> Ids
         {
             get
             {

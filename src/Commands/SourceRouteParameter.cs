@@ -22,17 +22,17 @@ namespace Commands
 
         #region -Properties-
         /// <summary>
-        /// This hides the base ValueKind and returns the terminal address.
+        /// Returns the terminal address.
         /// </summary>
-        public new UInt32 ValueKind
+        public UInt32 TerminalAddress
         {
             get { return _terminal_address; }
         }
 
         /// <summary>
-        /// This hides the base Identifier and returns the hop count.
+        /// Returns the hop count.
         /// </summary>
-        public new Int32 Identifier
+        public Int32 HopCount
         {
             get { return _hop_count; }
         }
@@ -43,9 +43,9 @@ namespace Commands
         }
 
         /// <summary>
-        /// This hides the base Descriptor and returns the hops read.
+        /// Returns the hops read.
         /// </summary>
-        public new ReadOnlyCollection<UInt16> Descriptor
+        public ReadOnlyCollection<UInt16> Hops
         {
             get
             {
