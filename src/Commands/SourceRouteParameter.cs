@@ -99,13 +99,13 @@ namespace Commands
         public override Byte[] ToBytes()
         {
             // Sized from the stated hop count; when fewer hops were read, the rest stays zero.
-            Byte[] bytes = new Byte[5 + (_hop_count * 2)];
+            Byte[] bytes = new Byte[_constLenght + (_hop_count * 2)];
 
             Util.intToByteArray(_terminal_address).CopyTo(bytes, 0);
 
             bytes[4] = _hop_count;
 
-            Int32 offset = 5;
+            Int32 offset = _constLenght;
 
             foreach (UInt16 hop in _hop)
             {
