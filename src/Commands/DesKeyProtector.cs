@@ -30,9 +30,9 @@ namespace Commands
 
         public DesKeyProtector()
         {
-            DESCryptoServiceProvider dESCryptoServiceProvider = new DESCryptoServiceProvider();
-            _kpd.IV = dESCryptoServiceProvider.IV;
-            _kpd.key = dESCryptoServiceProvider.Key;
+            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+            _kpd.IV = des.IV;
+            _kpd.key = des.Key;
         }
 
         public override byte GetByte(int index)
