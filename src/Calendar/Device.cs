@@ -154,7 +154,7 @@ namespace Calendar
 
             if (response != null && ((Response)response).IsValid() )
             {
-                foreach ( Packet item in response.GetDataContent())  
+                foreach ( Packet item in response.GetResponses())  
                 {
                     if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                     {
@@ -209,7 +209,7 @@ namespace Calendar
             Commands.TransactionItem nmsSetValue = new SetRequest(_from, _to, new NmsId(nmsId, nmsArrayIndex), val);
 			// Sends the SET request to the modem
             _netConnection.Request(nmsSetValue);
-            Log.Debug("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetDataContent()) );
+            Log.Debug("Device.WriteData: sending SETVAL " + FrameUtil.FormatPacket(nmsSetValue.GetPacket()) );
             _netConnection.SwitchDuplex(false);
 
 			System.Threading.Thread.Sleep(100);
@@ -228,7 +228,7 @@ namespace Calendar
                 throw new TimeoutException("No response from the modem!");
             }
 
-            foreach (Packet item in response.GetDataContent())  
+            foreach (Packet item in response.GetResponses())  
             {
                 if (item.Command.GetFrameType() == FrameInfo.FrameType.ERROR )
                 {
@@ -636,7 +636,7 @@ namespace Calendar
             {
                 throw new TimeoutException("No response from the modem!");
             }
-            foreach (Packet item in response.GetDataContent())
+            foreach (Packet item in response.GetResponses())
             {
                 if (item.Command.GetFrameType() == FrameInfo.FrameType.VALUE)
                 {
