@@ -152,7 +152,7 @@ namespace Calendar
                 response = (TransactionResponse)nmsGetValue.GetResponse();
             }
 
-            if (response != null && ((Response)response).IsValid() )
+            if (response != null && response.IsValid() )
             {
                 foreach ( Packet item in response.GetResponses())  
                 {
@@ -223,7 +223,7 @@ namespace Calendar
                 response = (TransactionResponse)nmsSetValue.GetResponse();
             }
 
-            if (response == null || ((Response)response).IsValid() == false)
+            if (response == null || response.IsValid() == false)
             {
                 throw new TimeoutException("No response from the modem!");
             }
@@ -632,7 +632,7 @@ namespace Calendar
 			_netConnection.SwitchDuplex(false);
 
             TransactionResponse response = (TransactionResponse)nmsGetManyValues.GetResponse();
-            if (response == null || ((Response)response).IsValid() == false)
+            if (response == null || response.IsValid() == false)
             {
                 throw new TimeoutException("No response from the modem!");
             }

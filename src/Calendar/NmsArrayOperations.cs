@@ -60,7 +60,7 @@ namespace Calendar
             string retstr = String.Empty;
 
             // If response has no rows, its description is returned instead of the error list
-            if (((Response)_lastResponse).IsValid() == false || _lastResponse.GetResponses().Count == 0)
+            if (_lastResponse.IsValid() == false || _lastResponse.GetResponses().Count == 0)
             {
                 retstr = _lastResponse.GetDescription();
             }

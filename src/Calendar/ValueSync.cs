@@ -96,7 +96,7 @@ namespace Calendar
             _lastResponse = _handlers.Transmit(new SetRequest(sender, dest, id, fp.RawBytes));
 
             // A false reply ends the sync before any value is written.
-            if (!((Response)_lastResponse).IsValid())
+            if (!_lastResponse.IsValid())
             {
                 throw new Exception("Send factory password failed.");
             }
@@ -109,7 +109,7 @@ namespace Calendar
             
             _lastResponse = _handlers.Transmit(new SetRequest(sender, dest, id, fp.RawBytes));
 
-            if( !((Response)_lastResponse).IsValid()) {
+            if( !_lastResponse.IsValid()) {
                 throw new Exception("Send user settings failed.");
             }
         }

@@ -375,10 +375,10 @@ namespace CommandLine
                     optErrorMsg
                 }));
                 list = new List<byte>();
-                if (((TransactionItem)step._req).GetDataContent().GetCount() > 0)
+                if (step._req.GetDataContent().GetCount() > 0)
                 {
-                    idx = ((TransactionItem)step._req).GetDataContent().GetItem(0).GetArrayIndex();
-                    dataItem = new DataItem(((TransactionItem)step._req).GetDataContent().GetItem(0));
+                    idx = step._req.GetDataContent().GetItem(0).GetArrayIndex();
+                    dataItem = new DataItem(step._req.GetDataContent().GetItem(0));
                 }
                 else
                 {
@@ -454,7 +454,7 @@ namespace CommandLine
                         dataItem = null;
                         if (step != null && step._req != null)
                         {
-                            dataItem = ((TransactionItem)step._req).GetDataContent().GetItem(0);
+                            dataItem = step._req.GetDataContent().GetItem(0);
                         }
                         if (dataItem == null)
                         {
@@ -525,7 +525,7 @@ namespace CommandLine
         public void FixAddressMismatch( TransactionContext step, Packet incoming )
         {
             Packet request = step._req.GetPacket();
-            TextTransaction textTrn = ((TransactionItem)step._req).GetRelatedTextItem();
+            TextTransaction textTrn = step._req.GetRelatedTextItem();
             bool fixAddresses = false;
             if (textTrn != null)
             {

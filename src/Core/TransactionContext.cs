@@ -39,7 +39,7 @@ namespace Core
       _proto = protocol;
       _aTimer.AddElapsedHandler(OnTimeout);
       _req = request;
-      _origTti = ((TransactionItem)request).GetRelatedTextItem();
+      _origTti = request.GetRelatedTextItem();
       _waitingResp = true;
       _nmsReqId = requestId;
       expectedAckReqId = _nmsReqId;
@@ -59,7 +59,7 @@ namespace Core
       _jobQueueId = request.iJobId;
       if (_proto.GetBufResetOpts() == 1)
       {
-        Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + " : Clearing received data buffer 2022-11-16");
+        Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + " : Clearing received data buffer 2022-11-16");
         _proto.ClearReceivedData();
       }
 
@@ -74,9 +74,9 @@ namespace Core
       if (_req.IsProtocolInternal)
         str1 = "(Internal)";
       DataItem t = null;
-      if (((TransactionItem)_req).GetDataContent().GetCount() == 1)
+      if (_req.GetDataContent().GetCount() == 1)
       {
-        t = ((TransactionItem)_req).GetDataContent().GetItem(0);
+        t = _req.GetDataContent().GetItem(0);
         if (t.GetArrayIndex() >= 0)
         {
           int arrayIndex = t.GetArrayIndex();
@@ -85,7 +85,7 @@ namespace Core
       string str2 = "";
       if (t != null)
         str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
-      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
@@ -133,7 +133,7 @@ namespace Core
         this.resp = resp;
         _req.DoneOK = false;
         resp.DoneOK = false;
-        ((Response)resp).SetValid(false);
+        resp.SetValid(false);
       }
 
       resp.SetWorkQueueId(_req.GetWorkQueueId());
@@ -190,7 +190,7 @@ namespace Core
     public void HandleResponse(Packet packet)
     {
       _proto.FixAddressMismatch(this, packet);
-      Log.Msg("ProtNms.HRF  ^ " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
+      Log.Msg("ProtNms.HRF  ^ " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(packet));
       if (packet.Command.GetFrameType() == FrameInfo.FrameType.ERROR)
       {
         _proto.IncrementErrorCount();
@@ -236,22 +236,22 @@ namespace Core
       bool doneOk = success;
       if (!success)
         str1 = "--FAIL-- Err=\"" + error + "\" ";
-      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
+      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
       if (!success)
         Log.Error(text);
       else
         Log.Debug(text);
 
       DataItem t = null;
-      if (((TransactionItem)_req).GetDataContent().GetCount() == 1)
+      if (_req.GetDataContent().GetCount() == 1)
       {
-        t = ((TransactionItem)_req).GetDataContent().GetItem(0);
+        t = _req.GetDataContent().GetItem(0);
         // An item op containing "nrok" turns a timeout into success. Only the response flags
         // change: the log above and CompleteTransactionItems still get the original failure.
         if (t.GetItemOp() != null && t.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
         {
           OnFinished();
-          Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
+          Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
           doneOk = true;
         }
       }
@@ -271,7 +271,7 @@ namespace Core
         // not retried.
         if (!string.IsNullOrEmpty(error) && !success && !ProtocolHelper.IsValidResponse(error))
         {
-          Log.Error("ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + ((TransactionItem)_req).GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
+          Log.Error("ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + "20170117 NOTE: Stopping retries on ERROR rcvd");
           _req.TriesLeft = 0;
           nr.TriesLeft = _req.TriesLeft;
         }

@@ -171,7 +171,7 @@ namespace Flasher.Tests
             var (response, ms) = Get(2000, r => Reply(r, new StatusFrame(FrameInfo.FrameType.GETVAL, FrameInfo.FrameStatus.ACK_OK))
                 .Concat(Reply((ushort)(r + 1), new ValueCommand(Id, new byte[] { 0x0A, 0x0B }))));
 
-            Assert.True(((Response)response).IsValid(), response.OptErrorText);
+            Assert.True(response.IsValid(), response.OptErrorText);
             Assert.True(ms < 1500, "ended by the timeout, not by the VALUE: " + ms + " ms");
             var value = Assert.IsType<ValueCommand>(Assert.Single(response.GetResponses(), p => p.Command is ValueCommand).Command);
             Assert.Equal(Id, value.Id);
@@ -192,7 +192,7 @@ namespace Flasher.Tests
             };
             var (response, ms) = Get(300, device);
 
-            Assert.False(((Response)response).IsValid());
+            Assert.False(response.IsValid());
             Assert.Equal("timeout", response.OptErrorText);
             Assert.DoesNotContain(response.GetResponses(), p => p.Command is ValueCommand);
             Assert.InRange(ms, 280, 2000);
@@ -208,7 +208,7 @@ namespace Flasher.Tests
             step.CompleteRequest(false, "timeout"); // the timer firing as the VALUE ends the request
 
             var response = (Commands.TransactionResponse)request.GetResponse();
-            Assert.True(((Response)response).IsValid(), response.OptErrorText);
+            Assert.True(response.IsValid(), response.OptErrorText);
             Assert.Equal("", response.OptErrorText);
         }
 
@@ -217,7 +217,7 @@ namespace Flasher.Tests
         {
             var (response, ms) = Get(2000, r => Reply((ushort)(r + 1), new ErrorMessage(FrameInfo.FrameType.GETVAL, ProtocolHelper.ErrorCode.ERROR_NO_ACCESS)));
 
-            Assert.False(((Response)response).IsValid());
+            Assert.False(response.IsValid());
             Assert.Contains("ERROR_NO_ACCESS", response.OptErrorText);
             Assert.True(ms < 1500, "ended by the timeout, not by the ERROR: " + ms + " ms");
         }
