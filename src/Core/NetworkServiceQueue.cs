@@ -20,13 +20,13 @@ namespace Core
     protected bool stop;
     protected ManualResetEvent _mrevIsAllDone = new ManualResetEvent(true);
     protected int iWorkQueueId = 1000;
-    private e<RequestBase> _pqRequests = new e<RequestBase>();
-    private e<Response> _pqResponses = new e<Response>();
+    private WorkQueue<RequestBase> _pqRequests = new WorkQueue<RequestBase>();
+    private WorkQueue<Response> _pqResponses = new WorkQueue<Response>();
 
     private void Initialize()
     {
-      _pqRequests.A(HandleJob);
-      _pqRequests.A(HandleNotification);
+      _pqRequests.AddHandler(HandleJob);
+      _pqRequests.AddHandler(HandleNotification);
       processThread = new Thread(ProcessLoop);
       // A background thread does not keep the process alive on exit.
       processThread.IsBackground = true;
@@ -76,7 +76,7 @@ namespace Core
         num = NextWorkQueueId();
         request.SetWorkQueueId(num);
       }
-      _pqRequests.A(request);
+      _pqRequests.Enqueue(request);
       return num;
     }
 
@@ -91,16 +91,16 @@ namespace Core
     {
       do
       {
-        if (_pqRequests.A(5))
-          _pqRequests.D();  
+        if (_pqRequests.WaitForItem(5))
+          _pqRequests.ProcessNext();  
       }
       while (!stop);
     }
 
     public void ClearQueues()
     {
-      _pqResponses.b();
-      _pqRequests.b();
+      _pqResponses.Clear();
+      _pqRequests.Clear();
     }
 
     public void StopWorker()
@@ -115,44 +115,44 @@ namespace Core
       // Waits at most 60 s. A timeout is only logged, so the caller carries on either way.
       if (!_mrevIsAllDone.WaitOne(60000, false))
       {
-        Log.b("NetworkServiceQueue.WaitFarAllDone: !!!!!!!!!!!!! No signal received");
+        Log.Info("NetworkServiceQueue.WaitFarAllDone: !!!!!!!!!!!!! No signal received");
       }
       else
       {
-        Log.b("NetworkServiceQueue.WaitForAllDone: Signal received");
+        Log.Info("NetworkServiceQueue.WaitForAllDone: Signal received");
       }
     }
 
-    public void HandleJob(object sender, d<RequestBase> job)
+    public void HandleJob(object sender, WorkEventArgs<RequestBase> job)
     {
       // Without a work handler the job is dropped. It gets no response, and this call does not
       // touch the done event.
       if (_appJHFunc == null)
         return;
 
-      Log.b("---------- NetworkServiceQueue: new job ----------");
-      Log.b("NetworkServiceQueue: Work thread about to execute #" + job.A().GetWorkQueueId().ToString());
-      Response nResp = _appJHFunc(job.A().GetWorkQueueId(), job.A());
-      Log.b("  Work thread executed #" + job.A().GetWorkQueueId().ToString());
+      Log.Info("---------- NetworkServiceQueue: new job ----------");
+      Log.Info("NetworkServiceQueue: Work thread about to execute #" + job.GetItem().GetWorkQueueId().ToString());
+      Response nResp = _appJHFunc(job.GetItem().GetWorkQueueId(), job.GetItem());
+      Log.Info("  Work thread executed #" + job.GetItem().GetWorkQueueId().ToString());
 
       if (_appJRHFunc == null)
       {
         lock (_pqResponses)
         {
-          _pqResponses.A(nResp);
+          _pqResponses.Enqueue(nResp);
         }
       }
       else
       {
-        _appJRHFunc(job.A().GetWorkQueueId(), nResp);
+        _appJRHFunc(job.GetItem().GetWorkQueueId(), nResp);
       }
 
       lock (_pqRequests)
       {
-        if (_pqRequests.C() == 0)
+        if (_pqRequests.Count() == 0)
         {
           _mrevIsAllDone.Set();
-          Log.b("NetworkServiceQueue: All work from the queue consumed.");
+          Log.Info("NetworkServiceQueue: All work from the queue consumed.");
         }
         else
         {
@@ -161,7 +161,7 @@ namespace Core
       }
     }
 
-    public void HandleNotification(object sender, E args)
+    public void HandleNotification(object sender, NotificationEventArgs args)
     {
     }
   }
