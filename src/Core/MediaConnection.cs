@@ -86,7 +86,7 @@ namespace Core
         protected abstract void WriteInternal(byte[] pSendBuffer, int offset, int size);
         protected abstract int ReadInternal(byte[] rRecBuffer, int offset, int capacity);
         protected abstract void CloseInternal();
-        protected abstract void ApplyConnectionTimeout(int iValue);
+        protected abstract void ApplyConnectionTimeoutInternal(int iValue);
         protected abstract void ApplyWriteTimeoutInternal(int iValue);
         protected abstract void ApplyMediaSettings(string sMediaType, Dictionary<string, string> mapOfAttrs);
 
@@ -514,9 +514,9 @@ namespace Core
         }
 
 
-        public void ApplyConnectionTimeout2(int iValue)
+        public void ApplyConnectionTimeout(int iValue)
         {
-            this.ApplyConnectionTimeout(iValue);
+            this.ApplyConnectionTimeoutInternal(iValue);
         }
 
 

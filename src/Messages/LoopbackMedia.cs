@@ -100,7 +100,7 @@ namespace Messages
             }
         }
 
-        protected override void ApplyConnectionTimeout(int iReadTOms)
+        protected override void ApplyConnectionTimeoutInternal(int iReadTOms)
         {
             iPollTimeOutMs = iReadTOms;
         }

@@ -498,7 +498,7 @@ namespace Messages
             }
         }
 
-        protected override void ApplyConnectionTimeout(int iReadTOms)
+        protected override void ApplyConnectionTimeoutInternal(int iReadTOms)
         {
             _serialPort.ReadTimeout = iReadTOms;
         }

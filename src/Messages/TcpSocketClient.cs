@@ -152,7 +152,7 @@ namespace Messages
             RaiseEvent(MediaEvent.DISCONNECTED);
         }
 
-        protected override void ApplyConnectionTimeout(int iValue)
+        protected override void ApplyConnectionTimeoutInternal(int iValue)
         {
             _connectionTmoMs = iValue;
         }
