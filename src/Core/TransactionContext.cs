@@ -70,28 +70,24 @@ namespace Core
       if (_req.TimeoutMs <= 0)
         _req.TimeoutMs = _proto.ReadTrnTimeoutMs();
       _proto.UnlockReceive();
-      string str1 = "";
+      string internalMark = "";
       if (_req.IsProtocolInternal)
-        str1 = "(Internal)";
-      DataItem t = null;
+        internalMark = "(Internal)";
+      DataItem dataItem = null;
       if (_req.GetDataContent().GetCount() == 1)
       {
-        t = _req.GetDataContent().GetItem(0);
-        if (t.GetArrayIndex() >= 0)
-        {
-          int arrayIndex = t.GetArrayIndex();
-        }
+        dataItem = _req.GetDataContent().GetItem(0);
       }
-      string str2 = "";
-      if (t != null)
-        str2 = "  " + ProtocolHelper.GetCommandDescription(t.GetDataId());
-      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + str1 + str2 + request.FormatForLog(" "));
+      string commandDescription = "";
+      if (dataItem != null)
+        commandDescription = "  " + ProtocolHelper.GetCommandDescription(dataItem.GetDataId());
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + internalMark + commandDescription + request.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
-      if (t != null && t.TrnTimeoutMs > 0 && t.TrnTimeoutMs < 600000)
-        _req.TimeoutMs = t.TrnTimeoutMs;
-      _requestHandler = TransactionHandlers.SelectItemHandler(ref t, _req.GetFrame().Content(), ref text);
+      if (dataItem != null && dataItem.TrnTimeoutMs > 0 && dataItem.TrnTimeoutMs < 600000)
+        _req.TimeoutMs = dataItem.TrnTimeoutMs;
+      _requestHandler = TransactionHandlers.SelectItemHandler(ref dataItem, _req.GetFrame().Content(), ref text);
       // Delegate equality compares target and method, so a freshly built delegate matches the one
       // SelectItemHandler returned.
       if (_requestHandler != new TransactionHandlers.TransactionHandler(TransactionHandlers.RejectUnsupported))
@@ -232,23 +228,23 @@ namespace Core
       if (Interlocked.Exchange(ref _completed, 1) == 1)
         return;
       bool isProtocolInternal = _req.IsProtocolInternal;
-      string str1 = "++OK++ ";
+      string outcome = "++OK++ ";
       bool doneOk = success;
       if (!success)
-        str1 = "--FAIL-- Err=\"" + error + "\" ";
-      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + str1 + " tmoMs=" + _req.TimeoutMs.ToString();
+        outcome = "--FAIL-- Err=\"" + error + "\" ";
+      string text = "ProtNms.FnCr * " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + " #" + _req.GetWorkQueueId().ToString() + " R=" + _replies.Count.ToString() + "  " + outcome + " tmoMs=" + _req.TimeoutMs.ToString();
       if (!success)
         Log.Error(text);
       else
         Log.Debug(text);
 
-      DataItem t = null;
+      DataItem dataItem = null;
       if (_req.GetDataContent().GetCount() == 1)
       {
-        t = _req.GetDataContent().GetItem(0);
+        dataItem = _req.GetDataContent().GetItem(0);
         // An item op containing "nrok" turns a timeout into success. Only the response flags
         // change: the log above and CompleteTransactionItems still get the original failure.
-        if (t.GetItemOp() != null && t.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
+        if (dataItem.GetItemOp() != null && dataItem.GetItemOp().IndexOf("nrok") >= 0 && error.ToLower().IndexOf("timeout") >= 0)
         {
           OnFinished();
           Log.Error("ProtNms.FnCr *  " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " 2016-01-08 No RESP, but \"OK\" since 'iopt':'nrok'");
