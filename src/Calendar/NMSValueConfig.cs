@@ -40,7 +40,7 @@ namespace Calendar
             }
         }
 
-        public ValueKind2 ValueKind
+        public Kind ValueKind
         {
             get
             {
@@ -88,7 +88,7 @@ namespace Calendar
             }
         }
 
-        public NmsDescriptor(NmsId id, ParameterValue.DataKind nmsType, ValueKind2 valueKind, string description, bool readable, bool writable, Choices choices)
+        public NmsDescriptor(NmsId id, ParameterValue.DataKind nmsType, Kind valueKind, string description, bool readable, bool writable, Choices choices)
         {
             this._nmsId = id;
             this._readable = readable;
@@ -101,7 +101,7 @@ namespace Calendar
 
         private Choices _choises;
 
-        private ValueKind2 _valueType;
+        private Kind _valueType;
 
         private ParameterValue.DataKind _type;
 
@@ -113,7 +113,7 @@ namespace Calendar
 
         private string _description;
 
-        public enum ValueKind2
+        public enum Kind
         {
             DYNAMIC,
             STATIC
@@ -300,7 +300,7 @@ namespace Calendar
             this._idList.Add((NmsId)descriptor.IdText, descriptor);
         }
 
-        public void Add(NmsId id, ParameterValue.DataKind nmsType, NmsDescriptor.ValueKind2 valueKind, string description, bool readable, bool writable, Choices choices)
+        public void Add(NmsId id, ParameterValue.DataKind nmsType, NmsDescriptor.Kind valueKind, string description, bool readable, bool writable, Choices choices)
         {
             this._idList.Add(id, new NmsDescriptor(id, nmsType, valueKind, description, readable, writable, choices));
         }
@@ -331,7 +331,7 @@ namespace Calendar
 
         private NmsFileInfo _fileInfo;
 
-        private NmsDescriptor _unknownDesc = new NmsDescriptor(new NmsId(0), ParameterValue.DataKind.NONE, NmsDescriptor.ValueKind2.DYNAMIC, "Unknown value type.", false, false, null);
+        private NmsDescriptor _unknownDesc = new NmsDescriptor(new NmsId(0), ParameterValue.DataKind.NONE, NmsDescriptor.Kind.DYNAMIC, "Unknown value type.", false, false, null);
 
         private System.Collections.Generic.List<NmsError> _errors = new System.Collections.Generic.List<NmsError>();
 

@@ -251,12 +251,12 @@ namespace Calendar
                 bool readable = (node[_nmsIdReadableNN].InnerText == "1");
                 bool writable = (node[_nmsIdWritableNN].InnerText == "1");
                 ParameterValue.DataKind nmsType = (ParameterValue.DataKind)System.Enum.Parse(typeof(ParameterValue.DataKind), node[_nmsIdNmsTypeNN].InnerText.ToUpper().Replace(" ", "_"), false);
-                NmsDescriptor.ValueKind2 valueKind = (NmsDescriptor.ValueKind2)System.Enum.Parse(typeof(NmsDescriptor.ValueKind2), node[_nmsIdValueTypeNN].InnerText.ToUpper(), false);
+                NmsDescriptor.Kind valueKind = (NmsDescriptor.Kind)System.Enum.Parse(typeof(NmsDescriptor.Kind), node[_nmsIdValueTypeNN].InnerText.ToUpper(), false);
                 string description = node[_nmsIdDescriptionNN].InnerText;
                 Choices choices = new Choices();
 
                 // NMS ID value type STATIC
-                if (valueKind == NmsDescriptor.ValueKind2.STATIC)
+                if (valueKind == NmsDescriptor.Kind.STATIC)
                 {
                     System.Xml.XmlElement choicesNode = node[_nmsIdStaticChoisesNN];
                     System.Xml.XmlNodeList values = choicesNode.SelectNodes(_nmsIdStaticValXPath);

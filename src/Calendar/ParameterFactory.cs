@@ -31,7 +31,7 @@ namespace Calendar
                 // An id that is not found gives a raw value without a kind, shown as hex.
                 ret = new RawParameter(ParameterValue.DataKind.NONE, desc, doid, data);
             }// If its not predetermined presentation
-            else if (desc.ValueKind == NmsDescriptor.ValueKind2.STATIC)
+            else if (desc.ValueKind == NmsDescriptor.Kind.STATIC)
             {
                 ret = new ChoiceParameter(desc.NmsType, desc, doid, desc.Choices, data);
             } // Else we have array or normal value
@@ -135,7 +135,7 @@ namespace Calendar
 
             String value = str;
 
-            if (desc.ValueKind == NmsDescriptor.ValueKind2.STATIC) // scan theough the static list for match
+            if (desc.ValueKind == NmsDescriptor.Kind.STATIC) // scan theough the static list for match
             {
                 // let`s scan through the set and find match case insensitively
                 foreach (String s in desc.Choices.KeyList)
