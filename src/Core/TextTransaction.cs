@@ -67,8 +67,8 @@ namespace Core
         protected TrnType _trnType;
 
         private Object refobject;		// reference to object used when calling completion handler
-        private Object refobject2;		// additional state object
-        private Object refobject3;		// additional state object
+        private Object secondaryState;		// additional state object
+        private Object tertiaryState;		// additional state object
         private Object _refTrnItem;
 
         private TextTransaction _upstreamResponse;
@@ -483,8 +483,8 @@ namespace Core
             this._completionHandler = rTrnItem._completionHandler;
 
             this.refobject = rTrnItem.refobject;
-            this.refobject2 = rTrnItem.refobject2;
-            this.refobject3 = rTrnItem.refobject3;
+            this.secondaryState = rTrnItem.secondaryState;
+            this.tertiaryState = rTrnItem.tertiaryState;
 
             this._refTrnItem = rTrnItem._refTrnItem;
 
@@ -651,7 +651,7 @@ namespace Core
 		/// <param name="refobj"></param>
 		public void SetSecondaryState(Object refobj)
 		{
-			refobject2 = refobj;
+			secondaryState = refobj;
 		}
 
 
@@ -661,7 +661,7 @@ namespace Core
 		/// <returns>reference object as used...</returns>
 		public Object GetSecondaryState()
 		{
-			return refobject2;
+			return secondaryState;
 		}
 
 
@@ -671,7 +671,7 @@ namespace Core
 		/// <param name="refobj"></param>
 		public void SetTertiaryState(Object refobj)
 		{
-			refobject3 = refobj;
+			tertiaryState = refobj;
 		}
 
 
@@ -681,7 +681,7 @@ namespace Core
 		/// <returns>reference object as used...</returns>
 		public Object GetTertiaryState()
 		{
-			return refobject3;
+			return tertiaryState;
 		}
 
 

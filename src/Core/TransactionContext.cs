@@ -169,15 +169,15 @@ namespace Core
     /// </summary>
     protected void WaitForResponse()
     {
-      DateTime now1 = DateTime.Now;
-      DateTime now2 = now1;
+      DateTime lastPoll = DateTime.Now;
+      DateTime now = lastPoll;
       while (_waitingResp)
       {
         Thread.Sleep(5);
-        now2 = DateTime.Now;
-        if ((int) now2.Subtract(now1).TotalMilliseconds > 999)
+        now = DateTime.Now;
+        if ((int) now.Subtract(lastPoll).TotalMilliseconds > 999)
         {
-          now1 = now2;
+          lastPoll = now;
           _proto.ProcessReceivedData();
         }
       }
