@@ -13,7 +13,7 @@ namespace Commands {
 		private TransactionResponse _response;
 
 		/// <summary>
-		/// Used by CreateFromItem, which fills the fields itself; the derived request types build
+		/// Used by CreateFromPacket, which fills the fields itself; the derived request types build
 		/// route, command and packet in their constructors.
 		/// </summary>
 		public TransactionItem() {
