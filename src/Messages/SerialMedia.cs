@@ -451,19 +451,19 @@ namespace Messages
         /// </summary>
         protected override int ReadInternal(byte[] buffer, int offset, int count)
         {
-            int num = 0;
+            int bytesRead = 0;
             if (GetExceptionCount() == 0)
             {
                 try
                 {
-                    num = _serialPort.Read(buffer, offset, count);
+                    bytesRead = _serialPort.Read(buffer, offset, count);
                 }
                 catch (TimeoutException ex)
                 {
                     Log.Warning("MediaSerial.ReadImpl: timeout " + GetUniqueId());
                 }
             }
-            return num;
+            return bytesRead;
         }
 
         protected override void CloseInternal()
