@@ -146,7 +146,7 @@ namespace Messages
             // Signals CloseInternal, which blocks until this runs. DISCONNECTED is therefore
             // raised before close returns.
             isConnThreadDead.Set();
-            Interlocked.CompareExchange(ref thConnThread, (Thread)null, Thread.CurrentThread);
+            Interlocked.CompareExchange(ref thConnThread, null, Thread.CurrentThread);
         }
 
         public override bool IsOpen()

@@ -422,7 +422,7 @@ namespace Messages
             Log.Info("MediaSerial.RdThrd:    " + GetUniqueId() + " Port is closed");
             // Signals CloseInternal, which waits up to 1 s for this.
             _connThreadDead.Set();
-            Interlocked.CompareExchange(ref _readThread, (Thread)null, Thread.CurrentThread);
+            Interlocked.CompareExchange(ref _readThread, null, Thread.CurrentThread);
             Log.Info("MediaSerial.RdThrd EXIT" + GetUniqueId());
         }
 
