@@ -81,11 +81,11 @@ namespace Messages
             return copy;
         }
 
-        public override void AppendPayload(List<byte> outputVariablesList)
+        public override void AppendPayload(List<byte> dataOut)
         {
             foreach (byte value in _data)
             {
-                outputVariablesList.Add(value);
+                dataOut.Add(value);
             }
         }
 

@@ -52,7 +52,7 @@ namespace Messages
             return null; // not supported for now
         }
 
-        public override void AppendPayload(List<byte> outputVariablesList)
+        public override void AppendPayload(List<byte> dataOut)
         {
             // not supported for now, so no update returned
         }

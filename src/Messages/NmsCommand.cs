@@ -52,7 +52,7 @@ namespace Messages
 
         public abstract void Serialize(List<byte> dataOut);
         public abstract List<byte> GetPayload();
-        public abstract void AppendPayload(List<byte> outputVariablesList);
+        public abstract void AppendPayload(List<byte> dataOut);
         public abstract NmsId GetId();
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Messages
         }
 
         public override List<byte> GetPayload() { return new List<byte>(); }
-        public override void AppendPayload(List<byte> outputVariablesList) { }
+        public override void AppendPayload(List<byte> dataOut) { }
         public override NmsId GetId() { return Id; }
         public override string ToString() { return CommandName() + " " + Id.FormatDotted(); }
     }
@@ -155,7 +155,7 @@ namespace Messages
         }
 
         public override List<byte> GetPayload() { return new List<byte>(); }
-        public override void AppendPayload(List<byte> outputVariablesList) { }
+        public override void AppendPayload(List<byte> dataOut) { }
         public override NmsId GetId() { return null; }
         public override string ToString() { return CommandName() + " " + _acknowledged + " " + _status; }
     }
