@@ -15,7 +15,7 @@ namespace Messages
             this.SetTrnType(TransactionItem.TransactionKind.SPONTANEOUS);
         }
 
-        public virtual string SetRelatedTextIndex(int index)
+        public virtual string GetText(int index)
         {
             return null;
         }
