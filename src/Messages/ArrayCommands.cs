@@ -13,7 +13,7 @@ namespace Messages
         protected Row _row;
         private ushort _index;
 
-        public new byte ValueKind
+        public byte CommandId
         {
             get { return _id; }
         }
@@ -23,7 +23,7 @@ namespace Messages
             set { _id = value; }
         }
 
-        public new ushort Identifier
+        public ushort RowIndex
         {
             get { return _index; }
         }
@@ -97,7 +97,7 @@ namespace Messages
         private byte _id;
         private ushort _index;
 
-        public new byte ValueKind
+        public byte CommandId
         {
             get { return _id; }
         }
@@ -107,7 +107,7 @@ namespace Messages
             set { _id = value; }
         }
 
-        public new ushort Identifier
+        public ushort RowIndex
         {
             get { return _index; }
         }
@@ -164,7 +164,7 @@ namespace Commands
         {
             byte[] rowData = _row.ToByteArray();
             byte[] data = new byte[1 + rowData.Length];
-            data[0] = this.ValueKind;
+            data[0] = this.CommandId;
             rowData.CopyTo(data, 1);
             return data;
         }
