@@ -422,7 +422,7 @@ namespace Messages
             Log.Info("MediaSerial.RdThrd:    " + GetUniqueId() + " Port is closed");
             // Signals CloseInternal, which waits up to 1 s for this.
             _connThreadDead.Set();
-            Interlocked.CompareExchange(ref _readThread, (Thread)null, Thread.CurrentThread);
+            Interlocked.CompareExchange(ref _readThread, null, Thread.CurrentThread);
             Log.Info("MediaSerial.RdThrd EXIT" + GetUniqueId());
         }
 
@@ -451,19 +451,19 @@ namespace Messages
         /// </summary>
         protected override int ReadInternal(byte[] buffer, int offset, int count)
         {
-            int num = 0;
+            int bytesRead = 0;
             if (GetExceptionCount() == 0)
             {
                 try
                 {
-                    num = _serialPort.Read(buffer, offset, count);
+                    bytesRead = _serialPort.Read(buffer, offset, count);
                 }
                 catch (TimeoutException ex)
                 {
                     Log.Warning("MediaSerial.ReadImpl: timeout " + GetUniqueId());
                 }
             }
-            return num;
+            return bytesRead;
         }
 
         protected override void CloseInternal()
