@@ -255,8 +255,8 @@ namespace CommandLine
                         Log.Debug("ProtNms.ETrI v " + base.GetInstanceId() + " sending DOWNSTRM RES ****");
                         List<byte> list = new List<byte>();
                         Commands.TransactionResponse trnResponse = (Commands.TransactionResponse)trnItem;
-                        // The first NMS id is set to the data item count plus one, for example 3
-                        // items gives 4. This must happen before Serialize so that the value is
+                        // The request id is set to its current value plus one, for example 3
+                        // gives 4. This must happen before Serialize so that the value is
                         // included in the bytes sent.
                         trnResponse.SetRequestId((ushort)((trnResponse.GetRequestId() + 1)));
                         trnResponse.GetFrame().Serialize(list);
@@ -363,7 +363,7 @@ namespace CommandLine
             int valueFrameCount = this.CountFramesOfType(packets, FrameInfo.FrameType.VALUE);
             // Failure with no VALUE frames and no data: one placeholder item is added so the
             // caller still gets an entry that carries optErrorMsg. Its id is the request's first
-            // data item, or the operation type name if the request has none.
+            // data item, or the request's value id if the request has none.
             if (!isHostRequest && valueFrameCount == 0 && item.GetDataContent().GetCount() == 0)
             {
                 // Handle special case - no response in error mode (OK response expexted or not - this needs special handling)
