@@ -335,17 +335,17 @@ namespace CommandLine
             try
             {
                 string progData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string commonProgData = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
-                string myProgData = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                string commonProgFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                string progFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-                valueOfSetting = valueOfSetting.Replace("%COMMONPROGRAMFILES%", commonProgData);
-                valueOfSetting = valueOfSetting.Replace("#COMMONPROGRAMFILES#", commonProgData);
+                valueOfSetting = valueOfSetting.Replace("%COMMONPROGRAMFILES%", commonProgFiles);
+                valueOfSetting = valueOfSetting.Replace("#COMMONPROGRAMFILES#", commonProgFiles);
 
                 valueOfSetting = valueOfSetting.Replace("%PROGRAMDATA%", progData);
                 valueOfSetting = valueOfSetting.Replace("#PROGRAMDATA#", progData);
 
-                valueOfSetting = valueOfSetting.Replace("%PROGRAMFILES%", myProgData);
-                valueOfSetting = valueOfSetting.Replace("#PROGRAMFILES#", myProgData);
+                valueOfSetting = valueOfSetting.Replace("%PROGRAMFILES%", progFiles);
+                valueOfSetting = valueOfSetting.Replace("#PROGRAMFILES#", progFiles);
 
                 // env_processname takes precedence over the processname setting. An empty name
                 // leaves the process tokens untouched.
