@@ -872,7 +872,7 @@ namespace CommandLine
             {
                 string optConfigFileForReading = EnvironmentInfo.GetConfigFilePath(null);
 
-                string tryJson = optConfigFileForReading;
+                string plainConfigPath = optConfigFileForReading;
                 string optJsonConfig = optConfigFileForReading.Replace(Path.GetFileName(optConfigFileForReading), Path.GetFileName(optConfigFileForReading).Replace(".config", ".config.json"));
                 string optCwdJsonConfig = Path.GetFileName(optConfigFileForReading).Replace(".config", ".config.json");
 
@@ -924,7 +924,7 @@ namespace CommandLine
                         str.IndexOf("\"program_path\"") > -1 
                      ) 
                     {
-                        optConfigFileForReading = tryJson;
+                        optConfigFileForReading = plainConfigPath;
                         Log2("Config file resolving: selected json was package metainfo -> using " + optConfigFileForReading);
                     }
                     
