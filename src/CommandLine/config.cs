@@ -335,17 +335,17 @@ namespace CommandLine
             try
             {
                 string progData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string commonProgData = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
-                string myProgData = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                string commonProgFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                string progFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-                valueOfSetting = valueOfSetting.Replace("%COMMONPROGRAMFILES%", commonProgData);
-                valueOfSetting = valueOfSetting.Replace("#COMMONPROGRAMFILES#", commonProgData);
+                valueOfSetting = valueOfSetting.Replace("%COMMONPROGRAMFILES%", commonProgFiles);
+                valueOfSetting = valueOfSetting.Replace("#COMMONPROGRAMFILES#", commonProgFiles);
 
                 valueOfSetting = valueOfSetting.Replace("%PROGRAMDATA%", progData);
                 valueOfSetting = valueOfSetting.Replace("#PROGRAMDATA#", progData);
 
-                valueOfSetting = valueOfSetting.Replace("%PROGRAMFILES%", myProgData);
-                valueOfSetting = valueOfSetting.Replace("#PROGRAMFILES#", myProgData);
+                valueOfSetting = valueOfSetting.Replace("%PROGRAMFILES%", progFiles);
+                valueOfSetting = valueOfSetting.Replace("#PROGRAMFILES#", progFiles);
 
                 // env_processname takes precedence over the processname setting. An empty name
                 // leaves the process tokens untouched.
@@ -872,7 +872,7 @@ namespace CommandLine
             {
                 string optConfigFileForReading = EnvironmentInfo.GetConfigFilePath(null);
 
-                string tryJson = optConfigFileForReading;
+                string plainConfigPath = optConfigFileForReading;
                 string optJsonConfig = optConfigFileForReading.Replace(Path.GetFileName(optConfigFileForReading), Path.GetFileName(optConfigFileForReading).Replace(".config", ".config.json"));
                 string optCwdJsonConfig = Path.GetFileName(optConfigFileForReading).Replace(".config", ".config.json");
 
@@ -924,7 +924,7 @@ namespace CommandLine
                         str.IndexOf("\"program_path\"") > -1 
                      ) 
                     {
-                        optConfigFileForReading = tryJson;
+                        optConfigFileForReading = plainConfigPath;
                         Log2("Config file resolving: selected json was package metainfo -> using " + optConfigFileForReading);
                     }
                     
