@@ -58,7 +58,7 @@ namespace Core
             bool isComplete = false;
             string text = "ProtNms.GetArrCntFstHdlr( ): ";
             Log.Debug( text + protocol.GetTraceName() );
-            DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
+            DataItem dataItem = step._req.GetSingleDataItem();
             if( dataItem != null )
             {
                 packet.ProtocolOption = dataItem.ProtoOpt;
@@ -91,7 +91,7 @@ namespace Core
                         }
                         else
                         {
-                            ( (TransactionItem)step._req ).GetRelatedTextItem().AddSubTrnItemsTotal( 1 );
+                            step._req.GetRelatedTextItem().AddSubTrnItemsTotal( 1 );
                         }
                         isComplete = true;
                     }
@@ -104,7 +104,7 @@ namespace Core
                     if( dataItem != null )
                     {
                         Log.Debug( " " );
-                        TextTransaction textTrn = ( (TransactionItem)step._req ).GetRelatedTextItem();
+                        TextTransaction textTrn = step._req.GetRelatedTextItem();
                         if( dataItem.ProtoOpt == (int)ProtocolHelper.ArrayAccessMode.GetItemCountForGet1By1 && num > 0 )
                         {
                             DataItemList items = new DataItemList();
@@ -116,7 +116,7 @@ namespace Core
                                 indexedItem.ProtoOpt = (int)ProtocolHelper.ArrayAccessMode.None;
                                 items.AddItem( indexedItem );
                                 TransactionItem request = new Commands.GetRequest( ref items, (Address)step._req.GetSourceAddress().ToString(), (Address)step._req.GetDestinationAddress().ToString(), (NmsId)indexedItem.GetDataId() );
-                                request.CopyFrom( (TransactionItem)step._req );
+                                request.CopyFrom( step._req );
                                 // The first indexed request adds nothing to the related text item;
                                 // the later ones each add 1 to its sub-item total.
                                 if( i > 0 )
@@ -242,7 +242,7 @@ namespace Core
         /// </summary>
         public static void HandleDefaultReply( NmsProtocol protocol, TransactionContext step, Packet packet )
         {
-            DataItem dataItem = ( (TransactionItem)step._req ).GetSingleDataItem();
+            DataItem dataItem = step._req.GetSingleDataItem();
             if( dataItem != null )
             {
                 packet.ProtocolOption = dataItem.ProtoOpt;
