@@ -10,7 +10,7 @@ namespace Core
     /// </summary>
     public class DataItem  // low level message entity (encoded messages going in and out)
     {
-        public TransactionHeader Nuclei;
+        public TransactionHeader Header;
 
         public System.Collections.Generic.List<byte> Data;
         private object _refobject;
@@ -63,9 +63,9 @@ namespace Core
             this.Retries = 0;
             this.Repeats = 0;
 
-            // Nuclei is created here before any SetDataId call, which reads Nuclei.origin_id and
+            // Header is created here before any SetDataId call, which reads Header.origin_id and
             // would fail on a null header.
-            this.Nuclei = new TransactionHeader();
+            this.Header = new TransactionHeader();
 
         }
 
@@ -81,15 +81,15 @@ namespace Core
         public DataItem(DataItem source)
         {
             this.Initialize();
-            this.Nuclei = new TransactionHeader(source.Nuclei);
+            this.Header = new TransactionHeader(source.Header);
             this.DataEncodingInfo = source.DataEncodingInfo;
 
             this._refobject = source._refobject;
             this._dataId = source._dataId;
             // An empty id falls back to the header's origin id, so the copy still has an id when
             // the source had none.
-            if (string.IsNullOrEmpty(this._dataId) && this.Nuclei.origin_id.Length > 0)
-                this._dataId = this.Nuclei.origin_id;
+            if (string.IsNullOrEmpty(this._dataId) && this.Header.origin_id.Length > 0)
+                this._dataId = this.Header.origin_id;
 
             this.OptErrorMsg = source.OptErrorMsg;
             this.OvrdFrom = source.OvrdFrom;
@@ -141,8 +141,8 @@ namespace Core
 
             // origin_id is only filled when still empty, so an id already set on the header is
             // kept.
-            if (this.Nuclei.origin_id.Length < 1 && dataId.Length > 0)
-                this.Nuclei.origin_id = dataId;
+            if (this.Header.origin_id.Length < 1 && dataId.Length > 0)
+                this.Header.origin_id = dataId;
 
             this.Data = data;
             this._refobject = null;
@@ -152,8 +152,8 @@ namespace Core
             this.Initialize();
             this.SetDataId(dataId);
 
-            if (this.Nuclei.origin_id.Length < 1 && dataId.Length > 0)
-                this.Nuclei.origin_id = dataId;
+            if (this.Header.origin_id.Length < 1 && dataId.Length > 0)
+                this.Header.origin_id = dataId;
 
             this.Data = data;
             this._refobject = refObject;
@@ -166,7 +166,7 @@ namespace Core
         {
             this.Initialize();
             this.SetDataId(dataId);
-            this.Nuclei.origin_id = dataId;
+            this.Header.origin_id = dataId;
 
             this.Data = new List<byte>();
             this._refobject = null;
@@ -178,7 +178,7 @@ namespace Core
         /// Sets the header origin id only if it is empty, so the first id given wins for the
         /// header.
         /// </summary>
-        public void SetDataId(string dataId) { this._dataId = dataId; if (this.Nuclei.origin_id.Length < 1) this.Nuclei.origin_id = this._dataId; }
+        public void SetDataId(string dataId) { this._dataId = dataId; if (this.Header.origin_id.Length < 1) this.Header.origin_id = this._dataId; }
 
         /// <summary>
         /// Throws if Data is null, which the copy constructor leaves when the source had no data.

@@ -8,7 +8,7 @@ namespace Core
     /// </summary>
     public class DataRecord
     {
-        public TransactionHeader Nuclei;
+        public TransactionHeader Header;
 
         public string ID;
         public string Value;
@@ -38,7 +38,7 @@ namespace Core
         /// </summary>
         protected void Initialize()
         {
-            this.Nuclei = new TransactionHeader();
+            this.Header = new TransactionHeader();
 
             this.ID = "";
             this.Encoding = DataFormat.BinASCHEX;
@@ -66,7 +66,7 @@ namespace Core
         public DataRecord(DataRecord source)
         {
             this.Initialize();
-            this.Nuclei = new TransactionHeader(source.Nuclei);
+            this.Header = new TransactionHeader(source.Header);
             this.ID = source.ID;
             this.Value = source.Value;
             this.Name = source.Name;
@@ -99,16 +99,16 @@ namespace Core
             this.Initialize();
             this.ID = id;
 
-            this.Nuclei.origin_id = this.ID;
-            this.Nuclei.refid = this.ID;
+            this.Header.origin_id = this.ID;
+            this.Header.refid = this.ID;
         }
 
         public DataRecord(string id, string value)
         {
             this.Initialize();
             this.ID = id;
-            this.Nuclei.origin_id = this.ID;
-            this.Nuclei.refid = this.ID;
+            this.Header.origin_id = this.ID;
+            this.Header.refid = this.ID;
             this.Value = value;
         }
 
@@ -118,7 +118,7 @@ namespace Core
         /// </summary>
         public void CopyFromDataItem(DataItem item)
         {
-            this.Nuclei = new TransactionHeader(item.Nuclei);
+            this.Header = new TransactionHeader(item.Header);
             this.ID = item.GetDataId();
             this.Value = item.FormatData(this.Encoding);
             this.CommonOp = item.CommonOp;
@@ -144,7 +144,7 @@ namespace Core
         /// </summary>
         public void CopyToDataItem(ref DataItem item)
         {
-            item.Nuclei = new TransactionHeader(this.Nuclei);
+            item.Header = new TransactionHeader(this.Header);
             // SetDataId runs after the header is replaced, so the header's own origin id is kept
             // when not empty.
             item.SetDataId(this.ID);

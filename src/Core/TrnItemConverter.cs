@@ -252,7 +252,7 @@ public static class TrnItemConverter
 					TextTransaction.TrnType itemType = trnType;
 					// The verb on the data item can switch it between GET and SET whatever the
 					// transaction type is.
-					switch (dataItem.Nuclei.GetVerb().ToLower()) {
+					switch (dataItem.Header.GetVerb().ToLower()) {
 						case "set":
 							itemType = TextTransaction.TrnType.SET;
 							break;
