@@ -33,15 +33,15 @@ public class TransactionHeader {
 		in_threadidx = 0;
 	}
 
-	public TransactionHeader(TransactionHeader tvrRow) {
-		verb = tvrRow.verb;
-		origin_id = tvrRow.origin_id;
-		refid = tvrRow.refid;
-		data_id = tvrRow.data_id;
-		comment = tvrRow.comment;
-		rule = tvrRow.rule;
-		in_parallel = tvrRow.in_parallel;
-		in_threadidx = tvrRow.in_threadidx;
+	public TransactionHeader(TransactionHeader source) {
+		verb = source.verb;
+		origin_id = source.origin_id;
+		refid = source.refid;
+		data_id = source.data_id;
+		comment = source.comment;
+		rule = source.rule;
+		in_parallel = source.in_parallel;
+		in_threadidx = source.in_threadidx;
 	}
 }
 
