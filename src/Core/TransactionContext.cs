@@ -52,11 +52,11 @@ namespace Core
       return _replies;
     }
 
-    public TransactionResponse SendRequest(bool waitForResponse, JobMetadata request)
+    public TransactionResponse SendRequest(bool waitForResponse, JobMetadata jobMeta)
     {
       string text = "";
       _proto.LockReceive();
-      _jobQueueId = request.iJobId;
+      _jobQueueId = jobMeta.iJobId;
       if (_proto.GetBufResetOpts() == 1)
       {
         Log.Debug("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + " : Clearing received data buffer 2022-11-16");
@@ -81,7 +81,7 @@ namespace Core
       string commandDescription = "";
       if (dataItem != null)
         commandDescription = "  " + ProtocolHelper.GetCommandDescription(dataItem.GetDataId());
-      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + internalMark + commandDescription + request.FormatForLog(" "));
+      Log.Msg("ProtNms.HREQ v " + _proto.GetInstanceId() + " ##" + _req.GetRelatedTextWorkQueueId() + "/#" + _req.GetWorkQueueId().ToString() + " " + FrameUtil.FormatPacket(_req.GetPacket()) + "       |||||  " + count.ToString() + "  |||||   " + internalMark + commandDescription + jobMeta.FormatForLog(" "));
       // The old timeout is put back after sending, so a per-item TrnTimeoutMs applies to this send
       // only. It is accepted only in the range 1 to 599999 ms.
       int tmoMs = _req.TimeoutMs;
