@@ -35,30 +35,30 @@ namespace Core
 
         public static TransactionItem CreateTrnItem(TextTransaction rTrn, TransactionItem.OperationType otype, bool bNetwrkConnInternal)
         {
-            TransactionItem nboprod = new Request();
-            nboprod.OperType = otype;
-            nboprod.SetRelatedTextItem(rTrn);
-            nboprod.NetwrkConnInternal = bNetwrkConnInternal;
-            nboprod.SetWorkQueueId(rTrn.GetWorkQueueId());
+            TransactionItem item = new Request();
+            item.OperType = otype;
+            item.SetRelatedTextItem(rTrn);
+            item.NetwrkConnInternal = bNetwrkConnInternal;
+            item.SetWorkQueueId(rTrn.GetWorkQueueId());
             // a new object must also be fed the parallelism information
             if (rTrn.Content != null)
             {
-                nboprod.parallelism = rTrn.Content.parallelism;
+                item.parallelism = rTrn.Content.parallelism;
             }
 
-            return nboprod;
+            return item;
         }
 
 
         public static TransactionItem CreateTrnItem(TextTransaction rTrn, TransactionItem.OperationType otype, bool bNetwrkConnInternal, int iParallelism )
         {
-            Request nboprod = new Request() { OperType = otype };
-            nboprod.SetRelatedTextItem(rTrn);
-            nboprod.NetwrkConnInternal = bNetwrkConnInternal;
-            nboprod.SetWorkQueueId(rTrn.GetWorkQueueId());
-            nboprod.parallelism = iParallelism;
+            Request item = new Request() { OperType = otype };
+            item.SetRelatedTextItem(rTrn);
+            item.NetwrkConnInternal = bNetwrkConnInternal;
+            item.SetWorkQueueId(rTrn.GetWorkQueueId());
+            item.parallelism = iParallelism;
 
-            return nboprod;
+            return item;
         }
 
 
@@ -218,11 +218,11 @@ namespace Core
 
                 if (bCreate)
                 {
-                    Request nboprod = new Request();
-                    nboprod.SetRelatedTextItem(rTrn);
-                    nboprod.NetwrkConnInternal = true;
-                    nboprod.OptDelayMs = rItem.OptDelayMs;
-                    return nboprod;
+                    Request item = new Request();
+                    item.SetRelatedTextItem(rTrn);
+                    item.NetwrkConnInternal = true;
+                    item.OptDelayMs = rItem.OptDelayMs;
+                    return item;
                 }
             }
             return null;
