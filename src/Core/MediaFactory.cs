@@ -58,18 +58,18 @@ namespace Core
             Dictionary<string, string> ReturnValue = new Dictionary<string, string>();
             for (Match match = MediaFactory.parametersRegExp.Match(Config); match.Success; match = match.NextMatch())
             {
-                string index = match.Groups["name"].Value;
-                if (ReturnValue.ContainsKey(index))
-                    ReturnValue[index] = match.Groups["value"].Value;
+                string name = match.Groups["name"].Value;
+                if (ReturnValue.ContainsKey(name))
+                    ReturnValue[name] = match.Groups["value"].Value;
                 else
-                    ReturnValue.Add(index, match.Groups["value"].Value);
+                    ReturnValue.Add(name, match.Groups["value"].Value);
             }
             return ReturnValue;
         }
 
-        private static int CountString(string in_string, string temp)
+        private static int CountString(string in_string, string part)
         {
-            return in_string.Length - in_string.Replace(temp, "").Length;
+            return in_string.Length - in_string.Replace(part, "").Length;
         }
 
         public static MediaConnection CreateMedia(string Config)
