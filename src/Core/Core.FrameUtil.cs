@@ -180,9 +180,9 @@ namespace Core
             string str_command = lItem.Command.ToString();
             return str_routing + " " + str_command;
         }
-        public static void PrintCommand(NmsCommand frameType)
+        public static void PrintCommand(NmsCommand command)
         {
-            System.Console.Write(frameType.ToString());
+            System.Console.Write(command.ToString());
         }
         public static void PrintRouting(RoutingHeader routing)
         {
