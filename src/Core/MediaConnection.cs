@@ -32,7 +32,7 @@ namespace Core
         /// <summary>
         /// Media event towards the upper layers
         /// </summary>
-        public delegate void MediaEventHandler(Object Sender, MediaEvent pSendResults);
+        public delegate void MediaEventHandler(Object Sender, MediaEvent mediaEvent);
         protected MediaEventHandler eventH;
 
 
@@ -284,16 +284,16 @@ namespace Core
         /// <summary>
         /// Make a delegate call toward upper layers of the protocol stack...
         /// </summary>
-        /// <param name="pSendResults"></param>
-        public void RaiseEvent(MediaEvent pSendResults)
+        /// <param name="mediaEvent"></param>
+        public void RaiseEvent(MediaEvent mediaEvent)
         {
             if (eventH != null)
             {
-                this.eventH(this, pSendResults);
+                this.eventH(this, mediaEvent);
             }
             else
             {
-                Log.Warning("IMedia.MakeDelegateCall: WARNING no handler. Evcode = " + pSendResults.ToString() + " @ " + this.GetMediaType() + " " + this.GetMediaAddress());
+                Log.Warning("IMedia.MakeDelegateCall: WARNING no handler. Evcode = " + mediaEvent.ToString() + " @ " + this.GetMediaType() + " " + this.GetMediaAddress());
             }
         }
 
@@ -301,10 +301,10 @@ namespace Core
         /// <summary>
         /// Install a delegate object
         /// </summary>
-        /// <param name="rProtocol"></param>
-        public void SetEventHandler(MediaEventHandler rProtocol)
+        /// <param name="handler"></param>
+        public void SetEventHandler(MediaEventHandler handler)
         {
-            eventH = rProtocol;
+            eventH = handler;
         }
 
 
