@@ -113,7 +113,7 @@ namespace Core
         /// <param name="rBuf"></param>
         protected void ScanForCid(byte[] rBuf)
         {
-            bool cidEndR = false;
+            bool matched = false;
             // The id is only looked for on inbound connections and only within the first 128
             // received bytes across all calls.
             if( ConnectionOutBound == false )
@@ -127,10 +127,10 @@ namespace Core
                             cidBuffer[cidBytesRead++] = rBuf[i];
                             if( !cidStartReceived )
                             {
-                                cidEndR = cidWordMatchStart.MatchNextByte(rBuf[i]);
+                                matched = cidWordMatchStart.MatchNextByte(rBuf[i]);
                                 if( !cidStartReceived )
                                 {
-                                    if( cidEndR == true )
+                                    if( matched == true )
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID start received" );
                                         cidStartReceived = true;
@@ -142,10 +142,10 @@ namespace Core
                             }
                             else
                             {
-                                cidEndR = cidWordMatchEnd.MatchNextByte(rBuf[i]);
+                                matched = cidWordMatchEnd.MatchNextByte(rBuf[i]);
                                 if( !cidEndReceived )
                                 {
-                                    if( cidEndR == true )
+                                    if( matched == true )
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID end received" );
                                         // calculate RVCID string
@@ -249,8 +249,8 @@ namespace Core
         {
             // Adding 0 with max 1 reads the current count; the real increment follows after the
             // log line.
-            Int32 _all_was = SafeAddToSum(ref this._exceptionCount, 0, 1);
-            Log.Error("IMedia.RepExC * " + this.GetUniqueId() + " PrevCnt: " + _all_was.ToString() + " "  + ((int)ecode).ToString() + " " + pMethod );
+            Int32 previousCount = SafeAddToSum(ref this._exceptionCount, 0, 1);
+            Log.Error("IMedia.RepExC * " + this.GetUniqueId() + " PrevCnt: " + previousCount.ToString() + " "  + ((int)ecode).ToString() + " " + pMethod );
 
             // update exception counter now
             SafeAddToSum(ref this._exceptionCount, 1, 0);
