@@ -104,9 +104,9 @@ namespace Core
         /// Integer job ids are stored as their decimal text, so AddOngoingJob(7) and
         /// AddOngoingJob("7") name the same job.
         /// </summary>
-        public int AddOngoingJob(int iTrnA)
+        public int AddOngoingJob(int jobId)
         {
-            return this.AddOngoingJob( iTrnA.ToString() );
+            return this.AddOngoingJob( jobId.ToString() );
         }
 
         public int AddOngoingJob(string sJobid)
@@ -183,9 +183,9 @@ namespace Core
         }
 
 
-        public int RemoveOngoingJob(int iTrnA)
+        public int RemoveOngoingJob(int jobId)
         {
-            return this.RemoveOngoingJob(iTrnA.ToString());
+            return this.RemoveOngoingJob(jobId.ToString());
         }
         
 		/// <summary>
