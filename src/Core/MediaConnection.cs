@@ -32,7 +32,7 @@ namespace Core
         /// <summary>
         /// Media event towards the upper layers
         /// </summary>
-        public delegate void MediaEventHandler(Object Sender, MediaEvent pSendResults);
+        public delegate void MediaEventHandler(Object Sender, MediaEvent mediaEvent);
         protected MediaEventHandler eventH;
 
 
@@ -113,7 +113,7 @@ namespace Core
         /// <param name="rBuf"></param>
         protected void ScanForCid(byte[] rBuf)
         {
-            bool cidEndR = false;
+            bool matched = false;
             // The id is only looked for on inbound connections and only within the first 128
             // received bytes across all calls.
             if( ConnectionOutBound == false )
@@ -127,10 +127,10 @@ namespace Core
                             cidBuffer[cidBytesRead++] = rBuf[i];
                             if( !cidStartReceived )
                             {
-                                cidEndR = cidWordMatchStart.MatchNextByte(rBuf[i]);
+                                matched = cidWordMatchStart.MatchNextByte(rBuf[i]);
                                 if( !cidStartReceived )
                                 {
-                                    if( cidEndR == true )
+                                    if( matched == true )
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID start received" );
                                         cidStartReceived = true;
@@ -142,10 +142,10 @@ namespace Core
                             }
                             else
                             {
-                                cidEndR = cidWordMatchEnd.MatchNextByte(rBuf[i]);
+                                matched = cidWordMatchEnd.MatchNextByte(rBuf[i]);
                                 if( !cidEndReceived )
                                 {
-                                    if( cidEndR == true )
+                                    if( matched == true )
                                     {
                                         Log.Info( "MediaSockTcpCli.ChkCidBRcv: " + GetMediaAddress() + " RVCID end received" );
                                         // calculate RVCID string
@@ -249,8 +249,8 @@ namespace Core
         {
             // Adding 0 with max 1 reads the current count; the real increment follows after the
             // log line.
-            Int32 _all_was = SafeAddToSum(ref this._exceptionCount, 0, 1);
-            Log.Error("IMedia.RepExC * " + this.GetUniqueId() + " PrevCnt: " + _all_was.ToString() + " "  + ((int)ecode).ToString() + " " + pMethod );
+            Int32 previousCount = SafeAddToSum(ref this._exceptionCount, 0, 1);
+            Log.Error("IMedia.RepExC * " + this.GetUniqueId() + " PrevCnt: " + previousCount.ToString() + " "  + ((int)ecode).ToString() + " " + pMethod );
 
             // update exception counter now
             SafeAddToSum(ref this._exceptionCount, 1, 0);
@@ -284,16 +284,16 @@ namespace Core
         /// <summary>
         /// Make a delegate call toward upper layers of the protocol stack...
         /// </summary>
-        /// <param name="pSendResults"></param>
-        public void RaiseEvent(MediaEvent pSendResults)
+        /// <param name="mediaEvent"></param>
+        public void RaiseEvent(MediaEvent mediaEvent)
         {
             if (eventH != null)
             {
-                this.eventH(this, pSendResults);
+                this.eventH(this, mediaEvent);
             }
             else
             {
-                Log.Warning("IMedia.MakeDelegateCall: WARNING no handler. Evcode = " + pSendResults.ToString() + " @ " + this.GetMediaType() + " " + this.GetMediaAddress());
+                Log.Warning("IMedia.MakeDelegateCall: WARNING no handler. Evcode = " + mediaEvent.ToString() + " @ " + this.GetMediaType() + " " + this.GetMediaAddress());
             }
         }
 
@@ -301,10 +301,10 @@ namespace Core
         /// <summary>
         /// Install a delegate object
         /// </summary>
-        /// <param name="rProtocol"></param>
-        public void SetEventHandler(MediaEventHandler rProtocol)
+        /// <param name="handler"></param>
+        public void SetEventHandler(MediaEventHandler handler)
         {
-            eventH = rProtocol;
+            eventH = handler;
         }
 
 
