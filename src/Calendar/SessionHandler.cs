@@ -73,7 +73,7 @@ namespace Calendar
         public TransactionResponse Transmit(Commands.TransactionItem item)
         {
             int us = 100;
-            ((Core.TransactionItem)item).SetSendDelegate(new Core.TransactionItem.SendDataHandler(OnSendData));
+            item.SetSendDelegate(new Core.TransactionItem.SendDataHandler(OnSendData));
             // us is 100, so this divides by zero and throws a DivideByZeroException.
             int ratio = 100 / (us - 100);
             return null;
