@@ -91,7 +91,7 @@ namespace Calendar
             }
             catch (System.Xml.XmlException)
             {
-                xml = "<norviniaXml>\n" + xml + "\n</norviniaXml>";
+                xml = _rootTag + "\n" + xml + "\n" + _rootClosingTag;
                 try
                 {
                     document.LoadXml(xml);
