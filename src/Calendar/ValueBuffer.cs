@@ -49,7 +49,7 @@ namespace Calendar
             {
                 // GetByteLength is passed the buffer's own count, so strings keep every byte and
                 // unknown kinds keep none.
-                return _mixed.GetRange(0, ParameterValue.GetByteLength(_mixed.Count, _containedType, _containedDesc, _containedDoId)).ToArray();
+                return _bytes.GetRange(0, ParameterValue.GetByteLength(_bytes.Count, _containedType, _containedDesc, _containedDoId)).ToArray();
             }
         }
 
@@ -63,7 +63,7 @@ namespace Calendar
 
         private void UpdateHexText()
         {
-            _hexEncoded = HexCodec.BytesToBackslashHex(_mixed.ToArray());
+            _hexEncoded = HexCodec.BytesToBackslashHex(_bytes.ToArray());
         }
 
         private void ParseHexText()
@@ -79,12 +79,12 @@ namespace Calendar
             foreach (Match match in matches)
             {
                 // Bytes are appended, so the list holds exactly what the hex text gave.
-                _mixed.Add(byte.Parse(match.Groups["number"].Value, NumberStyles.HexNumber));
+                _bytes.Add(byte.Parse(match.Groups["number"].Value, NumberStyles.HexNumber));
             }
         }
 
         private String _containedDoId = "";
-        private List<byte> _mixed = new List<byte>();
+        private List<byte> _bytes = new List<byte>();
 
         public ValueBuffer(ParameterValue.DataKind type, String doid, String hex)
         {
@@ -96,7 +96,7 @@ namespace Calendar
             ParseHexText();
 
             // No descriptor is passed here, so the size comes only from the kind and the id.
-            if (ParameterValue.GetByteLength(_mixed.Count, type, null, doid) > _mixed.Count)
+            if (ParameterValue.GetByteLength(_bytes.Count, type, null, doid) > _bytes.Count)
             {
                 throw new Exception("Hexadecimal notation didnt contain enough bytes to match with contained type!");
             }
@@ -109,9 +109,9 @@ namespace Calendar
             _containedDesc = descriptor;
 
             // When swap is set, 16- and 32-bit kinds are byte-reversed before they are stored.
-            _mixed.AddRange(swap ? ParameterValue.ConvertEndian(data, type) : data);
+            _bytes.AddRange(swap ? ParameterValue.ConvertEndian(data, type) : data);
 
-            if (ParameterValue.GetByteLength(_mixed.Count, type, descriptor, doid) > _mixed.Count)
+            if (ParameterValue.GetByteLength(_bytes.Count, type, descriptor, doid) > _bytes.Count)
             {
                 throw new Exception("Not enough data for given type!");
             }
@@ -128,7 +128,7 @@ namespace Calendar
 
             ParseHexText();
 
-            if (ParameterValue.GetByteLength(_mixed.Count, type, descriptor, doid) > _mixed.Count)
+            if (ParameterValue.GetByteLength(_bytes.Count, type, descriptor, doid) > _bytes.Count)
             {
                 throw new Exception("Hexadecimal notation didnt contain enough bytes to match with contained type!");
             }
