@@ -68,8 +68,7 @@ namespace Calendar
         /// <returns>Returns a list of bytes.</returns>
         public static List<byte> HexToByteList(string hexString)
         {
-            byte[] returnBytes = HexToBytes(hexString);
-            return new List<byte>(returnBytes);
+            return new List<byte>(HexToBytes(hexString));
         }
 
         /// <summary>
@@ -79,14 +78,12 @@ namespace Calendar
         /// <returns></returns>
         public static byte[] GetUtf8Bytes(String str)
         {
-            byte[] strbyte = Encoding.UTF8.GetBytes(str);
-            return strbyte;
+            return Encoding.UTF8.GetBytes(str);
         }
 
         public static byte[] EncodeText(String str, Encoding encode)
         {
-            byte[] strbyte = encode.GetBytes(str);
-            return strbyte;
+            return encode.GetBytes(str);
         }
         public static string Utf8ToHex(string input)
         {
@@ -468,8 +465,7 @@ namespace Calendar
         {
             if (hex.Length > 2 || hex.Length <= 0)
                 throw new ArgumentException("hex must be 1 or 2 characters in length");
-            byte newByte = byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);
-            return newByte;
+            return byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);
         }
 
         /// <summary>
