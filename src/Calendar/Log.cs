@@ -780,8 +780,7 @@ namespace Calendar {
         {
             if (_originalFiltersSet)
             {
-                System.String original = _originalFilters;
-                EnableFilter(false, original);
+                EnableFilter(false, _originalFilters);
             }
         }
 
