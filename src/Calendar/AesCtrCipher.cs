@@ -39,7 +39,7 @@ namespace Calendar
         public AesCtrCipher()
         {
             _aesCipher = new RijndaelManaged();
-            _aesCipher.BlockSize = 128;
+            _aesCipher.BlockSize = BLOCK_SIZE_BITS;
             _aesCipher.KeySize = 128;
             _aesCipher.Mode = CipherMode.ECB;
             _aesCipher.Padding = PaddingMode.None;
@@ -90,7 +90,7 @@ namespace Calendar
         public void GenerateKeyAndIV(out byte[] key, out byte[] iv)
         {
             RijndaelManaged rijndaelManaged = new RijndaelManaged();
-            rijndaelManaged.BlockSize = 128;
+            rijndaelManaged.BlockSize = BLOCK_SIZE_BITS;
             rijndaelManaged.KeySize = 128;
             rijndaelManaged.Mode = CipherMode.CFB;
             rijndaelManaged.Padding = PaddingMode.PKCS7;
