@@ -389,22 +389,22 @@ namespace Calendar
             byte[] bytes = File.ReadAllBytes(path);
             string cs = Crc32.Compute(_crcPolynomial, _crcSeed, bytes).ToString("X");
             FileInfo fi = new FileInfo(path);
-            string text = Convert.ToBase64String(bytes);
+            string content = Convert.ToBase64String(bytes);
             if (FindAttachmentNode(attachmentId) == null)
             {
                 XmlNode attachmentsNode = GetAttachmentsNode();
-                XmlNode xmlNode = _xmlDoc.CreateNode(XmlNodeType.Element, "attachment", "");
-                string time0 = fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss");
-                xmlNode.InnerXml = 
+                XmlNode attachmentNode = _xmlDoc.CreateNode(XmlNodeType.Element, "attachment", "");
+                string timestamp = fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss");
+                attachmentNode.InnerXml = 
                       "<id>" + attachmentId + "</id>"
                     + "<version></version>"
                     + "<name>" + fi.Name + "</name>"
                     + "<size>" + fi.Length + "</size>"
                     + "<encryption>0</encryption>"
-                    + "<utc_ts>" + time0 + "</utc_ts>"
-                    + "<content>" + text + "</content>"
+                    + "<utc_ts>" + timestamp + "</utc_ts>"
+                    + "<content>" + content + "</content>"
                     + "<checksum>" + cs + "</checksum>";
-                attachmentsNode.AppendChild(xmlNode);
+                attachmentsNode.AppendChild(attachmentNode);
             }
         }
         public List<string> ListAttachmentIds()
